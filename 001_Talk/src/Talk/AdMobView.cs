@@ -1,0 +1,11 @@
+using Xamarin.Forms;
+
+namespace TALK
+{
+    public class AdMobView : ContentView
+    {
+        public AdMobView()
+        {
+        }
+    }
+}

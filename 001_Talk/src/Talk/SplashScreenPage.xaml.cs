@@ -1,0 +1,13 @@
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+using XLabs.Platform.Device;
+using XLabs.Forms.Controls;
+using XLabs.Ioc;
+using XLabs.Platform.Services;
+
+namespace TALK
+{
+	public partial class privateConv2
+	{
+	}
+}

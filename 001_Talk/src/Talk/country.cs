@@ -1,0 +1,38 @@
+using System.ComponentModel;
+
+
+namespace TALK
+{
+    public class country
+    {
+        public country(string c, string s)
+        {
+            code = c;
+            source = s;
+        }
+
+        private string _code;
+        public string code
+        {
+            get { return _code; }
+            set { _code = value; RaisePropertyChanged("code"); }
+        }
+
+        private string _source;
+        public string source
+        {
+            get { return _source; }
+            set { _source = value; RaisePropertyChanged("source"); }
+        }
+
+        private void RaisePropertyChanged(
+    string propertyName)
+        {
+            if (PropertyChanged != null)
+            {
+                PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
+            }
+        }
+        public event PropertyChangedEventHandler PropertyChanged;
+    }
+}

@@ -1,0 +1,12 @@
+using Xamarin.Forms;
+
+namespace TALK
+{
+    public class myLabel : Label {
+
+        public myLabel()
+        {
+            
+        }
+    }
+}
