@@ -34,7 +34,7 @@ namespace Talk.Views
             InitializeComponent();
         }
 
-        public AppuntamentoExtraEsternoView(DateTime data, Programma programma, AppuntamentoView appuntamentoView)
+        public AppuntamentoExtraEsternoView(DateTime data, Programma programma, AppuntamentoView appuntamentoView = null)
         {   
             // Prendo solo Oratori della Congregazione
             Data = data;

@@ -38,7 +38,7 @@ namespace Talk.Views
             InitializeComponent();
         }
 
-        public AppuntamentoExtraView(DateTime data, Programma programma, AppuntamentoView appuntamentoView)
+        public AppuntamentoExtraView(DateTime data, Programma programma, AppuntamentoView appuntamentoView = null)
         {
             AppuntamentoView = appuntamentoView;
 

@@ -3,7 +3,6 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 using Talk.Models;
-using Talk.Services.Talk;
 using Realms;
 using System.Collections.Generic;
 

@@ -3,8 +3,6 @@ using System;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Talk.Views;
-using Talk.Objects;
-using Talk.Modelli;
 using Plugin.Calendars.Abstractions;
 using Plugin.Calendars;
 using Xamarin.Essentials;
@@ -18,6 +16,13 @@ namespace Talk.Views
         /// all of them at once.
         /// </summary>
         private static readonly Color LinkColor = Color.FromHex("#3C76B8");
+
+        DiscorsoView xDiscorsoView;
+        ToolbarItem MenuSalva;
+        SearchBar SearchBar;
+        Entry EntryNome, EntryCognome, EntryTelefono, EntryMail, EntryCode;
+        Switch SwitchII, SwitchSM, SwitchAnziano, SwitchAssistente, SwitchCoord;
+        ListView ListaDiscorsiShort, ListaDiscorsiLong;
 
         /// <summary>
         /// Builds the page in code; element names are registered at the end so lookups by name find
@@ -227,9 +232,7 @@ namespace Talk.Views
             };
             ListaDiscorsiShort.SetBinding(VisualElement.IsVisibleProperty, "IsShortList");
             ListaDiscorsiShort.ItemSelected += OnItemSelected;
-            var shortLoader = new ax { root = this };
-            var shortTemplate = new DataTemplate(shortLoader.LoadDataTemplate);
-            shortLoader.parentValues = new object[] { shortTemplate, ListaDiscorsiShort, root, this };
+            var shortTemplate = CreaTemplateDiscorso();
             ListaDiscorsiShort.ItemTemplate = shortTemplate;
             ListaDiscorsiShort.Footer = CreateListFooter();
             root.Children.Add(ListaDiscorsiShort);
@@ -245,9 +248,7 @@ namespace Talk.Views
             ListaDiscorsiLong.ItemSelected += OnItemSelected;
             ListaDiscorsiLong.SetBinding(ListView.RefreshCommandProperty, "RefreshCommand");
             ListaDiscorsiLong.SetBinding(ListView.IsRefreshingProperty, "IsRefreshing");
-            var longLoader = new ay { root = this };
-            var longTemplate = new DataTemplate(longLoader.LoadDataTemplate);
-            longLoader.parentValues = new object[] { longTemplate, ListaDiscorsiLong, root, this };
+            var longTemplate = CreaTemplateDiscorsiLunga();
             ListaDiscorsiLong.ItemTemplate = longTemplate;
             ListaDiscorsiLong.Footer = CreateListFooter();
             root.Children.Add(ListaDiscorsiLong);

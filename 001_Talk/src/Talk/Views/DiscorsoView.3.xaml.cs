@@ -1,6 +1,5 @@
 using Xamarin.Forms;
 using Rg.Plugins.Popup.Pages;
-using Talk.Classi;
 using Plugin.Calendars;
 using Plugin.Calendars.Abstractions;
 using System.Net.Http;

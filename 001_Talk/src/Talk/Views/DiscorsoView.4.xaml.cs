@@ -1,6 +1,3 @@
-using Talk.Classi;
-using Talk.Classi.Basic;
-using Talk.Interfacce;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

@@ -1,24 +1,19 @@
 using Talk.Models;
-using Talk.ViewModels;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 namespace Talk.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class DiscorsoView : ContentPage
     {
         /// <summary>
-        /// Builds each outline row in code rather than XAML; the view model parameter is not used
-        /// by this constructor.
+        /// Builds each outline row of the long list in code rather than XAML.
         /// </summary>
-        public DiscorsoView(DiscorsiViewModel viewModel)
+        private DataTemplate CreaTemplateDiscorsiLunga()
         {
-            InitializeComponent();
-
             // The factory runs once per realised cell, so every row gets its own grid, labels and
             // button.
-            this.xListView.ItemTemplate = new DataTemplate(() =>
+            return new DataTemplate(() =>
             {
                 // Four auto-height rows: number, theme, speaker count, unavailable notice. Columns
                 // split the width 1 : 5 : 0.3, e.g. on 630 units roughly 100, 500 and 30.

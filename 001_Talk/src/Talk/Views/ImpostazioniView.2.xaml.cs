@@ -1,10 +1,6 @@
 using Rg.Plugins.Popup.Services;
 using System;
 using System.Diagnostics;
-using Talk.ApiManager;
-using Talk.Data;
-using Talk.Entità;
-using Talk.Strings;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
@@ -31,11 +27,6 @@ namespace Talk.Views
 		private Xamarin.Forms.Switch SwitchRotazione;
 		private Picker PickerNumeroCong;
 		private Picker PickerOratori;
-
-		public ImpostazioniView ()
-		{
-			InitializeComponent ();
-		}
 
 		/// <summary>
 		/// Builds the whole page in code; visibility and enabled state come from bindings to

@@ -5,6 +5,11 @@ namespace Talk.Views
 {
 	public partial class OratoreView : ContentPage
 	{
+		ToolbarItem MenuSalva;
+		SearchBar SearchBar;
+		Entry EntryNome, EntryIndirizzo, EntryGiorno, EntryOra, EntryVideo;
+		ListView ListaOratoriShortSel, ListaOratoriShortNotSel, ListaOratoriLong;
+
 		/// <summary>
 		/// Builds the page in code; bindings resolve against BindingContext, set elsewhere.
 		/// </summary>
@@ -272,9 +277,7 @@ namespace Talk.Views
 			};
 			ListaOratoriShortSel.SetBinding(VisualElement.IsVisibleProperty, "IsShortListSel");
 			ListaOratoriShortSel.ItemSelected += OnItemSelected;
-			var shortSelLoader = new bs { root = this };
-			var shortSelTemplate = new DataTemplate(shortSelLoader.LoadDataTemplate);
-			shortSelLoader.parentValues = new object[] { shortSelTemplate, ListaOratoriShortSel, mainLayout, this };
+			var shortSelTemplate = CreateOratoreItemTemplate();
 			ListaOratoriShortSel.ItemTemplate = shortSelTemplate;
 			ListaOratoriShortSel.Footer = CreateListFooter();
 			mainLayout.Children.Add(ListaOratoriShortSel);
@@ -288,9 +291,7 @@ namespace Talk.Views
 			};
 			ListaOratoriShortNotSel.SetBinding(VisualElement.IsVisibleProperty, "IsShortListNotSel");
 			ListaOratoriShortNotSel.ItemSelected += OnItemSelected;
-			var shortNotSelLoader = new bt { root = this };
-			var shortNotSelTemplate = new DataTemplate(shortNotSelLoader.LoadDataTemplate);
-			shortNotSelLoader.parentValues = new object[] { shortNotSelTemplate, ListaOratoriShortNotSel, mainLayout, this };
+			var shortNotSelTemplate = new DataTemplate(CreateOratoreDiscorsoCell);
 			ListaOratoriShortNotSel.ItemTemplate = shortNotSelTemplate;
 			ListaOratoriShortNotSel.Footer = CreateListFooter();
 			mainLayout.Children.Add(ListaOratoriShortNotSel);
@@ -306,9 +307,7 @@ namespace Talk.Views
 			ListaOratoriLong.ItemSelected += OnItemSelected;
 			ListaOratoriLong.SetBinding(ListView.RefreshCommandProperty, "RefreshCommand");
 			ListaOratoriLong.SetBinding(ListView.IsRefreshingProperty, "IsRefreshing");
-			var longLoader = new bu { root = this };
-			var longTemplate = new DataTemplate(longLoader.LoadDataTemplate);
-			longLoader.parentValues = new object[] { longTemplate, ListaOratoriLong, mainLayout, this };
+			var longTemplate = new DataTemplate(CreateOratoreCell);
 			ListaOratoriLong.ItemTemplate = longTemplate;
 			ListaOratoriLong.Footer = CreateListFooter();
 			mainLayout.Children.Add(ListaOratoriLong);

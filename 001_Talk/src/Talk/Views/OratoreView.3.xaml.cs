@@ -2,46 +2,13 @@ using System;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
-using Talk.Messaggi;
-using Talk.OrariService;
-using Talk.Dialog;
-using Talk.Impostazioni;
-using Talk.OrariService.Messaggi;
-using Talk.Layout;
-using Talk.Dialog.Models;
-
 namespace Talk.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class OratoreView : ContentPage
     {
-        public OratoreView()
-        {
-            InitializeComponent();
-            
-            // Every instance subscribes in its constructor. Call requests and edit requests both
-            // go through this handler, including the ones this page sends itself.
-            AppMessages.Subscribe<OrariMsg>(this, (sender, args) =>
-            {
-                if (args.AM == OrariMsg.ActionMsg.ApreChiamata) openTelefono(args.O);
-                else if (args.AM == OrariMsg.ActionMsg.ApreScreenModificaOratore) {
-                    // The main page is cast directly to MasterDetailPage. Any other main page type
-                    // throws InvalidCastException here.
-                    MasterDetailPage mdPg = (MasterDetailPage)Application.Current.MainPage;
-                    Page pg = mdPg.Detail;
-                    // A NavigationPage detail pushes on the main page's navigation. A TabbedPage
-                    // detail pushes on the current tab, so the editor stays in that tab's back
-                    // stack. Any other detail type opens nothing.
-                    if (pg is NavigationPage) Application.Current.MainPage.Navigation.PushAsync(new OratoreDetailView(args.O));
-                    else if (pg is TabbedPage) (((TabbedPage)pg).CurrentPage).Navigation.PushAsync(new OratoreDetailView(args.O));
-                }
-
-            });
-        }
-
         /// <summary>
         /// The template is built in code. Each cell is a 5-row by 4-column grid bound to an
-        /// OratoreMsg item.
+        /// Oratore item.
         /// </summary>
         private DataTemplate CreateOratoreItemTemplate()
         {
@@ -133,8 +100,7 @@ namespace Talk.Views
                 Grid.SetColumn(telButton, 1);
                 // The call button spans rows 1 to 3, next to congregation, talk count and phone.
                 Grid.SetRowSpan(telButton, 3);
-                // CommandParameter carries the phone number, but TelClick reads the whole item
-                // from BindingContext.
+                // CommandParameter carries the phone number that TelClick dials.
                 telButton.SetBinding(Button.CommandParameterProperty, "Telefono");
                 telButton.Clicked += TelClick;
                 grid.Children.Add(telButton);
@@ -199,91 +165,6 @@ namespace Talk.Views
                 cell.View = grid;
                 return cell;
             });
-        }
-
-        public void openTelefono(OratoreMsg o)
-        {
-            String phone = o.Telefono;
-            MessageService mes = new MessageService();
-            String teltype = mes.GetRifTel(phone);
-
-            // When the speaker is the signed-in user, the number is dialled on this device.
-            // Otherwise a TelEvent is published so the call is placed through the shared line on
-            // the subscriber's behalf.
-            if (o != null && o.UserIsMe(Settings.CurrentUser.UserName))
-            {
-                try
-                {
-                    // The dial string has the form "Telephone/<teltype>/<phone>". A failure to
-                    // open the dialer is swallowed, so the page stays as it was.
-                    PhoneDialer.Open("Telephone/" + teltype + "/" + phone);
-                }
-                catch (Exception ex)
-                {
-                }
-            }
-            else
-            {
-                // The event carries the app name, database and user name so the receiving line can
-                // route the call.
-                DataPublisher.Instance.newEvent(new TelEvent("CALLLINE: " + Settings.AppName, telefono: phone, type: teltype, app: Settings.AppDB, subscriber: Settings.CurrentUser.UserName, action: TelEvent.ActionType.CHIAMATA));
-            }
-        }
-
-        async public void TelClick(object sender, EventArgs e)
-        {
-            // With AskBeforeCall off, the call starts at once.
-            if (Settings.AskBeforeCall)
-            {
-                // DisplayAlert returns true only for the "Telefono" button. "chiudi" cancels
-                // without calling.
-                if (await DisplayAlert("Conferma chiamata!", "(Appuser avanti se non si vuole piu' ricevere questa richiesta!)", "Telefono", "chiudi"))
-                {
-                    openTelefono((OratoreMsg)((Button)sender).BindingContext);
-                }
-
-            }
-            else
-            {
-                openTelefono((OratoreMsg)((Button)sender).BindingContext);
-            }
-        }
-        async public void MailClick(object sender, EventArgs e)
-        {
-            OratoreMsg o = (OratoreMsg)((Button)sender).BindingContext;
-            String phone = o.Telefono;
-            MessageService mes = new MessageService();
-            // The message is prepared from the speaker's phone number. The item itself is passed
-            // when it is opened.
-            MessageCompose messaggio = mes.PrepareMessageOratori(phone);
-            try
-            {
-                // Failures to open the composer are swallowed.
-                messaggio.Apri(o);
-            }
-            catch (Exception ex)
-            {
-            }
-        }
-        async public void DetailClick(object sender, EventArgs e)
-        {
-            // The whole item comes from CommandParameter, bound with "." in the template. Tel and
-            // Mail read BindingContext instead, which holds the same item.
-            OratoreMsg o = (OratoreMsg)((Button)sender).CommandParameter;
-            String phone = o.Telefono;
-            String mail = o.Mail;
-            MessageService mes = new MessageService();
-            String teltype = mes.GetRifTel(phone);
-
-            try
-            {
-                // The editor is not pushed here. The message comes back to the constructor's
-                // subscription, which picks the navigation stack.
-                AppMessages.SendMessage(new OrariMsg(ao:OrariMsg.ActionMsg.ApreScreenModificaOratore, o:o));
-            }
-            catch (Exception ex)
-            {
-            }
         }
     }
 }

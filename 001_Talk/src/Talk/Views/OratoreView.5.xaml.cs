@@ -1,6 +1,5 @@
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using Talk.Models.Data;
 using Xamarin.Essentials;
 
 namespace Talk.Views
@@ -12,7 +11,7 @@ namespace Talk.Views
         /// to 1.5 ratio, so the left column takes about 73% of the width. Every binding path starts
         /// at "Oratore", so each item's binding context must expose that property.
         /// </summary>
-        private ViewCell CreateOratoreCell()
+        private ViewCell CreateOratoreDiscorsoCell()
         {
             var grid = new Grid
             {

@@ -1,21 +1,11 @@
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using Talk.View;
 using Rg.Plugins.Popup.Services;
 
 namespace Talk.Views
 {
-	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class OratoreView : ContentPage
 	{
-		public OratoreView ()
-		{
-			Title = "Oratori";
-			// Title is set before the XAML loads; if the XAML also sets Title, that value replaces
-			// this one.
-			InitializeComponent ();
-		}
-
 		private ViewCell CreateOratoreCell ()
 		{
 			// Each row is a ViewCell wrapping a five-row grid; every binding path below resolves

@@ -9,7 +9,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Input;
 using Talk.Services;
-using Talk.Helpers;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Xamarin.Essentials;
@@ -68,6 +67,8 @@ namespace Talk.Views
         {
 
         }
+
+        public OratoreView(Congregazione c) : this(c, null) { }
 
         public OratoreView(Congregazione c, Discorso d)
         {

@@ -14,7 +14,6 @@ using Talk.Utils;
 using Rg.Plugins.Popup.Services;
 using Talk.Interfaces;
 using Application = Xamarin.Forms.Application;
-using ActionSheetArguments = Xamarin.Forms.ActionSheetArguments;
 using System.Runtime.CompilerServices;
 using Plugin.Calendars;
 using Plugin.Calendars.Abstractions;

@@ -8,7 +8,6 @@ using Talk.Models;
 using Talk.Services;
 using System.Net.NetworkInformation;
 using Talk.Utils;
-using Talk.Exceptions;
 using Xamarin.Essentials;
 using Plugin.Calendars.Abstractions;
 using Plugin.Calendars;
@@ -32,11 +31,6 @@ namespace Talk.Views
         private XamForms.Controls.Calendar Calendar;
         private ListView ListaProgrammaEsterno;
         private ListView ListaProgrammaInterno;
-
-        public ProgrammaView()
-        {
-            InitializeComponent();
-        }
 
         /// <summary>
         /// Builds the page in code. Visibility of every section is bound to flags on the
@@ -165,12 +159,7 @@ namespace Talk.Views
                 IsPullToRefreshEnabled = false
             };
             ListaPrenotazioni.ItemSelected += OnItemSelected;
-            var templatePrenotazioni = new DataTemplate();
-            ((Xamarin.Forms.Internals.IDataTemplate)templatePrenotazioni).LoadTemplate = new cl
-            {
-                parentValues = new object[] { templatePrenotazioni, ListaPrenotazioni, stackPrenotazioni, contenuto, this },
-                root = this
-            }.LoadDataTemplate;
+            var templatePrenotazioni = CreaDataTemplate();
             ListaPrenotazioni.ItemTemplate = templatePrenotazioni;
             ListaPrenotazioni.Footer = CreaFooter();
             stackPrenotazioni.Children.Add(ListaPrenotazioni);
@@ -224,12 +213,7 @@ namespace Talk.Views
                 IsPullToRefreshEnabled = false
             };
             ListaProgrammaPersonale.ItemSelected += Handle_ItemSelected;
-            var templatePersonale = new DataTemplate();
-            ((Xamarin.Forms.Internals.IDataTemplate)templatePersonale).LoadTemplate = new cm
-            {
-                parentValues = new object[] { templatePersonale, ListaProgrammaPersonale, stackPersonale, contenuto, this },
-                root = this
-            }.LoadDataTemplate;
+            var templatePersonale = CreaTemplateProgramma();
             ListaProgrammaPersonale.ItemTemplate = templatePersonale;
             ListaProgrammaPersonale.Footer = CreaFooter();
             stackPersonale.Children.Add(ListaProgrammaPersonale);
@@ -338,12 +322,7 @@ namespace Talk.Views
             var listaPulsanti = new ListView();
             listaPulsanti.SetBinding(VisualElement.IsVisibleProperty, "IsAssente");
             listaPulsanti.SetBinding(ListView.ItemsSourceProperty, "ListaPulsanti");
-            var templatePulsanti = new DataTemplate();
-            ((Xamarin.Forms.Internals.IDataTemplate)templatePulsanti).LoadTemplate = new cn
-            {
-                parentValues = new object[] { templatePulsanti, listaPulsanti, stackPulsanti, stackCalendario, scroll, contenuto, this },
-                root = this
-            }.LoadDataTemplate;
+            var templatePulsanti = CreateEntryTemplate();
             listaPulsanti.ItemTemplate = templatePulsanti;
             listaPulsanti.Footer = CreaFooter();
             stackPulsanti.Children.Add(listaPulsanti);
@@ -357,12 +336,7 @@ namespace Talk.Views
             };
             ListaProgrammaEsterno.SetBinding(VisualElement.IsVisibleProperty, "IsEsterno");
             ListaProgrammaEsterno.ItemSelected += OnItemSelected;
-            var templateEsterno = new DataTemplate();
-            ((Xamarin.Forms.Internals.IDataTemplate)templateEsterno).LoadTemplate = new co
-            {
-                parentValues = new object[] { templateEsterno, ListaProgrammaEsterno, stackCalendario, scroll, contenuto, this },
-                root = this
-            }.LoadDataTemplate;
+            var templateEsterno = new DataTemplate(CreaCellaProgramma);
             ListaProgrammaEsterno.ItemTemplate = templateEsterno;
             ListaProgrammaEsterno.Footer = CreaFooter();
             stackCalendario.Children.Add(ListaProgrammaEsterno);
@@ -375,12 +349,7 @@ namespace Talk.Views
             };
             ListaProgrammaInterno.SetBinding(VisualElement.IsVisibleProperty, "IsInterno");
             ListaProgrammaInterno.ItemSelected += OnItemSelected;
-            var templateInterno = new DataTemplate();
-            ((Xamarin.Forms.Internals.IDataTemplate)templateInterno).LoadTemplate = new cp
-            {
-                parentValues = new object[] { templateInterno, ListaProgrammaInterno, stackCalendario, scroll, contenuto, this },
-                root = this
-            }.LoadDataTemplate;
+            var templateInterno = new DataTemplate(CreateProgrammaCell);
             ListaProgrammaInterno.ItemTemplate = templateInterno;
             ListaProgrammaInterno.Footer = CreaFooter();
             stackCalendario.Children.Add(ListaProgrammaInterno);

@@ -1,23 +1,11 @@
-using Talk.Cells;
-using Talk.Controls;
-using Talk.ViewModels;
 using Xamarin.Forms;
 using XamForms.Controls;
 using Color = Talk.Utils.Settings;
-using static Talk.Utils.Constants;
 
 namespace Talk.Views
 {
 	public partial class ProgrammaView : ContentPage
 	{
-        public ProgrammaView ()
-		{
-            InitializeComponent();
-            // This must run after InitializeComponent, because MyListView is only assigned once
-            // the XAML has loaded.
-            CreaDataTemplate();
-		}
-
         /// <summary>
         /// This returns the element it was given, so a binding can be set inside a collection
         /// initializer. Nesting two calls sets two bindings on one view.
@@ -28,7 +16,7 @@ namespace Talk.Views
             return elemento;
         }
 
-        private void CreaDataTemplate()
+        private DataTemplate CreaDataTemplate()
         {
             // The factory runs once per realised cell. Each cell therefore gets its own phone and
             // mail buttons, with the handlers subscribed anew for each.
@@ -154,8 +142,7 @@ namespace Talk.Views
                 return root;
                
             });
-            // Assigning the template here replaces any ItemTemplate set in the XAML.
-            MyListView.ItemTemplate = login;
+            return login;
         }
 	}
   

@@ -9,45 +9,6 @@ namespace Talk.Views
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class ProgrammaView : ContentPage
     {
-        public ProgrammaView()
-        {
-            InitializeComponent();
-
-            // Stores this page so the static GetViewModel can reach its binding context from
-            // elsewhere. It must be set before any caller asks for the view model.
-            Settings.PROGRAMMA = this;
-            this.BindingContext = new ProgrammaViewModel(this);
-            // listProgramma only exists after InitializeComponent, so the template is assigned
-            // here and not earlier.
-            listProgramma.ItemTemplate = this.CreaTemplateProgramma();
-            Content.Margin = Settings.STANDARD_MARGIN;
-
-            this.SaveLog("Open Programma");
-            this.CreaPiattaformaSottotitoli();
-        }
-        protected override void OnAppearing()
-        {
-            // Runs on every appearance, so the status bar colour is restored after returning from
-            // another page that changed it.
-            DependencyService.Get<StatusBar>().SetBackroundColor(Settings.COLORE_PRINCIPALE);
-            Settings.IS_OPTIONS_VISIBILE = false;
-
-            // The refresh runs only when the binding context is a GenericListViewModel. Any other
-            // context type skips it silently.
-            if (this.BindingContext is GenericListViewModel)
-                (this.BindingContext as GenericListViewModel).Refresh();
-        }
-        /// <summary>
-        /// Returns null whenever the stored page's binding context is not a ProgrammaViewModel.
-        /// </summary>
-        public static ProgrammaViewModel GetViewModel()
-        {
-            if (Settings.PROGRAMMA.BindingContext is ProgrammaViewModel)
-                return Settings.PROGRAMMA.BindingContext as ProgrammaViewModel;
-
-            return null;
-        }
-
         private DataTemplate CreaTemplateProgramma()
         {
             // The factory runs once per created cell, so every row gets its own controls and its

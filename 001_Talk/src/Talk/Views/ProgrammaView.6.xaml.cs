@@ -2,8 +2,6 @@ using System.Runtime.CompilerServices;
 using Plugin.Calendars;
 using Plugin.Calendars.Abstractions;
 using Talk.Models;
-using Talk.ViewModel;
-using Talk.Views.Popups;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Rg.Plugins.Popup.Services;
@@ -12,14 +10,8 @@ using Xamarin.Forms.Xaml;
 
 namespace Talk.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class ProgrammaView : ContentPage
     {
-        public ProgrammaView()
-        {
-            InitializeComponent();
-        }
-
         /// <summary>
         /// Builds one cell per list entry: a plain, transparent text button inside a layout.
         /// </summary>

@@ -9,24 +9,6 @@ namespace Talk.Views
     [Xamarin.Forms.Xaml.XamlFilePath("Views/ProgrammaView.xaml")]
     public partial class ProgrammaView : ContentPage
     {
-        public ProgrammaView()
-        {
-            InitializeComponent();
-
-            BackgroundColor = Colors.Colore_Classe_Anziani;
-            // The service colour replaces the default elders colour, so the page shows exactly one
-            // of the two.
-            if(Settings.IsServizio)
-            {
-                BackgroundColor = Colors.Colore_Classe_Servizio;
-            }
-
-            // Cell bindings such as "Oratore.Nome" resolve against each list item, not against
-            // this page-level context.
-            this.BindingContext = Settings.PERIODO_PROGRAMMA;
-        }
-
-
         protected override void OnAppearing()
         {
             // Stays true only while the page is on screen; OnDisappearing clears it.

@@ -1,6 +1,5 @@
 using System;
 using Talk.Models;
-using Talk.ViewModels;
 using Xamarin.Forms;
 
 namespace Talk.Views.Tablet
