@@ -30,8 +30,36 @@ namespace XamForms.Controls
         private DateTime startDate = DateTime.Today;
         private DateTime? selectedDate;
 
+        private readonly Button leftArrow = new Button { Text = "<", BackgroundColor = Color.Transparent };
+        private readonly Button rightArrow = new Button { Text = ">", BackgroundColor = Color.Transparent };
+        private readonly Label title = new Label
+        {
+            FontAttributes = FontAttributes.Bold,
+            HorizontalOptions = LayoutOptions.CenterAndExpand,
+            VerticalOptions = LayoutOptions.Center
+        };
+        private readonly Grid days = new Grid { ColumnSpacing = 1, RowSpacing = 1 };
+
+        /// <summary>
+        /// Content: a StackLayout of the title row (left arrow, month name, right arrow) and the
+        /// grid of weekday names and day buttons.
+        /// </summary>
         public Calendar()
         {
+            leftArrow.Clicked += (s, e) =>
+            {
+                StartDate = startDate.AddMonths(-1);
+                LeftArrowClicked?.Invoke(this, new DateTimeEventArgs { DateTime = StartDate });
+            };
+            rightArrow.Clicked += (s, e) =>
+            {
+                StartDate = startDate.AddMonths(1);
+                RightArrowClicked?.Invoke(this, new DateTimeEventArgs { DateTime = StartDate });
+            };
+            for (int column = 0; column < 7; column++)
+                days.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Star });
+            var titleRow = new StackLayout { Orientation = StackOrientation.Horizontal, Children = { leftArrow, title, rightArrow } };
+            Content = new StackLayout { Spacing = 2, Children = { titleRow, days } };
             BuildMonth();
         }
 
@@ -92,39 +120,21 @@ namespace XamForms.Controls
                 propertyChanged: (b, o, n) => ((Calendar)b).UpdateDays());
         }
 
-        /// <summary>Builds the title row, the weekday names and the day buttons of the shown month.</summary>
+        /// <summary>Shows the month of StartDate: its name, the weekday names and a button per day.</summary>
         private void BuildMonth()
         {
             var culture = CultureInfo.CurrentCulture;
             var first = new DateTime(startDate.Year, startDate.Month, 1);
             var startDay = (DayOfWeek)GetValue(StartDayProperty);
 
-            var left = new Button { Text = "<", TextColor = (Color)GetValue(TitleLeftArrowTextColorProperty), BackgroundColor = Color.Transparent };
-            left.Clicked += (s, e) =>
-            {
-                StartDate = startDate.AddMonths(-1);
-                LeftArrowClicked?.Invoke(this, new DateTimeEventArgs { DateTime = StartDate });
-            };
-            var right = new Button { Text = ">", TextColor = (Color)GetValue(TitleRightArrowTextColorProperty), BackgroundColor = Color.Transparent };
-            right.Clicked += (s, e) =>
-            {
-                StartDate = startDate.AddMonths(1);
-                RightArrowClicked?.Invoke(this, new DateTimeEventArgs { DateTime = StartDate });
-            };
-            var title = new Label
-            {
-                Text = first.ToString("MMMM yyyy", culture),
-                FontSize = (double)GetValue(TitleLabelFontSizeProperty),
-                FontAttributes = FontAttributes.Bold,
-                HorizontalOptions = LayoutOptions.CenterAndExpand,
-                VerticalOptions = LayoutOptions.Center
-            };
-            var titleRow = new StackLayout { Orientation = StackOrientation.Horizontal, Children = { left, title, right } };
+            leftArrow.TextColor = (Color)GetValue(TitleLeftArrowTextColorProperty);
+            rightArrow.TextColor = (Color)GetValue(TitleRightArrowTextColorProperty);
+            title.FontSize = (double)GetValue(TitleLabelFontSizeProperty);
+            title.Text = first.ToString("MMMM yyyy", culture);
 
-            var days = new Grid { ColumnSpacing = 1, RowSpacing = 1 };
+            days.Children.Clear();
             for (int column = 0; column < 7; column++)
             {
-                days.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Star });
                 var weekday = (DayOfWeek)(((int)startDay + column) % 7);
                 days.Children.Add(new Label
                 {
@@ -149,8 +159,6 @@ namespace XamForms.Controls
                 days.Children.Add(button, cell % 7, cell / 7 + 1);
                 dayButtons[date] = button;
             }
-
-            Content = new StackLayout { Spacing = 2, Children = { titleRow, days } };
             UpdateDays();
         }
 
