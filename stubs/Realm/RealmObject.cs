@@ -2,13 +2,18 @@
 // attributes they carry. No weaving: setters are plain, and PropertyChanged is raised only through
 // RaisePropertyChanged.
 using System;
+using System.Collections;
 using System.ComponentModel;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 
 namespace Realms
 {
-    public class RealmObject : INotifyPropertyChanged
+    public class RealmObject : INotifyPropertyChanged, IComparable
     {
+        // The realm's objects this one belongs to; null while unmanaged.
+        internal Store Store;
+
         public event PropertyChangedEventHandler PropertyChanged;
 
         protected virtual void OnPropertyChanged(string propertyName)
@@ -19,6 +24,15 @@ namespace Realms
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
             OnPropertyChanged(propertyName);
+        }
+
+        // Ordering by a link orders by the linked objects' primary keys.
+        int IComparable.CompareTo(object obj)
+        {
+            if (!(obj is RealmObject other))
+                return 1;
+            return Comparer.DefaultInvariant.Compare(Table.KeyProperty(GetType())?.GetValue(this),
+                Table.KeyProperty(other.GetType())?.GetValue(other));
         }
     }
 
@@ -32,7 +46,7 @@ namespace Realms
     {
     }
 
-    [AttributeUsage(AttributeTargets.Property | AttributeTargets.Class)]
+    [AttributeUsage(AttributeTargets.Property)]
     public class MapToAttribute : Attribute
     {
         public MapToAttribute(string mapping)

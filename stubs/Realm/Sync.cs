@@ -1,5 +1,7 @@
 // Stand-in for Realm .NET 10.x sync (stubs/Realm, see README.md): sign-in accepts any credentials,
 // and the partition's file in the data folder is the server's copy.
+using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 
 namespace Realms.Sync
@@ -13,10 +15,7 @@ namespace Realms.Sync
     {
         public AppConfiguration(string appId)
         {
-            AppId = appId;
         }
-
-        internal string AppId { get; }
 
         public MetadataPersistenceMode? MetadataPersistenceMode { get; set; }
     }
@@ -46,10 +45,23 @@ namespace Realms.Sync
     {
     }
 
+    // The partition's file is <data folder>/realm/<partition>.json.
     public class SyncConfiguration : RealmConfigurationBase
     {
-        public SyncConfiguration(string partition, User user)
+        public SyncConfiguration(string partition, User user) : base(FileName(partition))
         {
         }
+
+        static string FileName(string partition)
+        {
+            char[] invalid = Path.GetInvalidFileNameChars();
+            return new string(partition.Select(c => invalid.Contains(c) ? '_' : c).ToArray()) + ".json";
+        }
+
+        // A partition shipped beside Realm.dll, in Partitions/.
+        internal override string ShippedPath =>
+            Path.Combine(Path.GetDirectoryName(typeof(Realm).Assembly.Location), "Partitions", Path.GetFileName(DatabasePath));
+
+        internal override bool IsSynced => true;
     }
 }
