@@ -229,11 +229,11 @@ namespace Talk
                 {
                      // The backup URL is tried only when this call throws. A non-OK status does
                      // not trigger it.
-                     response = await client.PostAsync("https://config.example/AppProd/TalkRealmConf", content);
+                     response = await client.PostAsync(Settings.TALK_REALM_CONF_PROD, content);
                 }
                 catch (Exception)
                 {
-                    response = await client.PostAsync("https://config-backup.example/talkrealmconfprod", content);
+                    response = await client.PostAsync(Settings.TALK_REALM_CONF_PROD_BACKUP, content);
                 }
                 
                 // A successful reply is cached in RESPONSE_STRING. When a later call fails, the
@@ -309,11 +309,11 @@ namespace Talk
                 var responseString = "@Manutenzione in corso. Riprovare piu' tardi....";
                 try
                 {
-                     response = await client.PostAsync("https://config.example/AppTest/TalkRealmConf", content);
+                     response = await client.PostAsync(Settings.TALK_REALM_CONF_TEST, content);
                 }
                 catch (Exception)
                 {
-                    response = await client.PostAsync("https://config-backup.example/talkrealmconftest", content);
+                    response = await client.PostAsync(Settings.TALK_REALM_CONF_TEST_BACKUP, content);
                 }
                 
                 if (response.StatusCode == System.Net.HttpStatusCode.OK)

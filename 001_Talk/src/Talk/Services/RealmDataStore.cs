@@ -1167,7 +1167,7 @@ namespace Talk.Services {
             return vRealmDb.All<OratoreDiscorso>().Where(odi => odi.Oratore == oratore && odi.Discorso == discorso).First();
         }
 
-        public List<OratoreData> ListaOratoreData(Discorso discorso, DateTimeOffset data, Congregazione congregazioneAppartenenza, Congregazione congregazioneArrivo, bool soloDisponibili, bool soloRiserva) {
+        public List<OratoreData> ListaOratoreData(Discorso discorso, DateTimeOffset data, Congregazione congregazioneAppartenenza, Congregazione congregazioneArrivo, bool soloDisponibili, bool soloRiserva = false) {
             List<OratoreData> ris = new List<OratoreData>();
             foreach (Oratore o in App.realmDataStore.ListaOratoriCongregazioneInUscita(discorso, congregazioneAppartenenza, congregazioneArrivo)) {
                 OratoreData uod = DataUltimoDiscorso(o, congregazioneArrivo);

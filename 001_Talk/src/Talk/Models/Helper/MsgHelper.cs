@@ -1,0 +1,6 @@
+namespace Talk.Models.Helper
+{
+    public static class MsgHelper
+    {
+    }
+}
