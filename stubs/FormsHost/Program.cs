@@ -1,8 +1,43 @@
-// The host's stand-in: starts the app headless (to be written).
+// The host's stand-in: the start program. `TalkHost.exe` starts Talk.App, `TalkHost.exe chat`
+// starts TALK.App, on the headless platform stand-in. It prints each page that becomes visible and
+// each alert, takes the alerts' answers from its input, and runs until its input ends.
+using System;
+using System.Threading;
+using Xamarin.Forms;
+
 namespace TalkHost
 {
     public static class Program
     {
-        public static int Main(string[] args) => 0;
+        public static int Main(string[] args)
+        {
+            bool chat = args.Length > 0 && args[0] == "chat";
+            Host host;
+            try
+            {
+                host = Host.Launch(() => CreateApp(chat), Console.Out);
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine("crash: " + e);
+                return 1;
+            }
+            new Thread(() =>
+            {
+                string line;
+                while ((line = Console.In.ReadLine()) != null)
+                    host.Answer(line);
+                host.EndOfInput();
+            }) { IsBackground = true }.Start();
+            host.Ended.WaitOne();
+            Console.Out.Flush();
+            // Threads the app started may still run; the run is over.
+            Environment.Exit(host.Error == null ? 0 : 1);
+            return 0;
+        }
+
+        /// <summary>The app to start. Until Talk.App and TALK.App compile, they are created by name.</summary>
+        static Application CreateApp(bool chat) =>
+            (Application)Activator.CreateInstance(typeof(Talk.Interfaces.IVersion).Assembly.GetType(chat ? "TALK.App" : "Talk.App", true));
     }
 }
