@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Rg.Plugins.Popup.Services;
 using Talk.Interfaces;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
@@ -90,6 +91,8 @@ namespace TalkHost
             typeof(MessagingCenter).GetMethod("ClearSubscribers", BindingFlags.Static | BindingFlags.NonPublic)
                 .Invoke(null, null);
             Application.Current = null;
+            // A new process starts with no popup shown.
+            PopupNavigation.Instance.PopAllAsync(false);
             Device.PlatformServices = new PlatformServices(this);
             Device.Info = new HostDeviceInfo();
             Device.SetIdiom(HostSettings.Idiom);
@@ -99,6 +102,7 @@ namespace TalkHost
             DependencyService.RegisterSingleton<ICloseApplication>(new CloseApplicationService(this));
             DependencyService.RegisterSingleton<IMapService>(new MapService());
             SubscribeDialogs();
+            WatchPopups();
         }
 
         /// <summary>Queues answers for the app's alerts, action sheets and prompts, in order.</summary>
@@ -187,6 +191,7 @@ namespace TalkHost
                 stopped = true;
             }
             UnsubscribeDialogs();
+            UnwatchPopups();
             Loop.Stop();
             ended.Set();
         }

@@ -2,11 +2,14 @@
 // platform-enabled (Forms shows a page's alerts only then) and gets Appearing/Disappearing as it
 // becomes visible or hidden: the main page, tab changes, NavigationPage push and pop, modal push
 // and pop (the application's own navigation keeps the modal stack), the detail of a
-// MasterDetailPage. Each page that appears is printed and kept in Pages.
+// MasterDetailPage, popups (the popup stand-in sends their Appearing/Disappearing and tells of each
+// push). Each page that appears is printed and kept in Pages.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
+using Rg.Plugins.Popup.Pages;
+using Rg.Plugins.Popup.Services;
 using Xamarin.Forms;
 
 namespace TalkHost
@@ -78,15 +81,33 @@ namespace TalkHost
                 Enable(child);
         }
 
+        void WatchPopups() => PopupNavigation.Instance.Pushing += OnPopupPushing;
+
+        void UnwatchPopups() => PopupNavigation.Instance.Pushing -= OnPopupPushing;
+
+        // Raised before the popup is on the stack and gets its Appearing.
+        void OnPopupPushing(object sender, PopupNavigationEventArgs e)
+        {
+            Enable(e.Page);
+            lock (gate)
+                shown.Add(e.Page);
+            Print("popup: " + Describe(e.Page));
+        }
+
+        static string Describe(Page page) =>
+            page.GetType().FullName + (string.IsNullOrEmpty(page.Title) ? "" : " \"" + page.Title + "\"");
+
         void OnPageAppearing(object sender, Page page)
         {
             lock (gate)
             {
                 visible.Add(page);
+                if (page is PopupPage)
+                    return;
                 shown.Add(page);
             }
             if (page.GetType() != typeof(NavigationPage))
-                Print("page: " + page.GetType().FullName + (string.IsNullOrEmpty(page.Title) ? "" : " \"" + page.Title + "\""));
+                Print("page: " + Describe(page));
             if (page is FlyoutPage flyout)
                 Appear(flyout.Detail);
             if (watched.Add(page))
