@@ -6,7 +6,6 @@
 // push). Each page that appears is printed and kept in Pages.
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Linq;
 using Rg.Plugins.Popup.Pages;
 using Rg.Plugins.Popup.Services;
@@ -54,7 +53,7 @@ namespace TalkHost
         void ShowMainPage()
         {
             started = true;
-            Appear(App.MainPage);
+            Appear(Top());
         }
 
         /// <summary>The page on top: the last modal, or the main page.</summary>
