@@ -30,6 +30,8 @@ namespace TalkServer
 
         public TalkServices Talk { get; }
 
+        private readonly ChatServices chat = new ChatServices();
+
         private Server(int port)
         {
             listener = new TcpListener(IPAddress.Loopback, port);
@@ -153,6 +155,11 @@ namespace TalkServer
                 case "/talkdocumentexcel":
                     return Talk.Document(request, true);
             }
+            if (path.StartsWith("/Talk/", StringComparison.OrdinalIgnoreCase))
+                return chat.Handle(request, path.Substring("/Talk/".Length));
+            // A document asked for at its own address (a talk outline's Pdf): named by the path.
+            if (path.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) || path.EndsWith(".xlsx", StringComparison.OrdinalIgnoreCase))
+                return Talk.Document(request, false);
             return Response.Text("Not found", 404);
         }
     }

@@ -138,7 +138,7 @@ namespace TalkServer
         }
 
         /// <summary>
-        /// Builds the document named by the "document" field from the other fields: a PDF, or an
+        /// Builds the document named by the "document" field (else by the path) from the other fields: a PDF, or an
         /// .xlsx when the Excel path was called or the name contains "xlsx". The bytes are the answer,
         /// and a copy is kept in server/documents.
         /// </summary>
