@@ -149,7 +149,7 @@ namespace TalkServer
                 name = Path.GetFileName(request.Path.TrimEnd('/'));
             var excel = excelPath || name.IndexOf("xlsx", StringComparison.OrdinalIgnoreCase) >= 0;
             var title = Path.GetFileNameWithoutExtension(name);
-            var fields = request.Form.Where(f => f.Key != "document" && f.Key != "readonly").ToList();
+            var fields = request.Form.Where(f => f.Key.Length > 0 && f.Key != "document" && f.Key != "readonly").ToList();
             Layout(fields, out var single, out var columns, out var rows);
             var bytes = excel ? Xlsx(title, single, columns, rows) : Pdf(title, single, columns, rows);
             var copy = Path.GetFileName(name);
