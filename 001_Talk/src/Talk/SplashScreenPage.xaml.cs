@@ -1,6 +1,5 @@
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using XLabs.Platform.Device;
 using XLabs.Forms.Controls;
 using XLabs.Ioc;
 using XLabs.Platform.Services;

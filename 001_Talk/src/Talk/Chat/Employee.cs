@@ -1,0 +1,6 @@
+namespace TALK
+{
+    public class Employee
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace TALK
+{
+    // The platform's audio player, resolved through XLabs' Resolver.
+    public interface IAudio
+    {
+        void PlayWavFile(string fileName);
+    }
+}
