@@ -36,8 +36,13 @@ namespace TalkHost
             return 0;
         }
 
-        /// <summary>The app to start. Until Talk.App and TALK.App compile, they are created by name.</summary>
-        static Application CreateApp(bool chat) =>
-            (Application)Activator.CreateInstance(typeof(Talk.Interfaces.IVersion).Assembly.GetType(chat ? "TALK.App" : "Talk.App", true));
+        /// <summary>The app to start, the chat's with its platform services. Until Talk.App compiles, it is created by name.</summary>
+        static Application CreateApp(bool chat)
+        {
+            if (!chat)
+                return (Application)Activator.CreateInstance(typeof(Talk.Interfaces.IVersion).Assembly.GetType("Talk.App", true));
+            TALK.ChatPlatform.Register();
+            return new TALK.App();
+        }
     }
 }
