@@ -41,7 +41,7 @@ namespace TalkHost
         {
             if (!chat)
                 return (Application)Activator.CreateInstance(typeof(Talk.Interfaces.IVersion).Assembly.GetType("Talk.App", true));
-            TALK.ChatPlatform.Register();
+            ChatPlatform.Register();
             return new TALK.App();
         }
     }

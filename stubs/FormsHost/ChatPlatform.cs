@@ -1,15 +1,15 @@
 // Stand-in for what the chat's platform head registers on a phone: XLabs' Resolver with the media
 // picker (stubs/XLabs: a file picker) and TALK's IAudio (prints the file it would play), and TALK's
-// ILocalize in DependencyService (the current culture). Compiled into Talk (Talk.csproj links it),
-// since it implements TALK's own interfaces; the host calls TALK.ChatPlatform.Register() before it
+// ILocalize in DependencyService (the current culture). The start calls Register() before it
 // creates TALK.App.
 using System;
 using System.Globalization;
+using TALK;
 using Xamarin.Forms;
 using XLabs.Ioc;
 using XLabs.Platform.Services.Media;
 
-namespace TALK
+namespace TalkHost
 {
     public static class ChatPlatform
     {
