@@ -58,9 +58,10 @@ namespace Realms.Sync
             return new string(partition.Select(c => invalid.Contains(c) ? '_' : c).ToArray()) + ".json";
         }
 
-        // A partition shipped beside Realm.dll, in Partitions/.
+        // A partition shipped beside Realm.dll, in Partitions/ (CodeBase: where it was loaded from,
+        // also when a test runner shadow-copies it).
         internal override string ShippedPath =>
-            Path.Combine(Path.GetDirectoryName(typeof(Realm).Assembly.Location), "Partitions", Path.GetFileName(DatabasePath));
+            Path.Combine(Path.GetDirectoryName(new System.Uri(typeof(Realm).Assembly.CodeBase).LocalPath), "Partitions", Path.GetFileName(DatabasePath));
 
         internal override bool IsSynced => true;
     }
