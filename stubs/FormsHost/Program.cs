@@ -36,11 +36,11 @@ namespace TalkHost
             return 0;
         }
 
-        /// <summary>The app to start, the chat's with its platform services. Until Talk.App compiles, it is created by name.</summary>
+        /// <summary>The app to start, the chat's with its platform services.</summary>
         static Application CreateApp(bool chat)
         {
             if (!chat)
-                return (Application)Activator.CreateInstance(typeof(Talk.Interfaces.IVersion).Assembly.GetType("Talk.App", true));
+                return new Talk.App();
             ChatPlatform.Register();
             return new TALK.App();
         }
