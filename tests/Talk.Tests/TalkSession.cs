@@ -1,0 +1,70 @@
+using System;
+using System.Linq;
+using TalkHost;
+using TalkServer;
+using Xamarin.Forms;
+
+namespace Talk.Tests
+{
+    /// <summary>The local server for Talk's tests, in-process; Talk reaches it through TALK_SERVER.</summary>
+    public sealed class TalkServerFixture : IDisposable
+    {
+        public readonly Server Server = Server.Start(0);
+
+        public TalkServerFixture()
+        {
+            Server.Log = null;
+            Environment.SetEnvironmentVariable("TALK_SERVER", "http://127.0.0.1:" + Server.Port);
+        }
+
+        public void Dispose()
+        {
+            Server.Stop();
+            Environment.SetEnvironmentVariable("TALK_SERVER", null);
+        }
+    }
+
+    /// <summary>Talk.App on the host's stand-in, and what a user does on it (the demo circuit's logins).</summary>
+    public static class TalkSession
+    {
+        public const string AdminCode = "246813579-DEMO", AdminPassword = "admin123";
+        public const string SpeakerCode = "135792468-DEMO", SpeakerPassword = "oratore1";
+
+        /// <summary>Starts Talk.App on a data folder (a new empty one when null).</summary>
+        public static Host StartTalk(string dataFolder = null) => Host.Start(() => new App(), dataFolder);
+
+        /// <summary>The tabs of the main page, by title.</summary>
+        public static string[] Tabs(this Host host) =>
+            host.Run(() => ((TabbedPage)host.App.MainPage).Children.Select(p => p.Title).ToArray());
+
+        /// <summary>Selects the tab of that title.</summary>
+        public static void Tab(this Host host, string title) => host.Run(() =>
+        {
+            var main = (TabbedPage)host.App.MainPage;
+            main.CurrentPage = main.Children.Single(p => p.Title == title);
+        });
+
+        /// <summary>Clicks the button of that text on the screen.</summary>
+        public static void Click(this Host host, string text) =>
+            host.Run(() => host.Find<Button>(b => b.Text == text && b.IsEnabled).First().SendClicked());
+
+        /// <summary>Types the text into the entry of that placeholder on the screen.</summary>
+        public static void Type(this Host host, string placeholder, string text) =>
+            host.Run(() => host.Find<Entry>(e => e.Placeholder == placeholder).First().Text = text);
+
+        /// <summary>
+        /// Impostazioni > code, password > Accedi, with answers queued for the alerts (e.g. "Accetto"
+        /// for the privacy notice of a first login); waits until the login has ended.
+        /// </summary>
+        public static void Login(this Host host, string code, string password, params string[] answers)
+        {
+            host.Answer(answers);
+            host.Tab("Impostazioni");
+            host.Type("Codice fornito dal Coordinatore", code);
+            host.Type("Password", password);
+            host.Click("Accedi");
+            host.WaitFor(() => host.Find<Button>(b => b.Text == "Accedi" && b.IsEnabled).Any()
+                || host.Find<Button>(b => b.Text == "Esci").Any(), 20000);
+        }
+    }
+}
