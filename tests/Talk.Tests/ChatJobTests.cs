@@ -75,12 +75,12 @@ namespace Talk.Tests
         // ---- Helpers ----
 
         /// <summary>Starts the app on the test's data folder (which the server's data follows too).</summary>
-        void Start(Action<App> beforeStart = null)
+        void Start(Action<TALK.App> beforeStart = null)
         {
             host = Host.Start(() =>
             {
                 ChatPlatform.Register();
-                var app = new App();
+                var app = new TALK.App();
                 beforeStart?.Invoke(app);
                 return app;
             }, folder);
