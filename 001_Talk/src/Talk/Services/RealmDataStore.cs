@@ -954,7 +954,7 @@ namespace Talk.Services {
             if (vRealmDb == null) {
                 return null;
             }
-            return vRealmDb.All<Discorso>().Where(d => !d.IsTemp && d.Tema.Contains(filtro, StringComparison.OrdinalIgnoreCase) || d.DiId == iFiltro).OrderBy(d => d.DiId);
+            return vRealmDb.All<Discorso>().Where(d => !d.IsTemp && (d.Tema.Contains(filtro, StringComparison.OrdinalIgnoreCase) || d.DiId == iFiltro)).OrderBy(d => d.DiId);
         }
 
         internal List<Discorso> ListaDiscorsiMancanti(Oratore o) {

@@ -88,6 +88,20 @@ namespace Talk.Views
                 detailButton.SetBinding(Button.CommandParameterProperty, new Binding("."));
                 grid.Children.Add(detailButton);
 
+                var pdfButton = new Button
+                {
+                    BorderColor = Color.Transparent,
+                    BackgroundColor = Color.Transparent,
+                    WidthRequest = 40,
+                    HorizontalOptions = LayoutOptions.Start,
+                    Image = "icon_pdf"
+                };
+                Grid.SetRow(pdfButton, 0);
+                Grid.SetColumn(pdfButton, 1);
+                pdfButton.Clicked += ViewPdf;
+                pdfButton.SetBinding(Button.CommandParameterProperty, new Binding("."));
+                grid.Children.Add(pdfButton);
+
                 var oratoriLabel = new Label
                 {
                     VerticalOptions = LayoutOptions.Center,
