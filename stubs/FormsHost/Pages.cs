@@ -7,6 +7,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using Rg.Plugins.Popup.Pages;
 using Rg.Plugins.Popup.Services;
 using Xamarin.Forms;
@@ -140,6 +141,14 @@ namespace TalkHost
                         foreach (Page other in navigation.Pages.Where(p => p != navigation.CurrentPage && IsVisible(p)).ToList())
                             other.SendDisappearing();
                         Appear(navigation.CurrentPage);
+                    };
+                    // As a renderer's animated pop, a pop ends on a later turn of the main loop, so
+                    // a second pop asked for meanwhile waits for it (NavigationPage queues it).
+                    ((INavigationPageController)navigation).PopRequested += (sender, e) =>
+                    {
+                        var ended = new TaskCompletionSource<bool>();
+                        Loop.Enqueue(() => ended.SetResult(true));
+                        e.Task = ended.Task;
                     };
                     navigation.Popped += (sender, e) => Popped(navigation, e.Page);
                     navigation.PoppedToRoot += (sender, e) =>

@@ -77,6 +77,142 @@ namespace Talk.Tests
             Assert.Equal(new[] { "Luca Bianchi" }, Speakers());
         }
 
+        [Fact]
+        public void Job41_BrowseTheSchedule()
+        {
+            var day = DateTime.Today.AddDays(7);
+            Seed(data => data["Programma"] = new JArray(
+                Prog("P1", day, "CON001", "CON002", "ORA0002", 3),
+                Prog("P2", day, "CON002", "CON001", "ORA0001", 1)));
+            Start();
+            host.Tab("Programma");
+            var page = One<ProgrammaView>();
+            Day(day);
+            host.WaitFor(() => Shown().Count == 1);
+            Assert.Equal("P1", ((Programma)Shown()[0]).Id);
+            Segment(1);
+            Assert.Equal("P2", ((Programma)Shown()[0]).Id);
+            Day(day.AddDays(1));
+            Assert.Empty(Shown());
+            Assert.True(host.Run(() => host.Find<Label>(l => l.Text == "Nessun Discorso programmato per questa data").Any()));
+        }
+
+        [Fact]
+        public void Job42_ScheduleAVisitingSpeakerAsARequestThenConfirmed()
+        {
+            var first = DateTime.Today.AddDays(3);
+            var second = first.AddDays(7);
+            Seed(NordCoordinator);
+            Start();
+            host.Tab("Programma");
+
+            Day(first);
+            TitleButton("icon_aggiungi");
+            host.WaitFor(() => Screen<AppuntamentoView>() != null);
+            Tap("Seleziona una Congregazione");
+            Pick<Congregazione>(c => c.Nome == "Nord");
+            Tap("Seleziona un Oratore");
+            Pick<Talk.Models.Helper.OratoreData>(o => o.Oratore.Nome == "Luca");
+            Tap("Seleziona uno Schema");
+            Pick<Talk.Models.Helper.DiscorsoColore>(d => d.Discorso.DiId == 3);
+            host.Answer("Invia Richiesta all'Admin Giorgio Neri");
+            Toolbar("Prenota");
+            host.WaitFor(() => Screen<ProgrammaView>() != null && Shown().Count == 1);
+            var booked = (Programma)Shown()[0];
+            Assert.True(booked.IsProvvisorio);
+            Assert.Equal("Nord", booked.CongregazioneEsterna.Nome);
+            host.WaitFor(() => server.Server.Talk.Notifications().Count == 1);
+            Assert.Equal("975318642-DEMO", server.Server.Talk.Notifications()[0]["tag"]);
+            Assert.StartsWith("Prenotazione Oratore Luca Bianchi", server.Server.Talk.Notifications()[0]["titolo"]);
+
+            // A week later, confirmed at once: Luca then goes out twice in a month, which the
+            // speaker list warns of (shown with "only available speakers" off).
+            Day(second);
+            TitleButton("icon_aggiungi");
+            host.WaitFor(() => Screen<AppuntamentoView>() != null);
+            Tap("Seleziona un Oratore");
+            host.WaitFor(() => Screen<SelezionaOratore>() != null);
+            Assert.DoesNotContain(host.Run(() => Items(One<ListView>()).Cast<Talk.Models.Helper.OratoreData>()), o => o.Oratore.Nome == "Luca");
+            host.Run(() => One<Switch>(w => w.StyleId == "SwitchDisp").IsToggled = false);
+            host.Answer("Sì");
+            Pick<Talk.Models.Helper.OratoreData>(o => o.Oratore.Nome == "Luca" && o.Motivazione == "Ha già un discorso in uscita nello stesso mese");
+            // Outline 3, already booked here within the year, is hidden until the filter is off.
+            Tap("Seleziona uno Schema");
+            host.WaitFor(() => Screen<SelezionaDiscorso>() != null);
+            Assert.DoesNotContain(host.Run(() => Items(One<ListView>()).Cast<Talk.Models.Helper.DiscorsoColore>()), d => d.Discorso.DiId == 3);
+            host.Run(() => One<Switch>().IsToggled = false);
+            Pick<Talk.Models.Helper.DiscorsoColore>(d => d.Discorso.DiId == 3);
+            host.Answer("Conferma Discorso");
+            Toolbar("Prenota");
+            host.WaitFor(() => Screen<ProgrammaView>() != null && Shown().Count == 1);
+            Assert.False(((Programma)Shown()[0]).IsProvvisorio);
+            host.WaitFor(() => server.Server.Talk.Notifications().Count == 3);
+            Assert.Equal(new[] { "975318642-DEMO", "135792468-DEMO" }, server.Server.Talk.Notifications().Skip(1).Select(n => n["tag"]));
+            Assert.All(server.Server.Talk.Notifications().Skip(1), n => Assert.StartsWith("Discorso Confermato Luca Bianchi", n["titolo"]));
+        }
+
+        [Fact]
+        public void Job43_ScheduleAnOwnSpeakerAtAnotherCongregation()
+        {
+            var day = DateTime.Today.AddDays(5);
+            Seed(NordCoordinator);
+            Start();
+            host.Tab("Programma");
+            Segment(1);
+            Day(day);
+            TitleButton("icon_aggiungi");
+            host.WaitFor(() => Screen<AppuntamentoView>() != null);
+            Tap("Seleziona una Congregazione");
+            host.WaitFor(() => Screen<SelezionaCongregazione>() != null);
+            Assert.Equal(new[] { "Nord" }, host.Run(() => Items(One<ListView>()).Cast<Congregazione>().Select(c => c.Nome)));
+            Pick<Congregazione>(c => c.Nome == "Nord");
+            Tap("Seleziona un Oratore");
+            Pick<Talk.Models.Helper.OratoreData>(o => o.Oratore.Nome == "Mario");
+            Tap("Seleziona uno Schema");
+            Pick<Talk.Models.Helper.DiscorsoColore>(d => d.Discorso.DiId == 2);
+            Toolbar("Salva");
+            host.WaitFor(() => Screen<ProgrammaView>() != null && Shown().Count == 1);
+            var talk = (Programma)Shown()[0];
+            Assert.Equal(new[] { "Nord", "Centro", "Mario Rossi" }, new[] { talk.Congregazione.Nome, talk.CongregazioneEsterna.Nome, talk.Oratore.Nominativo });
+            Assert.False(talk.IsProvvisorio);
+            host.WaitFor(() => server.Server.Talk.Notifications().Count == 2);
+            Assert.Equal(new[] { "975318642-DEMO", "246813579-DEMO" }, server.Server.Talk.Notifications().Select(n => n["tag"]));
+        }
+
+        [Fact]
+        public void Job44_RecordTalksOfSpeakersAndCongregationsOutsideTheCircuit()
+        {
+            var day = DateTime.Today.AddDays(5);
+            Start();
+            host.Tab("Programma");
+            Day(day);
+            TitleButton("icon_aggiungi");
+            host.WaitFor(() => Screen<AppuntamentoView>() != null);
+            host.Click("Discorso Interno Oratore non in Elenco");
+            host.WaitFor(() => Screen<AppuntamentoExtraView>() != null);
+            host.Type("Digita il nome dell'Oratore", "Paolo Esposito");
+            host.Type("Digita il nome della Congregazione", "Lontana");
+            host.Run(() => One<Picker>().SelectedItem = Items(One<Picker>().ItemsSource).Cast<Discorso>().First(d => d.DiId == 2));
+            host.Type("Inserisci il numero del cantico se disponibile", "12");
+            Toolbar("Salva");
+            host.WaitFor(() => Screen<ProgrammaView>() != null && Shown().Count == 1);
+            var talk = (Programma)Shown()[0];
+            Assert.Equal(new object[] { true, "Paolo Esposito", "Lontana", 2, 12 }, new object[] { talk.IsExtra, talk.OratoreExtra, talk.CongregazioneExtra, talk.Discorso.DiId, talk.Cantico });
+
+            Segment(1);
+            TitleButton("icon_aggiungi");
+            host.WaitFor(() => Screen<AppuntamentoView>() != null);
+            host.Click("Discorso Esterno Fuori Circoscrizione");
+            host.WaitFor(() => Screen<AppuntamentoExtraEsternoView>() != null);
+            host.Type("Digita il nome della Congregazione", "Oltremare");
+            host.Run(() => One<Picker>(p => p.Title == "Seleziona un Oratore").SelectedItem = Items(One<Picker>(p => p.Title == "Seleziona un Oratore").ItemsSource)[0]);
+            host.Run(() => One<Picker>(p => p.Title == "Seleziona un Discorso").SelectedIndex = 1);
+            Toolbar("Salva");
+            host.WaitFor(() => Screen<ProgrammaView>() != null && Shown().Count == 1);
+            talk = (Programma)Shown()[0];
+            Assert.Equal(new object[] { true, "Oltremare", "Mario Rossi" }, new object[] { talk.IsExtra, talk.CongregazioneExtra, talk.Oratore.Nominativo });
+        }
+
         // ---- Helpers ----
 
         /// <summary>Starts Talk on the test's folder and logs in (the admin unless told).</summary>
@@ -94,6 +230,66 @@ namespace Talk.Tests
 
         /// <summary>The speakers listed on the outline's speaker page on the screen.</summary>
         string[] Speakers() => host.Run(() => Items(host.Find<OratoreView>().Single().ListaOratori).Cast<OratoreDiscorso>().Select(o => o.Nominativo).ToArray());
+
+        /// <summary>Giorgio Neri, the Admin of Nord (code 975318642-DEMO).</summary>
+        static void NordCoordinator(JObject data)
+        {
+            ((JArray)data["Oratore"]).Add(new JObject { ["_partition"] = "DEMO", ["_id"] = "ORA0003", ["Nome"] = "Giorgio", ["Cognome"] = "Neri",
+                ["Congregazione"] = "CON002", ["Codice"] = 975318642, ["Password"] = "coord2", ["IsCoordinatore"] = true, ["IsAnziano"] = true, ["MesiEsterni"] = 1 });
+            data["Congregazione"][1]["Coordinatore"] = "ORA0003";
+        }
+
+        /// <summary>Taps the frame that shows the label of that text.</summary>
+        void Tap(string text)
+        {
+            Func<Frame> frame = () => host.Find<Frame>(f => Tree(f).OfType<Label>().Any(l => l.Text == text && l.IsVisible)).LastOrDefault();
+            host.WaitFor(() => frame() != null);
+            host.Run(() => ((TapGestureRecognizer)frame().GestureRecognizers[0]).SendTapped(frame()));
+        }
+
+        /// <summary>Waits for the list of T on the screen and selects the row that matches.</summary>
+        void Pick<T>(Func<T, bool> match)
+        {
+            host.WaitFor(() => host.Find<ListView>(l => l.IsVisible && Items(l).OfType<T>().Any(match)).Any());
+            host.Run(() =>
+            {
+                var list = host.Find<ListView>(l => l.IsVisible && Items(l).OfType<T>().Any(match)).First();
+                list.SelectedItem = Items(list).OfType<T>().First(match);
+            });
+        }
+
+        /// <summary>Clicks the toolbar item of that text on the page on top.</summary>
+        void Toolbar(string text)
+        {
+            host.WaitFor(() => host.Find<Page>().Last().ToolbarItems.Any(t => t.Text == text));
+            host.Run(() => ((IMenuItemController)host.Find<Page>().Last().ToolbarItems.Single(t => t.Text == text)).Activate());
+        }
+
+        /// <summary>Clicks the title-bar button with that icon of the page on top.</summary>
+        void TitleButton(string icon) => host.Run(() =>
+            Tree(NavigationPage.GetTitleView(host.Find<Page>().Last())).OfType<Button>().Single(b => (b.ImageSource as FileImageSource)?.File == icon).SendClicked());
+
+        static JObject Prog(string id, DateTime day, string cong, string congEsterna, string oratore, int discorso, bool provvisorio = false) =>
+            new JObject { ["_partition"] = "DEMO", ["_id"] = id, ["Data"] = new DateTimeOffset(day).ToString("o"), ["Congregazione"] = cong,
+                ["CongregazioneEsterna"] = congEsterna, ["Oratore"] = oratore, ["Discorso"] = discorso, ["IsStandard"] = true, ["IsProvvisorio"] = provvisorio };
+
+        /// <summary>Shows the day's month with the calendar's arrows, then clicks the day.</summary>
+        void Day(DateTime day)
+        {
+            var calendar = One<XamForms.Controls.Calendar>();
+            host.Run(() =>
+            {
+                while (calendar.StartDate.Year * 12 + calendar.StartDate.Month != day.Year * 12 + day.Month)
+                    Tree(calendar).OfType<Button>().First(b => b.Text == (calendar.StartDate < day ? ">" : "<")).SendClicked();
+                Tree(calendar).OfType<Button>().First(b => b.Text == day.Day.ToString()).SendClicked();
+            });
+        }
+
+        /// <summary>Taps the segment of the Programma tab's segmented control on the screen.</summary>
+        void Segment(int i) => host.Run(() => host.Find<SegmentedControl.FormsPlugin.Abstractions.SegmentedControl>(c => c.IsVisible).Single().SelectedSegment = i);
+
+        /// <summary>The rows of the Programma list shown (interni, esterni, personali or prenotazioni).</summary>
+        IList Shown() => host.Run(() => Items(host.Find<ListView>(l => l.IsVisible && l.ItemsSource != null && !(l.ItemsSource is List<string>)).Single()));
 
         /// <summary>
         /// Puts the demo partition in the test's data folder, changed by edit; the outlines' PDF
@@ -114,8 +310,11 @@ namespace Talk.Tests
 
         static IEnumerable<Element> Tree(Element e) => new[] { e }.Concat(e.LogicalChildren.SelectMany(Tree));
 
-        T Screen<T>() where T : Page => host.Run(() => host.Screen as T);
+        /// <summary>The page on top, if it is a T.</summary>
+        T Screen<T>() where T : Page => host.Run(() => host.Find<Page>().Last() as T);
 
-        static IList Items(ListView list) => list.ItemsSource?.Cast<object>().ToList() ?? new List<object>();
+        static IList Items(ListView list) => Items(list.ItemsSource);
+
+        static IList Items(IEnumerable source) => source?.Cast<object>().ToList() ?? new List<object>();
     }
 }
