@@ -31,6 +31,7 @@ namespace Talk.Tests
         {
             host?.Stop();
             Environment.SetEnvironmentVariable("TALK_IDIOM", null);
+            Environment.SetEnvironmentVariable("TALK_NETWORK", null);
             try { Directory.Delete(folder, true); } catch (IOException) { }
         }
 
@@ -213,6 +214,201 @@ namespace Talk.Tests
             Assert.Equal(new object[] { true, "Oltremare", "Mario Rossi" }, new object[] { talk.IsExtra, talk.CongregazioneExtra, talk.Oratore.Nominativo });
         }
 
+        [Fact]
+        public void Job45And46_MarkAnOverseersVisitAndSetItsThemeAndSong()
+        {
+            var day = DateTime.Today.AddDays(4);
+            Start();
+            host.Tab("Programma");
+            Day(day);
+            host.Run(() => Cell<Button>(host.Find<ListView>(l => l.ItemsSource is List<string>).Single(), 1).SendClicked());
+            host.WaitFor(() => Shown().Count == 1);
+            var visit = (Programma)Shown()[0];
+            Assert.True(visit.IsVisita && visit.Congregazione.Nome == "Centro");
+            Assert.Equal(Color.Maroon, host.Run(() => Tree(One<XamForms.Controls.Calendar>()).OfType<Button>().First(b => b.Text == day.Day.ToString()).TextColor));
+
+            host.Answer("Imposta Tema e Cantico");
+            Select(visit);
+            host.WaitFor(() => host.Find<TemaVisitaView>().Any());
+            host.Run(() => One<Editor>().Text = "Il coraggio della fede");
+            host.Type("Numero del cantico", "12");
+            host.Click("Salva");
+            host.WaitFor(() => !host.Find<TemaVisitaView>().Any());
+            Assert.Equal("Il coraggio della fede (Cantico 12)", visit.TemaVisitaOut);
+            Day(day);
+            Assert.True(host.Run(() => host.Find<ListView>(l => l.IsVisible && Items(l).Contains(visit)).Any(l => Cell<Label>(l, 0, b => b.Text == "Il coraggio della fede (Cantico 12)") != null)));
+        }
+
+        [Fact]
+        public void Job47And48_EditATalkThenDeleteIt()
+        {
+            var day = DateTime.Today.AddDays(6);
+            Seed(data => { NordCoordinator(data); data["Programma"] = new JArray(Prog("P1", day, "CON001", "CON002", "ORA0002", 3)); });
+            Start();
+            host.Tab("Programma");
+            Day(day);
+            host.Answer("Modifica Discorso");
+            Select(Shown()[0]);
+            host.WaitFor(() => Screen<AppuntamentoView>() != null);
+            Tap(" 3 ");
+            Pick<Talk.Models.Helper.DiscorsoColore>(d => d.Discorso.DiId == 999);
+            Toolbar("Salva");
+            host.WaitFor(() => Screen<ProgrammaView>() != null && Shown().Count == 1 && ((Programma)Shown()[0]).Discorso.DiId == 999);
+            var talk = (Programma)Shown()[0];
+            Assert.Equal("Luca Bianchi", talk.Oratore.Nominativo);
+            Assert.Empty(server.Server.Talk.Notifications());
+
+            host.Answer("Elimina");
+            Select(talk);
+            host.WaitFor(() => server.Server.Talk.Notifications().Count == 2);
+            Assert.Equal(new[] { "975318642-DEMO", "135792468-DEMO" }, server.Server.Talk.Notifications().Select(n => n["tag"]));
+            Assert.All(server.Server.Talk.Notifications(), n => Assert.Equal("Cancellazione Discorso Luca Bianchi", n["titolo"]));
+            host.WaitFor(() => Shown().Count == 0);
+            Assert.Empty(host.Run(() => App.realmDataStore.vRealmDb.All<Programma>().ToList()));
+        }
+
+        [Fact]
+        public void Job49And51_ReviewABookingRequestAndConfirmIt()
+        {
+            var day = DateTime.Today.AddDays(10);
+            Seed(data => { NordCoordinator(data); data["Programma"] = new JArray(Prog("P1", day, "CON002", "CON001", "ORA0001", 1, true)); });
+            Start();
+            host.Tab("Programma");
+            Segment(3);
+            var request = (Programma)Shown().Cast<Programma>().Single();
+            Assert.Equal("Nord", request.Congregazione.Nome);
+            host.Answer("Conferma Discorso");
+            Select(request);
+            host.WaitFor(() => server.Server.Talk.Notifications().Count == 2);
+            Assert.False(request.IsProvvisorio);
+            Assert.NotNull(request.DataConferma);
+            Assert.Equal(new[] { "975318642-DEMO|0", "246813579-DEMO|1" }, server.Server.Talk.Notifications().Select(n => n["tag"] + "|" + n["tab"]));
+            Assert.All(server.Server.Talk.Notifications(), n => Assert.Equal("Discorso Confermato Mario Rossi", n["titolo"]));
+        }
+
+        [Fact]
+        public void Job50_MoveATalkToAnotherDate()
+        {
+            var day = DateTime.Today.AddDays(6);
+            Seed(data => { NordCoordinator(data); data["Programma"] = new JArray(Prog("P1", day, "CON001", "CON002", "ORA0002", 3)); });
+            Start();
+            host.Tab("Programma");
+            Day(day);
+            var talk = (Programma)Shown()[0];
+            host.Answer("Sposta/Scambia Discorso");
+            Select(talk);
+            host.WaitFor(() => host.Find<CambioDataView>().Any());
+            host.Run(() => One<DatePicker>().Date = day.AddDays(7));
+            host.Answer("Conferma Discorso");
+            host.Click("Salva");
+            host.WaitFor(() => !host.Find<CambioDataView>().Any());
+            Assert.Equal(day.AddDays(7), talk.Data.Date);
+            Assert.Equal(day.AddDays(7), host.Run(() => One<XamForms.Controls.Calendar>().SelectedDate));
+            Assert.Same(talk, Shown()[0]);
+            host.WaitFor(() => server.Server.Talk.Notifications().Count == 2);
+            Assert.Equal(new[] { "975318642-DEMO", "135792468-DEMO" }, server.Server.Talk.Notifications().Select(n => n["tag"]));
+            Assert.All(server.Server.Talk.Notifications(), n => Assert.Equal("Cambio Data Luca Bianchi", n["titolo"]));
+        }
+
+        [Fact]
+        public void Job52And55_ASpeakersOwnProgrammeAndHisTalkInTheDeviceCalendar()
+        {
+            var day = DateTime.Today.AddDays(10);
+            Seed(data => data["Programma"] = new JArray(Prog("P1", day, "CON001", "CON002", "ORA0002", 3), Prog("P2", day.AddDays(-60), "CON001", "CON002", "ORA0002", 3)));
+            Start(false);
+            host.Tab("Programma");
+            Segment(2);
+            Assert.False(host.Run(() => One<Picker>(p => p.Title == "Seleziona un Oratore").IsEnabled));
+            host.WaitFor(() => Shown().Count == 1);
+            Assert.Equal("P1", ((Programma)Shown()[0]).Id);
+            host.Run(() => One<Switch>().IsToggled = false);
+            Assert.Equal(new[] { "P1", "P2" }, Shown().Cast<Programma>().Select(p => p.Id));
+
+            // 55: the future confirmed talk into the device calendar.
+            host.Answer("Aggiungi Evento al tuo Calendario");
+            Select(Shown()[0]);
+            host.WaitFor(() => ((Programma)Shown()[0]).IsCalendar);
+            var calendar = File.ReadAllText(Path.Combine(folder, "calendars.json"));
+            Assert.Contains("Discorso Schema N.3", calendar);
+            Assert.Contains(day.AddHours(10).ToString("yyyy-MM-ddTHH:mm"), calendar);
+        }
+
+        [Fact]
+        public void Job53_ExportTheScheduleAsPdfAndExcel()
+        {
+            var day = DateTime.Today.AddDays(6);
+            Seed(data => data["Programma"] = new JArray(Prog("P1", day, "CON001", "CON002", "ORA0002", 3), Prog("P2", day, "CON002", "CON001", "ORA0001", 1)));
+            Start();
+            host.Tab("Programma");
+            Day(day);
+            host.Answer("Ok");
+            TitleButton("icon_pdf");
+            host.WaitFor(() => File.Exists(Path.Combine(folder, "cache", "ProgrammaDiscorsi.pdf")));
+            Assert.StartsWith("%PDF", File.ReadAllText(Path.Combine(folder, "cache", "ProgrammaDiscorsi.pdf")));
+
+            host.Answer("Ok");
+            TitleButton("icon_excel");
+            Assert.Contains("Luca Bianchi", Excel("ProgrammaDiscorsiInterni.xlsx"));
+            Segment(1);
+            host.Answer("Ok");
+            TitleButton("icon_excel");
+            Assert.Contains("Mario Rossi", Excel("ProgrammaDiscorsiEsterni.xlsx"));
+        }
+
+        [Fact]
+        public void Job54_TheChairmansReminder()
+        {
+            var day = DateTime.Today.AddDays(6);
+            Seed(data => data["Programma"] = new JArray(Prog("P1", day, "CON001", "CON002", "ORA0002", 3)));
+            Start();
+            host.Tab("Programma");
+            Day(day);
+            host.Answer("Promemoria Presidente");
+            Select(Shown()[0]);
+            host.WaitFor(() => File.Exists(Path.Combine(folder, "cache", "PromemoriaDiscorsi.pdf")) && !host.Find<LoadingView>().Any());
+            Assert.StartsWith("%PDF", File.ReadAllText(Path.Combine(folder, "cache", "PromemoriaDiscorsi.pdf")));
+        }
+
+        [Fact]
+        public void Job56_ANotificationOpensTheProgrammeOnItsDateAndSegment()
+        {
+            var day = DateTime.Today.AddDays(20);
+            Seed(data => data["Programma"] = new JArray(Prog("P2", day, "CON002", "CON001", "ORA0001", 1)));
+            Start();
+            Assert.Equal("Impostazioni", host.Run(() => ((TabbedPage)host.App.MainPage).CurrentPage.Title));
+            Notify(day);
+            host.WaitFor(() => ((TabbedPage)host.App.MainPage).CurrentPage.Title == "Programma"
+                && One<XamForms.Controls.Calendar>().SelectedDate == day && !host.Find<DownloadView>().Any());
+            Assert.Equal(1, host.Run(() => host.Find<SegmentedControl.FormsPlugin.Abstractions.SegmentedControl>(c => c.IsVisible).Single().SelectedSegment));
+            Assert.Equal("P2", ((Programma)Shown().Cast<Programma>().Single()).Id);
+        }
+
+        [Fact]
+        public void Job57_ReloadAndTheNoConnectionFeedback()
+        {
+            var day = DateTime.Today.AddDays(20);
+            Seed(data => data["Programma"] = new JArray(Prog("P2", day, "CON002", "CON001", "ORA0001", 1)));
+            Start();
+            // Pull to refresh in Schemi reloads the list from the data.
+            host.Tab("Schemi");
+            var list = One<ListView>(l => l.StyleId == "ListaDiscorsiLong");
+            host.Run(() => list.ItemsSource = null);
+            host.Run(() => list.RefreshCommand.Execute(null));
+            Assert.Equal(4, host.Run(() => Items(list).Count));
+
+            // A reload with no line: the feedback, and the outline list emptied.
+            Environment.SetEnvironmentVariable("TALK_NETWORK", "none");
+            host.Answer("Ok");
+            Notify(day);
+            host.WaitFor(() => host.Output.Contains("alert: Connessione non riuscita") && !host.Find<DownloadView>().Any());
+            Assert.Empty(host.Run(() => Items(list)));
+
+            // With the line back, the next reload brings the data back.
+            Environment.SetEnvironmentVariable("TALK_NETWORK", null);
+            Notify(day);
+            host.WaitFor(() => Items(list).Count == 4 && !host.Find<DownloadView>().Any());
+        }
+
         // ---- Helpers ----
 
         /// <summary>Starts Talk on the test's folder and logs in (the admin unless told).</summary>
@@ -238,6 +434,23 @@ namespace Talk.Tests
                 ["Congregazione"] = "CON002", ["Codice"] = 975318642, ["Password"] = "coord2", ["IsCoordinatore"] = true, ["IsAnziano"] = true, ["MesiEsterni"] = 1 });
             data["Congregazione"][1]["Coordinatore"] = "ORA0003";
         }
+
+        /// <summary>Opens a notification for that day, as the push service would (the segment Esterni).</summary>
+        void Notify(DateTime day) => host.Run(() =>
+            Com.OneSignal.OneSignal.Current.OpenNotification(new Dictionary<string, object> { ["TAB"] = "1", ["DATA"] = day.ToString("yyyyMMdd") }));
+
+        /// <summary>Waits for the Excel document in the cache folder and gives its cells' text.</summary>
+        string Excel(string name)
+        {
+            string path = Path.Combine(folder, "cache", name);
+            host.WaitFor(() => File.Exists(path) && !host.Find<LoadingView>().Any());
+            var text = string.Join("|", MiniExcelLibs.MiniExcel.Query(path).SelectMany(row => ((IDictionary<string, object>)row).Values));
+            File.Delete(path);
+            return text;
+        }
+
+        /// <summary>Taps the row of the Programma list shown.</summary>
+        void Select(object row) => host.Run(() => host.Find<ListView>(l => l.IsVisible && Items(l).Contains(row)).Single().SelectedItem = row);
 
         /// <summary>Taps the frame that shows the label of that text.</summary>
         void Tap(string text)
