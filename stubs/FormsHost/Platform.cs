@@ -38,6 +38,9 @@ namespace TalkHost
 
         public bool IsMainThread => Thread.CurrentThread == thread;
 
+        /// <summary>How much work waits in the queue.</summary>
+        public int Pending => queue.Count;
+
         void Run()
         {
             SetSynchronizationContext(this);

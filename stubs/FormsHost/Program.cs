@@ -1,6 +1,7 @@
 // The host's stand-in: the start program. `TalkHost.exe` starts Talk.App, `TalkHost.exe chat`
 // starts TALK.App, on the headless platform stand-in. It prints each page that becomes visible and
-// each alert, takes the alerts' answers from its input, and runs until its input ends.
+// each alert, and takes from its input the alerts' answers and the console's commands (Console.cs),
+// until the input ends or `quit`.
 using System;
 using System.Threading;
 using Xamarin.Forms;
@@ -22,11 +23,13 @@ namespace TalkHost
                 Console.WriteLine("crash: " + e);
                 return 1;
             }
+            // A script's answer may come before its dialog: a line that is no command waits for one.
+            int dialogWait = Console.IsInputRedirected ? 20000 : 0;
             new Thread(() =>
             {
                 string line;
-                while ((line = Console.In.ReadLine()) != null)
-                    host.Answer(line);
+                while (!host.Ended.WaitOne(0) && (line = Console.In.ReadLine()) != null)
+                    host.Input(line, dialogWait);
                 host.EndOfInput();
             }) { IsBackground = true }.Start();
             host.Ended.WaitOne();

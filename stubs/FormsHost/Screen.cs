@@ -1,6 +1,7 @@
 // The host's stand-in: the phone's screen as the user sees it — the page on top (the last popup,
 // else the last modal, else the main page, down through the current tab, the top of a navigation
-// stack, and both sides of a split page) and the views on it, which a test or the console touches.
+// stack, and both sides of a split page) and the views on it (with a page's title view), which a
+// test or the console touches.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -18,7 +19,10 @@ namespace TalkHost
         public IEnumerable<T> Find<T>(Func<T, bool> match = null) where T : Element =>
             Shown(Screen).OfType<T>().Where(e => match == null || match(e));
 
-        /// <summary>The element and, of its children, those the user sees: the current tab and page, both sides of a split page.</summary>
+        /// <summary>
+        /// The element and, of its children, those the user sees: the current tab and page, both sides
+        /// of a split page, a page's title view in the navigation bar.
+        /// </summary>
         static IEnumerable<Element> Shown(Element element)
         {
             if (element == null || element is VisualElement visual && !visual.IsVisible)
@@ -35,6 +39,10 @@ namespace TalkHost
                     break;
                 case FlyoutPage flyout:
                     children = new[] { flyout.Flyout, flyout.Detail };
+                    break;
+                case Page page when page.Parent is NavigationPage && NavigationPage.GetTitleView(page) != null:
+                    // The navigation bar shows the page's title view above its content.
+                    children = new Element[] { NavigationPage.GetTitleView(page) }.Concat(page.LogicalChildren);
                     break;
                 default:
                     children = element.LogicalChildren;
