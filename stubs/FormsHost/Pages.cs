@@ -98,6 +98,9 @@ namespace TalkHost
 
         void OnPageAppearing(object sender, Page page)
         {
+            // A page that pushed a modal while it appeared is covered already.
+            if (!(page is PopupPage) && !OnScreen(page))
+                return;
             lock (gate)
             {
                 visible.Add(page);
@@ -119,6 +122,16 @@ namespace TalkHost
                 visible.Remove(page);
             if (page is FlyoutPage flyout)
                 flyout.Detail?.SendDisappearing();
+        }
+
+        /// <summary>Whether the page is the page on top or shown by the containers down from it.</summary>
+        bool OnScreen(Page page)
+        {
+            Element shown = page;
+            for (; shown.Parent is Page parent; shown = parent)
+                if (parent is IPageContainer<Page> container && container.CurrentPage != shown)
+                    return false;
+            return shown == Top();
         }
 
         bool IsVisible(Page page)
