@@ -69,7 +69,16 @@ namespace TalkHost
                 {
                     Print(e.Message);
                 }
-                catch (Exception e) when (!stopped && !(e is TimeoutException))
+                catch (Exception) when (stopped)
+                {
+                    // The run ended meanwhile.
+                    return;
+                }
+                catch (TimeoutException e)
+                {
+                    Print(e.Message);
+                }
+                catch (Exception e)
                 {
                     // What the app throws from a touch ends it, as on a phone.
                     Crash(e);
@@ -84,9 +93,11 @@ namespace TalkHost
             DateTime end = DateTime.UtcNow.AddSeconds(2);
             do
             {
-                if (stopped)
+                var done = new ManualResetEventSlim();
+                Loop.Enqueue(done.Set);
+                // Dropped once the run has ended.
+                if (!done.Wait(2000))
                     return;
-                Run(() => { });
                 Thread.Sleep(30);
             }
             while (Loop.Pending > 0 && DateTime.UtcNow < end);
