@@ -318,6 +318,7 @@ namespace Talk.Services {
             vRealmDb.RemoveRange(dataO);  
             IQueryable<PrenotazioneEsclusa> dataPE = vRealmDb.All<PrenotazioneEsclusa>().Where(pe => pe.Congregazione == congregazione);
             vRealmDb.RemoveRange(dataPE);
+            vRealmDb.RemoveRange(vRealmDb.All<CongregazioneEsclusa>().Where(ce => ce.Congregazione == congregazione));
             IQueryable<Programma> dataP = vRealmDb.All<Programma>().Where(p => p.Congregazione == congregazione || p.CongregazioneEsterna == congregazione);
             vRealmDb.RemoveRange(dataP);
             vRealmDb.Remove(congregazione);
