@@ -122,6 +122,10 @@ namespace TalkServer
                     {
                         response = Response.Text("KO", 500, e.GetType().Name + ": " + e.Message);
                     }
+                    // A reply takes a moment, as over a network. Without it Mono's HttpClient often
+                    // has the reply from this machine before its call returns, which no phone does:
+                    // Talk's start relies on its first page appearing before the configuration's reply.
+                    Thread.Sleep(50);
                     response.Write(stream);
                     var line = DateTime.Now.ToString("HH:mm:ss", CultureInfo.InvariantCulture) + " " + request.Method + " "
                         + request.Host + request.Path + " -> " + response.Status + " (" + response.Body.Length + " bytes)"

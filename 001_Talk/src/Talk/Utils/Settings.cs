@@ -1,9 +1,5 @@
 using System;
-using System.Runtime.CompilerServices;
 using Xamarin.Forms;
-
-// The tests call RealmDataStore's internal methods, as the views do.
-[assembly: InternalsVisibleTo("Talk.Tests")]
 
 namespace Talk.Utils
 {
