@@ -74,7 +74,7 @@ namespace Talk.Tests
             var list = One<ListView>(l => l.StyleId == "ListaDiscorsiLong");
             host.WaitFor(() => Items(list).Count == 4);
             host.Run(() => list.SelectedItem = Items(list)[2]);
-            host.WaitFor(() => host.Find<OratoreView>().Any());
+            host.WaitFor(() => host.Find<FlyoutPage>().Single().Detail is NavigationPage detail && detail.CurrentPage is OratoreView);
             Assert.Equal(new[] { "Luca Bianchi" }, Speakers());
         }
 
@@ -82,17 +82,27 @@ namespace Talk.Tests
         public void Job41_BrowseTheSchedule()
         {
             var day = DateTime.Today.AddDays(7);
+            var next = day.AddMonths(1).AddDays(day.DayOfWeek - day.AddMonths(1).DayOfWeek);
             Seed(data => data["Programma"] = new JArray(
                 Prog("P1", day, "CON001", "CON002", "ORA0002", 3),
-                Prog("P2", day, "CON002", "CON001", "ORA0001", 1)));
+                Prog("P2", day, "CON002", "CON001", "ORA0001", 1, true),
+                Prog("P3", next, "CON001", "CON002", "ORA0002", 3)));
             Start();
             host.Tab("Programma");
-            var page = One<ProgrammaView>();
             Day(day);
             host.WaitFor(() => Shown().Count == 1);
             Assert.Equal("P1", ((Programma)Shown()[0]).Id);
+            Assert.Equal(Color.Teal, DayButton(day).TextColor);
+            // The month arrow keeps the weekday, about a month on.
+            host.Run(() => Tree(One<XamForms.Controls.Calendar>()).OfType<Button>().First(b => b.Text == ">").SendClicked());
+            Assert.Equal(next, host.Run(() => One<XamForms.Controls.Calendar>().SelectedDate));
+            Assert.Equal("P3", ((Programma)Shown()[0]).Id);
+
+            Day(day);
             Segment(1);
             Assert.Equal("P2", ((Programma)Shown()[0]).Id);
+            Assert.Equal(Talk.Utils.Settings.COLORE_DA_CONFERMARE, DayButton(day).BackgroundColor);
+            Assert.True(host.Run(() => host.Find<Label>(l => l.Text == "da confermare").Any()));
             Day(day.AddDays(1));
             Assert.Empty(Shown());
             Assert.True(host.Run(() => host.Find<Label>(l => l.Text == "Nessun Discorso programmato per questa data").Any()));
@@ -177,7 +187,8 @@ namespace Talk.Tests
             Assert.Equal(new[] { "Nord", "Centro", "Mario Rossi" }, new[] { talk.Congregazione.Nome, talk.CongregazioneEsterna.Nome, talk.Oratore.Nominativo });
             Assert.False(talk.IsProvvisorio);
             host.WaitFor(() => server.Server.Talk.Notifications().Count == 2);
-            Assert.Equal(new[] { "975318642-DEMO", "246813579-DEMO" }, server.Server.Talk.Notifications().Select(n => n["tag"]));
+            // The host's Admin sees it in Interni, the speaker in Esterni.
+            Assert.Equal(new[] { "975318642-DEMO|0", "246813579-DEMO|1" }, server.Server.Talk.Notifications().Select(n => n["tag"] + "|" + n["tab"]));
         }
 
         [Fact]
@@ -225,7 +236,7 @@ namespace Talk.Tests
             host.WaitFor(() => Shown().Count == 1);
             var visit = (Programma)Shown()[0];
             Assert.True(visit.IsVisita && visit.Congregazione.Nome == "Centro");
-            Assert.Equal(Color.Maroon, host.Run(() => Tree(One<XamForms.Controls.Calendar>()).OfType<Button>().First(b => b.Text == day.Day.ToString()).TextColor));
+            Assert.Equal(Color.Maroon, DayButton(day).TextColor);
 
             host.Answer("Imposta Tema e Cantico");
             Select(visit);
@@ -377,8 +388,8 @@ namespace Talk.Tests
             Start();
             Assert.Equal("Impostazioni", host.Run(() => ((TabbedPage)host.App.MainPage).CurrentPage.Title));
             Notify(day);
-            host.WaitFor(() => ((TabbedPage)host.App.MainPage).CurrentPage.Title == "Programma"
-                && One<XamForms.Controls.Calendar>().SelectedDate == day && !host.Find<DownloadView>().Any());
+            host.WaitFor(() => !host.Find<DownloadView>().Any() && ((TabbedPage)host.App.MainPage).CurrentPage.Title == "Programma"
+                && One<XamForms.Controls.Calendar>().SelectedDate == day);
             Assert.Equal(1, host.Run(() => host.Find<SegmentedControl.FormsPlugin.Abstractions.SegmentedControl>(c => c.IsVisible).Single().SelectedSegment));
             Assert.Equal("P2", ((Programma)Shown().Cast<Programma>().Single()).Id);
         }
@@ -407,6 +418,79 @@ namespace Talk.Tests
             Environment.SetEnvironmentVariable("TALK_NETWORK", null);
             Notify(day);
             host.WaitFor(() => Items(list).Count == 4 && !host.Find<DownloadView>().Any());
+        }
+
+        [Fact]
+        public void Mistakes_ASpeakerBeforeTheOutsideCongregationAndACongregationWithoutAdmin()
+        {
+            var day = DateTime.Today.AddDays(5);
+            Start();
+            host.Tab("Programma");
+            Segment(1);
+            Day(day);
+            TitleButton("icon_aggiungi");
+            host.Answer("Ok");
+            Tap("Seleziona un Oratore");
+            host.WaitFor(() => host.Output.Contains("Selezionare prima una Congregazione Esterna"));
+            Assert.NotNull(Screen<AppuntamentoView>());
+            Back();
+
+            // Nord, with no Admin, cannot be asked for a speaker: nothing is written.
+            Segment(0);
+            TitleButton("icon_aggiungi");
+            Tap("Seleziona una Congregazione");
+            Pick<Congregazione>(c => c.Nome == "Nord");
+            Tap("Seleziona un Oratore");
+            Pick<Talk.Models.Helper.OratoreData>(o => o.Oratore.Nome == "Luca");
+            Tap("Seleziona uno Schema");
+            Pick<Talk.Models.Helper.DiscorsoColore>(d => d.Discorso.DiId == 3);
+            host.Answer("Ok");
+            Toolbar("Prenota");
+            host.WaitFor(() => host.Output.Contains("Occorre impostare un Admin per la congregazione Nord"));
+            Assert.NotNull(Screen<AppuntamentoView>());
+            Assert.Empty(host.Run(() => App.realmDataStore.vRealmDb.All<Programma>().ToList()));
+        }
+
+        [Fact]
+        public void SpeakerChoice_UnavailableSpeakersAndTheRotationWarning()
+        {
+            var day = DateTime.Today.AddDays(5);
+            Seed(data =>
+            {
+                // Luca is away around the day; Mario already spoke at Nord, and Sud is still to visit.
+                data["Oratore"][1]["DataMinIndisponibilita"] = new DateTimeOffset(day.AddDays(-2)).ToString("o");
+                data["Oratore"][1]["DataMaxIndisponibilita"] = new DateTimeOffset(day.AddDays(2)).ToString("o");
+                data["Circoscrizione"][0]["Rotazione"] = true;
+                ((JArray)data["Congregazione"]).Add(new JObject { ["_partition"] = "DEMO", ["_id"] = "CON003", ["Nome"] = "Sud" });
+                data["Programma"] = new JArray(Prog("P1", day.AddMonths(-3), "CON002", "CON001", "ORA0001", 1));
+            });
+            Start();
+            host.Tab("Programma");
+            Day(day);
+            TitleButton("icon_aggiungi");
+            Tap("Seleziona un Oratore");
+            host.WaitFor(() => Screen<SelezionaOratore>() != null);
+            Assert.DoesNotContain(host.Run(() => Items(One<ListView>()).Cast<Talk.Models.Helper.OratoreData>()), o => o.Oratore.Nome == "Luca");
+            host.Run(() => One<Switch>(w => w.StyleId == "SwitchDisp").IsToggled = false);
+            var speakers = host.Run(() => Items(One<ListView>()).Cast<Talk.Models.Helper.OratoreData>().ToDictionary(o => o.Oratore.Nome));
+            Assert.Equal("Non disponibile nel periodo indicato", speakers["Luca"].Motivazione);
+            host.Answer("Ok");
+            Pick<Talk.Models.Helper.OratoreData>(o => o.Oratore.Nome == "Luca");
+            host.WaitFor(() => host.Output.Contains("Non è possibile selezionare questo Oratore"));
+            Assert.NotNull(Screen<SelezionaOratore>());
+
+            // Mario, for Nord again before Sud: the rotation warning, which he may pass.
+            Back();
+            Back();
+            Segment(1);
+            Day(day);
+            TitleButton("icon_aggiungi");
+            Tap("Seleziona una Congregazione");
+            Pick<Congregazione>(c => c.Nome == "Nord");
+            Tap("Seleziona un Oratore");
+            host.WaitFor(() => Screen<SelezionaOratore>() != null);
+            host.Run(() => One<Switch>(w => w.StyleId == "SwitchDisp").IsToggled = false);
+            Assert.Equal(Talk.Utils.Settings.ROTAZIONE_KO, host.Run(() => Items(One<ListView>()).Cast<Talk.Models.Helper.OratoreData>().Single().Motivazione));
         }
 
         // ---- Helpers ----
@@ -447,6 +531,14 @@ namespace Talk.Tests
             var text = string.Join("|", MiniExcelLibs.MiniExcel.Query(path).SelectMany(row => ((IDictionary<string, object>)row).Values));
             File.Delete(path);
             return text;
+        }
+
+        /// <summary>The back button, then waits for the page beneath.</summary>
+        void Back()
+        {
+            var top = Screen<Page>();
+            host.Run(() => ((NavigationPage)((TabbedPage)host.App.MainPage).CurrentPage).PopAsync());
+            host.WaitFor(() => Screen<Page>() != top);
         }
 
         /// <summary>Taps the row of the Programma list shown.</summary>
@@ -497,6 +589,8 @@ namespace Talk.Tests
                 Tree(calendar).OfType<Button>().First(b => b.Text == day.Day.ToString()).SendClicked();
             });
         }
+
+        Button DayButton(DateTime day) => host.Run(() => Tree(One<XamForms.Controls.Calendar>()).OfType<Button>().First(b => b.Text == day.Day.ToString()));
 
         /// <summary>Taps the segment of the Programma tab's segmented control on the screen.</summary>
         void Segment(int i) => host.Run(() => host.Find<SegmentedControl.FormsPlugin.Abstractions.SegmentedControl>(c => c.IsVisible).Single().SelectedSegment = i);

@@ -533,7 +533,7 @@ namespace Talk.Views
                         { "tag", p.Oratore.Codice + "-" + App.CodCircoscrizione },
                         { "titolo", "Discorso Confermato " + p.Oratore.Nominativo },
                         { "messaggio", p.Congregazione.Nome + "\n" + p.DataDiscorso + " N." + p.Discorso.Numero },
-                        { "tab", IsEsterno ? "0" : p.CongregazioneEsterna == null ? "0" : "1" },
+                        { "tab", IsEsterno ? "1" : p.CongregazioneEsterna == null ? "0" : "1" },
                         { "data", p.DataDiscorsoSQL }
                     };
                     if (!string.IsNullOrEmpty(p.Oratore.Mail))
