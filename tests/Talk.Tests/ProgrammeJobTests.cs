@@ -40,7 +40,6 @@ namespace Talk.Tests
         {
             Start();
             host.Tab("Schemi");
-            var page = One<DiscorsoView>();
             var search = One<SearchBar>();
             var list = One<ListView>(l => l.StyleId == "ListaDiscorsiLong");
             host.WaitFor(() => Items(list).Count == 4);
@@ -55,9 +54,9 @@ namespace Talk.Tests
 
             // 39: an outline's speakers.
             host.Run(() => list.SelectedItem = Items(list)[0]);
-            host.WaitFor(() => host.Screen is TabbedPage t && ((NavigationPage)t.CurrentPage).CurrentPage is OratoreView);
+            host.WaitFor(() => Screen<OratoreView>() != null);
             Assert.Equal(new[] { "Mario Rossi" }, Speakers());
-            host.Run(() => ((NavigationPage)((TabbedPage)host.Screen).CurrentPage).PopAsync());
+            Back();
 
             // 40: the outline's PDF, from its own address in the data, lands in the cache.
             host.Run(() => Cell<Button>(list, 0, b => (b.ImageSource as FileImageSource)?.File == "icon_pdf").SendClicked());
@@ -493,6 +492,21 @@ namespace Talk.Tests
             Assert.Equal(Talk.Utils.Settings.ROTAZIONE_KO, host.Run(() => Items(One<ListView>()).Cast<Talk.Models.Helper.OratoreData>().Single().Motivazione));
         }
 
+        [Fact]
+        public void Delete_AnExternalTalkWhereTheHostHasNoAdmin()
+        {
+            var day = DateTime.Today.AddDays(6);
+            Seed(data => data["Programma"] = new JArray(Prog("P2", day, "CON002", "CON001", "ORA0001", 1)));
+            Start();
+            host.Tab("Programma");
+            Segment(1);
+            Day(day);
+            host.Answer("Elimina");
+            Select(Shown()[0]);
+            host.WaitFor(() => Shown().Count == 0);
+            Assert.Equal("246813579-DEMO", server.Server.Talk.Notifications().Single()["tag"]);
+        }
+
         // ---- Helpers ----
 
         /// <summary>Starts Talk on the test's folder and logs in (the admin unless told).</summary>
@@ -574,6 +588,7 @@ namespace Talk.Tests
         void TitleButton(string icon) => host.Run(() =>
             Tree(NavigationPage.GetTitleView(host.Find<Page>().Last())).OfType<Button>().Single(b => (b.ImageSource as FileImageSource)?.File == icon).SendClicked());
 
+        /// <summary>A talk of the programme: where, whose speaker's congregation, the speaker, the outline.</summary>
         static JObject Prog(string id, DateTime day, string cong, string congEsterna, string oratore, int discorso, bool provvisorio = false) =>
             new JObject { ["_partition"] = "DEMO", ["_id"] = id, ["Data"] = new DateTimeOffset(day).ToString("o"), ["Congregazione"] = cong,
                 ["CongregazioneEsterna"] = congEsterna, ["Oratore"] = oratore, ["Discorso"] = discorso, ["IsStandard"] = true, ["IsProvvisorio"] = provvisorio };
@@ -590,6 +605,7 @@ namespace Talk.Tests
             });
         }
 
+        /// <summary>The calendar's button of that day (of the month shown).</summary>
         Button DayButton(DateTime day) => host.Run(() => Tree(One<XamForms.Controls.Calendar>()).OfType<Button>().First(b => b.Text == day.Day.ToString()));
 
         /// <summary>Taps the segment of the Programma tab's segmented control on the screen.</summary>

@@ -501,13 +501,13 @@ namespace Talk.Views
                     await DisplayAlert("Eliminazione Appuntamento", "E' necessario impostare l'Admin della Congregazione " + programma.CongregazioneEsterna.Nome + " prima di eliminare il discorso", "Ok");
                     return;
                 }
-                var codInterno = programma.Congregazione.Coordinatore.Codice.ToString();
+                var codInterno = programma.Congregazione.Coordinatore?.Codice.ToString();
                 var codEsterno = programma.CongregazioneEsterna != null ? programma.CongregazioneEsterna.Coordinatore.Codice.ToString() : null;
-                var utenteInterno = programma.Congregazione.Coordinatore.UserName;
+                var utenteInterno = programma.Congregazione.Coordinatore?.UserName;
                 var utenteEsterno = programma.CongregazioneEsterna != null ?programma.CongregazioneEsterna.Coordinatore.UserName : null;
-                var passwordInterno = programma.Congregazione.Coordinatore.StrongPassword;
+                var passwordInterno = programma.Congregazione.Coordinatore?.StrongPassword;
                 var passwordEsterno = programma.CongregazioneEsterna != null ? programma.CongregazioneEsterna.Coordinatore.StrongPassword : null;
-                var mailInterno = programma.Congregazione.Coordinatore.Mail;
+                var mailInterno = programma.Congregazione.Coordinatore?.Mail;
                 var mailEsterno = programma.CongregazioneEsterna != null ? programma.CongregazioneEsterna.Coordinatore.Mail : null;
                 var codice = IsInterno ? codEsterno : codInterno;
                 var mail = IsInterno ? mailEsterno : mailInterno;
