@@ -293,7 +293,8 @@ namespace Talk.Tests
             host.Click("Elimina Dati App");
             host.WaitFor(() => TabCount == 2 && host.Find<Button>(b => b.Text == "Accedi" && b.IsEnabled).Any());
             string realm = Path.Combine(folder, "realm");
-            host.WaitFor(() => !File.ReadAllText(Path.Combine(realm, "PUBLIC.json")).Contains("\"DEMO\""));
+            string config = Path.Combine(realm, "PUBLIC.json");
+            host.WaitFor(() => File.Exists(config) && !File.ReadAllText(config).Contains("\"DEMO\""));
             Assert.DoesNotContain("Oratore", File.ReadAllText(Path.Combine(realm, "DEMO.json")));
             Assert.Null(host.Error);
         }
@@ -317,7 +318,10 @@ namespace Talk.Tests
         [Fact]
         public void MistakesAreRefused()
         {
-            host.Login("135792468", TalkSession.SpeakerPassword, "Ok");
+            // Accedi with the code left empty: a code without "-<circuit>".
+            host.Answer("Ok");
+            host.Tab("Impostazioni");
+            host.Click("Accedi");
             WaitForAlert("alert: Codice/Password non validi");
             LogIn(TalkSession.SpeakerCode, TalkSession.SpeakerPassword, 4, "Accetto");
             ChangePassword("corta", "corta", "E' richiesta una password di almeno 6 caratteri");

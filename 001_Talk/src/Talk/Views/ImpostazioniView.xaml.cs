@@ -549,7 +549,7 @@ namespace Talk.Views
             IsAccedi = false;
 
             int Hash = 0;
-            string[] values = EntryCodice.Text.Split('-');
+            string[] values = (EntryCodice.Text ?? "").Split('-');
             Settings.IsTest = false;
             if (values.Length == 3)
             {
