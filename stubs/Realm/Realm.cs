@@ -1,10 +1,13 @@
 // Stand-in for Realm .NET 10.x (stubs/Realm, see README.md): a small local object database.
 // A realm is one JSON file (format in README.md); All<T>() is LINQ over the live objects, one object
-// per primary key; a commit writes the whole file, a transaction disposed without Commit rolls back.
+// per primary key; a commit writes the whole file and tells the bound lists and changed objects, a
+// transaction disposed without Commit rolls back.
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
+using System.Linq.Expressions;
 using System.Threading.Tasks;
 using Realms.Exceptions;
 
@@ -93,7 +96,7 @@ namespace Realms
 
         public IQueryable<T> All<T>() where T : RealmObject
         {
-            return new LiveObjects<T>(store).AsQueryable();
+            return new Results<T>(store, new LiveObjects<T>(store).AsQueryable());
         }
 
         public T Find<T>(string primaryKey) where T : RealmObject
@@ -171,6 +174,50 @@ namespace Realms
         }
     }
 
+    // A query's results, as Realm's: LINQ over the live objects, whose queries are results too; a list
+    // bound to them hears after each commit that they may have changed (a reset).
+    internal sealed class Results<T> : IOrderedQueryable<T>, IQueryProvider, INotifyCollectionChanged
+    {
+        readonly Store store;
+        readonly IQueryable<T> query;
+        NotifyCollectionChangedEventHandler changed;
+
+        internal Results(Store store, IQueryable<T> query)
+        {
+            this.store = store;
+            this.query = query;
+        }
+
+        public event NotifyCollectionChangedEventHandler CollectionChanged
+        {
+            add
+            {
+                if (changed == null)
+                    store.Committed += OnCommitted;
+                changed += value;
+            }
+            remove
+            {
+                changed -= value;
+                if (changed == null)
+                    store.Committed -= OnCommitted;
+            }
+        }
+
+        void OnCommitted() => changed?.Invoke(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
+
+        public Type ElementType => query.ElementType;
+        public Expression Expression => query.Expression;
+        public IQueryProvider Provider => this;
+        public IEnumerator<T> GetEnumerator() => query.GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+        public IQueryable<TElement> CreateQuery<TElement>(Expression expression) =>
+            new Results<TElement>(store, query.Provider.CreateQuery<TElement>(expression));
+        public IQueryable CreateQuery(Expression expression) => query.Provider.CreateQuery(expression);
+        public TResult Execute<TResult>(Expression expression) => query.Provider.Execute<TResult>(expression);
+        public object Execute(Expression expression) => query.Provider.Execute(expression);
+    }
+
     public class Transaction : IDisposable
     {
         readonly Store store;
@@ -187,6 +234,8 @@ namespace Realms
         {
             store.Save();
             done = true;
+            store.Notify(snapshot);
+
         }
 
         // Without Commit, the objects go back to what they were at BeginWrite.

@@ -1,6 +1,6 @@
 // Stand-in for Realm .NET 10.x (stubs/Realm, see README.md): the base class of the models and the
-// attributes they carry. No weaving: setters are plain, and PropertyChanged is raised only through
-// RaisePropertyChanged.
+// attributes they carry. No weaving: setters are plain; PropertyChanged is raised through
+// RaisePropertyChanged, and after a commit for each member it changed.
 using System;
 using System.Collections;
 using System.ComponentModel;
@@ -25,6 +25,8 @@ namespace Realms
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
             OnPropertyChanged(propertyName);
         }
+
+        internal void Changed(string propertyName) => RaisePropertyChanged(propertyName);
 
         // Ordering by a link orders by the linked objects' primary keys.
         int IComparable.CompareTo(object obj)

@@ -7,6 +7,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Realms.Exceptions;
@@ -187,6 +188,31 @@ namespace Realms
                     obj.Store = null;
             tables.Clear();
             unread.Clear();
+        }
+
+        // Raised after each commit, for the results that lists are bound to.
+        internal event Action Committed;
+
+        // Tells what a commit changed, as Realm does after a write: PropertyChanged of each changed
+        // member, then the results; on the thread's loop when it has one.
+        internal void Notify(Snapshot before)
+        {
+            var changed = new List<Tuple<RealmObject, string>>();
+            foreach (var saved in before.Tables)
+                for (int i = 0; i < saved.Item2.Length; i++)
+                    for (int j = 0; j < saved.Item1.Properties.Length; j++)
+                        if (!Equals(saved.Item1.Properties[j].GetValue(saved.Item2[i]), saved.Item3[i][j]))
+                            changed.Add(Tuple.Create(saved.Item2[i], saved.Item1.Properties[j].Name));
+            Action tell = () =>
+            {
+                foreach (var c in changed)
+                    c.Item1.Changed(c.Item2);
+                Committed?.Invoke();
+            };
+            if (SynchronizationContext.Current != null)
+                SynchronizationContext.Current.Post(_ => tell(), null);
+            else
+                tell();
         }
 
         internal sealed class Snapshot
