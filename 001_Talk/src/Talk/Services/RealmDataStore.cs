@@ -395,7 +395,8 @@ namespace Talk.Services {
 
         internal void ImpostaVisibilitaOratore(Oratore oratore, bool elimina) {
             using (Realms.Transaction transaction = vRealmDb.BeginWrite()) {
-                var programmas = vRealmDb.All<Programma>().Where(p => p.Oratore == oratore);
+                var dataOggi = ((DateTimeOffset)DateTime.Now);
+                var programmas = vRealmDb.All<Programma>().Where(p => p.Oratore == oratore && p.Data > dataOggi);
                 if (programmas.Count() > 0) {
                     vRealmDb.RemoveRange(programmas);
                 }

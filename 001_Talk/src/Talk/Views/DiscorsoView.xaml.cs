@@ -430,7 +430,7 @@ namespace Talk.Views
             {
                 // The current admin cannot be removed directly; the congregation must always have
                 // one, so another speaker has to be appointed admin instead.
-                if (Oratore.OrId == Oratore.Congregazione?.Coordinatore.OrId)
+                if (Oratore.OrId == Oratore.Congregazione?.Coordinatore?.OrId)
                 {
                     SwitchCoord.IsToggled = true;
                     await DisplayAlert("Attenzione", "La Congregazione deve avere un Admin.\nPer sostituirlo occorre nominare Admin un altro Oratore.", "Ok");
