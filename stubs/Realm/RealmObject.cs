@@ -1,6 +1,6 @@
 // Stand-in for Realm .NET 10.x (stubs/Realm, see README.md): the base class of the models and the
-// attributes they carry. No weaving: setters are plain; PropertyChanged is raised through
-// RaisePropertyChanged, and after a commit for each member it changed.
+// attributes they carry. No weaving: setters are plain, and PropertyChanged is raised only through
+// RaisePropertyChanged.
 using System;
 using System.Collections;
 using System.ComponentModel;
