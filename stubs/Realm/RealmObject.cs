@@ -28,6 +28,8 @@ namespace Realms
             OnPropertyChanged(propertyName);
         }
 
+        internal void Changed(string propertyName) => RaisePropertyChanged(propertyName);
+
         // Ordering by a link orders by the linked objects' primary keys.
         int IComparable.CompareTo(object obj)
         {
