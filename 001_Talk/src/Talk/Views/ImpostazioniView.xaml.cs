@@ -169,9 +169,9 @@ namespace Talk.Views
                 App.Circoscrizione = App.realmDataStore.Circoscrizione();
                 if (VersionId < App.VersioneMinima)
                 {
-                    MessagingCenter.Send<RealmDataStore>(App.realmDataStore, "CheckVersion");
                     App.MessaggioErrore = "E' necessario aggiornare l'App all'ultima versione";
                     App.IsVersioneDisponibile = true;
+                    MessagingCenter.Send<RealmDataStore>(App.realmDataStore, "CheckVersion");
                     return;
                 }
                 if (Oratore == null)
@@ -549,7 +549,7 @@ namespace Talk.Views
             IsAccedi = false;
 
             int Hash = 0;
-            string[] values = EntryCodice.Text.Split('-');
+            string[] values = (EntryCodice.Text ?? "").Split('-');
             Settings.IsTest = false;
             if (values.Length == 3)
             {
