@@ -294,6 +294,7 @@ namespace Talk.Tests
             Assert.NotNull(request.DataConferma);
             Assert.Equal(new[] { "975318642-DEMO|0", "246813579-DEMO|1" }, server.Server.Talk.Notifications().Select(n => n["tag"] + "|" + n["tab"]));
             Assert.All(server.Server.Talk.Notifications(), n => Assert.Equal("Discorso Confermato Mario Rossi", n["titolo"]));
+            host.WaitFor(() => Shown().Count == 0);
         }
 
         [Fact]
