@@ -15,7 +15,7 @@ namespace TalkHost
     public sealed partial class Host
     {
         const string Help = "commands: show | tap <n> | tap t<n> (toolbar) | tap <n> <row> [<button text>] | type <n> <text> | "
-            + "pick <n> <item text or number> | toggle <n> | date <n> <yyyy-MM-dd> | tab <title> | back | quit";
+            + "pick <n> <item text or number> | toggle <n> [<row>] | date <n> <yyyy-MM-dd> | tab <title> | back | quit";
 
         static readonly string[] Commands = { "show", "tap", "type", "pick", "toggle", "date", "tab", "back", "quit", "help" };
 
@@ -140,7 +140,12 @@ namespace TalkHost
                     Pick(View(args[0]), args[0], text);
                     return;
                 case "toggle" when args.Length > 0:
-                    Toggle(View(args[0]), args[0]);
+                    Element toggled = View(args[0]);
+                    if (toggled is ListView rowList && text.Length > 0)
+                        toggled = ((ViewCell)RowCell(rowList, text, out _)).View is View rowView
+                            ? Shown(rowView).FirstOrDefault(e => e is Switch || e is CheckBox || e is XLabs.Forms.Controls.CheckBox)
+                            : null;
+                    Toggle(toggled, args[0]);
                     return;
                 case "date" when args.Length > 0:
                     if (!(View(args[0]) is DatePicker picker))
@@ -288,6 +293,7 @@ namespace TalkHost
                 case Button button: return Name(button);
                 case ImageButton image: return Image(image.Source);
                 case InputView input: return input.Text;
+                case Switch toggle: return toggle.IsToggled ? "(on)" : "(off)";
                 default: return null;
             }
         }
@@ -349,23 +355,30 @@ namespace TalkHost
         void TapRow(ListView list, string rowAndButton)
         {
             string[] args = rowAndButton.Split(new[] { ' ', '\t' }, 2, StringSplitOptions.RemoveEmptyEntries);
-            object item = Numbered(rows[list], args.Length > 0 ? args[0] : "", "row");
-            List<Cell> cells = Cells(list).ToList();
-            int index = cells.FindIndex(c => Equals(c.BindingContext, item));
-            if (index < 0)
-                throw new CommandException("the row is no longer in the list (show again)");
+            Cell cell = RowCell(list, args.Length > 0 ? args[0] : "", out int index);
             if (args.Length < 2)
             {
-                list.NotifyRowTapped(index, cells[index]);
+                list.NotifyRowTapped(index, cell);
                 return;
             }
             string text = args[1].Trim();
-            Element target = (cells[index] as ViewCell)?.View == null ? null
-                : Shown(((ViewCell)cells[index]).View).FirstOrDefault(e => (e is Button || e is ImageButton || e is View v && Tappable(v))
+            Element target = (cell as ViewCell)?.View == null ? null
+                : Shown(((ViewCell)cell).View).FirstOrDefault(e => (e is Button || e is ImageButton || e is View v && Tappable(v))
                     && (Is(text, TextOf(e)) || Is("\"" + text + "\"", TextOf(e)) || Is("[" + text + "]", TextOf(e)) || Is("tap: " + text, Kind(e))));
             if (target == null)
                 throw new CommandException("no button " + text + " in that row");
             Tap(target);
+        }
+
+        /// <summary>The cell of the list's row of that number (from the last show), and its index.</summary>
+        Cell RowCell(ListView list, string row, out int index)
+        {
+            object item = Numbered(rows[list], row, "row");
+            List<Cell> cells = Cells(list).ToList();
+            index = cells.FindIndex(c => Equals(c.BindingContext, item));
+            if (index < 0)
+                throw new CommandException("the row is no longer in the list (show again)");
+            return cells[index];
         }
 
         static void Pick(Element view, string number, string choice)
