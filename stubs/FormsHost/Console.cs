@@ -1,8 +1,9 @@
 // The host's stand-in: the console driver, the stand-in for the phone's touch screen. A line of the
 // input answers the dialog that is shown; otherwise it is a command: `show` prints the screen and
-// numbers the views a user reads or touches, and tap, type, pick, toggle, date, tab and back act
-// on them as a touch would (see Help). Each command runs on the main thread; the numbers are those
-// of the last `show`.
+// numbers the views a user reads or touches, and tap, type, pick, toggle, date, refresh, tab and
+// back act on them as a touch would (see Help); notify and network are what reaches a phone from
+// outside (an opened push notification, the line coming and going). Each command runs on the main
+// thread; the numbers are those of the last `show`.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -15,9 +16,10 @@ namespace TalkHost
     public sealed partial class Host
     {
         const string Help = "commands: show | tap <n> | tap t<n> (toolbar) | tap <n> <row> [<button text>] | type <n> <text> | "
-            + "pick <n> <item text or number> | toggle <n> [<row>] | date <n> <yyyy-MM-dd> | tab <title> | back | quit";
+            + "pick <n> <item text or number> | toggle <n> [<row>] | date <n> <yyyy-MM-dd> | refresh <n> | tab <title> | back | "
+            + "notify <key>=<value>... | network none|on | quit";
 
-        static readonly string[] Commands = { "show", "tap", "type", "pick", "toggle", "date", "tab", "back", "quit", "help" };
+        static readonly string[] Commands = { "show", "tap", "type", "pick", "toggle", "date", "refresh", "tab", "back", "notify", "network", "quit", "help" };
 
         readonly List<Element> views = new List<Element>();
         readonly List<ToolbarItem> toolbar = new List<ToolbarItem>();
@@ -153,6 +155,23 @@ namespace TalkHost
                     if (!DateTime.TryParseExact(text, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime date))
                         throw new CommandException("not a date (yyyy-MM-dd): " + text);
                     picker.Date = date;
+                    return;
+                case "refresh" when args.Length > 0:
+                    if (!(View(args[0]) is ListView pulled) || !pulled.IsPullToRefreshEnabled)
+                        throw new CommandException("view " + args[0] + " is no list that refreshes");
+                    pulled.BeginRefresh();
+                    return;
+                case "notify" when rest.Trim().Length > 0:
+                    // The push service's stand-in hands the opened notification to the app's handler.
+                    var data = rest.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries)
+                        .Select(pair => pair.Split(new[] { '=' }, 2))
+                        .ToDictionary(pair => pair[0], pair => (object)(pair.Length > 1 ? pair[1] : ""));
+                    if (!Com.OneSignal.OneSignal.Current.OpenNotification(data))
+                        throw new CommandException("the app registered no handler for notifications");
+                    return;
+                case "network" when rest.Trim() == "none" || rest.Trim() == "on":
+                    // The device stand-in reads TALK_NETWORK at each check.
+                    Environment.SetEnvironmentVariable("TALK_NETWORK", rest.Trim() == "none" ? "none" : null);
                     return;
                 case "tab" when rest.Trim().Length > 0:
                     var tabs = Shown(Screen).OfType<TabbedPage>().FirstOrDefault()
