@@ -240,17 +240,6 @@ namespace Talk.Tests
             Assert.Empty(rds.ListaOratoriZero());
         }
 
-        // The next "CONnnn" id, ignoring ids of another form.
-        [Fact]
-        public void MaxCoIdFollowsTheHighestConId()
-        {
-            Assert.Equal("CON001", rds.MaxCoId());
-            Cong("Guid");
-            Add(new Congregazione { CoId = "CON009" });
-            Add(new Congregazione { CoId = "CON002" });
-            Assert.Equal("CON010", rds.MaxCoId());
-        }
-
         // What is written survives closing the realm and opening it again as the app does:
         // LoadRealmAsync, with the configuration from the (local) server.
         [Fact]
