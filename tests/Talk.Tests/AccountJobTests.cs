@@ -251,10 +251,12 @@ namespace Talk.Tests
         public void AdminSetsTheRotationWarning()
         {
             host.Stop();
-            string shipped = Path.Combine(Path.GetDirectoryName(new Uri(typeof(Realms.Realm).Assembly.CodeBase).LocalPath), "Partitions", "DEMO.json");
-            Directory.CreateDirectory(Path.Combine(folder, "realm"));
-            File.WriteAllText(Path.Combine(folder, "realm", "DEMO.json"), File.ReadAllText(shipped).Replace("\"Congregazione\": [",
-                "\"Congregazione\": [ { \"_id\": \"CON003\", \"Nome\": \"Est\" }, { \"_id\": \"CON004\", \"Nome\": \"Ovest\" }, { \"_id\": \"CON005\", \"Nome\": \"Sud\" },"));
+            TalkSession.SeedDemo(folder, data =>
+            {
+                var congregazioni = (Newtonsoft.Json.Linq.JArray)data["Congregazione"];
+                foreach (var (id, nome) in new[] { ("CON005", "Sud"), ("CON004", "Ovest"), ("CON003", "Est") })
+                    congregazioni.Insert(0, new Newtonsoft.Json.Linq.JObject { ["_id"] = id, ["Nome"] = nome });
+            });
             host = TalkSession.StartTalk(folder);
             LogIn(TalkSession.AdminCode, TalkSession.AdminPassword, 5, "Accetto");
             var picker = host.Run(() => host.Find<Picker>(p => p.Title == "Numero di congregazioni").First());

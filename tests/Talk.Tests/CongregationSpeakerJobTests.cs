@@ -38,18 +38,12 @@ namespace Talk.Tests
         }
 
         /// <summary>The demo partition as the server holds it, with a past and a future talk that Luca Bianchi (Nord) gives in Centro.</summary>
-        void SeedTalks()
-        {
-            string shipped = Path.Combine(Path.GetDirectoryName(new Uri(typeof(Realms.Realm).Assembly.CodeBase).LocalPath), "Partitions", "DEMO.json");
-            var demo = JObject.Parse(File.ReadAllText(shipped));
+        void SeedTalks() => TalkSession.SeedDemo(folder, demo =>
             demo["Programma"] = new JArray(new[] { -30, 30 }.Select(days => JObject.FromObject(new Dictionary<string, object>
             {
                 ["_partition"] = "DEMO", ["_id"] = "P" + days, ["Data"] = DateTimeOffset.Now.AddDays(days).ToString("o"),
                 ["Congregazione"] = "CON001", ["CongregazioneEsterna"] = "CON002", ["Oratore"] = "ORA0002", ["Discorso"] = 3,
-            })));
-            Directory.CreateDirectory(Path.Combine(folder, "realm"));
-            File.WriteAllText(Path.Combine(folder, "realm", "DEMO.json"), demo.ToString());
-        }
+            }))));
 
         /// <summary>Selects the tab and returns its list once it is filled.</summary>
         ListView Open(string tab)

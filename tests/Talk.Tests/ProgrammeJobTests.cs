@@ -619,14 +619,12 @@ namespace Talk.Tests
         /// Puts the demo partition in the test's data folder, changed by edit; the outlines' PDF
         /// addresses point at the test's server.
         /// </summary>
-        void Seed(Action<JObject> edit)
+        void Seed(Action<JObject> edit) => TalkSession.SeedDemo(folder, data =>
         {
-            string shipped = Path.Combine(Path.GetDirectoryName(new Uri(typeof(Realms.Realm).Assembly.CodeBase).LocalPath), "Partitions", "DEMO.json");
-            var data = JObject.Parse(File.ReadAllText(shipped).Replace("127.0.0.1:8765", "127.0.0.1:" + server.Server.Port));
+            foreach (JObject discorso in data["Discorso"].Where(d => (string)d["Pdf"] != null))
+                discorso["Pdf"] = ((string)discorso["Pdf"]).Replace("127.0.0.1:8765", "127.0.0.1:" + server.Server.Port);
             edit(data);
-            Directory.CreateDirectory(Path.Combine(folder, "realm"));
-            File.WriteAllText(Path.Combine(folder, "realm", "DEMO.json"), data.ToString());
-        }
+        });
 
         /// <summary>The view of type T that matches in row i of the list (call on the main thread).</summary>
         static T Cell<T>(ListView list, int i, Func<T, bool> match = null) where T : Element =>

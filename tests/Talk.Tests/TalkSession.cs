@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using System.Linq;
+using Newtonsoft.Json.Linq;
 using TalkHost;
 using TalkServer;
 using Xamarin.Forms;
@@ -29,6 +31,19 @@ namespace Talk.Tests
     {
         public const string AdminCode = "246813579-DEMO", AdminPassword = "admin123";
         public const string SpeakerCode = "135792468-DEMO", SpeakerPassword = "oratore1";
+
+        /// <summary>
+        /// Puts the shipped demo partition, changed by edit, in the data folder, as the server's
+        /// copy that the next login opens.
+        /// </summary>
+        public static void SeedDemo(string folder, Action<JObject> edit)
+        {
+            string shipped = Path.Combine(Path.GetDirectoryName(new Uri(typeof(Realms.Realm).Assembly.CodeBase).LocalPath), "Partitions", "DEMO.json");
+            var data = JObject.Parse(File.ReadAllText(shipped));
+            edit(data);
+            Directory.CreateDirectory(Path.Combine(folder, "realm"));
+            File.WriteAllText(Path.Combine(folder, "realm", "DEMO.json"), data.ToString());
+        }
 
         /// <summary>Starts Talk.App on a data folder (a new empty one when null).</summary>
         public static Host StartTalk(string dataFolder = null) => Host.Start(() => new App(), dataFolder);
