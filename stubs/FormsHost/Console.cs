@@ -247,8 +247,11 @@ namespace TalkHost
                 Element view = views[i];
                 Print(string.Format("{0,3} {1}{2}", i + 1, Kind(view), view is VisualElement v && !v.IsEnabled ? " (disabled)" : ""));
                 if (view is ListView list)
-                    for (int row = 0; row < rows[list].Count; row++)
-                        Print(string.Format("      {0}. {1}", row + 1, string.Join(" | ", Texts(Cells(list).ElementAt(row)))));
+                {
+                    int row = 0;
+                    foreach (Cell cell in Cells(list).Take(rows[list].Count))
+                        Print(string.Format("      {0}. {1}", ++row, string.Join(" | ", Texts(cell))));
+                }
             }
         }
 
