@@ -177,7 +177,7 @@ namespace Talk.Tests
             Select(list, Items<Congregazione>(list)[1]);
             WaitForPage<OratoreView>("Nord");
             var speakers = List();
-            Assert.Equal(new[] { "Luca Bianchi" }, Names(speakers));
+            Assert.Equal(new[] { "Luca Bianchi", "Giorgio Neri" }, Names(speakers));
 
             host.Click("Aggiungi Oratore");
             WaitForPage<NuovoOratoreView>();
@@ -187,7 +187,7 @@ namespace Talk.Tests
             host.Run(() => host.Find<Switch>().ElementAt(1).IsToggled = true);
             host.Run(() => host.Find<Switch>().ElementAt(3).IsToggled = true);
             Save("OK");
-            host.WaitFor(() => Top() is OratoreView && Names(speakers).Count == 2);
+            host.WaitFor(() => Top() is OratoreView && Names(speakers).Count == 3);
             var gino = Items<Oratore>(speakers).Single(o => o.Nome == "Gino");
             Assert.True(gino.IsSM && !gino.IsAnziano && gino.IsAssistente && gino.Codice >= 123456789);
 
@@ -217,13 +217,13 @@ namespace Talk.Tests
             Assert.Contains("Sono in programma discorsi futuri che verranno ELIMINATI.", host.Output);
             Assert.Equal(new[] { "P-30" }, Talks().Select(p => p.Id));
             Back();
-            host.WaitFor(() => Names(list).SequenceEqual(new[] { "Mario Rossi" }));
+            host.WaitFor(() => Names(list).SequenceEqual(new[] { "Giorgio Neri", "Mario Rossi" }));
 
             list = Open("Congregazioni");
             Select(list, Items<Congregazione>(list)[1]);
             WaitForPage<OratoreView>("Nord");
             var speakers = List();
-            Assert.Empty(Names(speakers));
+            Assert.Equal(new[] { "Giorgio Neri" }, Names(speakers));
             host.Click("Mostra oratori nascosti");
             Assert.Equal(new[] { "Luca Bianchi" }, Names(speakers));
             Select(speakers, luca);
@@ -246,6 +246,7 @@ namespace Talk.Tests
         [Fact]
         public void AdminSearchesTheSpeakersThenEditsOnesDataRolesAndCredentials()
         {
+            TalkSession.SeedDemo(folder, TalkSession.NordWithoutAdmin);
             Start(TalkSession.AdminCode, TalkSession.AdminPassword);
             var list = Open("Oratori");
             Assert.Equal(new[] { "Luca Bianchi", "Mario Rossi" }, Names(list));
@@ -272,7 +273,7 @@ namespace Talk.Tests
             host.Type("Nome", "Luca Maria");
             host.Type("Telefono", "5550100299");
             host.Type("Mail", "luca@mail.example");
-            // Nord has no Admin: turning the switch on and off again leaves it without one.
+            // Nord, here without its Admin: turning the switch on and off again leaves it without one.
             Role("Admin", true);
             Role("Admin", false);
             Role("SM", true);
@@ -344,7 +345,7 @@ namespace Talk.Tests
             Assert.Equal(new[] { "Dati modificabili dal solo Admin" }, host.Run(() => host.Find<Label>(l => l.Text?.StartsWith("Dati") == true).Select(l => l.Text)));
 
             var speakers = List();
-            var luca = Items<Oratore>(speakers).Single();
+            var luca = Items<Oratore>(speakers).Single(o => o.Nome == "Luca");
             Select(speakers, luca);
             WaitForPage<DiscorsoView>("Luca Bianchi");
             Assert.Equal(new[] { "Preferenze Oratore >", "Aggiungi Schema" }, host.Run(() => host.Find<Button>().Select(b => b.Text)));
@@ -407,7 +408,7 @@ namespace Talk.Tests
             Assert.Contains(list, host.Run(() => host.Find<ListView>().ToList()));
 
             list = Open("Oratori");
-            Select(list, Items<Oratore>(list)[1]);
+            Select(list, Items<Oratore>(list)[2]);
             WaitForPage<DiscorsoView>("Mario Rossi");
             Assert.Contains(host.Run(() => host.Find<Page>().ToList()), p => p is OratoreTabletView);
             Assert.Contains(list, host.Run(() => host.Find<ListView>().ToList()));

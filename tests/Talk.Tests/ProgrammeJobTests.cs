@@ -112,7 +112,6 @@ namespace Talk.Tests
         {
             var first = DateTime.Today.AddDays(3);
             var second = first.AddDays(7);
-            Seed(NordCoordinator);
             Start();
             host.Tab("Programma");
 
@@ -165,7 +164,6 @@ namespace Talk.Tests
         public void Job43_ScheduleAnOwnSpeakerAtAnotherCongregation()
         {
             var day = DateTime.Today.AddDays(5);
-            Seed(NordCoordinator);
             Start();
             host.Tab("Programma");
             Segment(1);
@@ -253,7 +251,7 @@ namespace Talk.Tests
         public void Job47And48_EditATalkThenDeleteIt()
         {
             var day = DateTime.Today.AddDays(6);
-            Seed(data => { NordCoordinator(data); data["Programma"] = new JArray(Prog("P1", day, "CON001", "CON002", "ORA0002", 3)); });
+            Seed(data => data["Programma"] = new JArray(Prog("P1", day, "CON001", "CON002", "ORA0002", 3)));
             Start();
             host.Tab("Programma");
             Day(day);
@@ -281,7 +279,7 @@ namespace Talk.Tests
         public void Job49And51_ReviewABookingRequestAndConfirmIt()
         {
             var day = DateTime.Today.AddDays(10);
-            Seed(data => { NordCoordinator(data); data["Programma"] = new JArray(Prog("P1", day, "CON002", "CON001", "ORA0001", 1, true)); });
+            Seed(data => data["Programma"] = new JArray(Prog("P1", day, "CON002", "CON001", "ORA0001", 1, true)));
             Start();
             host.Tab("Programma");
             Segment(3);
@@ -301,7 +299,7 @@ namespace Talk.Tests
         public void Job50_MoveATalkToAnotherDate()
         {
             var day = DateTime.Today.AddDays(6);
-            Seed(data => { NordCoordinator(data); data["Programma"] = new JArray(Prog("P1", day, "CON001", "CON002", "ORA0002", 3)); });
+            Seed(data => data["Programma"] = new JArray(Prog("P1", day, "CON001", "CON002", "ORA0002", 3)));
             Start();
             host.Tab("Programma");
             Day(day);
@@ -424,6 +422,7 @@ namespace Talk.Tests
         public void Mistakes_ASpeakerBeforeTheOutsideCongregationAndACongregationWithoutAdmin()
         {
             var day = DateTime.Today.AddDays(5);
+            Seed(TalkSession.NordWithoutAdmin);
             Start();
             host.Tab("Programma");
             Segment(1);
@@ -435,7 +434,7 @@ namespace Talk.Tests
             Assert.NotNull(Screen<AppuntamentoView>());
             Back();
 
-            // Nord, with no Admin, cannot be asked for a speaker: nothing is written.
+            // Nord, here without its Admin, cannot be asked for a speaker: nothing is written.
             Segment(0);
             TitleButton("icon_aggiungi");
             Tap("Seleziona una Congregazione");
@@ -497,7 +496,7 @@ namespace Talk.Tests
         public void Delete_AnExternalTalkWhereTheHostHasNoAdmin()
         {
             var day = DateTime.Today.AddDays(6);
-            Seed(data => data["Programma"] = new JArray(Prog("P2", day, "CON002", "CON001", "ORA0001", 1)));
+            Seed(data => { TalkSession.NordWithoutAdmin(data); data["Programma"] = new JArray(Prog("P2", day, "CON002", "CON001", "ORA0001", 1)); });
             Start();
             host.Tab("Programma");
             Segment(1);
@@ -525,14 +524,6 @@ namespace Talk.Tests
 
         /// <summary>The speakers listed on the outline's speaker page on the screen.</summary>
         string[] Speakers() => host.Run(() => Items(host.Find<OratoreView>().Single().ListaOratori).Cast<OratoreDiscorso>().Select(o => o.Nominativo).ToArray());
-
-        /// <summary>Giorgio Neri, the Admin of Nord (code 975318642-DEMO).</summary>
-        static void NordCoordinator(JObject data)
-        {
-            ((JArray)data["Oratore"]).Add(new JObject { ["_partition"] = "DEMO", ["_id"] = "ORA0003", ["Nome"] = "Giorgio", ["Cognome"] = "Neri",
-                ["Congregazione"] = "CON002", ["Codice"] = 975318642, ["Password"] = "coord2", ["IsCoordinatore"] = true, ["IsAnziano"] = true, ["MesiEsterni"] = 1 });
-            data["Congregazione"][1]["Coordinatore"] = "ORA0003";
-        }
 
         /// <summary>Opens a notification for that day, as the push service would (the segment Esterni).</summary>
         void Notify(DateTime day) => host.Run(() =>

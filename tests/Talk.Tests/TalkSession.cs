@@ -45,6 +45,13 @@ namespace Talk.Tests
             File.WriteAllText(Path.Combine(folder, "realm", "DEMO.json"), data.ToString());
         }
 
+        /// <summary>The demo partition's Nord made without its Admin (Giorgio Neri), for the cases that need one without.</summary>
+        public static void NordWithoutAdmin(JObject data)
+        {
+            ((JArray)data["Oratore"]).Last.Remove();
+            data["Congregazione"][1]["Coordinatore"] = null;
+        }
+
         /// <summary>Starts Talk.App on a data folder (a new empty one when null).</summary>
         public static Host StartTalk(string dataFolder = null) => Host.Start(() => new App(), dataFolder);
 

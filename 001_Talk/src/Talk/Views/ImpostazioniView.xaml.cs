@@ -461,7 +461,7 @@ namespace Talk.Views
                 {
                     if (o.Mail != null && o.Mail.Length > 0)
                     {
-                        s += (o.OrId + "-fake;" + o.Mail) + ";" + o.Nominativo + ";" + o.UserName + ";" + Oratore.StrongPassword + "\n";
+                        s += (o.OrId + "-fake;" + o.Mail) + ";" + o.Nominativo + ";" + o.UserName + ";" + o.StrongPassword + "\n";
                     }
                 }
                 Console.Write(s);
