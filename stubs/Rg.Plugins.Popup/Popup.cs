@@ -1,5 +1,5 @@
-// Stand-in for Rg.Plugins.Popup's platform entry points that the Android head (MainActivity) calls:
-// Init, and the back button handed to the popup on top.
+// Stand-in for Rg.Plugins.Popup's platform entry point that the console's back calls, as the
+// Android head (MainActivity) does: the back button handed to the popup on top.
 using System;
 using Rg.Plugins.Popup.Services;
 
@@ -7,11 +7,6 @@ namespace Rg.Plugins.Popup
 {
     public static class Popup
     {
-        /// <summary>The platform side needs no set-up here: the stack lives in PopupNavigation.</summary>
-        public static void Init(object context)
-        {
-        }
-
         /// <summary>
         /// With a popup shown, the back button goes to it: unless the popup keeps it
         /// (OnBackButtonPressed returns true) the popup is closed, and true is returned. With no

@@ -439,5 +439,53 @@ namespace Talk.Tests
             host.Run(() => host.App.MainPage.Navigation.PopModalAsync());
             Until(() => (string)User("alice").Attribute("co") == "1");
         }
+
+        [Fact]
+        public void TappingAVoiceMessagePlaysIt()
+        {
+            var audio = new Audio();
+            Start(app => XLabs.Ioc.Resolver.SetResolver(new XLabs.Ioc.SimpleContainer().Register<IAudio>(audio).GetResolver()));
+            Register("alice");
+            Other("bob");
+            Post("chatGlobalInsert.php", "p", "bob", "m", "", "pi", "", "wa", "http://www.chat-service.example/Talk/wav/b.wav", "se", "tbob");
+            var list = Main.FindByName<ListView>("EmployeeView");
+            host.WaitFor(() => Items<message>(list).Any(m => m.isWav));
+            host.Run(() => list.SelectedItem = Items<message>(list).First(m => m.isWav));
+            Assert.Equal("http://www.chat-service.example/Talk/wav/b.wav", audio.Played);
+        }
+
+        [Fact]
+        public void TappingAGlobalMessageSearchesItsAuthor()
+        {
+            Other("bob");
+            Other("cat");
+            Start();
+            Register("alice");
+            Post("chatGlobalInsert.php", "p", "bob", "m", "salut", "pi", "", "wa", "", "se", "tbob");
+            var list = Main.FindByName<ListView>("EmployeeView");
+            var online = Main.FindByName<ListView>("pro");
+            host.WaitFor(() => Items<message>(list).Any(m => m.pseudo == "bob") && Items<profile>(online).Count == 2);
+            host.Run(() => list.SelectedItem = Items<message>(list).First(m => m.pseudo == "bob"));
+            Assert.Equal("bob", host.Run(() => Main.FindByName<SearchBar>("search1").Text));
+            host.WaitFor(() => Items<profile>(online).Select(p => p.pseudo).SequenceEqual(new[] { "bob" }));
+        }
+
+        [Fact]
+        public void PaysOpensTheCountryChooserAndBackReturnsToTheChat()
+        {
+            Start();
+            Register("alice");
+            host.Run(() => Find<Button>(Main, "Pays").SendClicked());
+            host.WaitFor(() => Top() is CountryChooser);
+            host.Run(() => Top().SendBackButtonPressed());
+            host.WaitFor(() => Top() is TALK.MainPage);
+        }
+
+        /// <summary>The player, keeping the address it was given.</summary>
+        sealed class Audio : IAudio
+        {
+            public string Played;
+            public void PlayWavFile(string fileName) => Played = fileName;
+        }
     }
 }

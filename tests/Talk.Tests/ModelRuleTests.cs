@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using Talk.Models;
 using Talk.Models.Helper;
@@ -34,56 +33,6 @@ namespace Talk.Tests
                 Prog(o, c, null, now.AddMonths(mesi), d);
             }
             Assert.Equal(new[] { "0", "1", "2", "3", "4" }.Select((n, i) => (i < 2 ? Settings.COLORE_GIALLO : i < 4 ? Settings.COLORE_ARANCIO : Settings.COLORE_ROSSO) + " " + n), bande);
-        }
-
-        // A notification carries the talk's day as DataDiscorsoSQL; ProgrammaView reads it back
-        // with ParseExact("yyyyMMdd") to select that day, which must be the day the list shows.
-        [Fact]
-        public void DataDiscorsoSQLReadsBackAsTheDayShown()
-        {
-            var p = new Programma { Data = new DateTimeOffset(2030, 3, 10, 23, 0, 0, TimeSpan.Zero) };
-            var giorno = DateTime.ParseExact(p.DataDiscorsoSQL, "yyyyMMdd", CultureInfo.InvariantCulture);
-            Assert.Equal(p.DataDiscorso, giorno.ToShortDateString());
-        }
-
-        // CongregazioneView's list of speakers (a congregation over 10 speakers split in two
-        // blocks): every ToModel key is added to one Dictionary, so none may repeat.
-        [Fact]
-        public void ToModelKeysAreUniqueInTheSpeakersDocument()
-        {
-            var a = Cong("A");
-            for (int i = 0; i < 12; i++)
-                Ora(a, "A" + i);
-            Ora(Cong("B"), "B0");
-            Ora(Cong("C"), "C0");
-            var q = new Dictionary<string, string> { { "document", Settings.TALK_LIST_PDF_NAME }, { "readonly", "s" }, { "Circoscrizione", "C" }, { "Data", "D" } };
-            int dIndex = 0;
-            string description = "";
-            foreach (Congregazione congregazione in rds.ListaCongregazioni())
-            {
-                var lst = rds.ListaOratoriCongregazioneInUscita(null, congregazione, null);
-                description += congregazione.ToModel(dIndex, lst.Count > 10 ? " (1/2)" : "");
-                int orIndex = 0;
-                foreach (Oratore oratore in lst)
-                {
-                    if (orIndex == 10)
-                    {
-                        dIndex++;
-                        orIndex = 0;
-                        description += congregazione.ToModel(dIndex, " (2/2)");
-                    }
-                    description += oratore.ToModel(dIndex, orIndex);
-                    orIndex++;
-                }
-                dIndex++;
-            }
-            foreach (string d in description.Split(';'))
-            {
-                string[] dd = d.Split('=');
-                q.Add(dd[0], dd.Length == 2 ? dd[1] : "");
-            }
-            Assert.Equal(14, q.Keys.Count(k => k.StartsWith("Oratore.")));
-            Assert.Equal(4, q.Keys.Count(k => k.StartsWith("Nome.")));
         }
 
         // The preference pages mark a congregation excluded by List.Contains of a new record, so

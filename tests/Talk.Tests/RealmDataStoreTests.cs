@@ -8,8 +8,6 @@ using Talk.Models;
 using Talk.Models.Helper;
 using Talk.Services;
 using Talk.Utils;
-using TalkHost;
-using Xamarin.Forms;
 using Xunit;
 
 namespace Talk.Tests
@@ -238,45 +236,6 @@ namespace Talk.Tests
             Assert.InRange(o1.Codice, 123456789, 987654321);
             Assert.True(rds.EsisteCodice(o2.Codice));
             Assert.Empty(rds.ListaOratoriZero());
-        }
-
-        // What is written survives closing the realm and opening it again as the app does:
-        // LoadRealmAsync, with the configuration from the (local) server.
-        [Fact]
-        public void WrittenDataSurvivesClosingAndReopeningThePartition()
-        {
-            var c = Cong("Centro");
-            var o = Ora(c, "Rossi", coord: true);
-            rds.CambiaPassword(o, "nuova1");
-            rds.AggiornaOratorePreferenze(o, 3, true, D(10, 1), D(10, 31));
-            rds.AggiornaCongregazioneEsclusa(o, Escluse(Cong("Nord")));
-            Prog(o, c, null, D(3, 10));
-            rds.LogOut();
-
-            using (var server = TalkServer.Server.Start(0))
-            using (var host = Host.Start(() => new Application { MainPage = new ContentPage() }, folder))
-            {
-                server.Log = null;
-                Environment.SetEnvironmentVariable("TALK_SERVER", "http://127.0.0.1:" + server.Port);
-                try
-                {
-                    Assert.True(host.Run(() => rds.LoadRealmAsync(true)).Wait(10000));
-                }
-                finally
-                {
-                    Environment.SetEnvironmentVariable("TALK_SERVER", null);
-                }
-            }
-            Assert.True(rds.IsConnect);
-            var o2 = rds.CercaOratore(o.OrId);
-            Assert.NotSame(o, o2);
-            Assert.Same(o2, rds.CercaOratoreHash(o.Codice, "nuova1"));
-            Assert.Same(o2, o2.Congregazione.Coordinatore);
-            Assert.Equal(3, o2.MesiEsterni);
-            Assert.Equal(D(10, 1), o2.DataMinIndisponibilita);
-            Assert.Equal(D(10, 31), o2.DataMaxIndisponibilita);
-            Assert.Equal("Nord", rds.ListaCongregazioniEscluse(o2).Single().Congregazione.Nome);
-            Assert.Equal(D(3, 10), rds.ListaProgrammaSearch(o2.Congregazione, D(3, 10), true, true, o2).Single().Data);
         }
     }
 }

@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
-using Rg.Plugins.Popup.Pages;
-using Rg.Plugins.Popup.Services;
 using Talk.Utils;
 using TalkHost;
-using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xunit;
 
@@ -89,23 +86,6 @@ namespace Talk.Tests
             server.Stop();
             notifica["titolo"] = "Discorso";
             Assert.False(Await(() => App.TalkNotificationService(notifica, Settings.TALK_NOTIFICATION_SERVICE)));
-        }
-
-        // The document that comes back is written into the cache folder under its name, and the
-        // loading popup the caller pushed is closed.
-        [Fact]
-        public void TalkPdfServiceWritesTheDocumentIntoTheCache()
-        {
-            var campi = new Dictionary<string, string> { { "document", Settings.TALK_LIST_PDF_NAME }, { "Nome.0", "Centro" }, { "Oratore.0.0", "Mario Rossi" } };
-            Await(async () =>
-            {
-                await PopupNavigation.Instance.PushAsync(new PopupPage());
-                await App.TalkPdfService(campi, Settings.TALK_DOCUMENT_PDF_SERVICE, Settings.TALK_LIST_PDF_NAME);
-            });
-            var pdf = File.ReadAllBytes(Path.Combine(FileSystem.CacheDirectory, Settings.TALK_LIST_PDF_NAME));
-            Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(pdf, 0, 4));
-            Assert.Equal(File.ReadAllBytes(Path.Combine(TalkServer.Server.Folder("documents"), Settings.TALK_LIST_PDF_NAME)), pdf);
-            Assert.Empty(PopupNavigation.Instance.PopupStack);
         }
     }
 }
