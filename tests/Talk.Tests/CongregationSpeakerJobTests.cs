@@ -118,7 +118,7 @@ namespace Talk.Tests
         public void AdminBrowsesTheCongregationsOpensAMapAndExportsTheSpeakerList()
         {
             // Nord with 11 speakers, which the speaker list splits in two blocks.
-            TalkSession.SeedDemo(folder, demo => ((JArray)demo["Oratore"]).Add(Enumerable.Range(0, 10).Select(i =>
+            TalkSession.SeedDemo(folder, demo => ((JArray)demo["Oratore"]).Add(Enumerable.Range(0, 9).Select(i =>
                 new JObject { ["_partition"] = "DEMO", ["_id"] = "ORA1" + i, ["Nome"] = "N" + i, ["Cognome"] = "Verdi", ["Congregazione"] = "CON002" })));
             Start(TalkSession.AdminCode, TalkSession.AdminPassword);
             var list = Open("Congregazioni");
