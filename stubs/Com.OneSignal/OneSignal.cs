@@ -1,9 +1,11 @@
 // Stand-in for the OneSignal push service's client (Com.OneSignal): the init chain, the device's
-// tags (kept here, readable through Tags), and the notification-opened handler the app registers.
+// tags (kept here, readable through Tags, and printed on the console at each change), and the
+// notification-opened handler the app registers.
 // No push server reaches this machine: OpenNotification hands a notification's data to that
 // handler, as a tap on the notification would.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Com.OneSignal.Abstractions;
 
 namespace Com.OneSignal
@@ -37,6 +39,7 @@ namespace Com.OneSignal
             lock (tags)
             {
                 tags[tagName] = tagValue;
+                PrintTags();
             }
         }
 
@@ -44,8 +47,14 @@ namespace Com.OneSignal
         {
             lock (tags)
             {
-                tags.Remove(key);
+                if (tags.Remove(key))
+                    PrintTags();
             }
+        }
+
+        private void PrintTags()
+        {
+            Console.WriteLine("tags: " + string.Join(" ", tags.Select(t => t.Key + "=" + t.Value)));
         }
 
         /// <summary>

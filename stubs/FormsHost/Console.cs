@@ -250,7 +250,11 @@ namespace TalkHost
                 {
                     int row = 0;
                     foreach (Cell cell in Cells(list).Take(rows[list].Count))
+                    {
                         Print(string.Format("      {0}. {1}", ++row, string.Join(" | ", Texts(cell))));
+                        // As a phone does for each row it draws (a list may load more when its last row appears).
+                        ((IListViewController)list).SendCellAppearing(cell);
+                    }
                 }
             }
         }
@@ -290,8 +294,9 @@ namespace TalkHost
                     return "list (" + ((ITemplatedItemsView<Cell>)list).TemplatedItems.Count + " rows)";
                 case SegmentedControl.FormsPlugin.Abstractions.SegmentedControl segments:
                     return "segments: " + string.Join(" | ", segments.Children.Select((o, i) => i == segments.SelectedSegment ? "[" + o.Text + "]" : o.Text));
-                case View view when Tappable(view):
-                    string near = string.Join(" ", Shown(view).Skip(1).Select(TextOf).Where(t => !string.IsNullOrWhiteSpace(t)));
+                // A layout with nothing visible in it has no size on a phone, and takes no tap.
+                case View view when Tappable(view) && (!(view is Layout) || Shown(view).Skip(1).Any()):
+                    string near = Near(view);
                     return "tap: " + (near.Length > 0 ? near : view is Image picture ? Image(picture.Source) : view.GetType().Name);
                 default:
                     return null;
@@ -305,7 +310,12 @@ namespace TalkHost
         static string Name(Button button) =>
             string.IsNullOrEmpty(button.Text) ? Image(button.ImageSource) : "\"" + button.Text + "\"";
 
-        static string Image(ImageSource source) => "[" + (source as FileImageSource)?.File + "]";
+        static string Image(ImageSource source) =>
+            "[" + ((source as FileImageSource)?.File ?? (source as UriImageSource)?.Uri?.Segments.Last()) + "]";
+
+        /// <summary>The texts shown inside the view.</summary>
+        static string Near(Element view) =>
+            string.Join(" ", Shown(view).Skip(1).Select(TextOf).Where(t => !string.IsNullOrWhiteSpace(t)));
 
         static string TextOf(Element element)
         {
@@ -314,6 +324,7 @@ namespace TalkHost
                 case Label label: return label.Text ?? label.FormattedText?.ToString();
                 case Button button: return Name(button);
                 case ImageButton image: return Image(image.Source);
+                case Image picture when picture.Source?.IsEmpty == false: return Image(picture.Source);
                 case InputView input: return input.Text;
                 case Switch toggle: return toggle.IsToggled ? "(on)" : "(off)";
                 default: return null;

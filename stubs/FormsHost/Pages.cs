@@ -3,7 +3,8 @@
 // becomes visible or hidden: the main page, tab changes, NavigationPage push and pop, modal push
 // and pop (the application's own navigation keeps the modal stack), the detail of a
 // MasterDetailPage, popups (the popup stand-in sends their Appearing/Disappearing and tells of each
-// push). Each page that appears is printed and kept in Pages.
+// push). Each page that appears is printed and kept in Pages. The scroll views of a page that
+// appears have their scroll requests served.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -102,6 +103,11 @@ namespace TalkHost
             // A page that pushed a modal while it appeared is covered already.
             if (!(page is PopupPage) && !OnScreen(page))
                 return;
+            foreach (IScrollViewController scroll in Shown(page).OfType<ScrollView>())
+            {
+                scroll.ScrollToRequested -= OnScrollToRequested;
+                scroll.ScrollToRequested += OnScrollToRequested;
+            }
             lock (gate)
             {
                 visible.Add(page);
@@ -115,6 +121,13 @@ namespace TalkHost
                 Appear(flyout.Detail);
             if (watched.Add(page))
                 WatchContainer(page);
+        }
+
+        /// <summary>As a renderer: scrolls as asked (nothing is drawn; the line tells where to), then reports the scroll done.</summary>
+        void OnScrollToRequested(object sender, ScrollToRequestedEventArgs e)
+        {
+            Print("scroll: " + (e.Element == null ? e.ScrollX + "," + e.ScrollY : e.Element.GetType().Name + " \"" + Near(e.Element) + "\""));
+            ((IScrollViewController)sender).SendScrollFinished();
         }
 
         void OnPageDisappearing(object sender, Page page)

@@ -1,5 +1,6 @@
 // Stand-in for Xamarin.Essentials' Clipboard: the text set is kept in memory and read back with
-// GetTextAsync.
+// GetTextAsync; each copy is printed on the console, on one line.
+using System;
 using System.Threading.Tasks;
 
 namespace Xamarin.Essentials
@@ -11,6 +12,7 @@ namespace Xamarin.Essentials
         public static Task SetTextAsync(string value)
         {
             text = value;
+            Console.WriteLine("clipboard: " + value?.Replace("\n", "\\n"));
             return Task.CompletedTask;
         }
 

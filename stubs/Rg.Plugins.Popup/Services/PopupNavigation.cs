@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Rg.Plugins.Popup.Pages;
+using Xamarin.Forms;
 
 namespace Rg.Plugins.Popup.Services
 {
@@ -57,8 +58,14 @@ namespace Rg.Plugins.Popup.Services
                     return Task.FromException(new IndexOutOfRangeException("There is no page in PopupStack"));
                 top = stack[stack.Count - 1];
             }
-            Remove(top, animate);
-            return Task.CompletedTask;
+            // As the animated pop on a phone, the popup closes on a later turn of the main loop.
+            var popped = new TaskCompletionSource<bool>();
+            Device.BeginInvokeOnMainThread(() =>
+            {
+                Remove(top, animate);
+                popped.SetResult(true);
+            });
+            return popped.Task;
         }
 
         public Task PopAllAsync(bool animate = true)

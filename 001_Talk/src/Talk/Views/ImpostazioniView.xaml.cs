@@ -169,9 +169,9 @@ namespace Talk.Views
                 App.Circoscrizione = App.realmDataStore.Circoscrizione();
                 if (VersionId < App.VersioneMinima)
                 {
+                    MessagingCenter.Send<RealmDataStore>(App.realmDataStore, "CheckVersion");
                     App.MessaggioErrore = "E' necessario aggiornare l'App all'ultima versione";
                     App.IsVersioneDisponibile = true;
-                    MessagingCenter.Send<RealmDataStore>(App.realmDataStore, "CheckVersion");
                     return;
                 }
                 if (Oratore == null)
