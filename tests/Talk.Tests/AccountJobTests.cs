@@ -307,16 +307,12 @@ namespace Talk.Tests
         {
             LogIn("250613-DEMO", "", 5);
             host.Answer("Ok", "Ok", "Ok");
-            var console = new StringWriter();
-            var stdout = Console.Out;
-            Console.SetOut(console);
-            try
+            string console = TalkSession.ConsoleOutput(() =>
             {
                 foreach (string tool in new[] { "Notifica Discorsi", "Genera Lista Inactive", "Sana Codici", "Oscura Codici", "Ripristina Codici", "Refresh" })
                     host.Click(tool);
-            }
-            finally { Console.SetOut(stdout); }
-            Assert.Contains("ORA0002-fake;luca.bianchi@mail.example;Luca Bianchi;135792468-DEMO;oratore1\n", console.ToString());
+            });
+            Assert.Contains("ORA0002-fake;luca.bianchi@mail.example;Luca Bianchi;135792468-DEMO;oratore1\n", console);
             WaitForAlert("0 codici ripristinati");
             Assert.Contains("0 codici sanati", host.Output);
             Assert.Contains("0 codici oscurati", host.Output);

@@ -443,15 +443,14 @@ namespace Talk.Tests
         [Fact]
         public void TappingAVoiceMessagePlaysIt()
         {
-            var audio = new Audio();
-            Start(app => XLabs.Ioc.Resolver.SetResolver(new XLabs.Ioc.SimpleContainer().Register<IAudio>(audio).GetResolver()));
+            Start();
             Register("alice");
             Other("bob");
             Post("chatGlobalInsert.php", "p", "bob", "m", "", "pi", "", "wa", "http://www.chat-service.example/Talk/wav/b.wav", "se", "tbob");
             var list = Main.FindByName<ListView>("EmployeeView");
             host.WaitFor(() => Items<message>(list).Any(m => m.isWav));
-            host.Run(() => list.SelectedItem = Items<message>(list).First(m => m.isWav));
-            Assert.Equal("http://www.chat-service.example/Talk/wav/b.wav", audio.Played);
+            Assert.Contains("Audio: would play http://www.chat-service.example/Talk/wav/b.wav",
+                TalkSession.ConsoleOutput(() => host.Run(() => list.SelectedItem = Items<message>(list).First(m => m.isWav))));
         }
 
         [Fact]
@@ -479,13 +478,6 @@ namespace Talk.Tests
             host.WaitFor(() => Top() is CountryChooser);
             host.Run(() => Top().SendBackButtonPressed());
             host.WaitFor(() => Top() is TALK.MainPage);
-        }
-
-        /// <summary>The player, keeping the address it was given.</summary>
-        sealed class Audio : IAudio
-        {
-            public string Played;
-            public void PlayWavFile(string fileName) => Played = fileName;
         }
     }
 }

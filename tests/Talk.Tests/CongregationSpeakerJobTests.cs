@@ -262,12 +262,7 @@ namespace Talk.Tests
             }
 
             var luca = Items<Oratore>(list).Single(o => o.Nome == "Luca");
-            var console = new StringWriter();
-            var stdout = Console.Out;
-            Console.SetOut(console);
-            try { CellButton(list, luca, "icon_telefono"); }
-            finally { Console.SetOut(stdout); }
-            Assert.Contains("[PhoneDialer] open 5550100200", console.ToString());
+            Assert.Contains("[PhoneDialer] open 5550100200", TalkSession.ConsoleOutput(() => CellButton(list, luca, "icon_telefono")));
             CellButton(list, luca, "icon_mail");
             host.WaitFor(() => host.Output.Contains("open: mailto:luca.bianchi@mail.example"));
 

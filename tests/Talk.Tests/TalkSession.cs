@@ -52,6 +52,17 @@ namespace Talk.Tests
             data["Congregazione"][1]["Coordinatore"] = null;
         }
 
+        /// <summary>What is written on the console while the action runs (the stand-ins print there).</summary>
+        public static string ConsoleOutput(Action action)
+        {
+            var console = new StringWriter();
+            var stdout = Console.Out;
+            Console.SetOut(console);
+            try { action(); }
+            finally { Console.SetOut(stdout); }
+            return console.ToString();
+        }
+
         /// <summary>Starts Talk.App on a data folder (a new empty one when null).</summary>
         public static Host StartTalk(string dataFolder = null) => Host.Start(() => new App(), dataFolder);
 
