@@ -98,7 +98,9 @@ namespace TalkServer
                     if (stopping) return;
                     continue;
                 }
-                ThreadPool.QueueUserWorkItem(_ => Serve(client));
+                // Its own thread, not the pool's: each reply waits a moment (see Serve), and hosted in a
+                // test's process those waits would hold the pool threads that the app's HTTP calls need.
+                new Thread(() => Serve(client)) { IsBackground = true }.Start();
             }
         }
 
