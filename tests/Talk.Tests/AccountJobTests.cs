@@ -27,6 +27,7 @@ namespace Talk.Tests
         public void Dispose()
         {
             host.Stop();
+            Environment.SetEnvironmentVariable("TALK_NETWORK", null);
             try { Directory.Delete(folder, true); } catch (IOException) { }
         }
 
@@ -143,6 +144,8 @@ namespace Talk.Tests
         {
             LogIn(TalkSession.AdminCode, TalkSession.AdminPassword, 5, "Accetto");
             string code = host.Run(() => host.Find<Entry>(e => e.Text != null && e.Text.EndsWith("-DEMO")).Last().Text);
+            // Dismissed without a choice, the sheet does nothing.
+            host.Dismissing(TapCollaboratorCode);
             host.Answer("Copia Credenziali di Accesso", "Genera Promemoria Credenziali di Accesso");
             TapCollaboratorCode();
             host.WaitFor(() => Xamarin.Essentials.Clipboard.GetTextAsync().Result != null);
@@ -298,6 +301,18 @@ namespace Talk.Tests
             string config = Path.Combine(realm, "PUBLIC.json");
             host.WaitFor(() => File.Exists(config) && !File.ReadAllText(config).Contains("\"DEMO\""));
             Assert.DoesNotContain("Oratore", File.ReadAllText(Path.Combine(realm, "DEMO.json")));
+            Assert.Null(host.Error);
+        }
+
+        // Job 14 without a line: the reload of the configurations fails, which is shown, and the user is logged out.
+        [Fact]
+        public void AdminDeletesAllAppDataWithoutALine()
+        {
+            LogIn(TalkSession.AdminCode, TalkSession.AdminPassword, 5, "Accetto");
+            Environment.SetEnvironmentVariable("TALK_NETWORK", "none");
+            host.Answer("Elimina Dati App", "Conferma Elimina Dati App", "Ok");
+            host.Click("Elimina Dati App");
+            host.WaitFor(() => TabCount == 2 && host.Output.Contains("alert: Connessione non riuscita"));
             Assert.Null(host.Error);
         }
 

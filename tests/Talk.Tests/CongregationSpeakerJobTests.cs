@@ -312,6 +312,9 @@ namespace Talk.Tests
             Assert.Equal(new[] { "Nord", null }, Talks().Select(p => p.CongregazioneEsterna?.Nome));
 
             Role("Admin", true);
+            // Dismissed without a choice, the change of Admin is not made.
+            host.Dismissing(() => Save());
+            Assert.False(host.Run(() => luca.IsCoordinatore));
             Save("Cambia Admin", "Ok");
             host.WaitFor(() => luca.Congregazione.Coordinatore == luca);
             Assert.True(luca.IsCoordinatore && !mario.IsCoordinatore && mario.IsAssistente);

@@ -65,6 +65,18 @@ namespace Talk.Tests
         }
 
         [Fact]
+        public void Job40_AnOutlinePdfThatCannotBeFetchedClosesItsLoadingPopup()
+        {
+            Seed(data => data["Discorso"][0]["Pdf"] = "http://127.0.0.1:1/1.pdf");
+            Start();
+            host.Tab("Schemi");
+            var list = One<ListView>(l => l.StyleId == "ListaDiscorsiLong");
+            host.WaitFor(() => Items(list).Count == 4);
+            host.Run(() => Cell<Button>(list, 0, b => (b.ImageSource as FileImageSource)?.File == "icon_pdf").SendClicked());
+            host.WaitFor(() => host.Output.Contains("popup: Talk.Views.LoadingView") && !Rg.Plugins.Popup.Services.PopupNavigation.Instance.PopupStack.Any());
+        }
+
+        [Fact]
         public void Job39_OnATabletTheOutlinesSpeakersShowBesideTheList()
         {
             Environment.SetEnvironmentVariable("TALK_IDIOM", "Tablet");
@@ -220,6 +232,22 @@ namespace Talk.Tests
             host.WaitFor(() => Screen<ProgrammaView>() != null && Shown().Count == 1);
             talk = (Programma)Shown()[0];
             Assert.Equal(new object[] { true, "Oltremare", "Mario Rossi" }, new object[] { talk.IsExtra, talk.CongregazioneExtra, talk.Oratore.Nominativo });
+        }
+
+        [Fact]
+        public void Job44_EditAnOutsideTalkWhoseSpeakerWasDeleted()
+        {
+            var day = DateTime.Today.AddDays(-7);
+            Seed(data => data["Programma"] = new JArray(new JObject { ["_partition"] = "DEMO", ["_id"] = "P1", ["Data"] = new DateTimeOffset(day).ToString("o"),
+                ["CongregazioneEsterna"] = "CON001", ["CongregazioneExtra"] = "Oltremare", ["Discorso"] = 1, ["IsExtra"] = true }));
+            Start();
+            host.Tab("Programma");
+            Segment(1);
+            Day(day);
+            host.Answer("Modifica Discorso");
+            Select(Shown()[0]);
+            host.WaitFor(() => Screen<AppuntamentoExtraEsternoView>() != null);
+            Assert.Equal("Oltremare", host.Run(() => One<Entry>().Text));
         }
 
         [Fact]
@@ -416,6 +444,18 @@ namespace Talk.Tests
             Environment.SetEnvironmentVariable("TALK_NETWORK", null);
             Notify(day);
             host.WaitFor(() => Items(list).Count == 4 && !host.Find<DownloadView>().Any());
+        }
+
+        [Fact]
+        public void Job57_AReloadKeepsAPlainSpeakersTabs()
+        {
+            Start(false);
+            host.Tab("Schemi");
+            var list = One<ListView>(l => l.StyleId == "ListaDiscorsiLong");
+            host.Run(() => list.ItemsSource = null);
+            Notify(DateTime.Today);
+            host.WaitFor(() => Items(list).Count == 4 && !host.Find<DownloadView>().Any());
+            Assert.Equal(new[] { "Congregazioni", "Schemi", "Programma", "Impostazioni" }, host.Tabs());
         }
 
         [Fact]

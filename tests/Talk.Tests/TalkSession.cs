@@ -86,6 +86,19 @@ namespace Talk.Tests
             host.Run(() => host.Find<Entry>(e => e.Placeholder == placeholder).First().Text = text);
 
         /// <summary>
+        /// Runs the action with the action sheet it opens dismissed by a touch beside it, which
+        /// Android answers with null; then closes the host's own copy of that sheet.
+        /// </summary>
+        public static void Dismissing(this Host host, Action action)
+        {
+            var touch = new object();
+            MessagingCenter.Subscribe<Page, Xamarin.Forms.Internals.ActionSheetArguments>(touch, Page.ActionSheetSignalName, (page, sheet) => sheet.SetResult(null));
+            try { action(); }
+            finally { MessagingCenter.Unsubscribe<Page, Xamarin.Forms.Internals.ActionSheetArguments>(touch, Page.ActionSheetSignalName); }
+            host.Answer("");
+        }
+
+        /// <summary>
         /// Impostazioni > code, password > Accedi, with answers queued for the alerts (e.g. "Accetto"
         /// for the privacy notice of a first login); waits until the login has ended.
         /// </summary>

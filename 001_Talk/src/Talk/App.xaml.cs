@@ -210,6 +210,13 @@ namespace Talk
             catch (Exception e)
             {
                 Console.Write(e.Message);
+                try
+                {
+                    // On a failure the caller's loading popup is closed too; with none open the
+                    // pop fails and is ignored.
+                    await Rg.Plugins.Popup.Services.PopupNavigation.Instance.PopAsync(true);
+                }
+                catch (Exception) { }
             }
         }
 

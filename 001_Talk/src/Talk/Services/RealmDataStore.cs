@@ -414,7 +414,10 @@ namespace Talk.Services {
             }
             App.CodCircoscrizione = PUBLIC_PARTITION;
             await LoadRealmAsync();
-            var con = (from x in vRealmDb.All<CircoscrizioneConfig>() where x.Codice == cod select x).First();
+            var con = (from x in vRealmDb.All<CircoscrizioneConfig>() where x.Codice == cod select x).FirstOrDefault();
+            if (con == null) {
+                return;
+            }
             Realms.Transaction transaction2 = vRealmDb.BeginWrite();
             vRealmDb.Remove(con);
             transaction2.Commit();

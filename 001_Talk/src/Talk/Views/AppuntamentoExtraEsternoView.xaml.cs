@@ -146,7 +146,7 @@ namespace Talk.Views
             {
                 Discorso = App.DiscorsoDaStabilire,
                 Numero = App.DiscorsoDaStabilire.DiId,
-                Nominativo = sp.Nominativo,
+                Nominativo = sp?.Nominativo,
                 Oratore = sp
             };
             // The App.DiscorsoDaStabilire entry is always first, so a speaker can be booked

@@ -474,7 +474,7 @@ namespace Talk.Views
                     action = await DisplayActionSheet("Scegli opzione", "Annulla", null, prenotazione, "Conferma Discorso");
                 }
 
-                if (action == "Annulla")
+                if (action == null || action == "Annulla")
                 {
                     return;
                 }

@@ -65,7 +65,7 @@ namespace Talk.Views
         {
             var congregazione = this.PickerCongregazioni.SelectedItem as Congregazione;
             var action = await this.DisplayActionSheet($"Inserire {this.Oratore.Nominativo} nella congregazione {congregazione.Nome}?", "Annulla", null, "Conferma Cambio Congregazione");
-            if (action.Equals("Annulla"))
+            if (action != "Conferma Cambio Congregazione")
             {
                 // Leaves the popup open so another congregation can be chosen.
                 return;

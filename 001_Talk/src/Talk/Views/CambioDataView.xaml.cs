@@ -56,7 +56,7 @@ namespace Talk.Views
                     else
                     {
                         string opzione = await DisplayActionSheet("Scambiare il discorso con " + (p.Oratore != null ? p.Oratore.Nominativo : p.OratoreExtra) + "?", "Annulla", null, "Scambia Date");
-                        if (opzione.Equals("Annulla"))
+                        if (opzione != "Scambia Date")
                             return;
                     }
                 }
@@ -64,7 +64,7 @@ namespace Talk.Views
                 {
                     string opzPrenotazione = "Invia Richiesta all'Admin " + Programma.CongregazioneEsterna.Coordinatore.Nominativo;
                     string op = await DisplayActionSheet("Scegli opzione", "Annulla", null, opzPrenotazione, "Conferma Discorso");
-                    if (op == "Annulla")
+                    if (op == null || op == "Annulla")
                         return;
                     else if (op == opzPrenotazione)
                     {
@@ -139,7 +139,7 @@ namespace Talk.Views
                 else
                 {
                     string opzioni = await DisplayActionSheet("Scambio discorso", "Annulla", null, proposte);
-                    if (opzioni.Equals("Annulla"))
+                    if (opzioni == null || opzioni == "Annulla")
                         return;
                     Programma p = null;
                     if (opzioni.Equals("Sposta Discorso"))

@@ -296,7 +296,7 @@ namespace Talk.Views
             if(SwitchCoord.IsToggled && Oratore.Congregazione.Coordinatore != null && Oratore.OrId != Oratore.Congregazione.Coordinatore.OrId)
             {
                 var answerCambio = await DisplayActionSheet("Cambiare l'Admin della Congregazione?\nIl precedente Admin sarà impostato automaticamente come Assistente", "Annulla", null, new string[] { "Cambia Admin" });
-                if (answerCambio == "Annulla")
+                if (answerCambio != "Cambia Admin")
                     return;
             }
 

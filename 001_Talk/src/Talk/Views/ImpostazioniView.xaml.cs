@@ -650,11 +650,11 @@ namespace Talk.Views
         async void Handle_Tapped(object sender, EventArgs e)
         {
             var actionSheet = await DisplayActionSheet("Codice Accesso Collaboratore", "Annulla", null, "Copia Credenziali di Accesso", "Genera Promemoria Credenziali di Accesso");
-            if (actionSheet.Equals("Copia Credenziali di Accesso"))
+            if (actionSheet == "Copia Credenziali di Accesso")
             {
                 await Clipboard.SetTextAsync("User: " + EntryCollaboratore.Text + "\nPassword: COLLABORATORE_PASSWORD");
             }
-            else if (actionSheet.Equals("Genera Promemoria Credenziali di Accesso"))
+            else if (actionSheet == "Genera Promemoria Credenziali di Accesso")
             {
                 GeneraCredenziali();
             }

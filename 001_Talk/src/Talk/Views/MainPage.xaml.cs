@@ -100,7 +100,7 @@ namespace Talk.Views
             }
             else if (Children.Count == 4)
             {
-                Children.Insert(2, navSchemi);
+                Children.Insert(1, navOratori);
             }
 
             navCongregazioni = (NavigationPage) Children[0];

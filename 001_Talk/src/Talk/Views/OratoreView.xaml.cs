@@ -311,8 +311,8 @@ namespace Talk.Views
 
         private async void Handle_Video(object sender, EventArgs e)
         {
-            // The check reads the entry text, but "open" launches the stored Congregazione.Video,
-            // so an unsaved edit is copied but not opened.
+            // The check, the copy and the opening all use the entry text, so an unsaved edit is
+            // copied and opened as shown.
             if(EntryVideo.Text == null || EntryVideo.Text.Length == 0)
             {
                 await DisplayAlert("Collegamento Video", "Link non impostato", "OK");
@@ -329,7 +329,7 @@ namespace Talk.Views
             }
             else if (_action.Equals("Apri direttamente il link"))
             {
-                await Launcher.TryOpenAsync(Congregazione.Video);
+                await Launcher.TryOpenAsync(EntryVideo.Text);
             }
         }
 

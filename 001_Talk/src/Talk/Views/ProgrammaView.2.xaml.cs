@@ -552,7 +552,7 @@ namespace Talk.Views
             {
                 var buttons = listaCalendarName.ToArray();
                 string strAction = await DisplayActionSheet("Scegli il calendario", "Annulla", null, buttons);
-                if (strAction.Equals("Annulla"))
+                if (strAction == null || strAction == "Annulla")
                     return;
 
                 // The chosen label is matched back to its calendar by rebuilding the same name. If
@@ -616,11 +616,11 @@ namespace Talk.Views
             try
             {
                 string action = await DisplayActionSheet("Collegamento Video", "Annulla", null, "Copia il link", "Apri direttamente il link");
-                if (action.Equals("Copia il link"))
+                if (action == "Copia il link")
                 {
                     await Clipboard.SetTextAsync(Video);
                 }
-                else if (action.Equals("Apri direttamente il link"))
+                else if (action == "Apri direttamente il link")
                 {
                     // TryOpenAsync reports failure through its result, which is not checked. Only
                     // thrown exceptions reach the alert below.
