@@ -37,7 +37,7 @@ namespace Talk.Droid
             LoadApplication(new App());
 
             // The message carries the document bytes and its file name; the handler stays
-            // subscribed for the life of this activity.
+            // subscribed for the life of this activity and is removed in OnDestroy.
             Xamarin.Forms.MessagingCenter.Subscribe<byte[], string>(this, "ViewPdf", async (item, name) =>
             {
                 await DownloadPdfFile(item, name);
@@ -159,6 +159,7 @@ namespace Talk.Droid
         {
             try
             {
+                Xamarin.Forms.MessagingCenter.Unsubscribe<byte[], string>(this, "ViewPdf");
                 // the only thing that works proper is to catch and swallow the ILSE
                 base.OnDestroy();
             }

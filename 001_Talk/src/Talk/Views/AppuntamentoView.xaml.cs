@@ -260,6 +260,7 @@ namespace Talk.Views
                 IsCongregazionePresente = true;
                 IsDiscorsoPresente = true;
                 IsDiscorsoAssente = false;
+                VerificaSave();
             }
 
              MessagingCenter.Subscribe<Oratore>(this, "Oratore", (item) =>

@@ -28,6 +28,13 @@ namespace Talk.Views
             });
         }
 
+        protected override void OnDisappearing()
+        {
+            // A closed popup is never shown again, so its progress subscription ends here.
+            base.OnDisappearing();
+            MessagingCenter.Unsubscribe<string, int>(this, "Progress");
+        }
+
         protected override bool OnBackButtonPressed()
         {
             // Returning true swallows the back button, so only code can close the popup.

@@ -471,7 +471,7 @@ namespace Talk.Views
             }
             await App.TalkNotificationService(param, Settings.TALK_NOTIFICATION_SERVICE);
 
-            if (programma.Oratore.OrId == programma.Congregazione.Coordinatore.OrId) return;
+            if (programma.Oratore.OrId == programma.Congregazione.Coordinatore.OrId) { Query(); return; }
             //Notifica a Oratore
             param = new Dictionary<string, string>
             {
