@@ -41,7 +41,6 @@ namespace Talk.Tests
                 // The proxy as the environment now says, even if an earlier test had it read.
                 WebRequest.DefaultWebProxy = WebRequest.GetSystemWebProxy();
                 Environment.SetEnvironmentVariable("TALK_POSITION", "48.85,2.35");
-                Environment.SetEnvironmentVariable("TALK_MEDIA_FILE", Photo);
                 using (var bitmap = new Bitmap(640, 480))
                     bitmap.Save(Photo, System.Drawing.Imaging.ImageFormat.Jpeg);
             }
@@ -64,6 +63,7 @@ namespace Talk.Tests
         {
             this.server = server;
             Environment.SetEnvironmentVariable("TALK_DATA", folder);
+            Environment.SetEnvironmentVariable("TALK_MEDIA_FILE", server.Photo);
         }
 
         public void Dispose()
@@ -89,6 +89,8 @@ namespace Talk.Tests
         Page Top() => host.Run(() => host.App.NavigationProxy.ModalStack.LastOrDefault() ?? host.App.MainPage);
 
         TALK.MainPage Main => (TALK.MainPage)host.App.MainPage;
+
+        profileViewModel Profile => (profileViewModel)host.App.Resources["ProfileVM"];
 
         static IEnumerable<Element> Tree(Element e) =>
             new[] { e }.Concat(((IElementController)e).LogicalChildren.SelectMany(Tree));
@@ -121,6 +123,23 @@ namespace Talk.Tests
         }
 
         void WaitForAlert(string key) => host.WaitFor(() => host.Output.Contains(texts.GetString(key)));
+
+        /// <summary>Runs action with the server out of reach (its proxy a closed port), as with no line.</summary>
+        void Offline(Action action)
+        {
+            Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:9");
+            try { action(); }
+            finally { Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:" + server.Server.Port); }
+        }
+
+        /// <summary>The photo the user picks is now a PNG, whose size no JPEG header gives.</summary>
+        void PickPng()
+        {
+            string png = Path.Combine(folder, "photo.png");
+            using (var bitmap = new Bitmap(640, 480))
+                bitmap.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+            Environment.SetEnvironmentVariable("TALK_MEDIA_FILE", png);
+        }
 
         string Post(string path, params string[] fields)
         {
@@ -221,6 +240,15 @@ namespace Talk.Tests
             WaitForAlert("ppris");
             host.WaitFor(() => Top() is ProfileP again && again != page);
             Assert.Equal("", Settings.id);
+            // Offline, OK leaves the page open for another try.
+            page = (ProfileP)Top();
+            Fill(page, "alice", "25");
+            Offline(() =>
+            {
+                Ok(page);
+                host.WaitFor(() => !Profile.isLoading);
+            });
+            Assert.Same(page, Top());
 
             Register("alice");
             int mark = Mark();
@@ -253,6 +281,24 @@ namespace Talk.Tests
             XElement user = User("alicia");
             Assert.Equal(new[] { "26", "new" }, new[] { "a", "d" }.Select(a => (string)user.Attribute(a)));
             Assert.Equal(new[] { "alicia", "26", "new" }, new[] { Settings.pseudo, Settings.age, Settings.desc });
+
+            // Offline, OK leaves the page open; a PNG photo whose upload failed goes with the next OK.
+            host.Run(() => Tap(Main.FindByName<Label>("welcomeTxt")));
+            host.WaitFor(() => Top() is ProfileP);
+            page = (ProfileP)Top();
+            PickPng();
+            Offline(() =>
+            {
+                Ok(page);
+                host.WaitFor(() => !Profile.isLoading);
+                host.Run(() => Tap(page.FindByName<Xamarin.Forms.Image>("pPic")));
+                host.WaitFor(() => page.FindByName<Xamarin.Forms.Image>("pPic").Source is StreamImageSource);
+                Ok(page);
+                host.WaitFor(() => !Profile.isLoading);
+            });
+            Ok(page);
+            host.WaitFor(() => Top() is TALK.MainPage);
+            Assert.Equal(300, Width((string)User("alicia").Attribute("pi")));
         }
 
         [Fact]
@@ -293,6 +339,9 @@ namespace Talk.Tests
             host.Run(() => Find<Button>(Main, "Photo").SendClicked());
             host.WaitFor(() => Items<message>(list).Any(m => m.isPic));
             Assert.Equal(300, Width(Items<message>(list).First(m => m.isPic).pic));
+            PickPng();
+            host.Run(() => Find<Button>(Main, "Photo").SendClicked());
+            host.WaitFor(() => Items<message>(list).Count(m => m.isPic) == 2);
         }
 
         [Fact]
@@ -377,6 +426,9 @@ namespace Talk.Tests
             host.Run(() => Find<Button>(page, "Photo").SendClicked());
             host.WaitFor(() => Items<message>(list).Any(m => m.isPic));
             Assert.Equal(300, Width(Items<message>(list).First(m => m.isPic).pic));
+            PickPng();
+            host.Run(() => Find<Button>(page, "Photo").SendClicked());
+            host.WaitFor(() => Items<message>(list).Count(m => m.isPic) == 2);
 
             Post("chatPrivateInsert.php", "f", bob, "t", Settings.id, "m", "hello alice", "pi", "", "wa", "");
             host.WaitFor(() => Items<message>(list).Any(m => m.msg == "hello alice" && m.from == bob));

@@ -989,7 +989,7 @@ namespace TALK
 				var o_width = info.Width;
 				var o_height = info.Height;
 				var viewFinder_width = 300;
-				var viewFinder_height = 300 * o_height / o_width;
+				var viewFinder_height = o_width == 0 ? 300 : 300 * o_height / o_width;
 
 				ImageSource value = ImageSource.FromStream(() => _mediaFile.Source);
 

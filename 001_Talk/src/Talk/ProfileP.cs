@@ -314,7 +314,7 @@ namespace TALK
 				var exWidth = (int)exif.Width;
 				var exHeight = (int)exif.Height;
 				var maxHeight = 300;
-				var maxWidth = (maxHeight * exHeight) / exWidth;
+				var maxWidth = exWidth == 0 ? maxHeight : (maxHeight * exHeight) / exWidth;
 
 
 
@@ -348,7 +348,7 @@ namespace TALK
 				var exWidth = (int)exif.Width;
 				var exHeight = (int)exif.Height;
 				var maxWidth = 300;
-				var maxHeight = (maxWidth * exHeight) / exWidth;
+				var maxHeight = exWidth == 0 ? maxWidth : (maxWidth * exHeight) / exWidth;
 
 
 				Func<Stream> stream2 = () => _mediaFile.Source;
@@ -459,48 +459,57 @@ namespace TALK
 				new KeyValuePair<string, string>("c", tmpCS),
 				new KeyValuePair<string, string>("uid", secureId),
 			});
-				var response = await client.PostAsync("Pseudo_Insert.php", _content);
-
-				if (response.IsSuccessStatusCode)
+				try
 				{
-					var result = response.Content.ReadAsStringAsync().Result;
+					var response = await client.PostAsync("Pseudo_Insert.php", _content);
 
-					if (!string.IsNullOrEmpty(result) && result != "KO")
+					if (response.IsSuccessStatusCode)
 					{
-						_profileVM.myProfile.pseudo = Settings.pseudo = PseudoTxt.Text;
-						_profileVM.myProfile.id = Settings.id = result;
-						_profileVM.myProfile.secure = Settings.secure = secureId;
-						_profileVM.myProfile.sexe = Settings.sex = tmpS;
+						var result = response.Content.ReadAsStringAsync().Result;
 
-						Settings.picture = _profileVM.myProfile.picture;
-
-						_profileVM.myProfile.age = Settings.age = BirthTxt.Text;
-
-						_profileVM.myProfile.country = Settings.country = tmpCS;
-
-						_profileVM.myProfile.desc = Settings.desc = descBox.Text;
-					}
-
-					if (result != "KO")
-					{
-						await Navigation.PopModalAsync();
-					}
-					else
-					{
-						try
+						if (!string.IsNullOrEmpty(result) && result != "KO")
 						{
-							await DisplayAlert(AppResources.z1Label, AppResources.ppris, "OK");
+							_profileVM.myProfile.pseudo = Settings.pseudo = PseudoTxt.Text;
+							_profileVM.myProfile.id = Settings.id = result;
+							_profileVM.myProfile.secure = Settings.secure = secureId;
+							_profileVM.myProfile.sexe = Settings.sex = tmpS;
+
+							Settings.picture = _profileVM.myProfile.picture;
+
+							_profileVM.myProfile.age = Settings.age = BirthTxt.Text;
+
+							_profileVM.myProfile.country = Settings.country = tmpCS;
+
+							_profileVM.myProfile.desc = Settings.desc = descBox.Text;
+						}
+
+						if (result != "KO")
+						{
 							await Navigation.PopModalAsync();
 						}
-						catch (Exception es)
+						else
 						{
+							try
+							{
+								await DisplayAlert(AppResources.z1Label, AppResources.ppris, "OK");
+								await Navigation.PopModalAsync();
+							}
+							catch (Exception es)
+							{
 
+							}
 						}
 					}
 				}
+				catch (Exception)
+				{
+				}
 			}
 
-			_mediaFile = null;
+			if (_profileVM.myProfile.picture != "-1")
+			{
+				_mediaFile = null;
+			}
 
 			_profileVM.isLoading = false;
 		}
@@ -548,49 +557,58 @@ namespace TALK
 				new KeyValuePair<string, string>("i", _profileVM.myProfile.id),
 				new KeyValuePair<string, string>("c", tmpCS),
 			});
-				var response = await client.PostAsync("Pseudo_Update.php", _content);
-
-				if (response.IsSuccessStatusCode)
+				try
 				{
-					var result = response.Content.ReadAsStringAsync().Result;
+					var response = await client.PostAsync("Pseudo_Update.php", _content);
 
-					if (!string.IsNullOrEmpty(result) && result != "KO")
+					if (response.IsSuccessStatusCode)
 					{
+						var result = response.Content.ReadAsStringAsync().Result;
 
-						_profileVM.myProfile.pseudo = Settings.pseudo = PseudoTxt.Text;
-
-						_profileVM.myProfile.sexe = Settings.sex = tmpS;
-
-						Settings.picture = _profileVM.myProfile.picture;
-
-						_profileVM.myProfile.age = Settings.age = BirthTxt.Text;
-
-						_profileVM.myProfile.country = Settings.country = tmpCS;
-
-						_profileVM.myProfile.desc = Settings.desc = descBox.Text;
-					}
-
-					if (result != "KO")
-					{
-						await Navigation.PopModalAsync();
-					}
-					else
-					{
-						try
+						if (!string.IsNullOrEmpty(result) && result != "KO")
 						{
-							await DisplayAlert(AppResources.z1Label, AppResources.ppris, "OK");
+
+							_profileVM.myProfile.pseudo = Settings.pseudo = PseudoTxt.Text;
+
+							_profileVM.myProfile.sexe = Settings.sex = tmpS;
+
+							Settings.picture = _profileVM.myProfile.picture;
+
+							_profileVM.myProfile.age = Settings.age = BirthTxt.Text;
+
+							_profileVM.myProfile.country = Settings.country = tmpCS;
+
+							_profileVM.myProfile.desc = Settings.desc = descBox.Text;
+						}
+
+						if (result != "KO")
+						{
 							await Navigation.PopModalAsync();
 						}
-						catch (Exception es)
+						else
 						{
+							try
+							{
+								await DisplayAlert(AppResources.z1Label, AppResources.ppris, "OK");
+								await Navigation.PopModalAsync();
+							}
+							catch (Exception es)
+							{
 
+							}
 						}
-					}
 
+					}
+				}
+				catch (Exception)
+				{
 				}
 			}
 
-			_mediaFile = null;
+			if (_profileVM.myProfile.picture != "-1")
+			{
+				_mediaFile = null;
+			}
 
 			_profileVM.isLoading = false;
 		}

@@ -284,7 +284,7 @@ namespace TALK
                 int width = info.Width, height = info.Height;
 
                 int widt1h = 300;
-                int hei1ght = 300 * height / width;
+                int hei1ght = width == 0 ? 300 : 300 * height / width;
 
 
                 ImageSource.FromStream(() => _mediaFile.Source);
