@@ -342,6 +342,15 @@ namespace Talk.Tests
             PickPng();
             host.Run(() => Find<Button>(Main, "Photo").SendClicked());
             host.WaitFor(() => Items<message>(list).Count(m => m.isPic) == 2);
+
+            // Offline, a message that cannot be sent says so.
+            host.Answer("OK");
+            Offline(() =>
+            {
+                host.Run(() => Find<Entry>(Main).Text = "lost");
+                host.Run(() => Find<Entry>(Main).SendCompleted());
+                WaitForAlert("sendError");
+            });
         }
 
         [Fact]
@@ -413,15 +422,16 @@ namespace Talk.Tests
             var list = Find<ListView>(page);
             Assert.Equal("bob", host.Run(() => ((profile)page.FindByName<StackLayout>("descPanel").BindingContext).pseudo));
 
+            host.Run(() => Find<Button>(page, ":-)").SendClicked());
             host.Run(() =>
             {
                 var entry = Find<Entry>(page);
                 entry.Text = "hi bob";
                 entry.SendCompleted();
+                // Chosen while the text is still on its way: it is sent after it.
+                ((Button)page.FindByName<FlexLayout>("emoPanel").Children[5]).SendClicked();
             });
             host.WaitFor(() => Items<message>(list).Any(m => m.msg == "hi bob" && m.from == Settings.id));
-            host.Run(() => Find<Button>(page, ":-)").SendClicked());
-            host.Run(() => ((Button)page.FindByName<FlexLayout>("emoPanel").Children[5]).SendClicked());
             host.WaitFor(() => Items<message>(list).Any(m => m.isEmo && m.pic.EndsWith("/Talk/emo/5.gif")));
             host.Run(() => Find<Button>(page, "Photo").SendClicked());
             host.WaitFor(() => Items<message>(list).Any(m => m.isPic));
@@ -432,6 +442,15 @@ namespace Talk.Tests
 
             Post("chatPrivateInsert.php", "f", bob, "t", Settings.id, "m", "hello alice", "pi", "", "wa", "");
             host.WaitFor(() => Items<message>(list).Any(m => m.msg == "hello alice" && m.from == bob));
+
+            // Offline, a message that cannot be sent says so.
+            host.Answer("OK");
+            Offline(() =>
+            {
+                host.Run(() => Find<Entry>(page).Text = "lost");
+                host.Run(() => Find<Entry>(page).SendCompleted());
+                WaitForAlert("sendError");
+            });
         }
 
         [Fact]

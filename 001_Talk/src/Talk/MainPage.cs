@@ -666,6 +666,7 @@ namespace TALK
 			}
 			catch (Exception e)
 			{
+				await this.DisplayAlert(TALK.Resx.AppResources.z1Label, TALK.Resx.AppResources.sendError, "OK");
 			}
 
 		}

@@ -354,7 +354,7 @@ namespace TALK
         public async void sendMsg(string msg, string pi, string wav)
         {
             msg = msg.Replace("'", "''");
-            if (_messageVM.isSendingPriv) return;
+            while (_messageVM.isSendingPriv) await System.Threading.Tasks.Task.Delay(50);
 
             _messageVM.isSendingPriv = true;
             try
@@ -380,6 +380,7 @@ new KeyValuePair<string,string>("m",WebUtility.UrlEncode(msg)),
             }
             catch
             {
+                await DisplayAlert(TALK.Resx.AppResources.z1Label, TALK.Resx.AppResources.sendError, "OK");
             }
             finally
             {
