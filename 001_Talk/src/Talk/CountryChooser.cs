@@ -9,8 +9,9 @@ namespace TALK
         public CountryChooser()
         {
             InitializeComponent();
-            // Each new page resets the selection to this flag, replacing any earlier choice.
-            _ProfileVM.country1 = "fr_fr.png";
+            // This flag until a country is chosen; an earlier choice stays.
+            if (string.IsNullOrEmpty(_ProfileVM.country1))
+                _ProfileVM.country1 = "fr_fr.png";
         }
 
        void iItemSelected(object sender, SelectedItemChangedEventArgs e)
