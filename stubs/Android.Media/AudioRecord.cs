@@ -28,6 +28,11 @@ namespace Android.Media
             recording = false;
         }
 
+        public void Release()
+        {
+            recording = false;
+        }
+
         public int Read(byte[] audioData, int offsetInBytes, int sizeInBytes)
         {
             if (!recording) return 0;

@@ -169,7 +169,7 @@ namespace TALK
 		{
 			try
 			{
-				var httpClient = new HttpClient();
+				using var httpClient = new HttpClient();
 
 				httpClient.BaseAddress = new Uri("http://www.chat-service.example/Talk/");
 
@@ -461,7 +461,7 @@ namespace TALK
 		{
 			try
 			{
-				var httpClient = new HttpClient();
+				using var httpClient = new HttpClient();
 
 				httpClient.BaseAddress = new Uri("http://www.chat-service.example/Talk/");
 
@@ -647,7 +647,7 @@ namespace TALK
 			try
 			{
 				msg = msg.Replace("'", "''");
-				var httpClient = new HttpClient();
+				using var httpClient = new HttpClient();
 				httpClient.BaseAddress = new Uri("http://www.chat-service.example/Talk/");
 				var content = new FormUrlEncodedContent(new[] {
 
@@ -873,6 +873,7 @@ namespace TALK
 			_recorder.Stop();
 			var oBuf = new byte[50000];
 			_recorder.Read(oBuf, 0, 50000);
+			_recorder.Release();
 
 		}
 
@@ -880,7 +881,7 @@ namespace TALK
 		{
 			try
 			{
-				var httpClient = new HttpClient();
+				using var httpClient = new HttpClient();
 				httpClient.BaseAddress = new Uri("http://www.chat-service.example/Talk/");
 				var content = new FormUrlEncodedContent(new[] {
 								new KeyValuePair<string, string>("id", _ProfileVM.myProfile.id.ToString()),
@@ -922,7 +923,7 @@ namespace TALK
 		{
 			try
 			{
-				var httpClient = new HttpClient();
+				using var httpClient = new HttpClient();
 				httpClient.BaseAddress = new Uri("http://www.chat-service.example/Talk/");
 				var content = new FormUrlEncodedContent(new[] {
 							new KeyValuePair<string, string>("i", _ProfileVM.myProfile.id),

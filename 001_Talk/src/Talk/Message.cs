@@ -101,6 +101,10 @@ namespace TALK
 
         }
 
+        public override bool Equals(object obj) => obj is message other && Equals(other);
+
+        public override int GetHashCode() => id == null ? 0 : id.GetHashCode();
+
         #endregion
 
 

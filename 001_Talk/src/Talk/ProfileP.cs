@@ -363,7 +363,7 @@ namespace TALK
 
 
 
-				var client = new HttpClient();
+				using var client = new HttpClient();
 				client.BaseAddress = new Uri("http://www.talkprofiles.example/Talk/");
 
 
@@ -445,7 +445,7 @@ namespace TALK
 				string tmpCS = countryp2;
 
 
-				HttpClient client = new HttpClient();
+				using HttpClient client = new HttpClient();
 				client.BaseAddress = new Uri("http://www.talkprofiles.example/Talk/");
 
 
@@ -543,7 +543,7 @@ namespace TALK
 				string tmpCS = countryp2;
 
 
-				HttpClient client = new HttpClient();
+				using HttpClient client = new HttpClient();
 				client.BaseAddress = new Uri("http://www.talkprofiles.example/Talk/");
 
 

@@ -3,7 +3,7 @@ using System.ComponentModel;
 
 namespace TALK
 {
-    public class country
+    public class country : INotifyPropertyChanged
     {
         public country(string c, string s)
         {

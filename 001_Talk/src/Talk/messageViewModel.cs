@@ -130,13 +130,13 @@ namespace TALK
 
         public async void GetMessagesPrivateList(string ido, string listP)
         {
+            if (_isLoadingPm) return;
             try
             {
-                if (_isLoadingPm) return;
                 _isLoadingPm = true;
 
                 var messag = new ObservableCollection<profile>();
-                HttpClient client = new HttpClient();
+                using HttpClient client = new HttpClient();
                 client.BaseAddress = new Uri("http://www.chatserver.example/Talk/");
 
                 var values = new FormUrlEncodedContent(new[] 
@@ -146,7 +146,7 @@ namespace TALK
                     new KeyValuePair<string, string>("uid", Guid.NewGuid().ToString())
                 });
 
-                HttpResponseMessage response = await client.PostAsync("privateGet.php", values);
+                using HttpResponseMessage response = await client.PostAsync("privateGet.php", values);
                 if (response.IsSuccessStatusCode)
                 {
                     var result2 = response.Content.ReadAsStringAsync().Result;
@@ -223,13 +223,13 @@ namespace TALK
 
         public async void GetMessages()
         {
+            if (isLoading ) return;
+
             try
             {
-                if (isLoading ) return;
-
                 isLoading = true;
                 var movies = new ObservableCollection<message>();
-                HttpClient client = new HttpClient();
+                using HttpClient client = new HttpClient();
                 client.BaseAddress = new Uri("http://www.chatserver.example/Talk/");
 
                 var values = new FormUrlEncodedContent(new[] 
@@ -237,7 +237,7 @@ namespace TALK
                     new KeyValuePair<string, string>("uid", Guid.NewGuid().ToString())
                 });
 
-                HttpResponseMessage response = await client.PostAsync("chatGlobalGet.php", values);
+                using HttpResponseMessage response = await client.PostAsync("chatGlobalGet.php", values);
                 if (response.IsSuccessStatusCode)
                 {
                     var result2 = response.Content.ReadAsStringAsync().Result;
@@ -380,14 +380,13 @@ namespace TALK
 
         public async void GetPrivateConv(string id, string sexp, string countryp, string agep, string userp, bool all)
         {
+            if (isLoadingP) return;
 
             try
             {
-                if (isLoadingP) return;
-
                 isLoadingP = true;
                 var onlines = new ObservableCollection<profile>();
-                HttpClient client = new HttpClient();
+                using HttpClient client = new HttpClient();
 
                 client.BaseAddress = new Uri("http://www.chatserver.example/Talk/");
 
@@ -409,7 +408,7 @@ namespace TALK
 
                 var values = new FormUrlEncodedContent(con);
 
-                HttpResponseMessage response = await client.PostAsync("convGet_test2.php", values);
+                using HttpResponseMessage response = await client.PostAsync("convGet_test2.php", values);
                 if (response.IsSuccessStatusCode)
                 {
                     var result2 = response.Content.ReadAsStringAsync().Result;
@@ -513,13 +512,13 @@ namespace TALK
 
         public async void GetMessagesPrivate(string too, string fromm)
         {
+            if (isLoadingP) return;
+
             try
             {
-                if (isLoadingP) return;
-
                 isLoadingP = true;
                 var movies = new ObservableCollection<message>();
-                HttpClient client = new HttpClient();
+                using HttpClient client = new HttpClient();
                 client.BaseAddress = new Uri("http://www.chatserver.example/Talk/");
 
                 var values = new FormUrlEncodedContent(new[] 
@@ -529,7 +528,7 @@ namespace TALK
                     new KeyValuePair<string, string>("uid", Guid.NewGuid().ToString())
                 });
 
-                HttpResponseMessage response = await client.PostAsync("chatPrivateGet.php", values);
+                using HttpResponseMessage response = await client.PostAsync("chatPrivateGet.php", values);
                 if (response.IsSuccessStatusCode)
                 {
                     var result2 = response.Content.ReadAsStringAsync().Result;

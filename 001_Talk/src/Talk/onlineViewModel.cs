@@ -143,18 +143,18 @@ namespace TALK
 
         public async void GetOnlines(string agep, string countryp, string sexp, string pseudoo, string userp, bool all)
         {
+            if (isLoading == true)
+            {
+                //already loading - cancel
+                return;
+            }
+
             try
             {
-                if (isLoading == true)
-                {
-                    //already loading - cancel
-                    return;
-                }
-
                 isLoading = true;
 
                 ObservableCollection<profile> _onlinesLocal = new ObservableCollection<profile>();
-                HttpClient httpClient = new HttpClient();
+                using HttpClient httpClient = new HttpClient();
 
                 httpClient.BaseAddress = new Uri("http://www.chatservice.example/Talk/");
 
@@ -187,7 +187,7 @@ namespace TALK
                 var content = new FormUrlEncodedContent(p);
                 #endregion
 
-                HttpResponseMessage response = await httpClient.PostAsync("onlineGet3.php", content);
+                using HttpResponseMessage response = await httpClient.PostAsync("onlineGet3.php", content);
                 if (response.IsSuccessStatusCode)
                 {
                     var xmlResult = response.Content.ReadAsStringAsync().Result;
@@ -305,18 +305,18 @@ namespace TALK
 
         public async void GetInvitation(string agep, string countryp, string sexp, string idd)
         {
+            if (this.isLoadingI == true)
+            {
+                //already loading - cancel
+                return;
+            }
+
             try
             {
-                if (this.isLoadingI == true)
-                {
-                    //already loading - cancel
-                    return;
-                }
-
                 isLoadingI = true;
 
                 ObservableCollection<profile> _onlinesLocal = new ObservableCollection<profile>();
-                HttpClient httpClient = new HttpClient();
+                using HttpClient httpClient = new HttpClient();
 
                 httpClient.BaseAddress = new Uri("http://www.chatservice.example/Talk/");
 
@@ -340,7 +340,7 @@ namespace TALK
                 var content = new FormUrlEncodedContent(p);
                 #endregion
 
-                HttpResponseMessage response = await httpClient.PostAsync("invitationGet.php", content);
+                using HttpResponseMessage response = await httpClient.PostAsync("invitationGet.php", content);
                 if (response.IsSuccessStatusCode)
                 {
                     var xmlResult = response.Content.ReadAsStringAsync().Result;

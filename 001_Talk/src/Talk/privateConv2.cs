@@ -296,10 +296,10 @@ namespace TALK
 
                     var resizedImageSrc = await ImageResizer.ResizeImage(memoryStream.ToArray(), widt1h, hei1ght);
 
-                    var x = new HttpClient();
+                    using var x = new HttpClient();
                     x.BaseAddress = new Uri("http://www.chatserver.example/Talk/");
 
-                    var form = new MultipartFormDataContent();
+                    using var form = new MultipartFormDataContent();
 
                     HttpContent content = new StringContent("fileToUpload");
                     form.Add(content, "fileToUpload");
@@ -359,7 +359,7 @@ namespace TALK
             _messageVM.isSendingPriv = true;
             try
             {
-                var x = new HttpClient();
+                using var x = new HttpClient();
                 x.BaseAddress = new Uri("http://www.chatserver.example/Talk/");
                 HttpContent content = new FormUrlEncodedContent(new[]
                                 {

@@ -77,13 +77,14 @@ namespace TALK
 
         public async void check_invitation(string my, string notmy)
         {
+            if (isLoadingC) return;
             try
             {
                 if (isLoadingC == false)
                 {
                     isLoadingC = true;
 
-                    HttpClient httpClient = new HttpClient();
+                    using HttpClient httpClient = new HttpClient();
 
                     httpClient.BaseAddress = new Uri("http://www.chatservice.example/Talk/");
 
@@ -95,7 +96,7 @@ namespace TALK
                     var content = new FormUrlEncodedContent(p);
                     #endregion
 
-                    HttpResponseMessage response = await httpClient.PostAsync("invitationControl.php", content);
+                    using HttpResponseMessage response = await httpClient.PostAsync("invitationControl.php", content);
                     if (response.IsSuccessStatusCode)
                     {
                         var serverRes = response.Content.ReadAsStringAsync().Result;
@@ -220,6 +221,14 @@ namespace TALK
                     {
                         myprivateConnectionState = privateConnectionState.CONNECTED;
                     }
+                    else
+                    {
+                        myprivateConnectionState = privateConnectionState.ERROR;
+                    }
+                }
+                else
+                {
+                    myprivateConnectionState = privateConnectionState.ERROR;
                 }
                 return;
             }
@@ -231,6 +240,7 @@ namespace TALK
 
         public async void send_invitation(string from_id, string to_id, string sex, string country, string descr, string pseudo, string pic, string age)
         {
+            if (isLoadingI) return;
             try
             {
                 if (isLoadingI == false)
@@ -268,6 +278,10 @@ namespace TALK
                             myprivateConnectionState = privateConnectionState.ERROR;
                         }
                     }
+                    else
+                    {
+                        myprivateConnectionState = privateConnectionState.ERROR;
+                    }
                 }
                 return;
             }
@@ -284,6 +298,7 @@ namespace TALK
 
         public async void send_conv(string id1, string id2)
         {
+            if (isLoadingI) return;
             try
             {
                 if (isLoadingI == false)
