@@ -41,7 +41,6 @@ namespace Talk.Tests
                 // The proxy as the environment now says, even if an earlier test had it read.
                 WebRequest.DefaultWebProxy = WebRequest.GetSystemWebProxy();
                 Environment.SetEnvironmentVariable("TALK_POSITION", "48.85,2.35");
-                Environment.SetEnvironmentVariable("TALK_MEDIA_FILE", Photo);
                 using (var bitmap = new Bitmap(640, 480))
                     bitmap.Save(Photo, System.Drawing.Imaging.ImageFormat.Jpeg);
             }
@@ -64,6 +63,7 @@ namespace Talk.Tests
         {
             this.server = server;
             Environment.SetEnvironmentVariable("TALK_DATA", folder);
+            Environment.SetEnvironmentVariable("TALK_MEDIA_FILE", server.Photo);
         }
 
         public void Dispose()
@@ -89,6 +89,8 @@ namespace Talk.Tests
         Page Top() => host.Run(() => host.App.NavigationProxy.ModalStack.LastOrDefault() ?? host.App.MainPage);
 
         TALK.MainPage Main => (TALK.MainPage)host.App.MainPage;
+
+        profileViewModel Profile => (profileViewModel)host.App.Resources["ProfileVM"];
 
         static IEnumerable<Element> Tree(Element e) =>
             new[] { e }.Concat(((IElementController)e).LogicalChildren.SelectMany(Tree));
@@ -121,6 +123,23 @@ namespace Talk.Tests
         }
 
         void WaitForAlert(string key) => host.WaitFor(() => host.Output.Contains(texts.GetString(key)));
+
+        /// <summary>Runs action with the server out of reach (its proxy a closed port), as with no line.</summary>
+        void Offline(Action action)
+        {
+            Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:9");
+            try { action(); }
+            finally { Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:" + server.Server.Port); }
+        }
+
+        /// <summary>The photo the user picks is now a PNG, whose size no JPEG header gives.</summary>
+        void PickPng()
+        {
+            string png = Path.Combine(folder, "photo.png");
+            using (var bitmap = new Bitmap(640, 480))
+                bitmap.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+            Environment.SetEnvironmentVariable("TALK_MEDIA_FILE", png);
+        }
 
         string Post(string path, params string[] fields)
         {
@@ -221,6 +240,15 @@ namespace Talk.Tests
             WaitForAlert("ppris");
             host.WaitFor(() => Top() is ProfileP again && again != page);
             Assert.Equal("", Settings.id);
+            // Offline, OK leaves the page open for another try.
+            page = (ProfileP)Top();
+            Fill(page, "alice", "25");
+            Offline(() =>
+            {
+                Ok(page);
+                host.WaitFor(() => !Profile.isLoading);
+            });
+            Assert.Same(page, Top());
 
             Register("alice");
             int mark = Mark();
@@ -253,6 +281,24 @@ namespace Talk.Tests
             XElement user = User("alicia");
             Assert.Equal(new[] { "26", "new" }, new[] { "a", "d" }.Select(a => (string)user.Attribute(a)));
             Assert.Equal(new[] { "alicia", "26", "new" }, new[] { Settings.pseudo, Settings.age, Settings.desc });
+
+            // Offline, OK leaves the page open; a PNG photo whose upload failed goes with the next OK.
+            host.Run(() => Tap(Main.FindByName<Label>("welcomeTxt")));
+            host.WaitFor(() => Top() is ProfileP);
+            page = (ProfileP)Top();
+            PickPng();
+            Offline(() =>
+            {
+                Ok(page);
+                host.WaitFor(() => !Profile.isLoading);
+                host.Run(() => Tap(page.FindByName<Xamarin.Forms.Image>("pPic")));
+                host.WaitFor(() => page.FindByName<Xamarin.Forms.Image>("pPic").Source is StreamImageSource);
+                Ok(page);
+                host.WaitFor(() => !Profile.isLoading);
+            });
+            Ok(page);
+            host.WaitFor(() => Top() is TALK.MainPage);
+            Assert.Equal(300, Width((string)User("alicia").Attribute("pi")));
         }
 
         [Fact]
@@ -293,6 +339,18 @@ namespace Talk.Tests
             host.Run(() => Find<Button>(Main, "Photo").SendClicked());
             host.WaitFor(() => Items<message>(list).Any(m => m.isPic));
             Assert.Equal(300, Width(Items<message>(list).First(m => m.isPic).pic));
+            PickPng();
+            host.Run(() => Find<Button>(Main, "Photo").SendClicked());
+            host.WaitFor(() => Items<message>(list).Count(m => m.isPic) == 2);
+
+            // Offline, a message that cannot be sent says so.
+            host.Answer("OK");
+            Offline(() =>
+            {
+                host.Run(() => Find<Entry>(Main).Text = "lost");
+                host.Run(() => Find<Entry>(Main).SendCompleted());
+                WaitForAlert("sendError");
+            });
         }
 
         [Fact]
@@ -364,22 +422,35 @@ namespace Talk.Tests
             var list = Find<ListView>(page);
             Assert.Equal("bob", host.Run(() => ((profile)page.FindByName<StackLayout>("descPanel").BindingContext).pseudo));
 
+            host.Run(() => Find<Button>(page, ":-)").SendClicked());
             host.Run(() =>
             {
                 var entry = Find<Entry>(page);
                 entry.Text = "hi bob";
                 entry.SendCompleted();
+                // Chosen while the text is still on its way: it is sent after it.
+                ((Button)page.FindByName<FlexLayout>("emoPanel").Children[5]).SendClicked();
             });
             host.WaitFor(() => Items<message>(list).Any(m => m.msg == "hi bob" && m.from == Settings.id));
-            host.Run(() => Find<Button>(page, ":-)").SendClicked());
-            host.Run(() => ((Button)page.FindByName<FlexLayout>("emoPanel").Children[5]).SendClicked());
             host.WaitFor(() => Items<message>(list).Any(m => m.isEmo && m.pic.EndsWith("/Talk/emo/5.gif")));
             host.Run(() => Find<Button>(page, "Photo").SendClicked());
             host.WaitFor(() => Items<message>(list).Any(m => m.isPic));
             Assert.Equal(300, Width(Items<message>(list).First(m => m.isPic).pic));
+            PickPng();
+            host.Run(() => Find<Button>(page, "Photo").SendClicked());
+            host.WaitFor(() => Items<message>(list).Count(m => m.isPic) == 2);
 
             Post("chatPrivateInsert.php", "f", bob, "t", Settings.id, "m", "hello alice", "pi", "", "wa", "");
             host.WaitFor(() => Items<message>(list).Any(m => m.msg == "hello alice" && m.from == bob));
+
+            // Offline, a message that cannot be sent says so.
+            host.Answer("OK");
+            Offline(() =>
+            {
+                host.Run(() => Find<Entry>(page).Text = "lost");
+                host.Run(() => Find<Entry>(page).SendCompleted());
+                WaitForAlert("sendError");
+            });
         }
 
         [Fact]
@@ -478,6 +549,18 @@ namespace Talk.Tests
             host.WaitFor(() => Top() is CountryChooser);
             host.Run(() => Top().SendBackButtonPressed());
             host.WaitFor(() => Top() is TALK.MainPage);
+
+            // A country chosen there is still shown when the page opens again.
+            host.Run(() => Profile.fillCoutryList());
+            host.Run(() => Find<Button>(Main, "Pays").SendClicked());
+            host.WaitFor(() => Top() is CountryChooser);
+            var list = Find<ListView>(Top());
+            host.Run(() => list.SelectedItem = Items<country>(list).Single(c => c.code == "en-us"));
+            host.Run(() => Top().SendBackButtonPressed());
+            host.WaitFor(() => Top() is TALK.MainPage);
+            host.Run(() => Find<Button>(Main, "Pays").SendClicked());
+            host.WaitFor(() => Top() is CountryChooser);
+            Assert.Equal("en_us.png", host.Run(() => ((FileImageSource)Find<Xamarin.Forms.Image>(Top()).Source).File));
         }
     }
 }

@@ -169,7 +169,7 @@ namespace TALK
 		{
 			try
 			{
-				var httpClient = new HttpClient();
+				using var httpClient = new HttpClient();
 
 				httpClient.BaseAddress = new Uri("http://www.chat-service.example/Talk/");
 
@@ -461,7 +461,7 @@ namespace TALK
 		{
 			try
 			{
-				var httpClient = new HttpClient();
+				using var httpClient = new HttpClient();
 
 				httpClient.BaseAddress = new Uri("http://www.chat-service.example/Talk/");
 
@@ -647,7 +647,7 @@ namespace TALK
 			try
 			{
 				msg = msg.Replace("'", "''");
-				var httpClient = new HttpClient();
+				using var httpClient = new HttpClient();
 				httpClient.BaseAddress = new Uri("http://www.chat-service.example/Talk/");
 				var content = new FormUrlEncodedContent(new[] {
 
@@ -666,6 +666,7 @@ namespace TALK
 			}
 			catch (Exception e)
 			{
+				await this.DisplayAlert(TALK.Resx.AppResources.z1Label, TALK.Resx.AppResources.sendError, "OK");
 			}
 
 		}
@@ -872,6 +873,7 @@ namespace TALK
 			_recorder.Stop();
 			var oBuf = new byte[50000];
 			_recorder.Read(oBuf, 0, 50000);
+			_recorder.Release();
 
 		}
 
@@ -879,7 +881,7 @@ namespace TALK
 		{
 			try
 			{
-				var httpClient = new HttpClient();
+				using var httpClient = new HttpClient();
 				httpClient.BaseAddress = new Uri("http://www.chat-service.example/Talk/");
 				var content = new FormUrlEncodedContent(new[] {
 								new KeyValuePair<string, string>("id", _ProfileVM.myProfile.id.ToString()),
@@ -921,7 +923,7 @@ namespace TALK
 		{
 			try
 			{
-				var httpClient = new HttpClient();
+				using var httpClient = new HttpClient();
 				httpClient.BaseAddress = new Uri("http://www.chat-service.example/Talk/");
 				var content = new FormUrlEncodedContent(new[] {
 							new KeyValuePair<string, string>("i", _ProfileVM.myProfile.id),
@@ -989,7 +991,7 @@ namespace TALK
 				var o_width = info.Width;
 				var o_height = info.Height;
 				var viewFinder_width = 300;
-				var viewFinder_height = 300 * o_height / o_width;
+				var viewFinder_height = o_width == 0 ? 300 : 300 * o_height / o_width;
 
 				ImageSource value = ImageSource.FromStream(() => _mediaFile.Source);
 

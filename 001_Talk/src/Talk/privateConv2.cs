@@ -284,7 +284,7 @@ namespace TALK
                 int width = info.Width, height = info.Height;
 
                 int widt1h = 300;
-                int hei1ght = 300 * height / width;
+                int hei1ght = width == 0 ? 300 : 300 * height / width;
 
 
                 ImageSource.FromStream(() => _mediaFile.Source);
@@ -296,10 +296,10 @@ namespace TALK
 
                     var resizedImageSrc = await ImageResizer.ResizeImage(memoryStream.ToArray(), widt1h, hei1ght);
 
-                    var x = new HttpClient();
+                    using var x = new HttpClient();
                     x.BaseAddress = new Uri("http://www.chatserver.example/Talk/");
 
-                    var form = new MultipartFormDataContent();
+                    using var form = new MultipartFormDataContent();
 
                     HttpContent content = new StringContent("fileToUpload");
                     form.Add(content, "fileToUpload");
@@ -354,12 +354,12 @@ namespace TALK
         public async void sendMsg(string msg, string pi, string wav)
         {
             msg = msg.Replace("'", "''");
-            if (_messageVM.isSendingPriv) return;
+            while (_messageVM.isSendingPriv) await System.Threading.Tasks.Task.Delay(50);
 
             _messageVM.isSendingPriv = true;
             try
             {
-                var x = new HttpClient();
+                using var x = new HttpClient();
                 x.BaseAddress = new Uri("http://www.chatserver.example/Talk/");
                 HttpContent content = new FormUrlEncodedContent(new[]
                                 {
@@ -380,6 +380,7 @@ new KeyValuePair<string,string>("m",WebUtility.UrlEncode(msg)),
             }
             catch
             {
+                await DisplayAlert(TALK.Resx.AppResources.z1Label, TALK.Resx.AppResources.sendError, "OK");
             }
             finally
             {
