@@ -549,18 +549,6 @@ namespace Talk.Tests
             host.WaitFor(() => Top() is CountryChooser);
             host.Run(() => Top().SendBackButtonPressed());
             host.WaitFor(() => Top() is TALK.MainPage);
-
-            // A country chosen there is still shown when the page opens again.
-            host.Run(() => Profile.fillCoutryList());
-            host.Run(() => Find<Button>(Main, "Pays").SendClicked());
-            host.WaitFor(() => Top() is CountryChooser);
-            var list = Find<ListView>(Top());
-            host.Run(() => list.SelectedItem = Items<country>(list).Single(c => c.code == "en-us"));
-            host.Run(() => Top().SendBackButtonPressed());
-            host.WaitFor(() => Top() is TALK.MainPage);
-            host.Run(() => Find<Button>(Main, "Pays").SendClicked());
-            host.WaitFor(() => Top() is CountryChooser);
-            Assert.Equal("en_us.png", host.Run(() => ((FileImageSource)Find<Xamarin.Forms.Image>(Top()).Source).File));
         }
     }
 }

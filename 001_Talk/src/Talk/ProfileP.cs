@@ -459,50 +459,51 @@ namespace TALK
 				new KeyValuePair<string, string>("c", tmpCS),
 				new KeyValuePair<string, string>("uid", secureId),
 			});
+				HttpResponseMessage response = null;
 				try
 				{
-					var response = await client.PostAsync("Pseudo_Insert.php", _content);
-
-					if (response.IsSuccessStatusCode)
-					{
-						var result = response.Content.ReadAsStringAsync().Result;
-
-						if (!string.IsNullOrEmpty(result) && result != "KO")
-						{
-							_profileVM.myProfile.pseudo = Settings.pseudo = PseudoTxt.Text;
-							_profileVM.myProfile.id = Settings.id = result;
-							_profileVM.myProfile.secure = Settings.secure = secureId;
-							_profileVM.myProfile.sexe = Settings.sex = tmpS;
-
-							Settings.picture = _profileVM.myProfile.picture;
-
-							_profileVM.myProfile.age = Settings.age = BirthTxt.Text;
-
-							_profileVM.myProfile.country = Settings.country = tmpCS;
-
-							_profileVM.myProfile.desc = Settings.desc = descBox.Text;
-						}
-
-						if (result != "KO")
-						{
-							await Navigation.PopModalAsync();
-						}
-						else
-						{
-							try
-							{
-								await DisplayAlert(AppResources.z1Label, AppResources.ppris, "OK");
-								await Navigation.PopModalAsync();
-							}
-							catch (Exception es)
-							{
-
-							}
-						}
-					}
+					response = await client.PostAsync("Pseudo_Insert.php", _content);
 				}
 				catch (Exception)
 				{
+				}
+
+				if (response != null && response.IsSuccessStatusCode)
+				{
+					var result = response.Content.ReadAsStringAsync().Result;
+
+					if (!string.IsNullOrEmpty(result) && result != "KO")
+					{
+						_profileVM.myProfile.pseudo = Settings.pseudo = PseudoTxt.Text;
+						_profileVM.myProfile.id = Settings.id = result;
+						_profileVM.myProfile.secure = Settings.secure = secureId;
+						_profileVM.myProfile.sexe = Settings.sex = tmpS;
+
+						Settings.picture = _profileVM.myProfile.picture;
+
+						_profileVM.myProfile.age = Settings.age = BirthTxt.Text;
+
+						_profileVM.myProfile.country = Settings.country = tmpCS;
+
+						_profileVM.myProfile.desc = Settings.desc = descBox.Text;
+					}
+
+					if (result != "KO")
+					{
+						await Navigation.PopModalAsync();
+					}
+					else
+					{
+						try
+						{
+							await DisplayAlert(AppResources.z1Label, AppResources.ppris, "OK");
+							await Navigation.PopModalAsync();
+						}
+						catch (Exception es)
+						{
+
+						}
+					}
 				}
 			}
 
@@ -557,51 +558,52 @@ namespace TALK
 				new KeyValuePair<string, string>("i", _profileVM.myProfile.id),
 				new KeyValuePair<string, string>("c", tmpCS),
 			});
+				HttpResponseMessage response = null;
 				try
 				{
-					var response = await client.PostAsync("Pseudo_Update.php", _content);
-
-					if (response.IsSuccessStatusCode)
-					{
-						var result = response.Content.ReadAsStringAsync().Result;
-
-						if (!string.IsNullOrEmpty(result) && result != "KO")
-						{
-
-							_profileVM.myProfile.pseudo = Settings.pseudo = PseudoTxt.Text;
-
-							_profileVM.myProfile.sexe = Settings.sex = tmpS;
-
-							Settings.picture = _profileVM.myProfile.picture;
-
-							_profileVM.myProfile.age = Settings.age = BirthTxt.Text;
-
-							_profileVM.myProfile.country = Settings.country = tmpCS;
-
-							_profileVM.myProfile.desc = Settings.desc = descBox.Text;
-						}
-
-						if (result != "KO")
-						{
-							await Navigation.PopModalAsync();
-						}
-						else
-						{
-							try
-							{
-								await DisplayAlert(AppResources.z1Label, AppResources.ppris, "OK");
-								await Navigation.PopModalAsync();
-							}
-							catch (Exception es)
-							{
-
-							}
-						}
-
-					}
+					response = await client.PostAsync("Pseudo_Update.php", _content);
 				}
 				catch (Exception)
 				{
+				}
+
+				if (response != null && response.IsSuccessStatusCode)
+				{
+					var result = response.Content.ReadAsStringAsync().Result;
+
+					if (!string.IsNullOrEmpty(result) && result != "KO")
+					{
+
+						_profileVM.myProfile.pseudo = Settings.pseudo = PseudoTxt.Text;
+
+						_profileVM.myProfile.sexe = Settings.sex = tmpS;
+
+						Settings.picture = _profileVM.myProfile.picture;
+
+						_profileVM.myProfile.age = Settings.age = BirthTxt.Text;
+
+						_profileVM.myProfile.country = Settings.country = tmpCS;
+
+						_profileVM.myProfile.desc = Settings.desc = descBox.Text;
+					}
+
+					if (result != "KO")
+					{
+						await Navigation.PopModalAsync();
+					}
+					else
+					{
+						try
+						{
+							await DisplayAlert(AppResources.z1Label, AppResources.ppris, "OK");
+							await Navigation.PopModalAsync();
+						}
+						catch (Exception es)
+						{
+
+						}
+					}
+
 				}
 			}
 

@@ -358,7 +358,7 @@ namespace Talk.Views
             }
             List<string> listCong = new List<string>();
             int start = nCong / 3;
-            int SelectedIndex = 0;
+            int SelectedIndex = -1;
             int cnt = 0;
             for (int i = start; i <= nCong - 2; i++)
             {
