@@ -54,7 +54,7 @@ namespace Talk.Droid
                 var path = Android.App.Application.Context.CacheDir.Path;
                 // Name is used as the file name inside the cache directory, so an existing file
                 // with the same name is overwritten.
-                var filePath = System.IO.Path.Combine(path.ToString(), Name);
+                var filePath = System.IO.Path.Combine(path, Name);
 
                 System.IO.File.WriteAllBytes(filePath, bytes);
 
@@ -118,7 +118,7 @@ namespace Talk.Droid
         void RequestAppPermissions()
         {
             // Below API 21 no permission request is made at all.
-            if (((int)Build.VERSION.SdkInt) < 21)
+            if (Build.VERSION.SdkInt < BuildVersionCodes.Lollipop)
             {
                 return;
             }
