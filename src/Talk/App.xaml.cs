@@ -138,14 +138,14 @@ namespace Talk
 
         private static async void HandleNotificationOpened(OSNotificationOpenedResult result)
         {  
-            var action = result.notification.payload.additionalData;
+            var additionalData = result.notification.payload.additionalData;
 
             // Only payloads carrying TAB are handled, and these must also carry DATA or the lookup
             // throws inside this async void handler.
-            if (action.ContainsKey("TAB"))
+            if (additionalData.ContainsKey("TAB"))
             {
-                String DateNotifySelect = action["DATA"].ToString();
-                String TabNotifySelect = action["TAB"].ToString();
+                String DateNotifySelect = additionalData["DATA"].ToString();
+                String TabNotifySelect = additionalData["TAB"].ToString();
                 
                 // MainPage is read only after this one-second wait. The casts below require it to
                 // be a MainPage, which is a TabbedPage.
@@ -153,7 +153,7 @@ namespace Talk
                 TabbedPage main = (TabbedPage)Application.Current.MainPage;
                 MessagingCenter.Send<string>(TabNotifySelect, "SelectTabNotify");
                 MessagingCenter.Send<string>(DateNotifySelect, "SelectDateNotify");
-                main.CurrentPage = (Page)((MainPage)main).navProgramma;              
+                main.CurrentPage = ((MainPage)main).navProgramma;              
             }
         }
 
@@ -293,9 +293,9 @@ namespace Talk
             else
             {
                 MessaggioErrore = null;
-                var message = responseString.Split(':');
-                RealmApp = message[0];
-                VersioneMinima = int.Parse(message[1]);
+                var parts = responseString.Split(':');
+                RealmApp = parts[0];
+                VersioneMinima = int.Parse(parts[1]);
             }
         }
 

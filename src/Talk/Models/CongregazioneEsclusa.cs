@@ -22,10 +22,10 @@ namespace Talk.Models
         /// </summary>
         public override bool Equals(object obj)
         {
-            CongregazioneEsclusa temp = obj as CongregazioneEsclusa;
-            if (temp == null)
+            CongregazioneEsclusa altra = obj as CongregazioneEsclusa;
+            if (altra == null)
                 return false;
-            return this.Oratore.Equals(temp.Oratore) && this.Congregazione.Equals(temp.Congregazione);
+            return this.Oratore.Equals(altra.Oratore) && this.Congregazione.Equals(altra.Congregazione);
         }
 
         public override int GetHashCode()

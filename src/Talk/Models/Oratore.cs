@@ -75,8 +75,8 @@ namespace Talk.Models
         {
             // With dIndex 1 and orIndex 0 this gives
             // "Oratore.1.0=<Nominativo>;Telefono.1.0=<Telefono>;Mail.1.0=<Mail>;".
-            string i = dIndex.ToString() + "." + orIndex.ToString();
-            return "Oratore." + i + "=" + Nominativo + ";Telefono." + i + "=" + Telefono + ";Mail." + i + "=" + Mail + ";";
+            string suffisso = dIndex.ToString() + "." + orIndex.ToString();
+            return "Oratore." + suffisso + "=" + Nominativo + ";Telefono." + suffisso + "=" + Telefono + ";Mail." + suffisso + "=" + Mail + ";";
         }
     }
 }

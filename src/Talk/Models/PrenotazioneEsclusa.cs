@@ -23,10 +23,10 @@ namespace Talk.Models
         /// </summary>
         public override bool Equals(object obj)
         {
-            PrenotazioneEsclusa temp = obj as PrenotazioneEsclusa;
-            if (temp == null)
+            PrenotazioneEsclusa altra = obj as PrenotazioneEsclusa;
+            if (altra == null)
                 return false;
-            return Equals(this.Congregazione, temp.Congregazione);
+            return Equals(this.Congregazione, altra.Congregazione);
         }
 
         public override int GetHashCode()

@@ -414,12 +414,12 @@ namespace Talk.Services {
             }
             App.CodCircoscrizione = PUBLIC_PARTITION;
             await LoadRealmAsync();
-            var con = (from x in vRealmDb.All<CircoscrizioneConfig>() where x.Codice == cod select x).FirstOrDefault();
-            if (con == null) {
+            var circoscrizioneConfig = (from x in vRealmDb.All<CircoscrizioneConfig>() where x.Codice == cod select x).FirstOrDefault();
+            if (circoscrizioneConfig == null) {
                 return;
             }
             Realms.Transaction transaction2 = vRealmDb.BeginWrite();
-            vRealmDb.Remove(con);
+            vRealmDb.Remove(circoscrizioneConfig);
             transaction2.Commit();
         }
 
@@ -753,8 +753,8 @@ namespace Talk.Services {
                 return null;
             }
             if (Futuri) {
-                var oggi = (DateTimeOffset)DateTime.Now.AddDays(-1);
-                return vRealmDb.All<Programma>().Where(p => p.Oratore == oratore && p.Data > oggi).OrderByDescending(p => p.Data);
+                var dataIeri = (DateTimeOffset)DateTime.Now.AddDays(-1);
+                return vRealmDb.All<Programma>().Where(p => p.Oratore == oratore && p.Data > dataIeri).OrderByDescending(p => p.Data);
             } else {
                 return vRealmDb.All<Programma>().Where(p => p.Oratore == oratore).OrderByDescending(p => p.Data);
             }
@@ -793,8 +793,8 @@ namespace Talk.Services {
 
         public IEnumerable<Programma> DiscorsiVicini() {
             DateTimeOffset dataConfronto = (DateTimeOffset)DateTime.Now.AddDays(7);
-            DateTimeOffset dataIeri = (DateTimeOffset)DateTime.Now;
-            var programmiVicini = vRealmDb.All<Programma>().Where(p => p.IsNotify == false && p.Data>dataIeri && p.Data < dataConfronto).OrderBy(p => p.Data);
+            DateTimeOffset dataOggi = (DateTimeOffset)DateTime.Now;
+            var programmiVicini = vRealmDb.All<Programma>().Where(p => p.IsNotify == false && p.Data>dataOggi && p.Data < dataConfronto).OrderBy(p => p.Data);
             return programmiVicini;
         }
 
@@ -802,8 +802,8 @@ namespace Talk.Services {
             if (vRealmDb == null) {
                 return null;
             }
-            var oggi = (DateTimeOffset)DateTime.Now.AddDays(-1);
-            return vRealmDb.All<Programma>().Where(p => p.CongregazioneEsterna == congregazione && p.IsProvvisorio && p.Data > oggi).OrderByDescending(p => p.Data); 
+            var dataIeri = (DateTimeOffset)DateTime.Now.AddDays(-1);
+            return vRealmDb.All<Programma>().Where(p => p.CongregazioneEsterna == congregazione && p.IsProvvisorio && p.Data > dataIeri).OrderByDescending(p => p.Data); 
         }
 
         public bool AggiornaCongregazione(Congregazione Congregazione, string Nome, string Indirizzo, string Giorno, string Ora, string Video) {
@@ -966,16 +966,16 @@ namespace Talk.Services {
             if (vRealmDb == null) {
                 return null;
             }
-            List<Discorso> li = new List<Discorso>();
+            List<Discorso> mancanti = new List<Discorso>();
             var result = vRealmDb.All<Discorso>().Where(d => !d.IsTemp&&!d.IsOscurato).OrderBy(d => d.DiId);
 
             foreach(Discorso d in result) {
                 if(vRealmDb.All<OratoreDiscorso>().Where(od => od.Oratore == o && od.Discorso == d).Count()==0) {
-                    li.Add(d);
+                    mancanti.Add(d);
                 }
             }
 
-            return li;
+            return mancanti;
         }
 
         public IQueryable<Oratore> ListaOratoriSearch(string filtro) {
@@ -1127,23 +1127,23 @@ namespace Talk.Services {
             }
             IQueryable<Oratore> oratoriEsterni;
             IQueryable<Oratore> oratoriInterni;
-            List<Oratore> oratorilista1;
-            List<Oratore> oratorilista2;
+            List<Oratore> listaEsterni;
+            List<Oratore> listaInterni;
             if (congregazioneAppartenenza == null) {
-                oratorilista1 = vRealmDb.All<Oratore>().Where(o => !o.IsEliminato && !o.IsInterno && o.Congregazione != congregazioneArrivo).ToList();
-                oratorilista2 = vRealmDb.All<Oratore>().Where(o => !o.IsEliminato && o.Congregazione == congregazioneArrivo).ToList();
-                oratoriEsterni = oratorilista1.AsQueryable();
-                oratoriInterni = oratorilista2.AsQueryable();
+                listaEsterni = vRealmDb.All<Oratore>().Where(o => !o.IsEliminato && !o.IsInterno && o.Congregazione != congregazioneArrivo).ToList();
+                listaInterni = vRealmDb.All<Oratore>().Where(o => !o.IsEliminato && o.Congregazione == congregazioneArrivo).ToList();
+                oratoriEsterni = listaEsterni.AsQueryable();
+                oratoriInterni = listaInterni.AsQueryable();
             } else {
                 if (congregazioneArrivo != null && congregazioneArrivo.CoId == congregazioneAppartenenza.CoId) {
                     //devo far vedere solo gli interni
-                    oratorilista1 = new List<Oratore>();
-                    oratorilista2 = vRealmDb.All<Oratore>().Where(o => !o.IsEliminato && o.Congregazione == congregazioneAppartenenza).ToList();
-                    oratoriEsterni = oratorilista1.AsQueryable();
-                    oratoriInterni = oratorilista2.AsQueryable();
+                    listaEsterni = new List<Oratore>();
+                    listaInterni = vRealmDb.All<Oratore>().Where(o => !o.IsEliminato && o.Congregazione == congregazioneAppartenenza).ToList();
+                    oratoriEsterni = listaEsterni.AsQueryable();
+                    oratoriInterni = listaInterni.AsQueryable();
                 } else {
-                    oratorilista1 = vRealmDb.All<Oratore>().Where(o => !o.IsEliminato && !o.IsInterno && o.Congregazione == congregazioneAppartenenza).ToList();
-                    oratoriEsterni = oratorilista1.AsQueryable();
+                    listaEsterni = vRealmDb.All<Oratore>().Where(o => !o.IsEliminato && !o.IsInterno && o.Congregazione == congregazioneAppartenenza).ToList();
+                    oratoriEsterni = listaEsterni.AsQueryable();
                     oratoriInterni = new List<Oratore>().AsQueryable();
                 }
             }
@@ -1176,10 +1176,10 @@ namespace Talk.Services {
             List<OratoreData> ris = new List<OratoreData>();
             foreach (Oratore o in App.realmDataStore.ListaOratoriCongregazioneInUscita(discorso, congregazioneAppartenenza, congregazioneArrivo)) {
                 OratoreData uod = DataUltimoDiscorso(o, congregazioneArrivo);
-                DateTime? d = uod.DataUltimoDiscorsoInterno?.AddHours(2);
+                DateTime? dataUltimoInterno = uod.DataUltimoDiscorsoInterno?.AddHours(2);
                 OratoreData ovd = VerificaUscita(o, data, congregazioneArrivo);
                 ovd.Congregazione = congregazioneArrivo;
-                ovd.DataUltimoDiscorsoInterno = d;
+                ovd.DataUltimoDiscorsoInterno = dataUltimoInterno;
                 ovd.ValutazioneInterna = uod.ValutazioneInterna;
                 ovd.Note = uod.Note;
                 ovd.DiscorsoInterno = uod.DiscorsoInterno;
