@@ -39,7 +39,7 @@ namespace Talk.Views
 
                 // Only the calendar day is kept; the time of day is dropped. For the personal
                 // programme this start date is replaced below.
-                DateTime? dFilter = new DateTime(Calendar.SelectedDate.Value.Year, Calendar.SelectedDate.Value.Month, Calendar.SelectedDate.Value.Day); ;
+                DateTime? dFilter = new DateTime(Calendar.SelectedDate.Value.Year, Calendar.SelectedDate.Value.Month, Calendar.SelectedDate.Value.Day);
                 bool confirmAction = false;
                 if (pdf)
                     confirmAction = await DisplayAlert("Programma Discorsi Interni Pdf", "Saranno generate 12 settimane a partire dalla data iniziale selezionata (" + dFilter.Value.ToShortDateString() + ")\nSuccessivamente si consiglia di editare il documento generato con Adobe per aggiungere Presidenti/Lettori", "Ok", "Annulla");
@@ -47,8 +47,8 @@ namespace Talk.Views
                 {
                     // Segment indices: 0 is the internal PDF view, 2 the personal programme and 3
                     // the external bookings. Handle_ValueChanged uses the same numbering.
-                    int intSeg = SegControl.SelectedSegment;
-                    bool personal = intSeg.ToString().Equals("2");
+                    int segmento = SegControl.SelectedSegment;
+                    bool personal = segmento.ToString().Equals("2");
                     if (personal && PickerOratori.SelectedItem == null)
                     {
                         await DisplayAlert("Programma Discorsi Personali", "Selezionare un oratore", "Ok");
@@ -80,10 +80,10 @@ namespace Talk.Views
                     return;
 
                 await PopupNavigation.Instance.PushAsync(new LoadingView(true), true);
-                var list = App.realmDataStore.ListaProgrammaPdf(App.Congregazione, dFilter, interni, oratoreFiltro);
+                var programmi = App.realmDataStore.ListaProgrammaPdf(App.Congregazione, dFilter, interni, oratoreFiltro);
                 int i = 0;
                 Dictionary<string, string> hashMapPrenotazioni = new Dictionary<string, string>();
-                foreach (Programma programma in list)
+                foreach (Programma programma in programmi)
                 {
                     // Each row gets its own numbered keys ("Data.0", "Tema.0", "Data.1", …), and
                     // the counter only advances at the end of the loop. Every key for one row must
@@ -152,11 +152,11 @@ namespace Talk.Views
                 Programma programmaSuccessivo = App.realmDataStore.ProgrammaSuccessivo(programma);
                 // The reminder covers the chosen talk plus the following one, when it exists. The
                 // loop therefore runs once or twice, with indices 0 and 1.
-                int numDiscorso = programmaSuccessivo == null ? 0 : 1;
+                int ultimoIndice = programmaSuccessivo == null ? 0 : 1;
                 Dictionary<string, string> hashMapPrenotazioni = new Dictionary<string, string>();
 
                 Programma progr = null;
-                for (int i = 0; i <= numDiscorso; i++)
+                for (int i = 0; i <= ultimoIndice; i++)
                 {
                     if (i == 0)
                         progr = programma;
@@ -167,8 +167,8 @@ namespace Talk.Views
                     hashMapPrenotazioni.Add("Cantico." + i, progr.NumeroCantico);
                     
                     // The three branches that add "CongregazioneEsterna." are mutually exclusive
-                    // (standard, visit, extra). Each index therefore receives that key exactly
-                    // once.
+                    // (neither extra nor visit, visit, extra). Each index therefore receives that
+                    // key exactly once.
                     if (!progr.IsExtra && !progr.IsVisita)
                         hashMapPrenotazioni.Add("CongregazioneEsterna." + i, progr.CongregazioneEsterna != null ? progr.CongregazioneEsterna.Nome : progr.Congregazione.Nome);
 
@@ -253,7 +253,7 @@ namespace Talk.Views
                 List<Plugin.Calendars.Abstractions.Calendar> listaCalendar = new List<Plugin.Calendars.Abstractions.Calendar>();
                 List<string> listaCalendarName = new List<string>();
 
-                List<string> arrayList = new List<string>();
+                List<string> opzioni = new List<string>();
 
                 // Adding to the device calendar is offered only for the user's own confirmed
                 // future talk that has not already been added.
@@ -277,11 +277,11 @@ namespace Talk.Views
 
                     if (listaCalendar.Count > 0)
                     {
-                        arrayList.Add("Aggiungi Evento al tuo Calendario");
+                        opzioni.Add("Aggiungi Evento al tuo Calendario");
                     }
                 }
 
-                string[] buttonArray = arrayList.ToArray();
+                string[] buttonArray = opzioni.ToArray();
                 // When no option applies, no sheet is shown at all.
                 if (buttonArray.Length != 0)
                 {
@@ -317,11 +317,11 @@ namespace Talk.Views
                 {
                     if (DependencyService.Get<IMapService>().HasGoogleMapAvailable())
                     {
-                        List<string> arrayList = new List<string>();
-                        arrayList.Add("Apri con Mappe");
-                        arrayList.Add("Apri con Google Maps");
+                        List<string> opzioni = new List<string>();
+                        opzioni.Add("Apri con Mappe");
+                        opzioni.Add("Apri con Google Maps");
 
-                        string[] buttonArray = arrayList.ToArray();
+                        string[] buttonArray = opzioni.ToArray();
                         string strResult = await DisplayActionSheet("Scegli opzione", "Annulla", null, buttonArray);
                         switch (strResult)
                         {
@@ -439,21 +439,21 @@ namespace Talk.Views
                 List<Plugin.Calendars.Abstractions.Calendar> listaCalendar = new List<Plugin.Calendars.Abstractions.Calendar>();
                 List<string> listaCalendarName = new List<string>();
 
-                List<string> arrayList = new List<string>();
+                List<string> opzioni = new List<string>();
                 // The sheet is built from the user's role and the talk type; only the options
                 // added here can be chosen below.
                 if (IsCoordinatore)
-                    arrayList.Add("Elimina");
+                    opzioni.Add("Elimina");
 
                 if (programma.IsStandard || programma.IsExtra || programma.IsVisita)
                 {
                     if (!programma.IsVisita)
                     {
                         if (IsCoordinatore || (programma.Oratore != null && programma.Oratore.OrId.Equals(App.OrId)))
-                            arrayList.Add("Modifica Discorso");
+                            opzioni.Add("Modifica Discorso");
                     }
                     else if (IsCoordinatore && IsInterno)
-                        arrayList.Add("Imposta Tema e Cantico");
+                        opzioni.Add("Imposta Tema e Cantico");
 
                     if (!programma.IsVisita && !programma.IsProvvisorio && programma.Oratore != null && programma.Oratore.OrId.Equals(App.OrId))
                     {
@@ -478,25 +478,25 @@ namespace Talk.Views
 
                             if (listaCalendar.Count > 0)
                             {
-                                arrayList.Add("Aggiungi Evento al tuo Calendario");
+                                opzioni.Add("Aggiungi Evento al tuo Calendario");
                             }
                         }
                     }
 
                     if (IsInterno)
-                        arrayList.Add("Promemoria Presidente");
+                        opzioni.Add("Promemoria Presidente");
 
                     if (IsCoordinatore && !programma.IsVisita)
                     {
-                        arrayList.Add("Sposta/Scambia Discorso");
+                        opzioni.Add("Sposta/Scambia Discorso");
                     }
                 }
 
                 // Confirming a provisional booking is an external-view, coordinator-only action.
                 if (programma.IsProvvisorio && IsEsterno && IsCoordinatore)
-                    arrayList.Add("Conferma Discorso");
+                    opzioni.Add("Conferma Discorso");
 
-                string[] buttonArray = arrayList.ToArray();
+                string[] buttonArray = opzioni.ToArray();
                 if (buttonArray.Length != 0)
                 {
                     string strResult = await DisplayActionSheet("Scegli opzione", "Annulla", null, buttonArray);
@@ -569,31 +569,32 @@ namespace Talk.Views
             Congregazione congreg = programma.Congregazione;
             // The same two-hour shift as the programmes, then midnight of that day. The meeting
             // time is added on top.
-            DateTime dataRun = programma.Data.AddHours(2).Date;
+            DateTime inizioEvento = programma.Data.AddHours(2).Date;
             int hours = 9;
             int mins = 0;
             try
             {
                 // Dots, commas and spaces are all read as separators: "18.30" and "18 30" both
-                // give 18:30. The default is 9:00 when parsing fails.
-                string[] str = congreg.Ora.Replace(".", ":").Replace(",", ":").Replace(" ", ":").Split(':');
-                hours = int.Parse(str[0]);
-                mins = int.Parse(str[1]);
-                dataRun = dataRun.AddHours(hours);
-                dataRun = dataRun.AddMinutes(mins);
+                // give 18:30. When parsing fails, a value not yet read keeps its default (9 hours,
+                // 0 minutes).
+                string[] partiOra = congreg.Ora.Replace(".", ":").Replace(",", ":").Replace(" ", ":").Split(':');
+                hours = int.Parse(partiOra[0]);
+                mins = int.Parse(partiOra[1]);
+                inizioEvento = inizioEvento.AddHours(hours);
+                inizioEvento = inizioEvento.AddMinutes(mins);
             }
             catch (Exception)
             {
-                dataRun = dataRun.AddHours(hours);
-                dataRun = dataRun.AddMinutes(mins);
+                inizioEvento = inizioEvento.AddHours(hours);
+                inizioEvento = inizioEvento.AddMinutes(mins);
             }
 
             CalendarEvent calendarEvent = new CalendarEvent
             {
                 Name = "Discorso Schema N." + programma.Discorso.NumeroTrim,
                 Location = programma.Congregazione != null ? programma.Congregazione.Nome : programma.CongregazioneExtra,
-                Start = dataRun,
-                End = dataRun.AddHours(1),
+                Start = inizioEvento,
+                End = inizioEvento.AddHours(1),
                 Reminders = new List<CalendarEventReminder> { new CalendarEventReminder() }
             };
 
@@ -605,9 +606,9 @@ namespace Talk.Views
         private async void VideoClick(Object sender, EventArgs e)
         {
             Button button = (Button)sender;
-            string Video = button.CommandParameter?.ToString();
+            string link = button.CommandParameter?.ToString();
             // A missing or empty link is reported instead of showing the sheet.
-            if (Video == null || Video.Length == 0)
+            if (link == null || link.Length == 0)
             {
                 await DisplayAlert("Collegamento Video", "Link non impostato", "OK");
                 return;
@@ -618,13 +619,13 @@ namespace Talk.Views
                 string action = await DisplayActionSheet("Collegamento Video", "Annulla", null, "Copia il link", "Apri direttamente il link");
                 if (action == "Copia il link")
                 {
-                    await Clipboard.SetTextAsync(Video);
+                    await Clipboard.SetTextAsync(link);
                 }
                 else if (action == "Apri direttamente il link")
                 {
                     // TryOpenAsync reports failure through its result, which is not checked. Only
                     // thrown exceptions reach the alert below.
-                    await Launcher.TryOpenAsync(Video);
+                    await Launcher.TryOpenAsync(link);
                 }
             }
             catch (Exception)

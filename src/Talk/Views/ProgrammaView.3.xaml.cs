@@ -159,7 +159,7 @@ namespace Talk.Views
                 IsPullToRefreshEnabled = false
             };
             ListaPrenotazioni.ItemSelected += OnItemSelected;
-            var templatePrenotazioni = CreaDataTemplate();
+            var templatePrenotazioni = CreaTemplatePrenotazioni();
             ListaPrenotazioni.ItemTemplate = templatePrenotazioni;
             ListaPrenotazioni.Footer = CreaFooter();
             stackPrenotazioni.Children.Add(ListaPrenotazioni);
@@ -213,7 +213,7 @@ namespace Talk.Views
                 IsPullToRefreshEnabled = false
             };
             ListaProgrammaPersonale.ItemSelected += Handle_ItemSelected;
-            var templatePersonale = CreaTemplateProgramma();
+            var templatePersonale = CreaTemplatePersonale();
             ListaProgrammaPersonale.ItemTemplate = templatePersonale;
             ListaProgrammaPersonale.Footer = CreaFooter();
             stackPersonale.Children.Add(ListaProgrammaPersonale);
@@ -336,7 +336,7 @@ namespace Talk.Views
             };
             ListaProgrammaEsterno.SetBinding(VisualElement.IsVisibleProperty, "IsEsterno");
             ListaProgrammaEsterno.ItemSelected += OnItemSelected;
-            var templateEsterno = new DataTemplate(CreaCellaProgramma);
+            var templateEsterno = new DataTemplate(CreaCellaProgrammaEsterno);
             ListaProgrammaEsterno.ItemTemplate = templateEsterno;
             ListaProgrammaEsterno.Footer = CreaFooter();
             stackCalendario.Children.Add(ListaProgrammaEsterno);
@@ -349,7 +349,7 @@ namespace Talk.Views
             };
             ListaProgrammaInterno.SetBinding(VisualElement.IsVisibleProperty, "IsInterno");
             ListaProgrammaInterno.ItemSelected += OnItemSelected;
-            var templateInterno = new DataTemplate(CreateProgrammaCell);
+            var templateInterno = new DataTemplate(CreaCellaProgrammaInterno);
             ListaProgrammaInterno.ItemTemplate = templateInterno;
             ListaProgrammaInterno.Footer = CreaFooter();
             stackCalendario.Children.Add(ListaProgrammaInterno);

@@ -1,6 +1,5 @@
 using Xamarin.Forms;
 using XamForms.Controls;
-using Color = Talk.Utils.Settings;
 
 namespace Talk.Views
 {
@@ -16,11 +15,11 @@ namespace Talk.Views
             return elemento;
         }
 
-        private DataTemplate CreaDataTemplate()
+        private DataTemplate CreaTemplatePrenotazioni()
         {
             // The factory runs once per realised cell. Each cell therefore gets its own phone and
             // mail buttons, with the handlers subscribed anew for each.
-            var login = new DataTemplate(() =>
+            return new DataTemplate(() =>
             {
                 var telefono = new Button
                 {
@@ -34,8 +33,8 @@ namespace Talk.Views
                 telefono.SetBinding(Button.CommandParameterProperty, new Binding("Oratore.Telefono"));
                 telefono.Clicked += TelClick;
 
-                // The mail button sits in the same grid cell as the phone button, spanning column
-                // 1 and rows 0 to 2. They stay apart only because one is aligned Start and the
+                // The mail button sits in the same grid cell as the phone button, in column 1
+                // spanning rows 0 and 1. They stay apart only because one is aligned Start and the
                 // other End.
                 var mail = new Button
                 {
@@ -47,7 +46,7 @@ namespace Talk.Views
                 mail.SetBinding(Button.CommandParameterProperty, new Binding("Oratore.Mail"));
                 mail.Clicked += MailClick;
 
-                ViewCell root = new ViewCell
+                return new ViewCell
                 {
                     StyleId = "none",
                     View = new StackLayout
@@ -56,9 +55,9 @@ namespace Talk.Views
                         {
                         new Grid
                         {
-                            // There are four auto-height rows: date, speaker, visiting
-                            // congregation with the contact buttons, and talk number with its
-                            // theme.
+                            // There are four auto-height rows: date, speaker, congregation, and
+                            // talk number with its theme. The contact buttons sit in column 1
+                            // beside the first two.
                             RowDefinitions =
                             {
                               new RowDefinition { Height = GridLength.Auto },
@@ -82,7 +81,7 @@ namespace Talk.Views
                             }, Label.TextProperty, new Binding("DataDiscorso")), 0, 0 },
                           { new StackLayout
                           {
-                             // The row after the name holds a blank four-space label as the
+                             // After the name comes a blank four-space label as the
                              // provisional mark. Its visibility follows IsProvvisorio, and its
                              // background binds with path "." to the COLORE_DA_CONFERMARE setting
                              // as source, not to the item. The spaces give the label width so the
@@ -125,7 +124,7 @@ namespace Talk.Views
                           { telefono, 1, 2, 0, 2 },
                           { mail, 1, 2, 0, 2 },
                           { new StackLayout{
-                             // This row is placed from column 0 to 2 and row 3 to 4, so it spans
+                             // This row is placed in row 3 across columns 0 and 1, so it spans
                              // both columns beneath the contact buttons.
                              Orientation = StackOrientation.Horizontal,
                                 Children = { ConBinding(new Label {FontAttributes=Xamarin.Forms.FontAttributes.Bold,
@@ -139,10 +138,7 @@ namespace Talk.Views
                         },
                     },
                 };
-                return root;
-               
             });
-            return login;
         }
 	}
   

@@ -9,7 +9,7 @@ namespace Talk.Views
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class ProgrammaView : ContentPage
     {
-        private DataTemplate CreaTemplateProgramma()
+        private DataTemplate CreaTemplatePersonale()
         {
             // The factory runs once per created cell, so every row gets its own controls and its
             // own Clicked subscription.

@@ -26,7 +26,7 @@ namespace Talk.Views
         /// external-speaker block and the standard grid. The entry's flags decide which of them are
         /// visible, so the same cell works for any kind of entry.
         /// </summary>
-        private ViewCell CreaCellaProgramma()
+        private ViewCell CreaCellaProgrammaEsterno()
         {
             var contenuto = new StackLayout();
 
@@ -138,8 +138,8 @@ namespace Talk.Views
             AggiungiPulsanteGriglia(griglia, video);
             AggiungiPulsanteGriglia(griglia, CreaPulsante("icon_telefono", "Oratore.Telefono", 40, LayoutOptions.Start, TelClick));
             // The video, phone and mail buttons all sit in row 0, column 1, spanning two rows, so
-            // they overlap in one cell. Only their Start, Fill and End alignment and their widths
-            // keep them apart.
+            // they overlap in one cell. Only their alignment (Start for video and phone, End for
+            // mail) and their widths keep them apart; the video button is hidden.
             AggiungiPulsanteGriglia(griglia, CreaPulsante("icon_mail", "Oratore.Mail", 30, LayoutOptions.End, MailClick));
 
             var discorso = CreaRigaDiscorso();

@@ -11,7 +11,7 @@ namespace Talk.Views
         /// item chooses which of them shows. If an item sets more than one of these flags, the
         /// blocks stack vertically in this order.
         /// </summary>
-        private ViewCell CreateProgrammaCell()
+        private ViewCell CreaCellaProgrammaInterno()
         {
             StackLayout rootLayout = new StackLayout();
 

@@ -261,25 +261,25 @@ namespace Talk.Views
                 Calendar.RaiseSpecialDatesChanged();
             });
 
-            MessagingCenter.Subscribe<string, DateTime>(this, "SelectDate", (s, item) =>
+            MessagingCenter.Subscribe<string, DateTime>(this, "SelectDate", (s, data) =>
             {
-                Calendar.StartDate = item;
-                Calendar.SelectedDate = item;
+                Calendar.StartDate = data;
+                Calendar.SelectedDate = data;
                 Query();
 
             });
 
-            MessagingCenter.Subscribe<string>(this, "SelectDateNotify", (item) =>
+            MessagingCenter.Subscribe<string>(this, "SelectDateNotify", (dataNotifica) =>
             {
                 MessagingCenter.Send<string>("ReloadRealm", "ReloadRealm");
-                Calendar.StartDate = DateTime.ParseExact(item, "yyyyMMdd",CultureInfo.InvariantCulture);
+                Calendar.StartDate = DateTime.ParseExact(dataNotifica, "yyyyMMdd",CultureInfo.InvariantCulture);
                 Calendar.SelectedDate = Calendar.StartDate;
                 Query();
             });
 
-            MessagingCenter.Subscribe<string>(this, "SelectTabNotify", (item) =>
+            MessagingCenter.Subscribe<string>(this, "SelectTabNotify", (tab) =>
             {
-                SegControl.SelectedSegment = int.Parse(item);
+                SegControl.SelectedSegment = int.Parse(tab);
             });
 
         }
@@ -326,19 +326,18 @@ namespace Talk.Views
             OnPropertyChanged("IsInterno");
             OnPropertyChanged("IsEsterno");
 
-            var date = ((DateTime?)Calendar.SelectedDate).Value;
-            var ld = (DateTimeOffset)new DateTime(date.Year, date.Month, date.Day);
+            var date = Calendar.SelectedDate.Value;
+            var giorno = (DateTimeOffset)new DateTime(date.Year, date.Month, date.Day);
 
-            IEnumerable<Programma> lista = null;
-            lista = App.realmDataStore.ListaProgrammaSearch(App.Congregazione, ld, IsInterno, IsCoordinatore, Oratore);
+            IEnumerable<Programma> lista = App.realmDataStore.ListaProgrammaSearch(App.Congregazione, giorno, IsInterno, IsCoordinatore, Oratore);
             ListaProgramma.ItemsSource = lista;
 
-            IEnumerable<Programma> ListaDB = IsInterno ? ListaDateInterna : ListaDateEsterna;
+            IEnumerable<Programma> listaDate = IsInterno ? ListaDateInterna : ListaDateEsterna;
 
            
             Calendar.SpecialDates.Clear();
 
-            foreach (var item in ListaDB)
+            foreach (var item in listaDate)
             {
                 Calendar.SpecialDates.Add(new SpecialDate(item.Data.DateTime.AddHours(2))
                 {
@@ -373,19 +372,19 @@ namespace Talk.Views
             IsPresente = lista != null && lista.Count() > 0;
             if (IsPresente && IsInterno)
             {
-                var p = lista.First();
-                IsProvvisorioInterno = IsProvvisorio = p.IsProvvisorio;
+                var programma = lista.First();
+                IsProvvisorioInterno = IsProvvisorio = programma.IsProvvisorio;
                 if (IsProvvisorioInterno)
                 {
-                    NomeCoordinatoreAttesa = p.CongregazioneEsterna.Coordinatore.Nominativo;
+                    NomeCoordinatoreAttesa = programma.CongregazioneEsterna.Coordinatore.Nominativo;
                     OnPropertyChanged("NomeCoordinatoreAttesa");
                 }
             }
             if (IsPresente && IsEsterno)
             {
-                foreach (var p in lista)
+                foreach (var programma in lista)
                 {
-                    if (p.IsProvvisorio)
+                    if (programma.IsProvvisorio)
                     {
                         IsProvvisorioEsterno = IsProvvisorio = true;
                     }
@@ -412,11 +411,11 @@ namespace Talk.Views
         }
         private  void Handle_Clicked(object sender, System.EventArgs e)
         {
-            Button thisBot = sender as Button;
+            Button pulsante = sender as Button;
             var isVisita = false; var isCongresso = false; var isSpeciale = false;
-            if (thisBot.CommandParameter.ToString().Contains("Visita")) isVisita = true;
-            if (thisBot.CommandParameter.ToString().Contains("Congresso")) isCongresso = true;
-            if (thisBot.CommandParameter.ToString().Contains("Speciale")) isSpeciale = true;
+            if (pulsante.CommandParameter.ToString().Contains("Visita")) isVisita = true;
+            if (pulsante.CommandParameter.ToString().Contains("Congresso")) isCongresso = true;
+            if (pulsante.CommandParameter.ToString().Contains("Speciale")) isSpeciale = true;
             var vRealmDb = App.realmDataStore.vRealmDb;
             var transaction = vRealmDb.BeginWrite();
             var programma = new Programma
