@@ -12,10 +12,10 @@ namespace Talk.Views
         {
         }
 
-        CongregazioneTabletView(CongregazioneView congregazione) : base("Congregazioni", congregazione, "Seleziona una Congregazione")
+        CongregazioneTabletView(CongregazioneView congregazioneView) : base("Congregazioni", congregazioneView, "Seleziona una Congregazione")
         {
-            congregazione.ItemSelected = c => MostraDettaglio(new OratoreView(c));
-            congregazione.NuovaSelected = () => MostraDettaglio(new NuovaCongregazioneView(null));
+            congregazioneView.ItemSelected = congregazione => MostraDettaglio(new OratoreView(congregazione));
+            congregazioneView.NuovaSelected = () => MostraDettaglio(new NuovaCongregazioneView(null));
 
             // OratoreView sends this on tablets once it has deleted the congregation shown here.
             MessagingCenter.Subscribe<string>(this, "SvuotaCongregazione", (sender) => Svuota());

@@ -16,8 +16,8 @@ namespace Talk.Views
             Title = "Schemi";
 
 
-            var discorso = new DiscorsoView();
-            var master = new NavigationPage(discorso)
+            var discorsoView = new DiscorsoView();
+            var master = new NavigationPage(discorsoView)
             {
                 Title = "Schemi",
             };
@@ -48,7 +48,7 @@ namespace Talk.Views
             });
 
             // Wired after Master and Detail exist, so a selection can always swap the Detail page.
-            discorso.ItemSelected = DiscorsoSelected;
+            discorsoView.ItemSelected = DiscorsoSelected;
 
 
         }

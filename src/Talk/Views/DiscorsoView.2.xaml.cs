@@ -232,8 +232,7 @@ namespace Talk.Views
             };
             ListaDiscorsiShort.SetBinding(VisualElement.IsVisibleProperty, "IsShortList");
             ListaDiscorsiShort.ItemSelected += OnItemSelected;
-            var shortTemplate = CreaTemplateDiscorso();
-            ListaDiscorsiShort.ItemTemplate = shortTemplate;
+            ListaDiscorsiShort.ItemTemplate = CreaTemplateDiscorso();
             ListaDiscorsiShort.Footer = CreateListFooter();
             root.Children.Add(ListaDiscorsiShort);
 
@@ -248,8 +247,7 @@ namespace Talk.Views
             ListaDiscorsiLong.ItemSelected += OnItemSelected;
             ListaDiscorsiLong.SetBinding(ListView.RefreshCommandProperty, "RefreshCommand");
             ListaDiscorsiLong.SetBinding(ListView.IsRefreshingProperty, "IsRefreshing");
-            var longTemplate = CreaTemplateDiscorsiLunga();
-            ListaDiscorsiLong.ItemTemplate = longTemplate;
+            ListaDiscorsiLong.ItemTemplate = CreaTemplateDiscorsiLunga();
             ListaDiscorsiLong.Footer = CreateListFooter();
             root.Children.Add(ListaDiscorsiLong);
 

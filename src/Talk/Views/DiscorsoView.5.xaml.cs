@@ -132,13 +132,11 @@ namespace Talk.Views
                 oscuratoLabel.SetBinding(VisualElement.IsVisibleProperty, new Binding("IsOscurato"));
                 grid.Children.Add(oscuratoLabel);
 
-                var viewCell = new ViewCell
+                return new ViewCell
                 {
                     StyleId = "none",
                     View = grid
                 };
-
-                return viewCell;
             });
         }
     }

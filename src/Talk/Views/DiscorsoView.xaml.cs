@@ -84,10 +84,10 @@ namespace Talk.Views
 
 
         /// <summary>
-        /// With o null the page lists all outlines in the long list; with a speaker it lists that
-        /// speaker's own outlines in the short list and shows the speaker's details.
+        /// With oratore null the page lists all outlines in the long list; with a speaker it lists
+        /// that speaker's own outlines in the short list and shows the speaker's details.
         /// </summary>
-        public DiscorsoView (Oratore o)
+        public DiscorsoView (Oratore oratore)
 		{
 			InitializeComponent();
 
@@ -96,16 +96,16 @@ namespace Talk.Views
 			if (ToolbarItems.Contains(MenuSalva))
 				ToolbarItems.Remove(MenuSalva);
 
-            Title = o== null?"Schemi": o.Nome + " " + o.Cognome;
-            Oratore = o;
+            Title = oratore== null?"Schemi": oratore.Nome + " " + oratore.Cognome;
+            Oratore = oratore;
 
             IsOratore = App.Admin || (Oratore != null && App.OrId != null && Oratore.OrId.Equals(App.OrId));
             // Coordinator rights come from being app admin, from being coordinator or assistant
             // when viewing all outlines, from being the coordinator of the speaker's congregation,
             // or from being an assistant in that same congregation.
-            IsCoordinatore = App.Admin || (o == null && App.Oratore != null && (App.Oratore.IsCoordinatore || App.Oratore.IsAssistente) 
-                || (o != null && o.Congregazione != null && o.Congregazione.Coordinatore != null && App.OrId != null && o.Congregazione.Coordinatore.OrId == App.OrId) 
-                || (o != null && o.Congregazione != null && App.Oratore.IsAssistente && o.Congregazione.CoId == App.Oratore.Congregazione.CoId));
+            IsCoordinatore = App.Admin || (oratore == null && App.Oratore != null && (App.Oratore.IsCoordinatore || App.Oratore.IsAssistente) 
+                || (oratore != null && oratore.Congregazione != null && oratore.Congregazione.Coordinatore != null && App.OrId != null && oratore.Congregazione.Coordinatore.OrId == App.OrId) 
+                || (oratore != null && oratore.Congregazione != null && App.Oratore.IsAssistente && oratore.Congregazione.CoId == App.Oratore.Congregazione.CoId));
 
 
             // Anyone with coordinator rights also gets speaker rights, so IsOratore is widened
@@ -116,13 +116,13 @@ namespace Talk.Views
 
             // Only the app admin can promote, and only a visible congregation coordinator who is
             // not already app admin.
-            IsSetAdmin = App.Admin &&  o != null && !o.IsEliminato && o.IsCoordinatore && !o.IsAdmin;
+            IsSetAdmin = App.Admin &&  oratore != null && !oratore.IsEliminato && oratore.IsCoordinatore && !oratore.IsAdmin;
 
             IsDevelop = false;
             // The long list is used only when no speaker is given; the IsLongList setter also
             // keeps IsShortList as its opposite.
-            IsLongList = o == null;
-            TestoEliminato = o != null && o.IsEliminato ? "Ripristina Oratore": "Nascondi Oratore";
+            IsLongList = oratore == null;
+            TestoEliminato = oratore != null && oratore.IsEliminato ? "Ripristina Oratore": "Nascondi Oratore";
 
 			BindingContext = this;
 
@@ -139,8 +139,8 @@ namespace Talk.Views
 			else
 				ListaDiscorsi = ListaDiscorsiShort;
 
-			if (o != null)
-				ListaDiscorsi.ItemsSource = App.realmDataStore.ListaDiscorsiOratore(o);
+			if (oratore != null)
+				ListaDiscorsi.ItemsSource = App.realmDataStore.ListaDiscorsiOratore(oratore);
 
             // Each successful data load recomputes the rights and reloads the list, so the page
             // reflects data that arrives after it was built.
@@ -153,12 +153,12 @@ namespace Talk.Views
                 if (App.Collaboratore)
                     return;
 
-                IsCoordinatore = App.Admin || (o == null && App.Oratore != null && (App.Oratore.IsCoordinatore || App.Oratore.IsAssistente)
-                || (o != null && o.Congregazione != null && o.Congregazione.Coordinatore != null && App.OrId != null && o.Congregazione.Coordinatore.OrId == App.OrId)
-                || (o != null && o.Congregazione != null && App.Oratore.IsAssistente && o.Congregazione.CoId == App.Oratore.Congregazione.CoId));
+                IsCoordinatore = App.Admin || (oratore == null && App.Oratore != null && (App.Oratore.IsCoordinatore || App.Oratore.IsAssistente)
+                || (oratore != null && oratore.Congregazione != null && oratore.Congregazione.Coordinatore != null && App.OrId != null && oratore.Congregazione.Coordinatore.OrId == App.OrId)
+                || (oratore != null && oratore.Congregazione != null && App.Oratore.IsAssistente && oratore.Congregazione.CoId == App.Oratore.Congregazione.CoId));
 
-                if (o != null)
-                    ListaDiscorsi.ItemsSource = App.realmDataStore.ListaDiscorsiOratore(o);
+                if (oratore != null)
+                    ListaDiscorsi.ItemsSource = App.realmDataStore.ListaDiscorsiOratore(oratore);
                 else
                     ListaDiscorsi.ItemsSource = App.realmDataStore.ListaDiscorsi(true);
 
@@ -174,12 +174,12 @@ namespace Talk.Views
 
         async void ViewPdf(object sender, EventArgs args)
         {
-            Discorso d = (sender as Button).CommandParameter as Discorso;
+            Discorso discorso = (sender as Button).CommandParameter as Discorso;
 
             Dictionary<string, string> dict = new Dictionary<string, string>();
 
             await PopupNavigation.Instance.PushAsync(new LoadingView(true), true);
-            await App.TalkPdfService(dict, d.Pdf, d.DiId.ToString()+".pdf");
+            await App.TalkPdfService(dict, discorso.Pdf, discorso.DiId.ToString()+".pdf");
 
 
         }
@@ -203,7 +203,7 @@ namespace Talk.Views
                 {
                     if (ItemSelected == null)
                     {
-                        await Navigation.PushAsync(new OratoreView((Congregazione)null, (Discorso)args.SelectedItem));
+                        await Navigation.PushAsync(new OratoreView(null, (Discorso)args.SelectedItem));
                         ListaDiscorsi.SelectedItem = null;
                     }
                     else
@@ -218,21 +218,21 @@ namespace Talk.Views
                 {
                     if (App.Admin || IsCoordinatore || IsOratore)
                     {
-                        OratoreDiscorso od = args.SelectedItem as OratoreDiscorso;
+                        OratoreDiscorso oratoreDiscorso = args.SelectedItem as OratoreDiscorso;
                         ListaDiscorsi.SelectedItem = null;
                         // The action sheet returns the chosen button text, so the answers are
                         // compared with these same strings.
-                        string msgDelete = "Elimina Schema N." + od.Numero.ToString();
+                        string msgDelete = "Elimina Schema N." + oratoreDiscorso.Numero.ToString();
                         string msgCantico = "Imposta Cantico";
 
                         var answer = await DisplayActionSheet("Scegli opzione", "Annulla", null, new string[] { msgDelete, msgCantico });
                         if (answer == msgDelete)
                         {
-                            App.realmDataStore.EliminaDiscorsoDaOratore(od);
+                            App.realmDataStore.EliminaDiscorsoDaOratore(oratoreDiscorso);
                         }
                         if (answer == msgCantico)
                         {
-                            await PopupNavigation.Instance.PushAsync(new ImpostaCanticoView(od), true);
+                            await PopupNavigation.Instance.PushAsync(new ImpostaCanticoView(oratoreDiscorso), true);
                         }
                     }
                     ListaDiscorsi.SelectedItem = null;
@@ -248,10 +248,10 @@ namespace Talk.Views
             {
                 // The command is created once and cached in _searchCommand, so the bound view
                 // keeps the same instance.
-                return _searchCommand ?? (_searchCommand = new Command<string>((string text) =>
+                return _searchCommand ?? (_searchCommand = new Command<string>((string searchText) =>
                 {
                     if (App.OrId != null && !App.Collaboratore)
-                        ListaDiscorsi.ItemsSource = App.realmDataStore.ListaDiscorsiSearch(text);
+                        ListaDiscorsi.ItemsSource = App.realmDataStore.ListaDiscorsiSearch(searchText);
                 }));
             }
         }
@@ -346,9 +346,9 @@ namespace Talk.Views
 
                 // A false result means future talks are scheduled, and the prompt warns that they
                 // will be deleted.
-                bool elim = App.realmDataStore.ControllaEliminabilitaOratore(Oratore);
+                bool eliminabile = App.realmDataStore.ControllaEliminabilitaOratore(Oratore);
 
-                var answer = await DisplayActionSheet("Nascondere l'Oratore dalle liste presenti nell'App?"+ (elim ? "" : "\nSono in programma discorsi futuri che verranno ELIMINATI."), "Annulla", null, new string[] { "Nascondi Oratore" });
+                var answer = await DisplayActionSheet("Nascondere l'Oratore dalle liste presenti nell'App?"+ (eliminabile ? "" : "\nSono in programma discorsi futuri che verranno ELIMINATI."), "Annulla", null, new string[] { "Nascondi Oratore" });
                 if (answer == "Nascondi Oratore")
                 {
                     App.realmDataStore.ImpostaVisibilitaOratore(Oratore, true);
@@ -519,9 +519,9 @@ namespace Talk.Views
 
         async void Handle_ClickedDefinitivo(object sender, EventArgs e)
         {
-            var answerRipristina = await DisplayActionSheet("Eliminare definitivamente l'Oratore nascosto?", "Annulla", null, new string[] { "Elimina Oratore" });
+            var answerElimina = await DisplayActionSheet("Eliminare definitivamente l'Oratore nascosto?", "Annulla", null, new string[] { "Elimina Oratore" });
 
-            if (answerRipristina == "Elimina Oratore")
+            if (answerElimina == "Elimina Oratore")
             {
                 // After permanent deletion the page is closed, since its speaker no longer exists.
                 App.realmDataStore.EliminaOratore(Oratore);
@@ -531,9 +531,9 @@ namespace Talk.Views
 
         async void Handle_ClickedAdmin(object sender, EventArgs e)
         {
-            var answerRipristina = await DisplayActionSheet("Impostare l'oratore come Admin dell'App?", "Annulla", null, new string[] { "Rendi Admin App" });
+            var answerAdmin = await DisplayActionSheet("Impostare l'oratore come Admin dell'App?", "Annulla", null, new string[] { "Rendi Admin App" });
 
-            if (answerRipristina == "Rendi Admin App")
+            if (answerAdmin == "Rendi Admin App")
             {
                 // The page is closed after the promotion.
                 App.realmDataStore.SetAppAdmin(Oratore);

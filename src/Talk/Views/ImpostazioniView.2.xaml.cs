@@ -30,7 +30,8 @@ namespace Talk.Views
 
 		/// <summary>
 		/// Builds the whole page in code; visibility and enabled state come from bindings to
-		/// IsConnect, IsDisconnect, IsOratore, IsAdmin and IsSuperAdmin on the binding context.
+		/// IsConnect, IsDisconnect, IsAccedi, IsOratore, IsViewCollaboratore, IsAdmin and
+		/// IsSuperAdmin on the binding context.
 		/// </summary>
 		private void InitializeComponent()
 		{
@@ -454,8 +455,7 @@ namespace Talk.Views
 		}
 
 		/// <summary>
-		/// The negative right and bottom margins passed by callers pull the switch toward the frame
-		/// edge.
+		/// The negative right margin passed by callers pulls the switch toward the frame edge.
 		/// </summary>
 		private static StackLayout CreateSwitchRow(string text, Xamarin.Forms.Switch toggle, Thickness margin)
 		{

@@ -78,7 +78,7 @@ namespace Talk.Views
             
             BindingContext = this;
 
-            MessagingCenter.Subscribe<string>(this, "Password", item => EntryPwd.Text = item);
+            MessagingCenter.Subscribe<string>(this, "Password", password => EntryPwd.Text = password);
 
             MessagingCenter.Subscribe<RealmDataStore>(this, "LoadRealmNOConnect", async item =>
             {
@@ -239,9 +239,9 @@ namespace Talk.Views
                     IsOratore = !App.Collaboratore;
                     IsCoordinatore = Oratore.IsCoordinatore || Oratore.IsAssistente;
 
-                    int Hash1 = ("C" + Oratore.OrId).GetHashCode();
-                    Hash1 = Math.Abs(Hash1);
-                    EntryCollaboratore.Text = Hash1.ToString() + '-' + App.CodCircoscrizione;
+                    int hashCollaboratore = ("C" + Oratore.OrId).GetHashCode();
+                    hashCollaboratore = Math.Abs(hashCollaboratore);
+                    EntryCollaboratore.Text = hashCollaboratore.ToString() + '-' + App.CodCircoscrizione;
                     App.Admin = Oratore.IsAdmin;
                     IsAdmin = Oratore.IsAdmin;
                     IsViewCollaboratore = IsCoordinatore || IsAdmin;
@@ -351,26 +351,26 @@ namespace Talk.Views
 
         private void caricaPickerCong(int nCong)
         {
-            int NCongMin = App.Circoscrizione.RotazioneNumeroMinimo;
-            if (NCongMin == 0)
+            int nCongMin = App.Circoscrizione.RotazioneNumeroMinimo;
+            if (nCongMin == 0)
             {
-                NCongMin = nCong;
+                nCongMin = nCong;
             }
             List<string> listCong = new List<string>();
             int start = nCong / 3;
-            int SelectedIndex = -1;
-            int cnt = 0;
+            int selectedIndex = -1;
+            int index = 0;
             for (int i = start; i <= nCong - 2; i++)
             {
                 listCong.Add(i.ToString() + " congregazioni");
-                if (i == NCongMin)
+                if (i == nCongMin)
                 {
-                    SelectedIndex = cnt;
+                    selectedIndex = index;
                 }
-                cnt++;
+                index++;
             }
             PickerNumeroCong.ItemsSource = listCong;
-            PickerNumeroCong.SelectedIndex = SelectedIndex;
+            PickerNumeroCong.SelectedIndex = selectedIndex;
         }
 
         private void caricaPickerGiorni(int nGiorni)
@@ -416,17 +416,17 @@ namespace Talk.Views
             Button button = (Button)sender;
             try
             {
-                var listaLotti = App.realmDataStore.DiscorsiVicini();
-                var s = "\n";
-                foreach (Programma p in listaLotti)
+                var listaProgrammi = App.realmDataStore.DiscorsiVicini();
+                var elenco = "\n";
+                foreach (Programma programma in listaProgrammi)
                 {
-                    if (p.Oratore != null)
+                    if (programma.Oratore != null)
                     {
-                        s += p + "\n";
+                        elenco += programma + "\n";
                     }
                 }
 
-                Console.Write(s);
+                Console.Write(elenco);
             }
             catch (Exception ex)
             {
@@ -436,11 +436,11 @@ namespace Talk.Views
 
         async void Handle_ClickedEliminaDatiApp(object sender, EventArgs e)
         {
-            string[] msg = { };
-            string actionSheet = await DisplayActionSheet("Eliminare tutti i dati dell'App?", "Annulla", "Elimina Dati App", msg);
+            string[] pulsanti = { };
+            string actionSheet = await DisplayActionSheet("Eliminare tutti i dati dell'App?", "Annulla", "Elimina Dati App", pulsanti);
             if (actionSheet == "Elimina Dati App")
             {
-                actionSheet = await DisplayActionSheet("Attenzione: nessun utente potrà accedere e i dati andranno persi!", "Annulla", "Conferma Elimina Dati App", msg);
+                actionSheet = await DisplayActionSheet("Attenzione: nessun utente potrà accedere e i dati andranno persi!", "Annulla", "Conferma Elimina Dati App", pulsanti);
                 if (actionSheet == "Conferma Elimina Dati App")
                 {
                     App.realmDataStore.RemoveApp();
@@ -456,15 +456,15 @@ namespace Talk.Views
             try
             {
                 var listaOratori = App.realmDataStore.OratoriNoPrivacy();
-                var s = "\n";
-                foreach (var o in listaOratori)
+                var elenco = "\n";
+                foreach (var oratore in listaOratori)
                 {
-                    if (o.Mail != null && o.Mail.Length > 0)
+                    if (oratore.Mail != null && oratore.Mail.Length > 0)
                     {
-                        s += (o.OrId + "-fake;" + o.Mail) + ";" + o.Nominativo + ";" + o.UserName + ";" + o.StrongPassword + "\n";
+                        elenco += (oratore.OrId + "-fake;" + oratore.Mail) + ";" + oratore.Nominativo + ";" + oratore.UserName + ";" + oratore.StrongPassword + "\n";
                     }
                 }
-                Console.Write(s);
+                Console.Write(elenco);
             }
             catch (Exception ex)
             {
@@ -478,22 +478,21 @@ namespace Talk.Views
             {
                 var listaOratori = App.realmDataStore.ListaOratoriZero();
                 var numOratori = 0;
-                foreach (var o in listaOratori)
+                foreach (var oratore in listaOratori)
                 {
-                    bool _exist = true;
-                    int iCode = 0;
-                    while (_exist)
+                    bool esiste = true;
+                    int codice = 0;
+                    while (esiste)
                     {
-                        iCode = new Random(DateTime.Now.Millisecond).Next(123456789, 987654321);
+                        codice = new Random(DateTime.Now.Millisecond).Next(123456789, 987654321);
 
-                        bool bEsisteCodice = App.realmDataStore.EsisteCodice(iCode);
-                        _exist = bEsisteCodice;
+                        esiste = App.realmDataStore.EsisteCodice(codice);
                     }
 
                     var transaction = App.realmDataStore.vRealmDb.BeginWrite();
-                    var sUser = o.UserNameOld.Split('-');
-                    o.Codice = iCode;
-                    o.DataUltimoLogin = DateTimeOffset.Now.AddYears(-19);
+                    var sUser = oratore.UserNameOld.Split('-');
+                    oratore.Codice = codice;
+                    oratore.DataUltimoLogin = DateTimeOffset.Now.AddYears(-19);
 
                     transaction.Commit();
                     numOratori++;
@@ -524,7 +523,7 @@ namespace Talk.Views
                 var listaOratori = App.realmDataStore.ListaOratori();
                 var numLetti = 0;
                 var numOratori = 0;
-                foreach (var o in listaOratori)
+                foreach (var oratore in listaOratori)
                 {
                     numLetti++;
                 }
@@ -548,7 +547,7 @@ namespace Talk.Views
             IsBusy = true;
             IsAccedi = false;
 
-            int Hash = 0;
+            int hash = 0;
             string[] values = (EntryCodice.Text ?? "").Split('-');
             Settings.IsTest = false;
             if (values.Length == 3)
@@ -556,22 +555,22 @@ namespace Talk.Views
                 if (values[2] == "test")
                 {
                     Settings.IsTest = true;
-                    var s = values[0] + "-" + values[1];
-                    values = s.Split('-');
+                    var codiceSenzaTest = values[0] + "-" + values[1];
+                    values = codiceSenzaTest.Split('-');
                 }
             }
             if (values.Length == 2)
             {
                 try
                 {
-                    Hash = int.Parse(values[0]);
+                    hash = int.Parse(values[0]);
                 }
                 catch (Exception ex)
                 {
                 }
 
 
-                App.Hash = Hash;
+                App.Hash = hash;
                 App.Password = EntryPwd.Text;
                 App.CodCircoscrizione = values[1];
                 await PopupNavigation.Instance.PushAsync(new DownloadView("Caricamento dati...", false), true);
@@ -629,10 +628,10 @@ namespace Talk.Views
 
         void Handle_Focused(object sender, FocusEventArgs e)
         {
-            var dp = sender as Picker;
-            if (dp.SelectedIndex < 0 && dp.ItemsSource != null && dp.ItemsSource.Count > 0)
+            var picker = sender as Picker;
+            if (picker.SelectedIndex < 0 && picker.ItemsSource != null && picker.ItemsSource.Count > 0)
             {
-                dp.SelectedIndex = 0;
+                picker.SelectedIndex = 0;
             }
         }
 

@@ -12,9 +12,9 @@ namespace Talk.Views
         {
         }
 
-        OratoreTabletView(OratoreView oratore) : base("Oratori", oratore, "Seleziona un Oratore")
+        OratoreTabletView(OratoreView oratoreView) : base("Oratori", oratoreView, "Seleziona un Oratore")
         {
-            oratore.ItemSelected = OratoreSelected;
+            oratoreView.ItemSelected = OratoreSelected;
         }
 
         void OratoreSelected(Oratore oratore)

@@ -277,8 +277,7 @@ namespace Talk.Views
 			};
 			ListaOratoriShortSel.SetBinding(VisualElement.IsVisibleProperty, "IsShortListSel");
 			ListaOratoriShortSel.ItemSelected += OnItemSelected;
-			var shortSelTemplate = CreateOratoreItemTemplate();
-			ListaOratoriShortSel.ItemTemplate = shortSelTemplate;
+			ListaOratoriShortSel.ItemTemplate = CreateOratoreItemTemplate();
 			ListaOratoriShortSel.Footer = CreateListFooter();
 			mainLayout.Children.Add(ListaOratoriShortSel);
 
@@ -291,8 +290,7 @@ namespace Talk.Views
 			};
 			ListaOratoriShortNotSel.SetBinding(VisualElement.IsVisibleProperty, "IsShortListNotSel");
 			ListaOratoriShortNotSel.ItemSelected += OnItemSelected;
-			var shortNotSelTemplate = new DataTemplate(CreateOratoreDiscorsoCell);
-			ListaOratoriShortNotSel.ItemTemplate = shortNotSelTemplate;
+			ListaOratoriShortNotSel.ItemTemplate = new DataTemplate(CreateOratoreDiscorsoCell);
 			ListaOratoriShortNotSel.Footer = CreateListFooter();
 			mainLayout.Children.Add(ListaOratoriShortNotSel);
 
@@ -307,8 +305,7 @@ namespace Talk.Views
 			ListaOratoriLong.ItemSelected += OnItemSelected;
 			ListaOratoriLong.SetBinding(ListView.RefreshCommandProperty, "RefreshCommand");
 			ListaOratoriLong.SetBinding(ListView.IsRefreshingProperty, "IsRefreshing");
-			var longTemplate = new DataTemplate(CreateOratoreCell);
-			ListaOratoriLong.ItemTemplate = longTemplate;
+			ListaOratoriLong.ItemTemplate = new DataTemplate(CreateOratoreCell);
 			ListaOratoriLong.Footer = CreateListFooter();
 			mainLayout.Children.Add(ListaOratoriLong);
 

@@ -14,13 +14,13 @@ namespace Talk.Views
         {
             return new DataTemplate(() =>
             {
-                object res;
+                object converterResource;
                 // The converter is looked up in page resources first, then in application
-                // resources. If neither has it, res stays null and the cast gives a null
-                // converter, so the bindings get OrId unconverted.
-                if (!Resources.TryGetValue("converter", out res))
-                    Application.Current.Resources.TryGetValue("converter", out res);
-                IValueConverter converter = (IValueConverter)res;
+                // resources. If neither has it, converterResource stays null and the cast gives a
+                // null converter, so the bindings get OrId unconverted.
+                if (!Resources.TryGetValue("converter", out converterResource))
+                    Application.Current.Resources.TryGetValue("converter", out converterResource);
+                IValueConverter converter = (IValueConverter)converterResource;
 
                 Grid grid = new Grid { Margin = new Thickness(5, 0, 5, 5) };
                 grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });

@@ -124,12 +124,11 @@ namespace Talk.Views
             badgeStack.Children.Add(CreateBadge("Oratore.IsAssistente", Color.Gray, "ASS"));
             grid.Children.Add(badgeStack);
 
-            var cell = new ViewCell
+            return new ViewCell
             {
                 StyleId = "none",
                 View = grid
             };
-            return cell;
         }
 
         /// <summary>

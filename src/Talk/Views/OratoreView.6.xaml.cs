@@ -121,8 +121,8 @@ namespace Talk.Views
 				Image = "icon_detail"
 			};
 			// Reads the "converter" resource directly from this page's Resources, so
-			// InitializeComponent must have run and the page's XAML must define that key; a
-			// missing key throws KeyNotFoundException when the cell is built. The converter turns
+			// InitializeComponent must have run to add that key; a missing key throws
+			// KeyNotFoundException when the cell is built. The converter turns
 			// OrId into the button's visibility.
 			detailButton.SetBinding (VisualElement.IsVisibleProperty, new Binding ("OrId", converter: (IValueConverter)Resources["converter"]));
 			Grid.SetRow (detailButton, 0);

@@ -68,17 +68,17 @@ namespace Talk.Views
 
         }
 
-        public OratoreView(Congregazione c) : this(c, null) { }
+        public OratoreView(Congregazione congregazione) : this(congregazione, null) { }
 
-        public OratoreView(Congregazione c, Discorso d)
+        public OratoreView(Congregazione congregazione, Discorso discorso)
         {
             InitializeComponent();
 
-            // Title picks the congregation name when c is set, else "Oratori Schema" plus the talk
-            // number when only d is set; with both null it is "Oratori". If both are passed, c
-            // wins here and in every list choice below.
-            Title = (c == null && d == null) ? "Oratori" : ((c != null) ? c.Nome : "Oratori Schema" + d.Numero);
-            Congregazione = c;
+            // Title picks the congregation name when congregazione is set, else "Oratori Schema"
+            // plus the talk number when only discorso is set; with both null it is "Oratori". If
+            // both are passed, congregazione wins here and in every list choice below.
+            Title = (congregazione == null && discorso == null) ? "Oratori" : ((congregazione != null) ? congregazione.Nome : "Oratori Schema" + discorso.Numero);
+            Congregazione = congregazione;
             IsAdmin = App.Admin;
             // Coordinator rights come from any of four cases: admin, being the coordinator of this
             // congregation, being an assistant of this same congregation, or, on the all-speakers
@@ -87,14 +87,14 @@ namespace Talk.Views
             IsCoordinatore = (App.Admin || (Congregazione != null && App.OrId != null && Congregazione.Coordinatore != null && App.OrId.Equals(Congregazione.Coordinatore.OrId)) || (Congregazione != null && App.Oratore.IsAssistente && Congregazione.CoId == App.Oratore.Congregazione.CoId) || (Congregazione == null && App.Oratore != null && (App.Oratore.IsCoordinatore || App.Oratore.IsAssistente)));
             IsNotCoordinatore = (!IsCoordinatore);
             IsDevelop = false;
-            IsLongList = (c == null && d == null);
-            IsShortListSel = (c != null);
-            IsShortListNotSel = (d != null);
+            IsLongList = (congregazione == null && discorso == null);
+            IsShortListSel = (congregazione != null);
+            IsShortListNotSel = (discorso != null);
             TestoEliminati = "Mostra oratori nascosti";
             IsAttivi = true;
             IsNascosti = (!IsAttivi);
 
-            // The page binds to itself, so the Is* flags and TestoEliminati drive the XAML
+            // The page binds to itself, so the Is* flags and TestoEliminati drive the bindings
             // directly; only properties that raise OnPropertyChanged update the view after
             // construction.
             BindingContext = this;
@@ -110,16 +110,16 @@ namespace Talk.Views
                 ToolbarItems.Add(MenuSalva);
             }
 
-            // Three ListView instances exist in the XAML; ListaOratori points at the one matching
-            // the page mode, and all later code works only through this reference.
+            // Three ListView instances are built in InitializeComponent; ListaOratori points at the
+            // one matching the page mode, and all later code works only through this reference.
             if (IsLongList) ListaOratori = ListaOratoriLong;
             else if (IsShortListSel) ListaOratori = ListaOratoriShortSel;
             else ListaOratori = ListaOratoriShortNotSel;
 
             // The all-speakers list is not filled here; it waits for the "LoadRealmOK" message or
             // the empty-search handler.
-            if(c != null) ListaOratori.ItemsSource = App.realmDataStore.ListaOratoriCongregazione(c);
-            else if (d != null) ListaOratori.ItemsSource = App.realmDataStore.ListaOratoriDiscorso(d);
+            if(congregazione != null) ListaOratori.ItemsSource = App.realmDataStore.ListaOratoriCongregazione(congregazione);
+            else if (discorso != null) ListaOratori.ItemsSource = App.realmDataStore.ListaOratoriDiscorso(discorso);
 
             // Reloads the list after a Realm load, using the same mode rules as the constructor.
             // Collaborators are skipped, so their list keeps its previous source.
@@ -127,8 +127,8 @@ namespace Talk.Views
             {
                 if (App.Collaboratore) return;
 
-                if (c != null) ListaOratori.ItemsSource = App.realmDataStore.ListaOratoriCongregazione(c);
-                else if (d != null) ListaOratori.ItemsSource = App.realmDataStore.ListaOratoriDiscorso(d);
+                if (congregazione != null) ListaOratori.ItemsSource = App.realmDataStore.ListaOratoriCongregazione(congregazione);
+                else if (discorso != null) ListaOratori.ItemsSource = App.realmDataStore.ListaOratoriDiscorso(discorso);
                 else ListaOratori.ItemsSource = App.realmDataStore.ListaOratori();
             }), null);
 
@@ -153,22 +153,22 @@ namespace Talk.Views
             // selection is just cleared.
             if (args.SelectedItem != null && (IsShortListSel || IsLongList))
             {
-                var item = (Oratore)args.SelectedItem;
+                var oratore = (Oratore)args.SelectedItem;
 
                 // A user who is not admin, coordinator or assistant may open only their own
                 // speaker entry; others get no navigation but the selection is still cleared on
                 // phone.
-                if (App.Admin || App.Oratore.IsCoordinatore || App.Oratore.IsAssistente || item.OrId == App.Oratore.OrId)
+                if (App.Admin || App.Oratore.IsCoordinatore || App.Oratore.IsAssistente || oratore.OrId == App.Oratore.OrId)
                 {
                     // With no ItemSelected handler the page navigates itself; otherwise the host
                     // (a master-detail layout) receives the item. On tablets the selection stays
                     // so the chosen row remains highlighted.
                     if (ItemSelected == null) { 
-                        await Navigation.PushAsync(new DiscorsoView(item)); 
+                        await Navigation.PushAsync(new DiscorsoView(oratore)); 
                     }
                     else
                     {
-                        ItemSelected(item);
+                        ItemSelected(oratore);
                         if(Device.Idiom == TargetIdiom.Phone)
                         {
                             ListaOratori.SelectedItem = null;
@@ -193,9 +193,9 @@ namespace Talk.Views
                 // The command is created once and cached, so the binding always sees the same
                 // instance.
                 return _searchCommand ?? (_searchCommand = new Xamarin.Forms.Command<string>(
-                (text) =>
+                (searchText) =>
                 {
-                    if(App.OrId != null && !App.Collaboratore) ListaOratori.ItemsSource = App.realmDataStore.ListaOratoriSearch(text);
+                    if(App.OrId != null && !App.Collaboratore) ListaOratori.ItemsSource = App.realmDataStore.ListaOratoriSearch(searchText);
                     return;
                 }
                 ));
@@ -255,12 +255,12 @@ namespace Talk.Views
 
         protected void TelClick(object sender, EventArgs e)
         {
-            Button _buttonText = (Button)sender;
+            Button button = (Button)sender;
             try
             {
                 // PhoneDialer throws where calling is unsupported, so the failure becomes an alert
                 // instead of a crash.
-                PhoneDialer.Open(_buttonText.CommandParameter.ToString());
+                PhoneDialer.Open(button.CommandParameter.ToString());
             }
             catch (Exception)
             {
@@ -269,13 +269,13 @@ namespace Talk.Views
         }
         protected void MailClick(object sender, EventArgs e)
         {
-            Button _buttonText = (Button)sender;
+            Button button = (Button)sender;
             try
             {
-                string subject = _buttonText.CommandParameter.ToString();
-                // The parameter is the address, not a subject; failures to open a mail client are
-                // ignored silently.
-                Device.OpenUri(new Uri("mailto:" + subject));
+                string address = button.CommandParameter.ToString();
+                // The parameter is the e-mail address; failures to open a mail client are ignored
+                // silently.
+                Device.OpenUri(new Uri("mailto:" + address));
             }
             catch (Exception)
             {
@@ -319,15 +319,15 @@ namespace Talk.Views
                 return;
             }
 
-            string _action = await DisplayActionSheet("Collegamento Video", "Annulla", null, new string[] { "Copia il link", "Apri direttamente il link" });
+            string action = await DisplayActionSheet("Collegamento Video", "Annulla", null, new string[] { "Copia il link", "Apri direttamente il link" });
 
-            if (_action == null) return;
+            if (action == null) return;
 
-            if (_action.Equals("Copia il link"))
+            if (action.Equals("Copia il link"))
             {
                 await Clipboard.SetTextAsync(EntryVideo.Text);
             }
-            else if (_action.Equals("Apri direttamente il link"))
+            else if (action.Equals("Apri direttamente il link"))
             {
                 await Launcher.TryOpenAsync(EntryVideo.Text);
             }
