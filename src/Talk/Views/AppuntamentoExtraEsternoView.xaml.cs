@@ -55,12 +55,12 @@ namespace Talk.Views
                 // Called directly so PickerDiscorsi is filled before the loop below looks for the
                 // saved talk.
                 Handle_OratSelectedIndexChanged(PickerOratori, null);
-                foreach (OratoreDiscorso q in PickerDiscorsi.ItemsSource)
+                foreach (OratoreDiscorso oratoreDiscorso in PickerDiscorsi.ItemsSource)
                 {
                     // No break, so if several entries match, the last one is selected.
-                    if (q.Discorso.Equals(Programma.Discorso))
+                    if (oratoreDiscorso.Discorso.Equals(Programma.Discorso))
                     {
-                        PickerDiscorsi.SelectedItem = q;
+                        PickerDiscorsi.SelectedItem = oratoreDiscorso;
                     }
                 }
                 Handle_DiscSelectedIndexChanged(PickerDiscorsi, null);
@@ -86,13 +86,13 @@ namespace Talk.Views
             Realm myDatabase = App.realmDataStore.vRealmDb;
             // The old booking is removed and the new one added in the same write, so a date is
             // replaced rather than booked twice.
-            Transaction tr2 = myDatabase.BeginWrite();
+            Transaction transazione = myDatabase.BeginWrite();
             if (Programma != null)
             {
                 myDatabase.Remove(Programma);
             }
 
-            Programma p = new Programma()
+            Programma programma = new Programma()
             {
                 Discorso = (PickerDiscorsi.SelectedItem as OratoreDiscorso).Discorso,
                 Congregazione = null,
@@ -106,15 +106,14 @@ namespace Talk.Views
                 IsExtra = true,
             };
             // The update flag is false, so the object is always inserted as new.
-            myDatabase.Add(p, false);
+            myDatabase.Add(programma, false);
 
-            tr2.Commit();
+            transazione.Commit();
 
             // Tells "Query" subscribers to reload the schedule.
             MessagingCenter.Send("Nuovo", "Query");
             try
-            {   // In questo caso SEMPRE Modifica e faccio pop dalla pagina
-                // di provenienza
+            {   // Two pops leave both this page and the page beneath it.
                 Navigation.PopAsync();
                 Navigation.PopAsync();
             }
@@ -140,19 +139,19 @@ namespace Talk.Views
                 ToolbarItems.Add(MenuSalva);
             }
 
-            Oratore sp = (sender as Picker).SelectedItem as Oratore;
-            List<OratoreDiscorso> xLista = App.realmDataStore.ListaDiscorsiOratoreNonOscurati(sp);
-            OratoreDiscorso r = new OratoreDiscorso
+            Oratore oratore = (sender as Picker).SelectedItem as Oratore;
+            List<OratoreDiscorso> listaDiscorsi = App.realmDataStore.ListaDiscorsiOratoreNonOscurati(oratore);
+            OratoreDiscorso daStabilire = new OratoreDiscorso
             {
                 Discorso = App.DiscorsoDaStabilire,
                 Numero = App.DiscorsoDaStabilire.DiId,
-                Nominativo = sp?.Nominativo,
-                Oratore = sp
+                Nominativo = oratore?.Nominativo,
+                Oratore = oratore
             };
             // The App.DiscorsoDaStabilire entry is always first, so a speaker can be booked
             // without a definite talk.
-            xLista.Insert(0, r);
-            PickerDiscorsi.ItemsSource = xLista;
+            listaDiscorsi.Insert(0, daStabilire);
+            PickerDiscorsi.ItemsSource = listaDiscorsi;
         }
 
         void Handle_DiscSelectedIndexChanged(object sender, EventArgs e)

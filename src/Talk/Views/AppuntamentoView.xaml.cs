@@ -219,15 +219,15 @@ namespace Talk.Views
             IsDiscorsoAssente = true;
         }
 
-        public AppuntamentoView(Boolean isInterno, DateTime data, Programma p, Boolean isCoordinatore)
+        public AppuntamentoView(Boolean isInterno, DateTime data, Programma programma, Boolean isCoordinatore)
         {
             IsSave = true;
-            IsNuovo = p == null;
+            IsNuovo = programma == null;
             IsModifica = !IsNuovo;
             string edit = IsModifica ? "Modifica " : "";
             Tipo = isInterno ? edit + "Discorso Interno" : edit + "Discorso Esterno";
             this.Data = data;
-            Programma = p;
+            Programma = programma;
 
             this.IsInterno = isInterno;
             IsEsterno = !this.IsInterno;
@@ -489,62 +489,62 @@ namespace Talk.Views
 
             var dataStore = App.realmDataStore;
             var db = dataStore.vRealmDb;
-            var trans = db.BeginWrite();
+            var transazione = db.BeginWrite();
             if (Programma != null) db.Remove(Programma);
-            Programma p = new Programma { Discorso = Discorso, Congregazione = IsInterno ? App.Congregazione : Congregazione, Data = Data, CongregazioneEsterna = IsInterno ? Congregazione : App.Congregazione, Oratore = Oratore, IsCongresso = false, IsVisita = false, IsStandard = true, IsProvvisorio = provvisorio, Valutazione = Valutazione, Note = EntryNote.Text };
+            Programma nuovoProgramma = new Programma { Discorso = Discorso, Congregazione = IsInterno ? App.Congregazione : Congregazione, Data = Data, CongregazioneEsterna = IsInterno ? Congregazione : App.Congregazione, Oratore = Oratore, IsCongresso = false, IsVisita = false, IsStandard = true, IsProvvisorio = provvisorio, Valutazione = Valutazione, Note = EntryNote.Text };
             try
             {
-                p.Cantico = int.Parse(EntryCantico.Text.Replace(".", "").Replace(",", ""));
+                nuovoProgramma.Cantico = int.Parse(EntryCantico.Text.Replace(".", "").Replace(",", ""));
             }
             catch (Exception)
             {            
             }
-            if (p.Congregazione.CoId == p.CongregazioneEsterna.CoId )
+            if (nuovoProgramma.Congregazione.CoId == nuovoProgramma.CongregazioneEsterna.CoId )
             {
-                p.CongregazioneEsterna = null;
+                nuovoProgramma.CongregazioneEsterna = null;
             }
-            db.Add(p);
-            trans.Commit();
+            db.Add(nuovoProgramma);
+            transazione.Commit();
 
             if (App.Circoscrizione.Prenotazione && Congregazione.Coordinatore != null && App.realmDataStore.HaPrenotazione(Congregazione) && Programma == null)
             {
-                Dictionary<string, string> ds = new Dictionary<string, string>();
+                Dictionary<string, string> dati = new Dictionary<string, string>();
 
-                if (p.CongregazioneEsterna != null && p.Data > DateTime.Now)
+                if (nuovoProgramma.CongregazioneEsterna != null && nuovoProgramma.Data > DateTime.Now)
                 {
-                    ds.Add("tag", Congregazione.Coordinatore.Codice + "-" + App.CodCircoscrizione);
-                    ds.Add("titolo", (provvisorio ? "Prenotazione Oratore " : "Discorso Confermato ") + p.Oratore.Nominativo);
-                    ds.Add("messaggio", p.Congregazione.Nome + "\n" + p.DataDiscorso + " N." + p.Discorso.Numero);
-                    ds.Add("tab", IsEsterno ? "0" : p.CongregazioneEsterna == null ? "0" : "1");
-                    ds.Add("data", p.DataDiscorsoSQL);
+                    dati.Add("tag", Congregazione.Coordinatore.Codice + "-" + App.CodCircoscrizione);
+                    dati.Add("titolo", (provvisorio ? "Prenotazione Oratore " : "Discorso Confermato ") + nuovoProgramma.Oratore.Nominativo);
+                    dati.Add("messaggio", nuovoProgramma.Congregazione.Nome + "\n" + nuovoProgramma.DataDiscorso + " N." + nuovoProgramma.Discorso.Numero);
+                    dati.Add("tab", IsEsterno ? "0" : nuovoProgramma.CongregazioneEsterna == null ? "0" : "1");
+                    dati.Add("data", nuovoProgramma.DataDiscorsoSQL);
 
                     if (!string.IsNullOrEmpty(Congregazione.Coordinatore.Mail))
                     {
-                        ds.Add("mail", Congregazione.Coordinatore.Mail);
-                        ds.Add("codice", Congregazione.Coordinatore.UserName);
-                        ds.Add("password", Congregazione.Coordinatore.StrongPassword);
+                        dati.Add("mail", Congregazione.Coordinatore.Mail);
+                        dati.Add("codice", Congregazione.Coordinatore.UserName);
+                        dati.Add("password", Congregazione.Coordinatore.StrongPassword);
                     }
 
-                    await App.TalkNotificationService(ds, Utils.Settings.TALK_NOTIFICATION_SERVICE);
+                    await App.TalkNotificationService(dati, Utils.Settings.TALK_NOTIFICATION_SERVICE);
                 }
 
-                if (!provvisorio && p.Oratore.OrId != Congregazione.Coordinatore.OrId && p.Data > DateTime.Now)
+                if (!provvisorio && nuovoProgramma.Oratore.OrId != Congregazione.Coordinatore.OrId && nuovoProgramma.Data > DateTime.Now)
                 {
-                    ds = new Dictionary<string, string> {
-                        { "tag", p.Oratore.Codice + "-" + App.CodCircoscrizione },
-                        { "titolo", "Discorso Confermato " + p.Oratore.Nominativo },
-                        { "messaggio", p.Congregazione.Nome + "\n" + p.DataDiscorso + " N." + p.Discorso.Numero },
-                        { "tab", IsEsterno ? "1" : p.CongregazioneEsterna == null ? "0" : "1" },
-                        { "data", p.DataDiscorsoSQL }
+                    dati = new Dictionary<string, string> {
+                        { "tag", nuovoProgramma.Oratore.Codice + "-" + App.CodCircoscrizione },
+                        { "titolo", "Discorso Confermato " + nuovoProgramma.Oratore.Nominativo },
+                        { "messaggio", nuovoProgramma.Congregazione.Nome + "\n" + nuovoProgramma.DataDiscorso + " N." + nuovoProgramma.Discorso.Numero },
+                        { "tab", IsEsterno ? "1" : nuovoProgramma.CongregazioneEsterna == null ? "0" : "1" },
+                        { "data", nuovoProgramma.DataDiscorsoSQL }
                     };
-                    if (!string.IsNullOrEmpty(p.Oratore.Mail))
+                    if (!string.IsNullOrEmpty(nuovoProgramma.Oratore.Mail))
                     {
-                        ds.Add("mail", p.Oratore.Mail);
-                        ds.Add("codice", p.Oratore.UserName);
-                        ds.Add("password", p.Oratore.StrongPassword);
+                        dati.Add("mail", nuovoProgramma.Oratore.Mail);
+                        dati.Add("codice", nuovoProgramma.Oratore.UserName);
+                        dati.Add("password", nuovoProgramma.Oratore.StrongPassword);
                     }
 
-                    await App.TalkNotificationService(ds, Utils.Settings.TALK_NOTIFICATION_SERVICE);
+                    await App.TalkNotificationService(dati, Utils.Settings.TALK_NOTIFICATION_SERVICE);
                 }
             }
 

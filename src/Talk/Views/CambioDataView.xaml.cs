@@ -21,15 +21,15 @@ namespace Talk.Views
         {
             InitializeComponent();
         }
-        public CambioDataView(Programma p, bool isInterno)
+        public CambioDataView(Programma programma, bool isInterno)
         {
-            Programma = p;
+            Programma = programma;
             IsInterno = isInterno;
             Data = Programma.Data.DateTime.AddHours(2);
             DataInit = Data;
             DataInit = new DateTime(Data.Year, Data.Month, Data.Day);
-            DataMinima = p.Data.DateTime.AddMonths(-6);
-            DataMassima = p.Data.DateTime.AddMonths(6);
+            DataMinima = programma.Data.DateTime.AddMonths(-6);
+            DataMassima = programma.Data.DateTime.AddMonths(6);
             InitializeComponent();
 
             BindingContext = this;
@@ -44,9 +44,9 @@ namespace Talk.Views
             }
             if (IsInterno)
             {
-                Programma p = App.realmDataStore.CercaProgramma(App.Congregazione, IsInterno, PickerData.Date);
+                Programma altroProgramma = App.realmDataStore.CercaProgramma(App.Congregazione, IsInterno, PickerData.Date);
                 bool provvisorio = false;
-                if (p != null)
+                if (altroProgramma != null)
                 {
                     if (App.Circoscrizione.Prenotazione)
                     {
@@ -55,7 +55,7 @@ namespace Talk.Views
                     }
                     else
                     {
-                        string opzione = await DisplayActionSheet("Scambiare il discorso con " + (p.Oratore != null ? p.Oratore.Nominativo : p.OratoreExtra) + "?", "Annulla", null, "Scambia Date");
+                        string opzione = await DisplayActionSheet("Scambiare il discorso con " + (altroProgramma.Oratore != null ? altroProgramma.Oratore.Nominativo : altroProgramma.OratoreExtra) + "?", "Annulla", null, "Scambia Date");
                         if (opzione != "Scambia Date")
                             return;
                     }
@@ -63,55 +63,53 @@ namespace Talk.Views
                 else if (PickerData.Date > DateTime.Now && App.Circoscrizione.Prenotazione && App.realmDataStore.HaPrenotazione(Programma.CongregazioneEsterna) && Programma.CongregazioneEsterna != null && Programma.Oratore != null)
                 {
                     string opzPrenotazione = "Invia Richiesta all'Admin " + Programma.CongregazioneEsterna.Coordinatore.Nominativo;
-                    string op = await DisplayActionSheet("Scegli opzione", "Annulla", null, opzPrenotazione, "Conferma Discorso");
-                    if (op == null || op == "Annulla")
+                    string scelta = await DisplayActionSheet("Scegli opzione", "Annulla", null, opzPrenotazione, "Conferma Discorso");
+                    if (scelta == null || scelta == "Annulla")
                         return;
-                    else if (op == opzPrenotazione)
+                    else if (scelta == opzPrenotazione)
                     {
                         provvisorio = true;
                     }
-                    else if (op == "Conferma Discorso")
+                    else if (scelta == "Conferma Discorso")
                     {
                         provvisorio = false;
                     }
                 }
-                App.realmDataStore.ScambiaProgramma(Programma, PickerData.Date, p, provvisorio);
+                App.realmDataStore.ScambiaProgramma(Programma, PickerData.Date, altroProgramma, provvisorio);
                 if (App.Circoscrizione.Prenotazione && App.realmDataStore.HaPrenotazione(Programma.CongregazioneEsterna) && Programma.CongregazioneEsterna != null)
                 {
                     Dictionary<string, string> dati = new Dictionary<string, string>();
-                    Programma usc;
-                    usc = p = Programma;
-                    if (usc.CongregazioneEsterna != null && p.Data > DateTime.Now)
+                    Programma spostato = Programma;
+                    if (spostato.CongregazioneEsterna != null && spostato.Data > DateTime.Now)
                     {
-                        dati.Add("tag", usc.CongregazioneEsterna.Coordinatore.Codice + "-" + App.CodCircoscrizione);
-                        dati.Add("titolo", (provvisorio ? "Prenotazione Oratore " : "Cambio Data ") + (p.Oratore != null ? p.Oratore.Nominativo : p.OratoreExtra));
-                        dati.Add("messaggio", p.Congregazione.Nome + "\n" + p.DataDiscorso + " N." + p.Discorso.Numero);
+                        dati.Add("tag", spostato.CongregazioneEsterna.Coordinatore.Codice + "-" + App.CodCircoscrizione);
+                        dati.Add("titolo", (provvisorio ? "Prenotazione Oratore " : "Cambio Data ") + (spostato.Oratore != null ? spostato.Oratore.Nominativo : spostato.OratoreExtra));
+                        dati.Add("messaggio", spostato.Congregazione.Nome + "\n" + spostato.DataDiscorso + " N." + spostato.Discorso.Numero);
                         dati.Add("tab", "1");
-                        dati.Add("data", p.DataDiscorsoSQL);
-                        if (!string.IsNullOrEmpty(p.CongregazioneEsterna.Coordinatore.Mail))
+                        dati.Add("data", spostato.DataDiscorsoSQL);
+                        if (!string.IsNullOrEmpty(spostato.CongregazioneEsterna.Coordinatore.Mail))
                         {
-                            dati.Add("mail", p.CongregazioneEsterna.Coordinatore.Mail);
-                            dati.Add("codice", p.CongregazioneEsterna.Coordinatore.UserName);
-                            dati.Add("password", p.CongregazioneEsterna.Coordinatore.StrongPassword);
+                            dati.Add("mail", spostato.CongregazioneEsterna.Coordinatore.Mail);
+                            dati.Add("codice", spostato.CongregazioneEsterna.Coordinatore.UserName);
+                            dati.Add("password", spostato.CongregazioneEsterna.Coordinatore.StrongPassword);
                         }
                         await App.TalkNotificationService(dati, Utils.Settings.TALK_NOTIFICATION_SERVICE);
                     }
-                    if (provvisorio == false && p.Oratore != null && p.Oratore.OrId != p.CongregazioneEsterna.Coordinatore.OrId && p.Data > DateTime.Now)
+                    if (provvisorio == false && spostato.Oratore != null && spostato.Oratore.OrId != spostato.CongregazioneEsterna.Coordinatore.OrId && spostato.Data > DateTime.Now)
                     {
-                        Dictionary<string, string> datiOr = new Dictionary<string, string>
+                        dati = new Dictionary<string, string>
                         {
-                            { "tag", p.Oratore.Codice + "-" + App.CodCircoscrizione },
-                            { "titolo", "Cambio Data " + p.Oratore.Nominativo },
-                            { "messaggio", p.Congregazione.Nome + "\n" + p.DataDiscorso + " N." + p.Discorso.Numero },
+                            { "tag", spostato.Oratore.Codice + "-" + App.CodCircoscrizione },
+                            { "titolo", "Cambio Data " + spostato.Oratore.Nominativo },
+                            { "messaggio", spostato.Congregazione.Nome + "\n" + spostato.DataDiscorso + " N." + spostato.Discorso.Numero },
                             { "tab", "1" },
-                            { "data", p.DataDiscorsoSQL }
+                            { "data", spostato.DataDiscorsoSQL }
                         };
-                        dati = datiOr;
-                        if (!string.IsNullOrEmpty(p.Oratore.Mail))
+                        if (!string.IsNullOrEmpty(spostato.Oratore.Mail))
                         {
-                            dati.Add("mail", p.Oratore.Mail);
-                            dati.Add("codice", p.Oratore.UserName);
-                            dati.Add("password", p.Oratore.StrongPassword);
+                            dati.Add("mail", spostato.Oratore.Mail);
+                            dati.Add("codice", spostato.Oratore.UserName);
+                            dati.Add("password", spostato.Oratore.StrongPassword);
                         }
                         await App.TalkNotificationService(dati, Utils.Settings.TALK_NOTIFICATION_SERVICE);
                     }
@@ -122,14 +120,14 @@ namespace Talk.Views
             else
             {
                 List<Programma> lista = App.realmDataStore.CercaProgrammiEsterni(App.Congregazione, PickerData.Date);
-                List<string> arrayList = new List<string>();
-                foreach (Programma x in lista)
+                List<string> voci = new List<string>();
+                foreach (Programma programmaEsterno in lista)
                 {
-                    arrayList.Add("Scambiare con " + (x.Oratore != null ? x.Oratore.Nominativo : x.OratoreExtra));
+                    voci.Add("Scambiare con " + (programmaEsterno.Oratore != null ? programmaEsterno.Oratore.Nominativo : programmaEsterno.OratoreExtra));
                 }
                 if (lista.Count() > 0)
-                    arrayList.Add("Sposta Discorso");
-                string[] proposte = arrayList.ToArray();
+                    voci.Add("Sposta Discorso");
+                string[] proposte = voci.ToArray();
                 if (proposte.Length == 0)
                 {
                     App.realmDataStore.ScambiaProgramma(Programma, PickerData.Date, null, false);
@@ -138,20 +136,20 @@ namespace Talk.Views
                 }
                 else
                 {
-                    string opzioni = await DisplayActionSheet("Scambio discorso", "Annulla", null, proposte);
-                    if (opzioni == null || opzioni == "Annulla")
+                    string scelta = await DisplayActionSheet("Scambio discorso", "Annulla", null, proposte);
+                    if (scelta == null || scelta == "Annulla")
                         return;
-                    Programma p = null;
-                    if (opzioni.Equals("Sposta Discorso"))
+                    Programma daScambiare = null;
+                    if (scelta.Equals("Sposta Discorso"))
                     {
-                        p = null;
+                        daScambiare = null;
                     }
                     else
                     {
-                        int index = arrayList.IndexOf(opzioni);
-                        p = lista.ElementAt(index);
+                        int index = voci.IndexOf(scelta);
+                        daScambiare = lista.ElementAt(index);
                     }
-                    App.realmDataStore.ScambiaProgramma(Programma, PickerData.Date, p, false);
+                    App.realmDataStore.ScambiaProgramma(Programma, PickerData.Date, daScambiare, false);
                     MessagingCenter.Send<string, DateTime>("SelectDate", "SelectDate", PickerData.Date);
                     await Rg.Plugins.Popup.Services.PopupNavigation.Instance.PopAsync(true);
                 }

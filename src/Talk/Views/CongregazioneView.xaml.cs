@@ -113,19 +113,19 @@ namespace Talk.Views
         {
             if (args.SelectedItem != null)
             {
-                Congregazione c = (Congregazione)args.SelectedItem;
+                Congregazione congregazione = (Congregazione)args.SelectedItem;
                 // Non-admins may open only their own congregation unless they are coordinator or
                 // assistant; App.Oratore is dereferenced without a null check, so a signed-in
                 // speaker is required here. Denied selections are cleared so the row does not stay
                 // highlighted.
-                if (App.Admin || App.Oratore.IsCoordinatore || App.Oratore.IsAssistente || c.CoId == App.Oratore.Congregazione.CoId)
+                if (App.Admin || App.Oratore.IsCoordinatore || App.Oratore.IsAssistente || congregazione.CoId == App.Oratore.Congregazione.CoId)
                 {
 
                     // With no ItemSelected handler the page navigates itself; a master-detail host
                     // sets ItemSelected to show the detail instead.
                     if (ItemSelected == null)
                     {
-                        await Navigation.PushAsync(new OratoreView(c));
+                        await Navigation.PushAsync(new OratoreView(congregazione));
 
                         //Deselect Item
                         if (Device.Idiom == TargetIdiom.Tablet)
@@ -135,7 +135,7 @@ namespace Talk.Views
                     }
                     else
                     {
-                        ItemSelected(c);
+                        ItemSelected(congregazione);
                     }
                     //Deselect Item
                     if (Device.Idiom == TargetIdiom.Tablet)
@@ -221,54 +221,54 @@ namespace Talk.Views
             IQueryable<Congregazione> listaCongregazioni = App.realmDataStore.ListaCongregazioni();
             int dIndex = 0;
             string description = "";
-            string desc1 = "";
+            string parte = "";
             foreach (Congregazione congregazione in listaCongregazioni)
             {
-                List<Oratore> lst = App.realmDataStore.ListaOratoriCongregazioneInUscita(null, congregazione, null);
+                List<Oratore> oratori = App.realmDataStore.ListaOratoriCongregazioneInUscita(null, congregazione, null);
                 // A congregation with more than 10 outgoing speakers is split into two PDF blocks
                 // marked " (1/2)" and " (2/2)"; each block takes its own dIndex, so with 13
                 // speakers this congregation uses indexes n and n+1 and the next one starts at
                 // n+2.
-                desc1 = congregazione.ToModel(dIndex, lst.Count > 10 ? " (1/2)" : "");
-                Console.Write(desc1 + "\n");
-                description += desc1;
+                parte = congregazione.ToModel(dIndex, oratori.Count > 10 ? " (1/2)" : "");
+                Console.Write(parte + "\n");
+                description += parte;
                 int orIndex = 0;
-                foreach (Oratore oratore in lst)
+                foreach (Oratore oratore in oratori)
                 {
-                    // After the tenth speaker a new header block is emitted and speaker numbering
-                    // restarts at 0. Only one split is made, so an eleventh to twentieth speaker
-                    // all go in block two and a twenty-first and beyond keep filling it past 10.
+                    // After every tenth speaker a new header block marked " (2/2)" is emitted and
+                    // speaker numbering restarts at 0, so a twenty-first speaker starts a third
+                    // block, also marked " (2/2)".
                     if(orIndex == 10){
                         dIndex++;
                         orIndex = 0;
-                        desc1 = congregazione.ToModel(dIndex, " (2/2)");
-                        description += desc1;                        
+                        parte = congregazione.ToModel(dIndex, " (2/2)");
+                        description += parte;                        
                     }
-                    desc1 = oratore.ToModel(dIndex, orIndex);
-                    Console.Write(desc1 + "\n");
-                    description += desc1;
+                    parte = oratore.ToModel(dIndex, orIndex);
+                    Console.Write(parte + "\n");
+                    description += parte;
                     orIndex++;
                 }
                 dIndex++;
             }
-            Dictionary<string, string> q = new Dictionary<string, string>();                   
-            q.Add("document", Settings.TALK_LIST_PDF_NAME);
-            q.Add("readonly", "s");
+            Dictionary<string, string> parametri = new Dictionary<string, string>();                   
+            parametri.Add("document", Settings.TALK_LIST_PDF_NAME);
+            parametri.Add("readonly", "s");
             // Assumes a circuit is loaded; the button is shown only to coordinators, who exist
             // only after LoadRealmOK.
-            q.Add("Circoscrizione", App.Circoscrizione.Nome);
-            q.Add("Data", "Aggiornato al " + DateTime.Now.ToShortDateString());
+            parametri.Add("Circoscrizione", App.Circoscrizione.Nome);
+            parametri.Add("Data", "Aggiornato al " + DateTime.Now.ToShortDateString());
             // The ToModel output is a ';'-separated list of key=value pairs. A piece with no '='
             // or more than one gets an empty value, and a repeated key makes Dictionary.Add throw,
             // so ToModel keys must be unique across the whole list.
-            foreach (string d in description.Split(';'))
+            foreach (string coppia in description.Split(';'))
             {
-                string[] dd = d.Split('=');
-                string k = dd[0];
-                string v = dd.Length == 2 ? dd[1] : "";
-                q.Add(k, v);
+                string[] parti = coppia.Split('=');
+                string chiave = parti[0];
+                string valore = parti.Length == 2 ? parti[1] : "";
+                parametri.Add(chiave, valore);
             }                   
-            await App.TalkPdfService(q, Settings.TALK_DOCUMENT_PDF_SERVICE, Settings.TALK_LIST_PDF_NAME);
+            await App.TalkPdfService(parametri, Settings.TALK_DOCUMENT_PDF_SERVICE, Settings.TALK_LIST_PDF_NAME);
         }
 
         async private void Handle_Clicked(object sender, EventArgs e)

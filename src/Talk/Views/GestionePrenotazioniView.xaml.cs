@@ -48,20 +48,20 @@ namespace Talk.Views
 
             // Starting stays true until OnAppearing, so Toggled events raised while the switches
             // first bind to Preferita do not count as user edits and do not reveal the Save item.
-            var items = App.realmDataStore.ListaCongregazioni();
+            var congregazioni = App.realmDataStore.ListaCongregazioni();
 
-            var arslist = App.realmDataStore.ListaPrenotazioniEscluse();
+            var escluse = App.realmDataStore.ListaPrenotazioniEscluse();
 
-            var tempConList = new List<PreferenzaCongregazione>();
-            foreach(Congregazione temp in items)
+            var preferenze = new List<PreferenzaCongregazione>();
+            foreach(Congregazione congregazione in congregazioni)
             {
                 // A congregation is preferred unless an equal PrenotazioneEsclusa is in the
                 // excluded list; Contains relies on how that type defines equality, since a new
                 // instance is built here.
-                var tempCon = new PreferenzaCongregazione { Congregazione = temp, Preferita = arslist.Contains(new PrenotazioneEsclusa() { Congregazione = temp }) ? false : true };
-                tempConList.Add(tempCon);
+                var preferenza = new PreferenzaCongregazione { Congregazione = congregazione, Preferita = escluse.Contains(new PrenotazioneEsclusa() { Congregazione = congregazione }) ? false : true };
+                preferenze.Add(preferenza);
             }
-            ListaCongregazioni.ItemsSource = tempConList;
+            ListaCongregazioni.ItemsSource = preferenze;
         }
 
         protected override void OnAppearing()

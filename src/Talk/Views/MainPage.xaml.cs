@@ -52,13 +52,13 @@ namespace Talk.Views
         {
             // Admins, coordinators and assistants see Congregazioni and Oratori.
             bool mostraCongrEOratori = App.Admin || ((!(App.Oratore is null)) && (App.Oratore.IsCoordinatore || App.Oratore.IsAssistente));
-            bool coll = App.Collaboratore;
+            bool collaboratore = App.Collaboratore;
 
             bool anziano = !(App.Oratore is null) && (!(mostraCongrEOratori)) && (!App.Collaboratore);
 
             // Pages are built once and cached, so the phone or tablet variant chosen on the first
             // call is kept.
-            if (Device.Idiom == TargetIdiom.Phone || coll || anziano)
+            if (Device.Idiom == TargetIdiom.Phone || collaboratore || anziano)
             {
                 if (navCongregazioni is null)
                     navCongregazioni = new NavigationPage(new CongregazioneView());
@@ -108,7 +108,7 @@ namespace Talk.Views
             navSchemi = (NavigationPage) Children[2];
 
             // Collaborators and users without a speaker keep only the two fixed tabs.
-            if (coll || App.Oratore is null)
+            if (collaboratore || App.Oratore is null)
             {
                 if (Children.Count == 5)
                 {

@@ -39,13 +39,13 @@ namespace Talk.Views
             InitializeComponent();
         }
 
-        public NuovoDiscorsoView(Oratore o)
+        public NuovoDiscorsoView(Oratore oratore)
         {
             InitializeComponent();
 
             LabelTitolo.Text = " ";
 
-            Oratore = o;
+            Oratore = oratore;
 
             IsSave = false;
 
@@ -63,7 +63,7 @@ namespace Talk.Views
             }
 
             // The picker offers only the outlines the speaker does not have yet.
-            ListaDiscorsi = App.realmDataStore.ListaDiscorsiMancanti(o);
+            ListaDiscorsi = App.realmDataStore.ListaDiscorsiMancanti(oratore);
 
             BindingContext = this;
 
@@ -118,7 +118,7 @@ namespace Talk.Views
                 /// -  se il controllo dei numeri è corretto, aggiungi i discorsi nella lista di discorsi dell'oratore
 
                 string[] elementi = EntryDiscorsi.Text.Trim().Split(' ');
-                Discorso[] s = new Discorso[elementi.Length];
+                Discorso[] discorsi = new Discorso[elementi.Length];
                 bool errore = false;
 
                 // controllo che i numeri inseriti  siano corretti
@@ -129,11 +129,11 @@ namespace Talk.Views
                         // A non-numeric piece makes int.Parse throw, and the catch turns that into
                         // an error. Two spaces in a row leave an empty piece, which fails the same
                         // way.
-                        int num = int.Parse(elementi[i]);
-                        Discorso x = App.realmDataStore.CercaDiscorso(num);
+                        int numero = int.Parse(elementi[i]);
+                        Discorso discorso = App.realmDataStore.CercaDiscorso(numero);
 
-                        errore = x == null;
-                        s[i] = x;
+                        errore = discorso == null;
+                        discorsi[i] = discorso;
 
                     }
                     catch (Exception)
@@ -155,9 +155,9 @@ namespace Talk.Views
                     {
                         // Hidden outlines and ones the speaker already holds are skipped without
                         // any alert.
-                        if(!s[i].IsOscurato && !App.realmDataStore.OratoreHaDiscorso(Oratore, s[i]))
+                        if(!discorsi[i].IsOscurato && !App.realmDataStore.OratoreHaDiscorso(Oratore, discorsi[i]))
                         {
-                            App.realmDataStore.AggiungiDiscorsoOratore(Oratore, s[i]);
+                            App.realmDataStore.AggiungiDiscorsoOratore(Oratore, discorsi[i]);
                         }
                         
                     }

@@ -79,11 +79,11 @@ namespace Talk.Views {
             var esclusi = App.realmDataStore.ListaCongregazioniEscluse(Oratore);
 
             var preferenze = new List<PreferenzaCongregazione>();
-            foreach (var il in congregazioni) {
-                var congr = new CongregazioneEsclusa { Congregazione = il, Oratore = Oratore };
+            foreach (var congregazione in congregazioni) {
+                var esclusa = new CongregazioneEsclusa { Congregazione = congregazione, Oratore = Oratore };
                 // Contains compares a newly built pair, so this depends on how
                 // CongregazioneEsclusa defines equality.
-                var preferenza = new PreferenzaCongregazione { Congregazione = il, Preferita = !esclusi.Contains(congr) };
+                var preferenza = new PreferenzaCongregazione { Congregazione = congregazione, Preferita = !esclusi.Contains(esclusa) };
                 preferenze.Add(preferenza);
             }
             ListaCongregazioni.ItemsSource = preferenze;

@@ -7,7 +7,7 @@ namespace Talk.Views
     public partial class SelezionaCongregazione : ContentPage
     {
         private bool _isDevelop;
-        private AppuntamentoView av;
+        private AppuntamentoView appuntamentoView;
 
         public bool IsDevelop
         {
@@ -27,9 +27,9 @@ namespace Talk.Views
             IsDevelop = false;
         }
 
-        public SelezionaCongregazione(AppuntamentoView av, Congregazione congregazioneDaEscludere)
+        public SelezionaCongregazione(AppuntamentoView appuntamentoView, Congregazione congregazioneDaEscludere)
         {
-            this.av = av;
+            this.appuntamentoView = appuntamentoView;
             InitializeComponent();
             BindingContext = this;
             IsDevelop = false;
@@ -39,12 +39,12 @@ namespace Talk.Views
             }
             else
             {
-                List<Congregazione> l = App.realmDataStore.ListaCongregazioniList();
+                List<Congregazione> congregazioni = App.realmDataStore.ListaCongregazioniList();
                 // Remove relies on Congregazione equality; if it is reference-based and the list
                 // holds fresh instances, nothing is removed. When absent, Remove returns false and
                 // the list stays whole.
-                l.Remove(congregazioneDaEscludere);
-                ListaCongregazioni.ItemsSource = l;
+                congregazioni.Remove(congregazioneDaEscludere);
+                ListaCongregazioni.ItemsSource = congregazioni;
             }
         }
 

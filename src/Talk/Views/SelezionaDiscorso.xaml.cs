@@ -59,7 +59,7 @@ namespace Talk.Views
                 Title = "Schemi";
             }
 
-            // The list is filled only here, so the parameterless constructor leaves it empty until
+            // The parameterless constructor does not fill the list, so there it stays empty until
             // the switch is toggled.
             PopolaDiscorsi();
         }

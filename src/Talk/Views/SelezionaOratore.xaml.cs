@@ -35,7 +35,7 @@ namespace Talk.Views
         }
         Congregazione congregazioneArrivo;
         DateTime Data;
-        AppuntamentoView av;
+        AppuntamentoView appuntamentoView;
 
 
         public SelezionaOratore()
@@ -59,33 +59,33 @@ namespace Talk.Views
             // Up to three space-separated words are used and any further words are ignored. A
             // missing word becomes "", which Contains always matches, so "rossi" alone filters
             // only on that word.
-            string[] k = filtro.Split(' ');
-            string f1 = k.Length > 0 ? k[0] : "";
-            string f2 = k.Length > 1 ? k[1] : "";
-            string f3 = k.Length > 2 ? k[2] : "";
+            string[] parole = filtro.Split(' ');
+            string parola1 = parole.Length > 0 ? parole[0] : "";
+            string parola2 = parole.Length > 1 ? parole[1] : "";
+            string parola3 = parole.Length > 2 ? parole[2] : "";
 
             // The search always reloads the normal list from the store, never the reserve list,
             // using the current "available only" setting.
-            List<OratoreData> ListaReale = App.realmDataStore.ListaOratoreData(Discorso, Data, CongregazioneAppartenenza, congregazioneArrivo, SwitchDisp.IsToggled);
-            List<OratoreData> ListaFiltrata = new List<OratoreData>();
+            List<OratoreData> listaReale = App.realmDataStore.ListaOratoreData(Discorso, Data, CongregazioneAppartenenza, congregazioneArrivo, SwitchDisp.IsToggled);
+            List<OratoreData> listaFiltrata = new List<OratoreData>();
 
-            foreach (OratoreData od in ListaReale)
+            foreach (OratoreData oratoreData in listaReale)
             {
                 // A speaker is kept only if every word appears in either the surname or the first
                 // name, ignoring case; "mar ross" matches a speaker named Mario Rossi.
-                if (od.Oratore.Cognome.Contains(f1, StringComparison.OrdinalIgnoreCase) || od.Oratore.Nome.Contains(f1, StringComparison.OrdinalIgnoreCase))
+                if (oratoreData.Oratore.Cognome.Contains(parola1, StringComparison.OrdinalIgnoreCase) || oratoreData.Oratore.Nome.Contains(parola1, StringComparison.OrdinalIgnoreCase))
                 {
-                    if (od.Oratore.Cognome.Contains(f2, StringComparison.OrdinalIgnoreCase) || od.Oratore.Nome.Contains(f2, StringComparison.OrdinalIgnoreCase))
+                    if (oratoreData.Oratore.Cognome.Contains(parola2, StringComparison.OrdinalIgnoreCase) || oratoreData.Oratore.Nome.Contains(parola2, StringComparison.OrdinalIgnoreCase))
                     {
-                        if (od.Oratore.Cognome.Contains(f3, StringComparison.OrdinalIgnoreCase) || od.Oratore.Nome.Contains(f3, StringComparison.OrdinalIgnoreCase))
+                        if (oratoreData.Oratore.Cognome.Contains(parola3, StringComparison.OrdinalIgnoreCase) || oratoreData.Oratore.Nome.Contains(parola3, StringComparison.OrdinalIgnoreCase))
                         {
-                            ListaFiltrata.Add(od);
+                            listaFiltrata.Add(oratoreData);
                         }
                     }
                 }
             }
 
-            ListaOratori.ItemsSource = ListaFiltrata;
+            ListaOratori.ItemsSource = listaFiltrata;
         }
 
         void Handle_TextChanged(object sender, Xamarin.Forms.TextChangedEventArgs e)
@@ -108,12 +108,12 @@ namespace Talk.Views
             await DisplayAlert("Note", testo, "Ok");
         }
 
-        public SelezionaOratore(AppuntamentoView av, DateTime data, Congregazione congregazioneApp, Congregazione congregazioneArr, Discorso discorso)
+        public SelezionaOratore(AppuntamentoView appuntamentoView, DateTime data, Congregazione congregazioneApp, Congregazione congregazioneArr, Discorso discorso)
         {
             CongregazioneAppartenenza = congregazioneApp;
             congregazioneArrivo = congregazioneArr;
             Data = data;
-            this.av = av;
+            this.appuntamentoView = appuntamentoView;
             Discorso = discorso;
             NoToggle = false;
             IsDevelop = false;
@@ -200,13 +200,13 @@ namespace Talk.Views
                 return;
             }
 
-            OratoreData od = e.SelectedItem as OratoreData;
+            OratoreData oratoreData = e.SelectedItem as OratoreData;
 
             // A speaker flagged IndisponibileSecco can never be chosen. Other unavailable speakers
             // can be chosen only after the user confirms.
-            if (od.Indisponibile)
+            if (oratoreData.Indisponibile)
             {
-                if (od.IndisponibileSecco)
+                if (oratoreData.IndisponibileSecco)
                 {
                     await DisplayAlert("Attenzione", "Non è possibile selezionare questo Oratore", "Ok");
                     ListaOratori.SelectedItem = null;
@@ -222,19 +222,19 @@ namespace Talk.Views
                 }
             }
 
-            Oratore = od.Oratore;
+            Oratore = oratoreData.Oratore;
 
             // The chosen speaker is sent first. The song goes out only when a talk is set, and an
             // empty string is sent when Cantico is 0.
             MessagingCenter.Send(Oratore, "Oratore");
             if (Discorso != null)
             {
-                OratoreDiscorso or = App.realmDataStore.TrovaOratoreDiscorso(Oratore, Discorso);
-                MessagingCenter.Send(or.Cantico != 0 ? or.Cantico.ToString() : "", "Cantico");
+                OratoreDiscorso oratoreDiscorso = App.realmDataStore.TrovaOratoreDiscorso(Oratore, Discorso);
+                MessagingCenter.Send(oratoreDiscorso.Cantico != 0 ? oratoreDiscorso.Cantico.ToString() : "", "Cantico");
             }
 
             // The speaker's congregation is sent only when the appointment is internal.
-            if (av.IsInterno)
+            if (appuntamentoView.IsInterno)
             {
                 MessagingCenter.Send(Oratore.Congregazione, "Congregazione");
             }

@@ -10,13 +10,13 @@ namespace Talk.Views.Tablet
     /// </summary>
     public class AppuntamentoTabletView : MasterDetailPage
     {
-        public AppuntamentoTabletView(bool isInterno, DateTime value, Programma programma, bool isCoordinatore)
+        public AppuntamentoTabletView(bool isInterno, DateTime data, Programma programma, bool isCoordinatore)
         {
             MasterBehavior = MasterBehavior.Split;
             // The form receives every constructor argument unchanged; this page only hosts it and
             // routes its picker requests.
-            var discorso = new AppuntamentoView(isInterno, value, programma, isCoordinatore);
-            var master = new NavigationPage(discorso)
+            var appuntamentoView = new AppuntamentoView(isInterno, data, programma, isCoordinatore);
+            var master = new NavigationPage(appuntamentoView)
             {
                 Title = "Appuntamento",
             };
@@ -48,12 +48,12 @@ namespace Talk.Views.Tablet
 
             // These callbacks are how the form asks for a picker; without them its selection
             // buttons have no detail page to open.
-            discorso.CongSelected = CongSelected;
-            discorso.OratoreSelected = OratoreSelected;
-            discorso.DiscorsoSelected = discorsoSelected;
+            appuntamentoView.CongSelected = CongSelected;
+            appuntamentoView.OratoreSelected = OratoreSelected;
+            appuntamentoView.DiscorsoSelected = DiscorsoSelected;
             // Pops this page's own navigation stack, closing the whole split screen rather than
             // just the master.
-            discorso.CloseMaster = () => {
+            appuntamentoView.CloseMaster = () => {
                 Navigation.PopAsync();
             };
 
@@ -86,11 +86,11 @@ namespace Talk.Views.Tablet
         }
 
 
-        void discorsoSelected(bool isInt, Oratore Oratore)
+        void DiscorsoSelected(bool isInterno, Oratore oratore)
         {
 
             // Picking a talk depends on the flag and speaker chosen in the form.
-            var page = new SelezionaDiscorso(isInt, Oratore);
+            var page = new SelezionaDiscorso(isInterno, oratore);
             var detailPage = new NavigationPage(page)
             {
                 BackgroundColor = Color.Silver,
