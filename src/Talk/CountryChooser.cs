@@ -9,15 +9,15 @@ namespace TALK
         public CountryChooser()
         {
             InitializeComponent();
-            // This flag until a country is chosen; an earlier choice stays.
+            // Shows this flag until a country is chosen; an earlier choice stays.
             if (string.IsNullOrEmpty(_ProfileVM.country1))
                 _ProfileVM.country1 = "fr_fr.png";
         }
 
-       void iItemSelected(object sender, SelectedItemChangedEventArgs e)
+       void CountryList_ItemSelected(object sender, SelectedItemChangedEventArgs e)
        {
-           var c = (country)e.SelectedItem;
-           _ProfileVM.country1 = c.source;
+           var chosen = (country)e.SelectedItem;
+           _ProfileVM.country1 = chosen.source;
        }
 
    }

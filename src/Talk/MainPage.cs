@@ -44,16 +44,16 @@ namespace TALK
 		profileViewModel _ProfileVM = (profileViewModel)Application.Current.Resources["ProfileVM"];
 		Timer RefreshTimer = new Timer(2);
 		private bool showAll = true;
-		private bool showNew = true;
+		private bool showAllConvs = true;
 		private bool showAll2 = true;
-		private string agep = "";
-		private string countryp = "";
-		private string sexp = "";
-		private string userp = "";
-		private string agep2 = "";
-		private string countryp2 = "";
-		private string sexp2 = "";
-		private string userp2 = "";
+		private string onlineAgeFilter = "";
+		private string onlineCountryFilter = "";
+		private string onlineSexFilter = "";
+		private string onlineUserFilter = "";
+		private string convAgeFilter = "";
+		private string convCountryFilter = "";
+		private string convSexFilter = "";
+		private string convUserFilter = "";
 		int oldCon;
 
 		public MainPage()
@@ -137,16 +137,16 @@ namespace TALK
 
 			var sortedDict = from entry in Clist orderby entry.Key ascending select entry;
 
-			countryPicker.Items.Add("-");
-			foreach (var item in sortedDict)
-			{
-				countryPicker.Items.Add(item.Key);
-			}
-
 			countryPicker2.Items.Add("-");
 			foreach (var item in sortedDict)
 			{
 				countryPicker2.Items.Add(item.Key);
+			}
+
+			countryPicker.Items.Add("-");
+			foreach (var item in sortedDict)
+			{
+				countryPicker.Items.Add(item.Key);
 			}
 
 
@@ -154,8 +154,8 @@ namespace TALK
 			agePicker.SelectedIndex = 0;
 			sexPicker2.SelectedIndex = 0;
 			agePicker2.SelectedIndex = 0;
-			countryPicker2.SelectedIndex = 0;
 			countryPicker.SelectedIndex = 0;
+			countryPicker2.SelectedIndex = 0;
 			RefreshTimer.Elapsed += RefreshTimer_Elapsed;
 			RefreshTimer.Start();
 		}
@@ -165,7 +165,7 @@ namespace TALK
 			onlineUpdate("0");
 		}
 
-		public async void onlineUpdate(string o)
+		public async void onlineUpdate(string onlineState)
 		{
 			try
 			{
@@ -174,7 +174,7 @@ namespace TALK
 				httpClient.BaseAddress = new Uri("http://www.chat-service.example/Talk/");
 
 				var content = new FormUrlEncodedContent(new[] {
-							new KeyValuePair<string, string>("o", o),
+							new KeyValuePair<string, string>("o", onlineState),
 							new KeyValuePair<string, string>("i", _ProfileVM.myProfile.id),
 						});
 				var result = await httpClient.PostAsync("Online.php", content);
@@ -183,24 +183,24 @@ namespace TALK
 					string resultContent = result.Content.ReadAsStringAsync().Result;
 				}
 			}
-			catch (Exception z)
+			catch (Exception)
 			{
 			}
 
 		}
 
-		async void Scro_Scrolled(object sender, ScrolledEventArgs e)
+		async void MainScroll_Scrolled(object sender, ScrolledEventArgs e)
 		{
 		}
 
 
 
-		void urll(object sender, EventArgs args)
+		void MessageText_Tapped(object sender, EventArgs args)
 		{
 
 			if (sender != null)
 			{
-				string content = (string)((Label)sender).Text;
+				string content = ((Label)sender).Text;
 				Regex urlRx = new Regex(@"(http[^\s]+)", RegexOptions.IgnoreCase);
 				Match match = urlRx.Match(content);
 				if (match.Success)
@@ -210,7 +210,7 @@ namespace TALK
 			}
 		}
 
-		async void urll2(object sender, EventArgs args)
+		async void WelcomeTxt_Tapped(object sender, EventArgs args)
 		{
 			await Navigation.PushModalAsync(new ProfileP());
 		}
@@ -426,12 +426,12 @@ namespace TALK
 			this.emoPanel.IsVisible = false;
 		}
 
-		async void getLocation(int p)
+		async void getLocation(int locate)
 		{
 			try
 			{
 
-				if (p == 1)
+				if (locate == 1)
 				{
 					var locator = CrossGeolocator.Current;
 					locator.DesiredAccuracy = 50;
@@ -446,7 +446,7 @@ namespace TALK
 					this._longitude = 0;
 				}
 			}
-			catch (Exception j)
+			catch (Exception)
 			{
 				this._latitude = 0;
 				this._longitude = 0;
@@ -479,7 +479,7 @@ namespace TALK
 
 				}
 			}
-			catch (Exception z)
+			catch (Exception)
 			{
 			}
 		}
@@ -506,22 +506,22 @@ namespace TALK
 			var item = (profile)e.SelectedItem; 
 		}
 
-		private async void Pro_ItemSelected33(object sender, SelectedItemChangedEventArgs e)
+		private async void MessagesList_ItemSelected(object sender, SelectedItemChangedEventArgs e)
 		{
 			try
 			{
-				if (this.EmployeeView.SelectedItem != null)
+				if (this.messagesList.SelectedItem != null)
 				{
-					message m = (message)e.SelectedItem;
-					if (m.isWav)
+					message selectedMessage = (message)e.SelectedItem;
+					if (selectedMessage.isWav)
 					{
-						IAudio _audio = Resolver.Resolve<IAudio>();
-						_audio.PlayWavFile(m.wav);
+						IAudio audio = Resolver.Resolve<IAudio>();
+						audio.PlayWavFile(selectedMessage.wav);
 					}
 					else
 					{
-						this.search1.Text = m.pseudo;
-						this.userp = "%" + search1.Text + "%";
+						this.search1.Text = selectedMessage.pseudo;
+						this.onlineUserFilter = "%" + search1.Text + "%";
 					}
 					
 				}
@@ -533,28 +533,28 @@ namespace TALK
 		}
 
 
-		private async void Pro_ItemSelected3(object sender, SelectedItemChangedEventArgs e)
+		private async void OnlineList_ItemSelected(object sender, SelectedItemChangedEventArgs e)
 		{
-			if (this.pro.SelectedItem != null)
+			if (this.onlineList.SelectedItem != null)
 			{
-				profile p = (profile)e.SelectedItem;
+				profile selectedProfile = (profile)e.SelectedItem;
 				_messageVM.messagesp.Clear();
-				await Navigation.PushModalAsync(new privateConv2(p));
+				await Navigation.PushModalAsync(new privateConv2(selectedProfile));
 			}
 		}
 		
-		private async void Pro_ItemSelected2(object sender, SelectedItemChangedEventArgs e)
+		private async void ListConv_ItemSelected(object sender, SelectedItemChangedEventArgs e)
 		{
 			try
 			{
 				if (this.listConv.SelectedItem != null)
 				{
-					profile p = (profile)e.SelectedItem;
+					profile selectedProfile = (profile)e.SelectedItem;
 					_messageVM.messagesp.Clear();
-					await Navigation.PushModalAsync(new privateConv2(p));
+					await Navigation.PushModalAsync(new privateConv2(selectedProfile));
 				}
 			}
-			catch (Exception z)
+			catch (Exception)
 			{
 			}
 	
@@ -562,7 +562,7 @@ namespace TALK
 
 		
 
-		private void Rr_CheckedChanged(object sender, EventArgs e)
+		private void OnLineCheck_CheckedChanged(object sender, EventArgs e)
 		{
 			try
 			{
@@ -575,25 +575,25 @@ namespace TALK
 					showAll = true;
 				}
 			}
-			catch (Exception z) {
+			catch (Exception) {
 			}
 		}
 
 
-		private void Rr_CheckedChanged2(object sender, EventArgs e)
+		private void ReadCheck_CheckedChanged(object sender, EventArgs e)
 		{
 			try
 			{
 				if (readCheck.Checked)
 				{
-					showNew = false;
+					showAllConvs = false;
 				}
 				else
 				{
-					showNew = true;
+					showAllConvs = true;
 				}
 			}
-			catch (Exception z)
+			catch (Exception)
 			{
 			}
 		}
@@ -604,9 +604,9 @@ namespace TALK
 		{
 			try
 			{
-				_onlineVM.GetOnlines(agep, countryp, sexp, _ProfileVM.myProfile.pseudo, userp, showAll);
+				_onlineVM.GetOnlines(onlineAgeFilter, onlineCountryFilter, onlineSexFilter, _ProfileVM.myProfile.pseudo, onlineUserFilter, showAll);
 				_messageVM.GetMessages();
-				_messageVM.GetPrivateConv(_ProfileVM.myProfile.id, sexp2, countryp2, agep2, userp2, showNew);
+				_messageVM.GetPrivateConv(_ProfileVM.myProfile.id, convSexFilter, convCountryFilter, convAgeFilter, convUserFilter, showAllConvs);
 			}
 			catch (Exception)
 			{
@@ -619,7 +619,7 @@ namespace TALK
 			try
 			{
 				_onlineVM.extend = true;
-				userp = "%" + search1.Text + "%";
+				onlineUserFilter = "%" + search1.Text + "%";
 			}
 			catch (Exception)
 			{
@@ -633,16 +633,16 @@ namespace TALK
 		{
 			if (string.IsNullOrEmpty(search1.Text))
 			{
-				userp = "";
+				onlineUserFilter = "";
 			}
 		}
 
-		private void Search1_SearchButtonPressed2(object sender, EventArgs e)
+		private void Search2_SearchButtonPressed(object sender, EventArgs e)
 		{
-			userp2 = "%" + search2.Text + "%";
+			convUserFilter = "%" + search2.Text + "%";
 		}
 
-		public async void sendMsg(string msg,string pi,string wav)
+		public async void sendMsg(string msg,string picUrl,string wavUrl)
 		{
 			try
 			{
@@ -653,8 +653,8 @@ namespace TALK
 
 							new KeyValuePair<string, string>("p", _ProfileVM.myProfile.pseudo),
 							new KeyValuePair<string, string>("m", System.Net.WebUtility.UrlEncode(msg)),
-							new KeyValuePair<string, string>("pi", pi),
-				      		new KeyValuePair<string, string>("wa", wav),
+							new KeyValuePair<string, string>("pi", picUrl),
+				      		new KeyValuePair<string, string>("wa", wavUrl),
 							new KeyValuePair<string, string>("se", _ProfileVM.myProfile.secure),
 
 						});
@@ -664,7 +664,7 @@ namespace TALK
 					string resultContent = result.Content.ReadAsStringAsync().Result;
 				}
 			}
-			catch (Exception e)
+			catch (Exception)
 			{
 				await this.DisplayAlert(TALK.Resx.AppResources.z1Label, TALK.Resx.AppResources.sendError, "OK");
 			}
@@ -675,16 +675,16 @@ namespace TALK
 		{
 			
 			try {
-				string t = ((Entry)sender).Text;
-				if (!String.IsNullOrEmpty(t) && !String.IsNullOrEmpty(_ProfileVM.myProfile.pseudo))
+				string typedText = ((Entry)sender).Text;
+				if (!String.IsNullOrEmpty(typedText) && !String.IsNullOrEmpty(_ProfileVM.myProfile.pseudo))
 				{
 					_messageVM.isSending = true;
-					sendMsg(t, "", "");
+					sendMsg(typedText, "", "");
 					_messageVM.isSending = false;
 					((Entry)sender).Text = "";
 				}
 			}
-			catch (Exception q)
+			catch (Exception)
 			{
 			}
 		}
@@ -693,13 +693,13 @@ namespace TALK
 		{
 			try
 			{
-				if (countryPicker2.SelectedIndex > 0)
+				if (countryPicker.SelectedIndex > 0)
 				{
-					countryp = Clist[countryPicker2.Items[countryPicker2.SelectedIndex]].Replace('_', '-');
+					onlineCountryFilter = Clist[countryPicker.Items[countryPicker.SelectedIndex]].Replace('_', '-');
 				}
 				else
 				{
-					countryp = "";
+					onlineCountryFilter = "";
 				}
 			}
 			catch (Exception)
@@ -711,13 +711,13 @@ namespace TALK
 		{
 			try
 			{
-				if (countryPicker.SelectedIndex > 0)
+				if (countryPicker2.SelectedIndex > 0)
 				{
-					countryp2 = Clist[countryPicker.Items[countryPicker.SelectedIndex]].Replace('_', '-');
+					convCountryFilter = Clist[countryPicker2.Items[countryPicker2.SelectedIndex]].Replace('_', '-');
 				}
 				else
 				{
-					countryp2 = "";
+					convCountryFilter = "";
 				}
 			}
 			catch (Exception)
@@ -732,13 +732,13 @@ namespace TALK
 				switch (sexPicker.SelectedIndex)
 				{
 					default:
-						sexp = ""; //All
+						onlineSexFilter = ""; //All
 						break;
 					case 1:
-						sexp = "f"; 
+						onlineSexFilter = "f"; 
 						break;
 					case 2:
-						sexp = "m";
+						onlineSexFilter = "m";
 						break;
 				}
 			}
@@ -754,25 +754,25 @@ namespace TALK
 				switch (agePicker.SelectedIndex)
 				{
 					case 0:
-						agep = "";
+						onlineAgeFilter = "";
 						break;
 					case 1:
-						agep = "13 AND 25";
+						onlineAgeFilter = "13 AND 25";
 						break;
 					case 2:
-						agep = "25 AND 35";
+						onlineAgeFilter = "25 AND 35";
 						break;
 					case 3:
-						agep = "35 AND 45";
+						onlineAgeFilter = "35 AND 45";
 						break;
 					case 4:
-						agep = "45 AND 65";
+						onlineAgeFilter = "45 AND 65";
 						break;
 					case 5:
-						agep = "65 AND 85";
+						onlineAgeFilter = "65 AND 85";
 						break;
 					case 6:
-						agep = "85 AND 110";
+						onlineAgeFilter = "85 AND 110";
 						break;
 				}
 			}
@@ -788,13 +788,13 @@ namespace TALK
 				switch (sexPicker2.SelectedIndex)
 				{
 					default:
-						sexp2 = ""; //All
+						convSexFilter = ""; //All
 						break;
 					case 1:
-						sexp2 = "f";
+						convSexFilter = "f";
 						break;
 					case 2:
-						sexp2 = "m";
+						convSexFilter = "m";
 						break;
 				}
 			}
@@ -810,25 +810,25 @@ namespace TALK
 				switch (agePicker2.SelectedIndex)
 				{
 					case 0:
-						agep2 = "";
+						convAgeFilter = "";
 						break;
 					case 1:
-						agep2 = "13 AND 25";
+						convAgeFilter = "13 AND 25";
 						break;
 					case 2:
-						agep2 = "25 AND 35";
+						convAgeFilter = "25 AND 35";
 						break;
 					case 3:
-						agep2 = "35 AND 45";
+						convAgeFilter = "35 AND 45";
 						break;
 					case 4:
-						agep2 = "45 AND 65";
+						convAgeFilter = "45 AND 65";
 						break;
 					case 5:
-						agep2 = "65 AND 85";
+						convAgeFilter = "65 AND 85";
 						break;
 					case 6:
-						agep2 = "85 AND 110";
+						convAgeFilter = "85 AND 110";
 						break;
 				}
 			}
@@ -846,16 +846,16 @@ namespace TALK
 				var prodHeight = webView.Height;
 				var prodWidth = webView.Width;
 			}
-			catch (Exception j)
+			catch (Exception)
 			{
 			}
 		}
 
-		private void Pro_ItemAppearing(object sender, ItemVisibilityEventArgs e)
+		private void OnlineList_ItemAppearing(object sender, ItemVisibilityEventArgs e)
 		{
 			try{
-				var profile = (profile)e.Item;
-				if (_onlineVM.onlines[_onlineVM.onlines.Count-1] == profile)
+				var appearingProfile = (profile)e.Item;
+				if (_onlineVM.onlines[_onlineVM.onlines.Count-1] == appearingProfile)
 				{
 					onlineViewModel.limitOnlines += 50;
 				}
@@ -865,14 +865,14 @@ namespace TALK
 			}
 		}
 
-		void OnButtonClicked333(object sender, EventArgs e)
+		void MicroButton_Clicked(object sender, EventArgs e)
 		{
 			_recorder = new AudioRecord(AudioSource.Mic, 8000, ChannelIn.Mono, Android.Media.Encoding.Pcm16bit, 50000);
 			_recorder.StartRecording();
 
 			_recorder.Stop();
-			var oBuf = new byte[50000];
-			_recorder.Read(oBuf, 0, 50000);
+			var buffer = new byte[50000];
+			_recorder.Read(buffer, 0, 50000);
 			_recorder.Release();
 
 		}
@@ -889,23 +889,23 @@ namespace TALK
 
 							});
 				var result = await httpClient.PostAsync("onlineNumber2.php", content);
-				String n = "";
+				String answer = "";
 				if (result.IsSuccessStatusCode)
 				{
-					n = result.Content.ReadAsStringAsync().Result;
+					answer = result.Content.ReadAsStringAsync().Result;
 				}
 				else
 				{
 					return;
 				}
-				int newMessage;
-				if (!int.TryParse(n, out newMessage))
+				int newMessageCount;
+				if (!int.TryParse(answer, out newMessageCount))
 				{
 					return;
 				}
-				if (newMessage > 0)
+				if (newMessageCount > 0)
 				{
-					await scro.ScrollToAsync(NewMessageElement,ScrollToPosition.Start,true);
+					await mainScroll.ScrollToAsync(NewMessageElement,ScrollToPosition.Start,true);
 				}
 			}
 			catch (Exception)
@@ -914,7 +914,7 @@ namespace TALK
 
 		}
 
-		void OnButtonClicked3(object sender, EventArgs e)
+		void EmoticonButton_Clicked(object sender, EventArgs e)
 		{
 			this.emoPanel.IsVisible = !this.emoPanel.IsVisible;
 		}
@@ -934,39 +934,39 @@ namespace TALK
 				var result = await httpClient.PostAsync("securitycheck.php", content);
 				if (result.IsSuccessStatusCode)
 				{
-					string n = result.Content.ReadAsStringAsync().Result;
-					if (n != "OK")
+					string answer = result.Content.ReadAsStringAsync().Result;
+					if (answer != "OK")
 					{
 						try
 						{
-							if (n == "KO")
+							if (answer == "KO")
 							{
 								this.MainGrid.IsVisible = false;
 								await this.DisplayAlert(TALK.Resx.AppResources.z1Label, TALK.Resx.AppResources.secureInfo, "OK");
 							}
 						}
-						catch (Exception o)
+						catch (Exception)
 						{
 						}
 
 					}
 				}
 			}
-			catch (Exception o)
+			catch (Exception)
 			{
 
 			}
 		}
 
-		private async void deletec(object sender, EventArgs e)
+		private async void DeleteConvButton_Clicked(object sender, EventArgs e)
 		{
 			try
 			{
 				bool answer = await DisplayAlert(TALK.Resx.AppResources.z1Label, TALK.Resx.AppResources.z2Label, TALK.Resx.AppResources.z3Label, TALK.Resx.AppResources.Z4Label);
 				if (answer)
 				{
-					StackLayout q = (StackLayout)((XLabs.Forms.Controls.ImageButton)sender).Parent;
-					string convId = q.FindByName<Label>("titi").Text;
+					StackLayout row = (StackLayout)((XLabs.Forms.Controls.ImageButton)sender).Parent;
+					string convId = row.FindByName<Label>("convIdLabel").Text;
 					_messageVM.delete_conv(convId, this._ProfileVM.myProfile.id);
 				}
 			}
@@ -975,7 +975,7 @@ namespace TALK
 			}
 		}
 
-		async void OnButtonClicked(object sender, EventArgs e)
+		async void PhotoButton_Clicked(object sender, EventArgs e)
 		{
 			try
 			{
@@ -987,18 +987,18 @@ namespace TALK
 				options.MaxPixelDimension = 200;
 
 				_mediaFile = await mediaPicker.SelectPhotoAsync(options);
-				var info = _mediaFile.Exif;
-				var o_width = info.Width;
-				var o_height = info.Height;
-				var viewFinder_width = 300;
-				var viewFinder_height = o_width == 0 ? 300 : 300 * o_height / o_width;
+				var exif = _mediaFile.Exif;
+				var originalWidth = exif.Width;
+				var originalHeight = exif.Height;
+				var resizedWidth = 300;
+				var resizedHeight = originalWidth == 0 ? 300 : 300 * originalHeight / originalWidth;
 
-				ImageSource value = ImageSource.FromStream(() => _mediaFile.Source);
+				ImageSource.FromStream(() => _mediaFile.Source);
 
-				MemoryStream m = new MemoryStream();
-				_mediaFile.Source.CopyTo(m);
+				MemoryStream photoStream = new MemoryStream();
+				_mediaFile.Source.CopyTo(photoStream);
 
-				var newData = await ImageResizer.ResizeImage(m.ToArray(), viewFinder_width, viewFinder_height);
+				var resizedImage = await ImageResizer.ResizeImage(photoStream.ToArray(), resizedWidth, resizedHeight);
 				var client = new System.Net.Http.HttpClient();
 				client.BaseAddress = new System.Uri("http://www.chat-service.example/Talk/");
 
@@ -1012,7 +1012,7 @@ namespace TALK
 				base64Guid = base64Guid.Replace("=", "");
 				base64Guid = System.Net.WebUtility.UrlEncode(base64Guid) + ".JPG";
 
-				httpContent = new StreamContent(new MemoryStream(newData));
+				httpContent = new StreamContent(new MemoryStream(resizedImage));
 				httpContent.Headers.ContentDisposition =
 						new ContentDispositionHeaderValue("form-data")
 						{
@@ -1025,7 +1025,7 @@ namespace TALK
 				var response = await client.PostAsync("uploadGlobal.php", formData);
 				response.EnsureSuccessStatusCode();
 
-				string n = response.Content.ReadAsStringAsync().Result;
+				string uploadAnswer = response.Content.ReadAsStringAsync().Result;
 				sendMsg("", "http://www.chat-service.example/Talk/pgpic/"+base64Guid,"");
 			}
 			catch (Exception)
@@ -1033,7 +1033,7 @@ namespace TALK
 			}
 		}
 
-		async void OnButtonClicked2(object sender, EventArgs e)
+		async void CountryButton_Clicked(object sender, EventArgs e)
 		{
 			try
 			{

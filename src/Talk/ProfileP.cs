@@ -19,11 +19,11 @@ namespace TALK
 	public partial class ProfileP : ContentPage
 	{
 		public static MediaFile _mediaFile;
-		string countryp2 = "";
+		string _chosenCountry = "";
 		Dictionary<string, string> _Clist = new Dictionary<string, string>();
 		string pictureURL = "";
-		int _limit = 11;
-		int _limit2 = 70;
+		int _maxPseudoLength = 11;
+		int _maxDescLength = 70;
 
 		// View model for profile
 		private profileViewModel _profileVM = (profileViewModel)Application.Current.Resources["ProfileVM"];
@@ -129,20 +129,20 @@ namespace TALK
 
 			if (!string.IsNullOrEmpty(_profileVM.myProfile.country))
 			{
-				var z = _Clist.FirstOrDefault(x => x.Value == _profileVM.myProfile.country.Replace('-', '_').ToLower()).Key;
-				countryPicker.SelectedIndex = countryPicker.Items.IndexOf(z);
+				var savedCountryName = _Clist.FirstOrDefault(entry => entry.Value == _profileVM.myProfile.country.Replace('-', '_').ToLower()).Key;
+				countryPicker.SelectedIndex = countryPicker.Items.IndexOf(savedCountryName);
 			}
 			else
 			{
-				var ci = DependencyService.Get<ILocalize>().GetCurrentCultureInfo();
-				var s = _Clist.FirstOrDefault(x => x.Value == ci.Name.Replace('-', '_').ToLower()).Key;
-				countryPicker.SelectedIndex = countryPicker.Items.IndexOf(s);
+				var culture = DependencyService.Get<ILocalize>().GetCurrentCultureInfo();
+				var cultureCountryName = _Clist.FirstOrDefault(entry => entry.Value == culture.Name.Replace('-', '_').ToLower()).Key;
+				countryPicker.SelectedIndex = countryPicker.Items.IndexOf(cultureCountryName);
 			}
 
 		}
 
 		/// <summary>
-		/// Sexes the picker selected index changed.
+		/// Sex picker selected index changed
 		/// </summary>
 		/// <param name="sender">Sender.</param>
 		/// <param name="e">Event args</param>
@@ -169,13 +169,13 @@ namespace TALK
 		/// </summary>
 		/// <param name="sender">Sender</param>
 		/// <param name="e">Event args</param>
-		void ps_TextChanged(object sender, Xamarin.Forms.TextChangedEventArgs e)
+		void PseudoTxt_TextChanged(object sender, Xamarin.Forms.TextChangedEventArgs e)
 		{
-			string str = ((Entry)sender).Text;
-			if (str.Length > _limit)
+			string pseudo = ((Entry)sender).Text;
+			if (pseudo.Length > _maxPseudoLength)
 			{
-				str = str.Remove(str.Length - 1);
-				((Entry)sender).Text = str;
+				pseudo = pseudo.Remove(pseudo.Length - 1);
+				((Entry)sender).Text = pseudo;
 			}
 		}
 
@@ -186,11 +186,11 @@ namespace TALK
 		/// <param name="e">Event args</param>
 		void desc_TextChanged(object sender, Xamarin.Forms.TextChangedEventArgs e)
 		{
-			string str = ((Entry)sender).Text;
-			if (str.Length > _limit2)
+			string desc = ((Entry)sender).Text;
+			if (desc.Length > _maxDescLength)
 			{
-				str = str.Remove(str.Length - 1);
-				((Entry)sender).Text = str;
+				desc = desc.Remove(desc.Length - 1);
+				((Entry)sender).Text = desc;
 			}
 		}
 
@@ -230,7 +230,7 @@ namespace TALK
 								{
 									await DisplayAlert(AppResources.z1Label, AppResources.nickLabel6, "OK");
 								}
-								catch (Exception eFB)
+								catch (Exception)
 								{
 
 								}
@@ -242,7 +242,7 @@ namespace TALK
 							{
 								await DisplayAlert(AppResources.z1Label, AppResources.nickLabel5, "OK");
 							}
-							catch (Exception eFB)
+							catch (Exception)
 							{
 
 							}
@@ -255,7 +255,7 @@ namespace TALK
 						{
 							await DisplayAlert(AppResources.z1Label, AppResources.nickLabel2, "OK");
 						}
-						catch (Exception eFB)
+						catch (Exception)
 						{
 
 						}
@@ -267,7 +267,7 @@ namespace TALK
 					{
 						await DisplayAlert(AppResources.z1Label, AppResources.nickLabel4, "OK");
 					}
-					catch (Exception eFB)
+					catch (Exception)
 					{
 
 					}
@@ -280,18 +280,18 @@ namespace TALK
 		/// </summary>
 		/// <param name="sender">Sender</param>
 		/// <param name="e">Event args</param>
-		void countryPicker_SelectedIndexChanged2(System.Object sender, System.EventArgs e)
+		void countryPicker_SelectedIndexChanged(System.Object sender, System.EventArgs e)
 		{
 
 			if (countryPicker.SelectedIndex != -1)
 			{
-				countryp2 = _Clist[countryPicker.Items[countryPicker.SelectedIndex]].Replace('_', '-');
+				_chosenCountry = _Clist[countryPicker.Items[countryPicker.SelectedIndex]].Replace('_', '-');
 			}
 
 		}
 
 		/// <summary>
-		/// Pictures the select.
+		/// Lets the user pick a profile picture and shows it resized
 		/// </summary>
 		/// <param name="sender">Sender.</param>
 		/// <param name="args">Event args</param>
@@ -305,27 +305,27 @@ namespace TALK
 				var options = new CameraMediaStorageOptions
 				{
 					DefaultCamera = CameraDevice.Front,
-					MaxPixelDimension = new Int32?(200)
+					MaxPixelDimension = 200
 				};
 
 				_mediaFile = await mediaPicker.SelectPhotoAsync(options);
 
 				var exif = _mediaFile.Exif;
-				var exWidth = (int)exif.Width;
-				var exHeight = (int)exif.Height;
-				var maxHeight = 300;
-				var maxWidth = exWidth == 0 ? maxHeight : (maxHeight * exHeight) / exWidth;
+				var exWidth = exif.Width;
+				var exHeight = exif.Height;
+				var maxWidth = 300;
+				var maxHeight = exWidth == 0 ? maxWidth : (maxWidth * exHeight) / exWidth;
 
 
 
-				Func<Stream> stream2 = () => _mediaFile.Source;
-				StreamImageSource z = (StreamImageSource)ImageSource.FromStream(stream2);
+				Func<Stream> sourceStream = () => _mediaFile.Source;
+				StreamImageSource pictureSource = (StreamImageSource)ImageSource.FromStream(sourceStream);
 
 
 				var ms = new MemoryStream();
 				_mediaFile.Source.CopyTo(ms);
 
-				var resizedImage = await ImageResizer.ResizeImage(ms.ToArray(), maxHeight, maxWidth);
+				var resizedImage = await ImageResizer.ResizeImage(ms.ToArray(), maxWidth, maxHeight);
 				pPic.Source = ImageSource.FromStream(() => new MemoryStream(resizedImage));
 
 			}
@@ -336,23 +336,23 @@ namespace TALK
 		}
 
 		/// <summary>
-		/// Uploads the image task.
+		/// Uploads the picked picture, resized
 		/// </summary>
-		/// <returns>The image task.</returns>
+		/// <returns>The uploaded picture's address, or "-1" if the upload failed.</returns>
 		public async Task<string> UploadImageTask()
 		{
 
 			try
 			{
 				var exif = _mediaFile.Exif;
-				var exWidth = (int)exif.Width;
-				var exHeight = (int)exif.Height;
+				var exWidth = exif.Width;
+				var exHeight = exif.Height;
 				var maxWidth = 300;
 				var maxHeight = exWidth == 0 ? maxWidth : (maxWidth * exHeight) / exWidth;
 
 
-				Func<Stream> stream2 = () => _mediaFile.Source;
-				StreamImageSource z = (StreamImageSource)ImageSource.FromStream(stream2);
+				Func<Stream> sourceStream = () => _mediaFile.Source;
+				StreamImageSource pictureSource = (StreamImageSource)ImageSource.FromStream(sourceStream);
 
 
 				var ms = new MemoryStream();
@@ -435,34 +435,34 @@ namespace TALK
 			if (_profileVM.myProfile.picture != "-1")
 			{
 
-				string tmpS = "m";
+				string sex = "m";
 
 				if (sexPicker.SelectedIndex == 0)
 				{
-					tmpS = "f";
+					sex = "f";
 				}
 
-				string tmpCS = countryp2;
+				string countryCode = _chosenCountry;
 
 
 				using HttpClient client = new HttpClient();
 				client.BaseAddress = new Uri("http://www.talkprofiles.example/Talk/");
 
 
-				var _content = new FormUrlEncodedContent(new[]
+				var content = new FormUrlEncodedContent(new[]
 				{
 				new KeyValuePair<string, string>("p", PseudoTxt.Text),
 				new KeyValuePair<string, string>("d", descBox.Text),
 				new KeyValuePair<string, string>("a", BirthTxt.Text),
 				new KeyValuePair<string, string>("pi", _profileVM.myProfile.picture),
-				new KeyValuePair<string, string>("s", tmpS),
-				new KeyValuePair<string, string>("c", tmpCS),
+				new KeyValuePair<string, string>("s", sex),
+				new KeyValuePair<string, string>("c", countryCode),
 				new KeyValuePair<string, string>("uid", secureId),
 			});
 				HttpResponseMessage response = null;
 				try
 				{
-					response = await client.PostAsync("Pseudo_Insert.php", _content);
+					response = await client.PostAsync("Pseudo_Insert.php", content);
 				}
 				catch (Exception)
 				{
@@ -477,13 +477,13 @@ namespace TALK
 						_profileVM.myProfile.pseudo = Settings.pseudo = PseudoTxt.Text;
 						_profileVM.myProfile.id = Settings.id = result;
 						_profileVM.myProfile.secure = Settings.secure = secureId;
-						_profileVM.myProfile.sexe = Settings.sex = tmpS;
+						_profileVM.myProfile.sexe = Settings.sex = sex;
 
 						Settings.picture = _profileVM.myProfile.picture;
 
 						_profileVM.myProfile.age = Settings.age = BirthTxt.Text;
 
-						_profileVM.myProfile.country = Settings.country = tmpCS;
+						_profileVM.myProfile.country = Settings.country = countryCode;
 
 						_profileVM.myProfile.desc = Settings.desc = descBox.Text;
 					}
@@ -499,7 +499,7 @@ namespace TALK
 							await DisplayAlert(AppResources.z1Label, AppResources.ppris, "OK");
 							await Navigation.PopModalAsync();
 						}
-						catch (Exception es)
+						catch (Exception)
 						{
 
 						}
@@ -534,34 +534,34 @@ namespace TALK
 			if (_profileVM.myProfile.picture != "-1")
 			{
 
-				string tmpS = "m";
+				string sex = "m";
 
 				if (sexPicker.SelectedIndex == 0)
 				{
-					tmpS = "f";
+					sex = "f";
 				}
 
-				string tmpCS = countryp2;
+				string countryCode = _chosenCountry;
 
 
 				using HttpClient client = new HttpClient();
 				client.BaseAddress = new Uri("http://www.talkprofiles.example/Talk/");
 
 
-				var _content = new FormUrlEncodedContent(new[]
+				var content = new FormUrlEncodedContent(new[]
 				{
 				new KeyValuePair<string, string>("p", PseudoTxt.Text),
 				new KeyValuePair<string, string>("d", descBox.Text),
 				new KeyValuePair<string, string>("a", BirthTxt.Text),
 				new KeyValuePair<string, string>("pi", _profileVM.myProfile.picture),
-				new KeyValuePair<string, string>("s", tmpS),
+				new KeyValuePair<string, string>("s", sex),
 				new KeyValuePair<string, string>("i", _profileVM.myProfile.id),
-				new KeyValuePair<string, string>("c", tmpCS),
+				new KeyValuePair<string, string>("c", countryCode),
 			});
 				HttpResponseMessage response = null;
 				try
 				{
-					response = await client.PostAsync("Pseudo_Update.php", _content);
+					response = await client.PostAsync("Pseudo_Update.php", content);
 				}
 				catch (Exception)
 				{
@@ -576,13 +576,13 @@ namespace TALK
 
 						_profileVM.myProfile.pseudo = Settings.pseudo = PseudoTxt.Text;
 
-						_profileVM.myProfile.sexe = Settings.sex = tmpS;
+						_profileVM.myProfile.sexe = Settings.sex = sex;
 
 						Settings.picture = _profileVM.myProfile.picture;
 
 						_profileVM.myProfile.age = Settings.age = BirthTxt.Text;
 
-						_profileVM.myProfile.country = Settings.country = tmpCS;
+						_profileVM.myProfile.country = Settings.country = countryCode;
 
 						_profileVM.myProfile.desc = Settings.desc = descBox.Text;
 					}
@@ -598,7 +598,7 @@ namespace TALK
 							await DisplayAlert(AppResources.z1Label, AppResources.ppris, "OK");
 							await Navigation.PopModalAsync();
 						}
-						catch (Exception es)
+						catch (Exception)
 						{
 
 						}

@@ -5,10 +5,10 @@ namespace TALK
 {
     public class country : INotifyPropertyChanged
     {
-        public country(string c, string s)
+        public country(string countryCode, string flagImage)
         {
-            code = c;
-            source = s;
+            code = countryCode;
+            source = flagImage;
         }
 
         private string _code;

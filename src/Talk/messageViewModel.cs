@@ -114,7 +114,7 @@ namespace TALK
                 HttpResponseMessage response = await client.PostAsync("markRead.php", values);
                 if (response.IsSuccessStatusCode)
                 {
-                    var result2 = response.Content.ReadAsStringAsync().Result;
+                    var serverRes = response.Content.ReadAsStringAsync().Result;
                 }
                 else
                 {
@@ -135,7 +135,6 @@ namespace TALK
             {
                 _isLoadingPm = true;
 
-                var messag = new ObservableCollection<profile>();
                 using HttpClient client = new HttpClient();
                 client.BaseAddress = new Uri("http://www.chatserver.example/Talk/");
 
@@ -149,7 +148,7 @@ namespace TALK
                 using HttpResponseMessage response = await client.PostAsync("privateGet.php", values);
                 if (response.IsSuccessStatusCode)
                 {
-                    var result2 = response.Content.ReadAsStringAsync().Result;
+                    var xmlResult = response.Content.ReadAsStringAsync().Result;
 
                     XmlReader reader = XmlReader.Create(new StreamReader(response.Content.ReadAsStreamAsync().Result));
                     while (reader.Read())
@@ -158,45 +157,45 @@ namespace TALK
                         {
                             case XmlNodeType.Element: // The node is an element.
 
-                                string p = reader.GetAttribute("p");
+                                string pseudo = reader.GetAttribute("p");
                                 string sex = reader.GetAttribute("s");
                                 string unread = reader.GetAttribute("c");
                                 string pic = reader.GetAttribute("pi");
                                 string id = reader.GetAttribute("i");
 
 
-                                if (!string.IsNullOrEmpty(p))
+                                if (!string.IsNullOrEmpty(pseudo))
                                 {
-                                    var m = new profile();
-                                    m.pseudo = p;
-                                    m.sexe = sex;
-                                    m.id = id;
-                                    m.unread = unread;
-                                    m.picture = pic;
+                                    var prof = new profile();
+                                    prof.pseudo = pseudo;
+                                    prof.sexe = sex;
+                                    prof.id = id;
+                                    prof.unread = unread;
+                                    prof.picture = pic;
 
-                                    if (!messagespl.Contains(m))
+                                    if (!messagespl.Contains(prof))
                                     {
                                         if (messagespl.Count == 0)
                                         {
-                                            messagespl.Add(m);
+                                            messagespl.Add(prof);
 
                                         }
                                         else
                                         {
-                                            if (Convert.ToInt32(messagespl[messagespl.Count - 1].id) < Convert.ToInt32(m.id))
+                                            if (Convert.ToInt32(messagespl[messagespl.Count - 1].id) < Convert.ToInt32(prof.id))
                                             {
-                                                messagespl.Insert(0, m);
+                                                messagespl.Insert(0, prof);
                                             }
                                             else
                                             {
-                                                messagespl.Add(m);
+                                                messagespl.Add(prof);
                                             }
 
                                         }
                                     }
                                     else
                                     {
-                                        messagespl[messagespl.IndexOf(m)].unread = m.unread;
+                                        messagespl[messagespl.IndexOf(prof)].unread = prof.unread;
                                     }
                                 }
                                 break;
@@ -228,7 +227,6 @@ namespace TALK
             try
             {
                 isLoading = true;
-                var movies = new ObservableCollection<message>();
                 using HttpClient client = new HttpClient();
                 client.BaseAddress = new Uri("http://www.chatserver.example/Talk/");
 
@@ -240,7 +238,7 @@ namespace TALK
                 using HttpResponseMessage response = await client.PostAsync("chatGlobalGet.php", values);
                 if (response.IsSuccessStatusCode)
                 {
-                    var result2 = response.Content.ReadAsStringAsync().Result;
+                    var xmlResult = response.Content.ReadAsStringAsync().Result;
 
                     XmlReader reader = XmlReader.Create(new StreamReader(response.Content.ReadAsStreamAsync().Result));
                     while (reader.Read())
@@ -249,22 +247,22 @@ namespace TALK
                         {
                             case XmlNodeType.Element: // The node is an element.
 
-                                string p = reader.GetAttribute("p");
-                                string m = reader.GetAttribute("m");
+                                string pseudo = reader.GetAttribute("p");
+                                string text = reader.GetAttribute("m");
                                 string pic = reader.GetAttribute("pi");
                                 string date = reader.GetAttribute("t");
                                 string id = reader.GetAttribute("i");
                                 string wav = reader.GetAttribute("w");
 
-                                if (!string.IsNullOrEmpty(p))
+                                if (!string.IsNullOrEmpty(pseudo))
                                 {
 
 
 
                                     var message = new message();
-                                    message.pseudo = p;
+                                    message.pseudo = pseudo;
                                     message.date = DateTime.Parse(date).ToLocalTime();
-                                    message.msg = m;
+                                    message.msg = text;
                                     message.pic = pic;
                                     message.id = id;
                                     message.wav = wav;
@@ -366,7 +364,7 @@ namespace TALK
                 HttpResponseMessage response = await client.PostAsync("Conv_Delete.php", values);
                 if (response.IsSuccessStatusCode)
                 {
-                    var result2 = response.Content.ReadAsStringAsync().Result;
+                    var serverRes = response.Content.ReadAsStringAsync().Result;
                 }
 
 
@@ -378,40 +376,40 @@ namespace TALK
             }
         }
 
-        public async void GetPrivateConv(string id, string sexp, string countryp, string agep, string userp, bool all)
+        public async void GetPrivateConv(string myId, string sexFilter, string countryFilter, string ageFilter, string userFilter, bool all)
         {
             if (isLoadingP) return;
 
             try
             {
                 isLoadingP = true;
-                var onlines = new ObservableCollection<profile>();
+                var onlinesLocal = new ObservableCollection<profile>();
                 using HttpClient client = new HttpClient();
 
                 client.BaseAddress = new Uri("http://www.chatserver.example/Talk/");
 
-                var con = new List<KeyValuePair<string, string>>();
+                var parameters = new List<KeyValuePair<string, string>>();
 
-                con.Add(new KeyValuePair<string, string>("id", id));
-                con.Add(new KeyValuePair<string, string>("uid", Guid.NewGuid().ToString()));
-                con.Add(new KeyValuePair<string, string>("limit", limitConv.ToString()));
-                if (!string.IsNullOrEmpty(sexp))
-                    con.Add(new KeyValuePair<string, string>("sex", sexp));
-                if (!string.IsNullOrEmpty(countryp))
-                    con.Add(new KeyValuePair<string, string>("co", countryp));
-                if (!string.IsNullOrEmpty(agep))
-                    con.Add(new KeyValuePair<string, string>("ag", agep));
-                if (!string.IsNullOrEmpty(userp))
-                    con.Add(new KeyValuePair<string, string>("us", userp));
+                parameters.Add(new KeyValuePair<string, string>("id", myId));
+                parameters.Add(new KeyValuePair<string, string>("uid", Guid.NewGuid().ToString()));
+                parameters.Add(new KeyValuePair<string, string>("limit", limitConv.ToString()));
+                if (!string.IsNullOrEmpty(sexFilter))
+                    parameters.Add(new KeyValuePair<string, string>("sex", sexFilter));
+                if (!string.IsNullOrEmpty(countryFilter))
+                    parameters.Add(new KeyValuePair<string, string>("co", countryFilter));
+                if (!string.IsNullOrEmpty(ageFilter))
+                    parameters.Add(new KeyValuePair<string, string>("ag", ageFilter));
+                if (!string.IsNullOrEmpty(userFilter))
+                    parameters.Add(new KeyValuePair<string, string>("us", userFilter));
                 if (!all)
-                    con.Add(new KeyValuePair<string, string>("c", "1"));
+                    parameters.Add(new KeyValuePair<string, string>("c", "1"));
 
-                var values = new FormUrlEncodedContent(con);
+                var values = new FormUrlEncodedContent(parameters);
 
                 using HttpResponseMessage response = await client.PostAsync("convGet_test2.php", values);
                 if (response.IsSuccessStatusCode)
                 {
-                    var result2 = response.Content.ReadAsStringAsync().Result;
+                    var xmlResult = response.Content.ReadAsStringAsync().Result;
 
                     XmlReader reader = XmlReader.Create(new StreamReader(response.Content.ReadAsStreamAsync().Result));
                     while (reader.Read())
@@ -420,32 +418,32 @@ namespace TALK
                         {
                             case XmlNodeType.Element: // The node is an element.
 
-                                string s = reader.GetAttribute("s");
-                                string p = reader.GetAttribute("p");
-                                string a = reader.GetAttribute("a");
-                                string c = reader.GetAttribute("c");
-                                string d = reader.GetAttribute("d");
-                                string pi = reader.GetAttribute("pi");
-                                string i = reader.GetAttribute("i");
-                                string co = reader.GetAttribute("co");
-                                string u = reader.GetAttribute("u");
+                                string sex = reader.GetAttribute("s");
+                                string pseudo = reader.GetAttribute("p");
+                                string age = reader.GetAttribute("a");
+                                string country = reader.GetAttribute("c");
+                                string desc = reader.GetAttribute("d");
+                                string picture = reader.GetAttribute("pi");
+                                string id = reader.GetAttribute("i");
+                                string condition = reader.GetAttribute("co");
+                                string unread = reader.GetAttribute("u");
 
-                                if (!string.IsNullOrEmpty(p))
+                                if (!string.IsNullOrEmpty(pseudo))
                                 {
                                     var us = new profile();
-                                    us.unread = u;
-                                    us.pseudo = p;
-                                    us.age = a;
-                                    us.page = a + " " + TALK.Resx.AppResources.oldLabel;
-                                    us.country = c;
-                                    us.desc = d;
-                                    us.picture = pi;
-                                    us.con = co;
-                                    string tern = c.ToLower() + ".png";
-                                    tern = tern.Replace('-', '_');
-                                    us.pcountry = tern;
+                                    us.unread = unread;
+                                    us.pseudo = pseudo;
+                                    us.age = age;
+                                    us.page = age + " " + TALK.Resx.AppResources.oldLabel;
+                                    us.country = country;
+                                    us.desc = desc;
+                                    us.picture = picture;
+                                    us.con = condition;
+                                    string flagImage = country.ToLower() + ".png";
+                                    flagImage = flagImage.Replace('-', '_');
+                                    us.pcountry = flagImage;
 
-                                    if(s=="m")
+                                    if(sex=="m")
                                     {
                                         us.psexe = "Images/m.png";
                                     }
@@ -453,11 +451,11 @@ namespace TALK
                                     {
                                         us.psexe = "Images/f.png";
                                     }
-                                    us.sexe = s;
-                                    us.id = i;
-                                    if (!onlines.Contains(us))
+                                    us.sexe = sex;
+                                    us.id = id;
+                                    if (!onlinesLocal.Contains(us))
                                     {
-                                        onlines.Add(us);
+                                        onlinesLocal.Add(us);
                                     }
                                 }
                                 break;
@@ -465,7 +463,7 @@ namespace TALK
 
                     }
 
-                    foreach (var us in onlines)
+                    foreach (var us in onlinesLocal)
                     {
                         if (!this.onlines.Contains(us))
                         {
@@ -477,7 +475,7 @@ namespace TALK
                     for (int i = this.onlines.Count - 1; i >= 0; i--)
                     {
                         var us = this.onlines[i];
-                        if (!onlines.Contains(us))
+                        if (!onlinesLocal.Contains(us))
                         {
                             this.onlines.Remove(us);
                         }
@@ -487,7 +485,7 @@ namespace TALK
                     for (int i = this.onlines.Count - 1; i >= 0; i--)
                     {
                         var us = this.onlines[i];
-                        if (!onlines.Contains(us))
+                        if (!onlinesLocal.Contains(us))
                         {
                             this.onlines.Remove(us);
                         }
@@ -510,28 +508,27 @@ namespace TALK
             }
         }
 
-        public async void GetMessagesPrivate(string too, string fromm)
+        public async void GetMessagesPrivate(string toId, string fromId)
         {
             if (isLoadingP) return;
 
             try
             {
                 isLoadingP = true;
-                var movies = new ObservableCollection<message>();
                 using HttpClient client = new HttpClient();
                 client.BaseAddress = new Uri("http://www.chatserver.example/Talk/");
 
                 var values = new FormUrlEncodedContent(new[] 
                 {  
-                    new KeyValuePair<string, string>("t", too),
-                    new KeyValuePair<string, string>("f", fromm),
+                    new KeyValuePair<string, string>("t", toId),
+                    new KeyValuePair<string, string>("f", fromId),
                     new KeyValuePair<string, string>("uid", Guid.NewGuid().ToString())
                 });
 
                 using HttpResponseMessage response = await client.PostAsync("chatPrivateGet.php", values);
                 if (response.IsSuccessStatusCode)
                 {
-                    var result2 = response.Content.ReadAsStringAsync().Result;
+                    var xmlResult = response.Content.ReadAsStringAsync().Result;
 
                     XmlReader reader = XmlReader.Create(new StreamReader(response.Content.ReadAsStreamAsync().Result));
                     while (reader.Read())
@@ -540,25 +537,25 @@ namespace TALK
                         {
                             case XmlNodeType.Element: // The node is an element.
 
-                                string mm = reader.GetAttribute("m");
-                                string pi = reader.GetAttribute("pi");
-                                string t = reader.GetAttribute("t");
-                                string i = reader.GetAttribute("i");
-                                string f = reader.GetAttribute("f");
-                                string r = reader.GetAttribute("r");
-                                string w = reader.GetAttribute("w");
+                                string text = reader.GetAttribute("m");
+                                string picture = reader.GetAttribute("pi");
+                                string date = reader.GetAttribute("t");
+                                string id = reader.GetAttribute("i");
+                                string sender = reader.GetAttribute("f");
+                                string read = reader.GetAttribute("r");
+                                string wav = reader.GetAttribute("w");
 
-                                if (!string.IsNullOrEmpty(i))
+                                if (!string.IsNullOrEmpty(id))
                                 {
                                     var message = new message();
 
-                                    message.from = f;
-                                    message.isRead = r;
-                                    message.date = DateTime.Parse(t).ToLocalTime();
-                                    message.msg = mm;
-                                    message.pic = pi;
-                                    message.id = i;
-                                    message.wav = w;
+                                    message.from = sender;
+                                    message.isRead = read;
+                                    message.date = DateTime.Parse(date).ToLocalTime();
+                                    message.msg = text;
+                                    message.pic = picture;
+                                    message.id = id;
+                                    message.wav = wav;
 
                                     if (!string.IsNullOrEmpty(message.msg))
                                     {

@@ -141,7 +141,7 @@ namespace TALK
             }
         }
 
-        public async void GetOnlines(string agep, string countryp, string sexp, string pseudoo, string userp, bool all)
+        public async void GetOnlines(string ageFilter, string countryFilter, string sexFilter, string myPseudo, string userFilter, bool all)
         {
             if (isLoading == true)
             {
@@ -153,38 +153,38 @@ namespace TALK
             {
                 isLoading = true;
 
-                ObservableCollection<profile> _onlinesLocal = new ObservableCollection<profile>();
+                ObservableCollection<profile> onlinesLocal = new ObservableCollection<profile>();
                 using HttpClient httpClient = new HttpClient();
 
                 httpClient.BaseAddress = new Uri("http://www.chatservice.example/Talk/");
 
                 #region Params
-                var p = new List<KeyValuePair<string, string>>();
-                p.Add(new KeyValuePair<string, string>("uid", Guid.NewGuid().ToString()));
-                p.Add(new KeyValuePair<string, string>("limit", limitOnlines.ToString()));
+                var parameters = new List<KeyValuePair<string, string>>();
+                parameters.Add(new KeyValuePair<string, string>("uid", Guid.NewGuid().ToString()));
+                parameters.Add(new KeyValuePair<string, string>("limit", limitOnlines.ToString()));
 
-                if (!string.IsNullOrEmpty(sexp))
+                if (!string.IsNullOrEmpty(sexFilter))
                 {
-                    p.Add(new KeyValuePair<string, string>("sex", sexp));
+                    parameters.Add(new KeyValuePair<string, string>("sex", sexFilter));
                 }
-                if (!string.IsNullOrEmpty(countryp))
+                if (!string.IsNullOrEmpty(countryFilter))
                 {
-                    p.Add(new KeyValuePair<string, string>("co", countryp));
+                    parameters.Add(new KeyValuePair<string, string>("co", countryFilter));
                 }
-                if (!string.IsNullOrEmpty(agep))
+                if (!string.IsNullOrEmpty(ageFilter))
                 {
-                    p.Add(new KeyValuePair<string, string>("ag", agep));
+                    parameters.Add(new KeyValuePair<string, string>("ag", ageFilter));
                 }
-                if (!string.IsNullOrEmpty(userp))
+                if (!string.IsNullOrEmpty(userFilter))
                 {
-                    p.Add(new KeyValuePair<string, string>("us", userp));
+                    parameters.Add(new KeyValuePair<string, string>("us", userFilter));
                 }
                 if (all == false)
                 {
-                    p.Add(new KeyValuePair<string, string>("c", "1"));
+                    parameters.Add(new KeyValuePair<string, string>("c", "1"));
                 }
 
-                var content = new FormUrlEncodedContent(p);
+                var content = new FormUrlEncodedContent(parameters);
                 #endregion
 
                 using HttpResponseMessage response = await httpClient.PostAsync("onlineGet3.php", content);
@@ -252,9 +252,9 @@ namespace TALK
                                     prof.sexe = sex;
                                     prof.id = id;
 
-                                    if ((!_onlinesLocal.Contains(prof) && prof.pseudo != pseudoo))
+                                    if ((!onlinesLocal.Contains(prof) && prof.pseudo != myPseudo))
                                     {
-                                        _onlinesLocal.Add(prof);
+                                        onlinesLocal.Add(prof);
                                     }
                                 }
                                 break;
@@ -263,7 +263,7 @@ namespace TALK
                     }
 
                     //update connected users
-                    foreach (var it in _onlinesLocal)
+                    foreach (var it in onlinesLocal)
                     {
                         if (!onlines.Contains(it))
                         {
@@ -273,7 +273,7 @@ namespace TALK
                     for (int i = onlines.Count - 1; i >= 0; i--)
                     {
                         var it = onlines[i];
-                        if (!_onlinesLocal.Contains(it))
+                        if (!onlinesLocal.Contains(it))
                         {
                             onlines.Remove(it);
                         }
@@ -283,7 +283,7 @@ namespace TALK
                     for (int i = onlines.Count - 1; i >= 0; i--)
                     {
                         var it = onlines[i];
-                        if (!_onlinesLocal.Contains(it))
+                        if (!onlinesLocal.Contains(it))
                         {
                             onlines.Remove(it);
                         }
@@ -303,7 +303,7 @@ namespace TALK
             }
         }
 
-        public async void GetInvitation(string agep, string countryp, string sexp, string idd)
+        public async void GetInvitation(string ageFilter, string countryFilter, string sexFilter, string myId)
         {
             if (this.isLoadingI == true)
             {
@@ -315,29 +315,29 @@ namespace TALK
             {
                 isLoadingI = true;
 
-                ObservableCollection<profile> _onlinesLocal = new ObservableCollection<profile>();
+                ObservableCollection<profile> invitationsLocal = new ObservableCollection<profile>();
                 using HttpClient httpClient = new HttpClient();
 
                 httpClient.BaseAddress = new Uri("http://www.chatservice.example/Talk/");
 
                 #region Params
-                var p = new List<KeyValuePair<string, string>>();
-                p.Add(new KeyValuePair<string, string>("id", idd));
-                p.Add(new KeyValuePair<string, string>("uid", Guid.NewGuid().ToString()));
+                var parameters = new List<KeyValuePair<string, string>>();
+                parameters.Add(new KeyValuePair<string, string>("id", myId));
+                parameters.Add(new KeyValuePair<string, string>("uid", Guid.NewGuid().ToString()));
 
-                if (!string.IsNullOrEmpty(sexp))
+                if (!string.IsNullOrEmpty(sexFilter))
                 {
-                    p.Add(new KeyValuePair<string, string>("sex", sexp));
+                    parameters.Add(new KeyValuePair<string, string>("sex", sexFilter));
                 }
-                if (!string.IsNullOrEmpty(countryp))
+                if (!string.IsNullOrEmpty(countryFilter))
                 {
-                    p.Add(new KeyValuePair<string, string>("co", countryp));
+                    parameters.Add(new KeyValuePair<string, string>("co", countryFilter));
                 }
-                if (!string.IsNullOrEmpty(agep))
+                if (!string.IsNullOrEmpty(ageFilter))
                 {
-                    p.Add(new KeyValuePair<string, string>("ag", agep));
+                    parameters.Add(new KeyValuePair<string, string>("ag", ageFilter));
                 }
-                var content = new FormUrlEncodedContent(p);
+                var content = new FormUrlEncodedContent(parameters);
                 #endregion
 
                 using HttpResponseMessage response = await httpClient.PostAsync("invitationGet.php", content);
@@ -382,9 +382,9 @@ namespace TALK
 
                                     prof.sexe = sex;
                                     prof.id = identifiant;
-                                    if (!_onlinesLocal.Contains(prof))
+                                    if (!invitationsLocal.Contains(prof))
                                     {
-                                        _onlinesLocal.Add(prof);
+                                        invitationsLocal.Add(prof);
                                     }
                                 }
                                 break;
@@ -393,8 +393,8 @@ namespace TALK
 
                     var invitationsDefTemp = new ObservableCollection<profile>(this.invitations);
                     bool isEquals = true;
-                    //update connected users
-                    foreach (var it in _onlinesLocal)
+                    //add new invitations
+                    foreach (var it in invitationsLocal)
                     {
                         if (!invitationsDefTemp.Contains(it))
                         {
@@ -407,7 +407,7 @@ namespace TALK
                     for (int i = invitationsDefTemp.Count - 1; i >= 0; i--)
                     {
                         var it = invitationsDefTemp[i];
-                        if (!_onlinesLocal.Contains(it))
+                        if (!invitationsLocal.Contains(it))
                         {
                             isEquals = false;
                             invitationsDefTemp.Remove(it);

@@ -21,30 +21,30 @@ namespace TALK
         public static MediaFile _mediaFile;
         Timer RefreshTimer = new Timer(2);
 
-        profile data;
+        profile partner;
         messageViewModel _messageVM = (messageViewModel)Application.Current.Resources["messageVM"];
         profileViewModel _ProfileVM =
            (profileViewModel)Application.Current.Resources["ProfileVM"];
-        public privateConv2(profile _data)
+        public privateConv2(profile partnerProfile)
         {
             InitializeComponent();
             this.Disappearing += PrivateConv2_Disappearing;
-            data = _data;
-            descPanel.BindingContext = data;
+            partner = partnerProfile;
+            descPanel.BindingContext = partner;
 
 
             RefreshTimer.Start();
             RefreshTimer.Elapsed += RefreshTimer_Elapsed;
         }
 
-        void urll(object sender, EventArgs args)
+        void MessageText_Tapped(object sender, EventArgs args)
         {
             if (sender != null)
             {
                 string txt = ((Label)sender).Text;
 
-                Regex hyprlinkParser = new Regex(@"(http[^\s]+)", RegexOptions.IgnoreCase);
-                var result = hyprlinkParser.Match(txt);
+                Regex hyperlinkParser = new Regex(@"(http[^\s]+)", RegexOptions.IgnoreCase);
+                var result = hyperlinkParser.Match(txt);
 
                 if (result.Success)
                 {
@@ -254,17 +254,17 @@ namespace TALK
             emoPanel.IsVisible = false;
         }
 
-        void OnButtonClicked3(object sender, EventArgs e)
+        void EmoticonButton_Clicked(object sender, EventArgs e)
         {
             emoPanel.IsVisible = !emoPanel.IsVisible;
         }
 
-        async void OnButtonClicked(object sender, EventArgs e)
+        async void PhotoButton_Clicked(object sender, EventArgs e)
         {
 
             if (_messageVM.messagesp.Count == 0)
             {
-                _ProfileVM.send_conv(_ProfileVM.myProfile.id, data.id);
+                _ProfileVM.send_conv(_ProfileVM.myProfile.id, partner.id);
             }
 
 
@@ -279,12 +279,12 @@ namespace TALK
                     MaxPixelDimension = 200
                 });
 
-                var info = _mediaFile.Exif;
+                var exif = _mediaFile.Exif;
 
-                int width = info.Width, height = info.Height;
+                int width = exif.Width, height = exif.Height;
 
-                int widt1h = 300;
-                int hei1ght = width == 0 ? 300 : 300 * height / width;
+                int resizedWidth = 300;
+                int resizedHeight = width == 0 ? 300 : 300 * height / width;
 
 
                 ImageSource.FromStream(() => _mediaFile.Source);
@@ -294,10 +294,10 @@ namespace TALK
                 {
                     _mediaFile.Source.CopyTo(memoryStream);
 
-                    var resizedImageSrc = await ImageResizer.ResizeImage(memoryStream.ToArray(), widt1h, hei1ght);
+                    var resizedImageSrc = await ImageResizer.ResizeImage(memoryStream.ToArray(), resizedWidth, resizedHeight);
 
-                    using var x = new HttpClient();
-                    x.BaseAddress = new Uri("http://www.chatserver.example/Talk/");
+                    using var httpClient = new HttpClient();
+                    httpClient.BaseAddress = new Uri("http://www.chatserver.example/Talk/");
 
                     using var form = new MultipartFormDataContent();
 
@@ -317,9 +317,9 @@ namespace TALK
                         FileName = base64Guid
                     };
                     form.Add(content);
-                    HttpResponseMessage response = await x.PostAsync("uploadPrivate.php", form);
+                    HttpResponseMessage response = await httpClient.PostAsync("uploadPrivate.php", form);
                     response.EnsureSuccessStatusCode();
-                    string sd = response.Content.ReadAsStringAsync().Result;
+                    string answer = response.Content.ReadAsStringAsync().Result;
 
 
                     sendMsg("", "http://www.chatserver.example/Talk/pppic/" + base64Guid, "");
@@ -336,7 +336,7 @@ namespace TALK
         {
             if (_messageVM.messagesp.Count == 0)
             {
-                _ProfileVM.send_conv(_ProfileVM.myProfile.id, data.id);
+                _ProfileVM.send_conv(_ProfileVM.myProfile.id, partner.id);
             }
             var entry = (Entry)sender;
             string message = entry.Text;
@@ -351,7 +351,7 @@ namespace TALK
         }
 
 
-        public async void sendMsg(string msg, string pi, string wav)
+        public async void sendMsg(string msg, string picUrl, string wavUrl)
         {
             msg = msg.Replace("'", "''");
             while (_messageVM.isSendingPriv) await System.Threading.Tasks.Task.Delay(50);
@@ -359,23 +359,23 @@ namespace TALK
             _messageVM.isSendingPriv = true;
             try
             {
-                using var x = new HttpClient();
-                x.BaseAddress = new Uri("http://www.chatserver.example/Talk/");
+                using var httpClient = new HttpClient();
+                httpClient.BaseAddress = new Uri("http://www.chatserver.example/Talk/");
                 HttpContent content = new FormUrlEncodedContent(new[]
                                 {
                     new KeyValuePair<string,string>("f",_ProfileVM.myProfile.id),
-                    new KeyValuePair<string,string>("t",data.id),
+                    new KeyValuePair<string,string>("t",partner.id),
                      
 new KeyValuePair<string,string>("m",WebUtility.UrlEncode(msg)),
-                    new KeyValuePair<string,string>("pi",pi),
-                    new KeyValuePair<string,string>("wa",wav),
+                    new KeyValuePair<string,string>("pi",picUrl),
+                    new KeyValuePair<string,string>("wa",wavUrl),
                 });
 
 
-                HttpResponseMessage response = await x.PostAsync("chatPrivateInsert.php", content);
+                HttpResponseMessage response = await httpClient.PostAsync("chatPrivateInsert.php", content);
                 if (response.IsSuccessStatusCode)
                 {
-                    string sd = response.Content.ReadAsStringAsync().Result;
+                    string answer = response.Content.ReadAsStringAsync().Result;
                 }
             }
             catch
@@ -391,19 +391,19 @@ new KeyValuePair<string,string>("m",WebUtility.UrlEncode(msg)),
         void RefreshTimer_Elapsed(object sender, EventArgs e)
         {
 
-            _messageVM.GetMessagesPrivate(data.id.ToString(), _ProfileVM.myProfile.id.ToString());
+            _messageVM.GetMessagesPrivate(partner.id.ToString(), _ProfileVM.myProfile.id.ToString());
 
         }
 
-        void Sdsd_ItemSelected(object sender, SelectedItemChangedEventArgs e)
+        void MessagesList_ItemSelected(object sender, SelectedItemChangedEventArgs e)
         {
             try
             {
-                message u = (message)e.SelectedItem;
-                if (u.isWav)
+                message selectedMessage = (message)e.SelectedItem;
+                if (selectedMessage.isWav)
                 {
                     var audio = XLabs.Ioc.Resolver.Resolve<IAudio>();
-                    audio.PlayWavFile(u.wav);
+                    audio.PlayWavFile(selectedMessage.wav);
                 }
             }
             catch (Exception)

@@ -75,7 +75,7 @@ namespace TALK
             }
         }
 
-        public async void check_invitation(string my, string notmy)
+        public async void check_invitation(string myId, string otherId)
         {
             if (isLoadingC) return;
             try
@@ -89,11 +89,11 @@ namespace TALK
                     httpClient.BaseAddress = new Uri("http://www.chatservice.example/Talk/");
 
                     #region Params
-                    var p = new List<KeyValuePair<string, string>>();
-                    p.Add(new KeyValuePair<string, string>("fi", my));
-                    p.Add(new KeyValuePair<string, string>("fi2", notmy));
-                    p.Add(new KeyValuePair<string, string>("uid", Guid.NewGuid().ToString()));
-                    var content = new FormUrlEncodedContent(p);
+                    var parameters = new List<KeyValuePair<string, string>>();
+                    parameters.Add(new KeyValuePair<string, string>("fi", myId));
+                    parameters.Add(new KeyValuePair<string, string>("fi2", otherId));
+                    parameters.Add(new KeyValuePair<string, string>("uid", Guid.NewGuid().ToString()));
+                    var content = new FormUrlEncodedContent(parameters);
                     #endregion
 
                     using HttpResponseMessage response = await httpClient.PostAsync("invitationControl.php", content);
@@ -145,11 +145,11 @@ namespace TALK
                 httpClient.BaseAddress = new Uri("http://www.chatservice.example/Talk/");
 
                 #region Params
-                var p = new List<KeyValuePair<string, string>>();
-                p.Add(new KeyValuePair<string, string>("fi", from_id));
-                p.Add(new KeyValuePair<string, string>("uid", Guid.NewGuid().ToString()));
+                var parameters = new List<KeyValuePair<string, string>>();
+                parameters.Add(new KeyValuePair<string, string>("fi", from_id));
+                parameters.Add(new KeyValuePair<string, string>("uid", Guid.NewGuid().ToString()));
 
-                var content = new FormUrlEncodedContent(p);
+                var content = new FormUrlEncodedContent(parameters);
                 #endregion
 
                 HttpResponseMessage response = await httpClient.PostAsync("Invitation_Delete.php", content);
@@ -175,11 +175,11 @@ namespace TALK
                 httpClient.BaseAddress = new Uri("http://www.chatservice.example/Talk/");
 
                 #region Params
-                var p = new List<KeyValuePair<string, string>>();
-                p.Add(new KeyValuePair<string, string>("fi", from_id));
-                p.Add(new KeyValuePair<string, string>("ti", to_id));
-                p.Add(new KeyValuePair<string, string>("uid", Guid.NewGuid().ToString()));
-                var content = new FormUrlEncodedContent(p);
+                var parameters = new List<KeyValuePair<string, string>>();
+                parameters.Add(new KeyValuePair<string, string>("fi", from_id));
+                parameters.Add(new KeyValuePair<string, string>("ti", to_id));
+                parameters.Add(new KeyValuePair<string, string>("uid", Guid.NewGuid().ToString()));
+                var content = new FormUrlEncodedContent(parameters);
                 #endregion
 
                 HttpResponseMessage response = await httpClient.PostAsync("Invitation_Decline.php", content);
@@ -206,11 +206,11 @@ namespace TALK
                 httpClient.BaseAddress = new Uri("http://www.chatservice.example/Talk/");
 
                 #region Params
-                var p = new List<KeyValuePair<string, string>>();
-                p.Add(new KeyValuePair<string, string>("fi", from_id));
-                p.Add(new KeyValuePair<string, string>("ti", to_id));
-                p.Add(new KeyValuePair<string, string>("uid", Guid.NewGuid().ToString()));
-                var content = new FormUrlEncodedContent(p);
+                var parameters = new List<KeyValuePair<string, string>>();
+                parameters.Add(new KeyValuePair<string, string>("fi", from_id));
+                parameters.Add(new KeyValuePair<string, string>("ti", to_id));
+                parameters.Add(new KeyValuePair<string, string>("uid", Guid.NewGuid().ToString()));
+                var content = new FormUrlEncodedContent(parameters);
                 #endregion
 
                 HttpResponseMessage response = await httpClient.PostAsync("Invitation_Update.php", content);
@@ -252,17 +252,17 @@ namespace TALK
                     httpClient.BaseAddress = new Uri("http://www.chatservice.example/Talk/");
 
                     #region Params
-                    var p = new List<KeyValuePair<string, string>>();
-                    p.Add(new KeyValuePair<string, string>("ti", to_id));
-                    p.Add(new KeyValuePair<string, string>("a", age));
-                    p.Add(new KeyValuePair<string, string>("fi", from_id));
-                    p.Add(new KeyValuePair<string, string>("s", sex));
-                    p.Add(new KeyValuePair<string, string>("c", country));
-                    p.Add(new KeyValuePair<string, string>("d", descr));
-                    p.Add(new KeyValuePair<string, string>("pi", pic));
-                    p.Add(new KeyValuePair<string, string>("p", pseudo));
-                    p.Add(new KeyValuePair<string, string>("uid", Guid.NewGuid().ToString()));
-                    var content = new FormUrlEncodedContent(p);
+                    var parameters = new List<KeyValuePair<string, string>>();
+                    parameters.Add(new KeyValuePair<string, string>("ti", to_id));
+                    parameters.Add(new KeyValuePair<string, string>("a", age));
+                    parameters.Add(new KeyValuePair<string, string>("fi", from_id));
+                    parameters.Add(new KeyValuePair<string, string>("s", sex));
+                    parameters.Add(new KeyValuePair<string, string>("c", country));
+                    parameters.Add(new KeyValuePair<string, string>("d", descr));
+                    parameters.Add(new KeyValuePair<string, string>("pi", pic));
+                    parameters.Add(new KeyValuePair<string, string>("p", pseudo));
+                    parameters.Add(new KeyValuePair<string, string>("uid", Guid.NewGuid().ToString()));
+                    var content = new FormUrlEncodedContent(parameters);
                     #endregion
 
                     HttpResponseMessage response = await httpClient.PostAsync("Invitation_Insert.php", content);
@@ -310,11 +310,11 @@ namespace TALK
                     httpClient.BaseAddress = new Uri("http://www.chatservice.example/Talk/");
 
                     #region Params
-                    var p = new List<KeyValuePair<string, string>>();
-                    p.Add(new KeyValuePair<string, string>("p1", id1));
-                    p.Add(new KeyValuePair<string, string>("p2", id2));
-                    p.Add(new KeyValuePair<string, string>("uid", Guid.NewGuid().ToString()));
-                    var content = new FormUrlEncodedContent(p);
+                    var parameters = new List<KeyValuePair<string, string>>();
+                    parameters.Add(new KeyValuePair<string, string>("p1", id1));
+                    parameters.Add(new KeyValuePair<string, string>("p2", id2));
+                    parameters.Add(new KeyValuePair<string, string>("uid", Guid.NewGuid().ToString()));
+                    var content = new FormUrlEncodedContent(parameters);
                     #endregion
 
                     HttpResponseMessage response = await httpClient.PostAsync("Conv_Insert.php", content);

@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Drawing;
@@ -100,7 +99,7 @@ namespace Talk.Tests
 
         static void Tap(View view) => ((TapGestureRecognizer)view.GestureRecognizers[0]).SendTapped(view);
 
-        List<T> Items<T>(ListView list) => host.Run(() => ((IEnumerable)list.ItemsSource).Cast<T>().ToList());
+        List<T> Items<T>(ListView list) => host.Run(() => list.ItemsSource.Cast<T>().ToList());
 
         View CellView(ListView list, object item) =>
             host.Run(() => ((ViewCell)((ITemplatedItemsView<Cell>)list).TemplatedItems[Items<object>(list).IndexOf(item)]).View);
@@ -260,7 +259,7 @@ namespace Talk.Tests
                 entry.Text = "after";
                 entry.SendCompleted();
             });
-            host.WaitFor(() => Items<message>(Main.FindByName<ListView>("EmployeeView")).Any(m => m.msg == "after"));
+            host.WaitFor(() => Items<message>(Main.FindByName<ListView>("messagesList")).Any(m => m.msg == "after"));
             Until(() => Requests("chatGlobalInsert.php", mark).Any(line => line.EndsWith("from alice")));
             Assert.Single(Requests("chatGlobalInsert.php", mark));
         }
@@ -319,7 +318,7 @@ namespace Talk.Tests
         {
             Start();
             Register("alice");
-            var list = Main.FindByName<ListView>("EmployeeView");
+            var list = Main.FindByName<ListView>("messagesList");
             host.Run(() =>
             {
                 var entry = Find<Entry>(Main);
@@ -360,7 +359,7 @@ namespace Talk.Tests
             Register("alice");
             Other("bob");
             Post("chatGlobalInsert.php", "p", "bob", "m", "salut", "pi", "", "wa", "", "se", "tbob");
-            host.WaitFor(() => Items<message>(Main.FindByName<ListView>("EmployeeView")).Any(m => m.pseudo == "bob" && m.msg == "salut"));
+            host.WaitFor(() => Items<message>(Main.FindByName<ListView>("messagesList")).Any(m => m.pseudo == "bob" && m.msg == "salut"));
         }
 
         [Fact]
@@ -374,7 +373,7 @@ namespace Talk.Tests
             Other("zoe", "f", "70", "it-it");
             Start();
             Register("alice");
-            var list = Main.FindByName<ListView>("pro");
+            var list = Main.FindByName<ListView>("onlineList");
             Func<string> names = () => string.Join(" ", Items<profile>(list).Select(p => p.pseudo).OrderBy(p => p));
             host.WaitFor(() => names() == "amy bob cat dan eve zoe");
             // Each user but amy fails one filter: sex, age band, country, nickname, online only.
@@ -382,7 +381,7 @@ namespace Talk.Tests
             {
                 Main.FindByName<Picker>("sexPicker").SelectedIndex = 1;
                 Main.FindByName<Picker>("agePicker").SelectedIndex = 5;
-                var country = Main.FindByName<Picker>("countryPicker2");
+                var country = Main.FindByName<Picker>("countryPicker");
                 country.SelectedIndex = country.Items.IndexOf(texts.GetString("it_it"));
                 var search = Main.FindByName<SearchBar>("search1");
                 search.Text = "am";
@@ -398,7 +397,7 @@ namespace Talk.Tests
             {
                 Main.FindByName<Picker>("sexPicker").SelectedIndex = 0;
                 Main.FindByName<Picker>("agePicker").SelectedIndex = 0;
-                Main.FindByName<Picker>("countryPicker2").SelectedIndex = 0;
+                Main.FindByName<Picker>("countryPicker").SelectedIndex = 0;
                 Main.FindByName<CheckBox>("onLineCheck").Checked = false;
                 Main.FindByName<SearchBar>("search1").Text = "pg";
                 Main.FindByName<SearchBar>("search1").OnSearchButtonPressed();
@@ -414,7 +413,7 @@ namespace Talk.Tests
             string bob = Other("bob");
             Start();
             Register("alice");
-            var online = Main.FindByName<ListView>("pro");
+            var online = Main.FindByName<ListView>("onlineList");
             host.WaitFor(() => Items<profile>(online).Any(p => p.pseudo == "bob"));
             host.Run(() => online.SelectedItem = Items<profile>(online).First(p => p.pseudo == "bob"));
             host.WaitFor(() => Top() is privateConv2);
@@ -491,7 +490,7 @@ namespace Talk.Tests
             Start(app =>
             {
                 var page = (TALK.MainPage)app.MainPage;
-                ((IScrollViewController)page.FindByName<ScrollView>("scro")).ScrollToRequested += (sender, e) => target = e.Element;
+                ((IScrollViewController)page.FindByName<ScrollView>("mainScroll")).ScrollToRequested += (sender, e) => target = e.Element;
             });
             host.WaitFor(() => target != null);
             Assert.Same(Main.FindByName<StackLayout>("NewMessageElement"), target);
@@ -518,7 +517,7 @@ namespace Talk.Tests
             Register("alice");
             Other("bob");
             Post("chatGlobalInsert.php", "p", "bob", "m", "", "pi", "", "wa", "http://www.chat-service.example/Talk/wav/b.wav", "se", "tbob");
-            var list = Main.FindByName<ListView>("EmployeeView");
+            var list = Main.FindByName<ListView>("messagesList");
             host.WaitFor(() => Items<message>(list).Any(m => m.isWav));
             Assert.Contains("Audio: would play http://www.chat-service.example/Talk/wav/b.wav",
                 TalkSession.ConsoleOutput(() => host.Run(() => list.SelectedItem = Items<message>(list).First(m => m.isWav))));
@@ -532,8 +531,8 @@ namespace Talk.Tests
             Start();
             Register("alice");
             Post("chatGlobalInsert.php", "p", "bob", "m", "salut", "pi", "", "wa", "", "se", "tbob");
-            var list = Main.FindByName<ListView>("EmployeeView");
-            var online = Main.FindByName<ListView>("pro");
+            var list = Main.FindByName<ListView>("messagesList");
+            var online = Main.FindByName<ListView>("onlineList");
             host.WaitFor(() => Items<message>(list).Any(m => m.pseudo == "bob") && Items<profile>(online).Count == 2);
             host.Run(() => list.SelectedItem = Items<message>(list).First(m => m.pseudo == "bob"));
             Assert.Equal("bob", host.Run(() => Main.FindByName<SearchBar>("search1").Text));
