@@ -16,28 +16,28 @@ namespace ExifLib
         public static JpegInfo ReadJpeg(Stream stream)
         {
             var info = new JpegInfo();
-            var r = new BinaryReader(stream);
+            var reader = new BinaryReader(stream);
             try
             {
-                if (r.ReadByte() != 0xFF || r.ReadByte() != 0xD8) return info;
+                if (reader.ReadByte() != 0xFF || reader.ReadByte() != 0xD8) return info;
                 while (true)
                 {
-                    int b = r.ReadByte();
+                    int b = reader.ReadByte();
                     if (b != 0xFF) return info;
-                    int marker = r.ReadByte();
-                    while (marker == 0xFF) marker = r.ReadByte();
+                    int marker = reader.ReadByte();
+                    while (marker == 0xFF) marker = reader.ReadByte();
                     if (marker == 0xD8 || marker == 0x01 || (marker >= 0xD0 && marker <= 0xD7)) continue;
                     if (marker == 0xD9 || marker == 0xDA) return info;
-                    int length = ReadUInt16(r);
+                    int length = ReadUInt16(reader);
                     bool sof = marker >= 0xC0 && marker <= 0xCF && marker != 0xC4 && marker != 0xC8 && marker != 0xCC;
                     if (sof)
                     {
-                        r.ReadByte(); // sample precision
-                        info.Height = ReadUInt16(r);
-                        info.Width = ReadUInt16(r);
+                        reader.ReadByte(); // sample precision
+                        info.Height = ReadUInt16(reader);
+                        info.Width = ReadUInt16(reader);
                         return info;
                     }
-                    r.ReadBytes(length - 2);
+                    reader.ReadBytes(length - 2);
                 }
             }
             catch (EndOfStreamException)
@@ -46,9 +46,9 @@ namespace ExifLib
             }
         }
 
-        static int ReadUInt16(BinaryReader r)
+        static int ReadUInt16(BinaryReader reader)
         {
-            return (r.ReadByte() << 8) | r.ReadByte();
+            return (reader.ReadByte() << 8) | reader.ReadByte();
         }
     }
 }

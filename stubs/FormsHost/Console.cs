@@ -366,7 +366,7 @@ namespace TalkHost
         /// <summary>A touch: a button's click, else the tap of the view or of the nearest view around it that takes taps.</summary>
         static void Tap(Element view)
         {
-            if (view is Button button || view is ImageButton)
+            if (view is Button || view is ImageButton)
             {
                 if (!((VisualElement)view).IsEnabled)
                     throw new CommandException("the button is disabled");

@@ -214,9 +214,9 @@ namespace TalkServer
             else
             {
                 request.Host = request.Headers.TryGetValue("Host", out var host) ? host : "";
-                var q = target.IndexOf('?');
-                request.Path = Uri.UnescapeDataString(q < 0 ? target : target.Substring(0, q));
-                query = q < 0 ? "" : target.Substring(q + 1);
+                var queryStart = target.IndexOf('?');
+                request.Path = Uri.UnescapeDataString(queryStart < 0 ? target : target.Substring(0, queryStart));
+                query = queryStart < 0 ? "" : target.Substring(queryStart + 1);
             }
 
             if (request.Headers.TryGetValue("Expect", out var expect) && expect.Equals("100-continue", StringComparison.OrdinalIgnoreCase))

@@ -60,7 +60,7 @@ namespace Talk.Tests
 
         // ---- Jobs ----
 
-        // Job 1: the collaborator code the admin hands out, with the collaborator password, gives the
+        // The collaborator code the admin hands out, with the collaborator password, gives the
         // read-only viewer; the super-admin code logs in as the circuit's admin with the tools.
         [Fact]
         public void CollaboratorAndSuperAdminLogIn()
@@ -80,7 +80,7 @@ namespace Talk.Tests
             Assert.True(host.Run(() => host.Find<Button>(b => b.Text == "Sana Codici").Any()));
         }
 
-        // Job 2: a first login asks for the privacy notice; refused, nothing opens; accepted, it is kept.
+        // A first login asks for the privacy notice; refused, nothing opens; accepted, it is kept.
         [Fact]
         public void PrivacyRefusedThenAccepted()
         {
@@ -91,7 +91,7 @@ namespace Talk.Tests
             Assert.True(host.Run(() => Db<Oratore>("ORA0002").PrivacyOk));
         }
 
-        // Job 3: Esci goes back to two tabs and forgets the login at the next start.
+        // Esci goes back to two tabs and forgets the login at the next start.
         [Fact]
         public void LogOutForgetsTheLogin()
         {
@@ -107,7 +107,7 @@ namespace Talk.Tests
             }
         }
 
-        // Job 4: Cambia Password; the next login checks the new password.
+        // Cambia Password; the next login checks the new password.
         [Fact]
         public void ChangedPasswordIsTheOneTheNextLoginChecks()
         {
@@ -129,7 +129,7 @@ namespace Talk.Tests
             WaitForAlert(alert);
         }
 
-        // Job 5: the reserve switch makes the speaker a reserve speaker.
+        // The reserve switch makes the speaker a reserve speaker.
         [Fact]
         public void SpeakerBecomesReserve()
         {
@@ -138,7 +138,7 @@ namespace Talk.Tests
             Assert.True(host.Run(() => Db<Oratore>("ORA0002").IsRiserva));
         }
 
-        // Job 6: the collaborator code: its credentials copied, and its reminder document opened.
+        // The collaborator code: its credentials copied, and its reminder document opened.
         [Fact]
         public void CollaboratorCredentialsCopiedAndDocumentOpened()
         {
@@ -162,7 +162,7 @@ namespace Talk.Tests
             ((TapGestureRecognizer)layout.GestureRecognizers[0]).SendTapped(layout);
         });
 
-        // Job 7: Privacy Policy > shows the circuit's privacy text.
+        // Privacy Policy > shows the circuit's privacy text.
         [Fact]
         public void PrivacyPolicyShowsTheCircuitText()
         {
@@ -176,7 +176,7 @@ namespace Talk.Tests
             Assert.StartsWith("I dati inseriti", host.Run(() => host.Find<Editor>().First().Text));
         }
 
-        // Job 8: a minimum version above the app's asks to update, and leaves the user logged out.
+        // A minimum version above the app's asks to update, and leaves the user logged out.
         [Fact]
         public void MinimumVersionAboveTheAppsAsksToUpdate()
         {
@@ -188,7 +188,7 @@ namespace Talk.Tests
             Assert.Equal("Impostazioni", host.Run(() => ((TabbedPage)host.App.MainPage).CurrentPage.Title));
         }
 
-        // Job 9: the admin edits the circuit's name and overseer.
+        // The admin edits the circuit's name and overseer.
         [Fact]
         public void AdminEditsCircuitNameAndOverseer()
         {
@@ -201,7 +201,7 @@ namespace Talk.Tests
             Assert.Equal("Anna Neri", host.Run(() => Db<Circoscrizione>("DEMO").Sorvegliante));
         }
 
-        // Job 10: booking on/off (off also ends "mandatory"), mandatory, and the days to expiry.
+        // Booking on/off (off also ends "mandatory"), mandatory, and the days to expiry.
         [Fact]
         public void AdminSetsBookingOptions()
         {
@@ -217,7 +217,7 @@ namespace Talk.Tests
             Assert.False(host.Run(() => SwitchOf("Prenotazione obbligatoria dopo 15gg").IsToggled));
         }
 
-        // Job 11: a congregation switched off in "Congregazioni con Prenotazione" stops using bookings.
+        // A congregation switched off in "Congregazioni con Prenotazione" stops using bookings.
         [Fact]
         public void AdminExcludesACongregationFromBookings()
         {
@@ -248,7 +248,7 @@ namespace Talk.Tests
                 .Select(cell => ((Grid)cell.View).Children.OfType<Switch>().First()).ToArray();
         }
 
-        // Job 12: the rotation warning and the number of congregations to rotate through (five
+        // The rotation warning and the number of congregations to rotate through (five
         // congregations: the picker offers 1 to 3).
         [Fact]
         public void AdminSetsTheRotationWarning()
@@ -272,7 +272,7 @@ namespace Talk.Tests
             Assert.Equal(3, circuit.RotazioneNumeroMinimo);
         }
 
-        // Job 13: the admin picks a speaker, then Esci + Accedi logs in as that speaker, with no privacy notice.
+        // The admin picks a speaker, then Esci + Accedi logs in as that speaker, with no privacy notice.
         [Fact]
         public void AdminImpersonatesASpeaker()
         {
@@ -289,7 +289,7 @@ namespace Talk.Tests
             Assert.Single(host.Output.Split('\n'), line => line == "alert: Informativa Privacy");
         }
 
-        // Job 14: "Elimina Dati App", confirmed twice, wipes the circuit and its configuration and logs out.
+        // "Elimina Dati App", confirmed twice, wipes the circuit and its configuration and logs out.
         [Fact]
         public void AdminDeletesAllAppData()
         {
@@ -304,7 +304,7 @@ namespace Talk.Tests
             Assert.Null(host.Error);
         }
 
-        // Job 14 without a line: the reload of the configurations fails, which is shown, and the user is logged out.
+        // "Elimina Dati App" without a line: the reload of the configurations fails, which is shown, and the user is logged out.
         [Fact]
         public void AdminDeletesAllAppDataWithoutALine()
         {
@@ -316,7 +316,7 @@ namespace Talk.Tests
             Assert.Null(host.Error);
         }
 
-        // Job 15: the super-admin tools run and report.
+        // The super-admin tools run and report.
         [Fact]
         public void SuperAdminToolsRun()
         {

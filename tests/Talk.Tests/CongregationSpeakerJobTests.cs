@@ -14,7 +14,7 @@ using Xunit;
 
 namespace Talk.Tests
 {
-    // Issue 11: the Congregazioni and Oratori tabs and the speaker page, each job from Talk.App's start
+    // The Congregazioni and Oratori tabs and the speaker page, each job from Talk.App's start
     // on the host's stand-in, logged in to the demo circuit, driven through the pages' own views.
     [Collection("Forms")]
     public class CongregationSpeakerJobTests : IClassFixture<TalkServerFixture>, IDisposable

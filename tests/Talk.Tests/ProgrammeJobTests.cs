@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Talk.Tests
 {
-    // Issue 12: the Schemi and Programma tabs, notifications and reload, each job from Talk.App's
+    // The Schemi and Programma tabs, notifications and reload, each job from Talk.App's
     // start on the host's stand-in, as the demo admin (Mario Rossi, Centro) or the plain speaker
     // (Luca Bianchi, Nord).
     [Collection("Forms")]
@@ -36,7 +36,7 @@ namespace Talk.Tests
         }
 
         [Fact]
-        public void Job38To40_SearchOutlinesSeeTheirSpeakersAndViewThePdf()
+        public void SearchOutlinesSeeTheirSpeakersAndViewThePdf()
         {
             Start();
             host.Tab("Schemi");
@@ -52,20 +52,20 @@ namespace Talk.Tests
             host.Run(() => search.Text = "");
             Assert.Equal(4, host.Run(() => Items(list).Count));
 
-            // 39: an outline's speakers.
+            // An outline's speakers.
             host.Run(() => list.SelectedItem = Items(list)[0]);
             host.WaitFor(() => Screen<OratoreView>() != null);
             Assert.Equal(new[] { "Mario Rossi" }, Speakers());
             Back();
 
-            // 40: the outline's PDF, from its own address in the data, lands in the cache.
+            // The outline's PDF, from its own address in the data, lands in the cache.
             host.Run(() => Cell<Button>(list, 0, b => (b.ImageSource as FileImageSource)?.File == "icon_pdf").SendClicked());
             host.WaitFor(() => File.Exists(Path.Combine(folder, "cache", "1.pdf")) && !Rg.Plugins.Popup.Services.PopupNavigation.Instance.PopupStack.Any());
             Assert.StartsWith("%PDF", File.ReadAllText(Path.Combine(folder, "cache", "1.pdf")));
         }
 
         [Fact]
-        public void Job40_AnOutlinePdfThatCannotBeFetchedClosesItsLoadingPopup()
+        public void AnOutlinePdfThatCannotBeFetchedClosesItsLoadingPopup()
         {
             Seed(data => data["Discorso"][0]["Pdf"] = "http://127.0.0.1:1/1.pdf");
             Start();
@@ -77,7 +77,7 @@ namespace Talk.Tests
         }
 
         [Fact]
-        public void Job39_OnATabletTheOutlinesSpeakersShowBesideTheList()
+        public void OnATabletTheOutlinesSpeakersShowBesideTheList()
         {
             Environment.SetEnvironmentVariable("TALK_IDIOM", "Tablet");
             Start();
@@ -90,7 +90,7 @@ namespace Talk.Tests
         }
 
         [Fact]
-        public void Job41_BrowseTheSchedule()
+        public void BrowseTheSchedule()
         {
             var day = DateTime.Today.AddDays(7);
             var next = day.AddMonths(1).AddDays(day.DayOfWeek - day.AddMonths(1).DayOfWeek);
@@ -120,7 +120,7 @@ namespace Talk.Tests
         }
 
         [Fact]
-        public void Job42_ScheduleAVisitingSpeakerAsARequestThenConfirmed()
+        public void ScheduleAVisitingSpeakerAsARequestThenConfirmed()
         {
             var first = DateTime.Today.AddDays(3);
             var second = first.AddDays(7);
@@ -173,7 +173,7 @@ namespace Talk.Tests
         }
 
         [Fact]
-        public void Job43_ScheduleAnOwnSpeakerAtAnotherCongregation()
+        public void ScheduleAnOwnSpeakerAtAnotherCongregation()
         {
             var day = DateTime.Today.AddDays(5);
             Start();
@@ -201,7 +201,7 @@ namespace Talk.Tests
         }
 
         [Fact]
-        public void Job44_RecordTalksOfSpeakersAndCongregationsOutsideTheCircuit()
+        public void RecordTalksOfSpeakersAndCongregationsOutsideTheCircuit()
         {
             var day = DateTime.Today.AddDays(5);
             Start();
@@ -235,7 +235,7 @@ namespace Talk.Tests
         }
 
         [Fact]
-        public void Job44_EditAnOutsideTalkWhoseSpeakerWasDeleted()
+        public void EditAnOutsideTalkWhoseSpeakerWasDeleted()
         {
             var day = DateTime.Today.AddDays(-7);
             Seed(data => data["Programma"] = new JArray(new JObject { ["_partition"] = "DEMO", ["_id"] = "P1", ["Data"] = new DateTimeOffset(day).ToString("o"),
@@ -251,7 +251,7 @@ namespace Talk.Tests
         }
 
         [Fact]
-        public void Job45And46_MarkAnOverseersVisitAndSetItsThemeAndSong()
+        public void MarkAnOverseersVisitAndSetItsThemeAndSong()
         {
             var day = DateTime.Today.AddDays(4);
             Start();
@@ -276,7 +276,7 @@ namespace Talk.Tests
         }
 
         [Fact]
-        public void Job47And48_EditATalkThenDeleteIt()
+        public void EditATalkThenDeleteIt()
         {
             var day = DateTime.Today.AddDays(6);
             Seed(data => data["Programma"] = new JArray(Prog("P1", day, "CON001", "CON002", "ORA0002", 3)));
@@ -304,14 +304,14 @@ namespace Talk.Tests
         }
 
         [Fact]
-        public void Job49And51_ReviewABookingRequestAndConfirmIt()
+        public void ReviewABookingRequestAndConfirmIt()
         {
             var day = DateTime.Today.AddDays(10);
             Seed(data => data["Programma"] = new JArray(Prog("P1", day, "CON002", "CON001", "ORA0001", 1, true)));
             Start();
             host.Tab("Programma");
             Segment(3);
-            var request = (Programma)Shown().Cast<Programma>().Single();
+            var request = Shown().Cast<Programma>().Single();
             Assert.Equal("Nord", request.Congregazione.Nome);
             host.Answer("Conferma Discorso");
             Select(request);
@@ -324,7 +324,7 @@ namespace Talk.Tests
         }
 
         [Fact]
-        public void Job50_MoveATalkToAnotherDate()
+        public void MoveATalkToAnotherDate()
         {
             var day = DateTime.Today.AddDays(6);
             Seed(data => data["Programma"] = new JArray(Prog("P1", day, "CON001", "CON002", "ORA0002", 3)));
@@ -348,7 +348,7 @@ namespace Talk.Tests
         }
 
         [Fact]
-        public void Job52And55_ASpeakersOwnProgrammeAndHisTalkInTheDeviceCalendar()
+        public void ASpeakersOwnProgrammeAndHisTalkInTheDeviceCalendar()
         {
             var day = DateTime.Today.AddDays(10);
             Seed(data => data["Programma"] = new JArray(Prog("P1", day, "CON001", "CON002", "ORA0002", 3), Prog("P2", day.AddDays(-60), "CON001", "CON002", "ORA0002", 3)));
@@ -361,7 +361,7 @@ namespace Talk.Tests
             host.Run(() => One<Switch>().IsToggled = false);
             Assert.Equal(new[] { "P1", "P2" }, Shown().Cast<Programma>().Select(p => p.Id));
 
-            // 55: the future confirmed talk into the device calendar.
+            // The future confirmed talk into the device calendar.
             host.Answer("Aggiungi Evento al tuo Calendario");
             Select(Shown()[0]);
             host.WaitFor(() => ((Programma)Shown()[0]).IsCalendar);
@@ -371,7 +371,7 @@ namespace Talk.Tests
         }
 
         [Fact]
-        public void Job53_ExportTheScheduleAsPdfAndExcel()
+        public void ExportTheScheduleAsPdfAndExcel()
         {
             var day = DateTime.Today.AddDays(6);
             Seed(data => data["Programma"] = new JArray(Prog("P1", day, "CON001", "CON002", "ORA0002", 3), Prog("P2", day, "CON002", "CON001", "ORA0001", 1)));
@@ -393,7 +393,7 @@ namespace Talk.Tests
         }
 
         [Fact]
-        public void Job54_TheChairmansReminder()
+        public void TheChairmansReminder()
         {
             var day = DateTime.Today.AddDays(6);
             Seed(data => data["Programma"] = new JArray(Prog("P1", day, "CON001", "CON002", "ORA0002", 3)));
@@ -407,7 +407,7 @@ namespace Talk.Tests
         }
 
         [Fact]
-        public void Job56_ANotificationOpensTheProgrammeOnItsDateAndSegment()
+        public void ANotificationOpensTheProgrammeOnItsDateAndSegment()
         {
             var day = DateTime.Today.AddDays(20);
             Seed(data => data["Programma"] = new JArray(Prog("P2", day, "CON002", "CON001", "ORA0001", 1)));
@@ -417,11 +417,11 @@ namespace Talk.Tests
             host.WaitFor(() => !host.Find<DownloadView>().Any() && ((TabbedPage)host.App.MainPage).CurrentPage.Title == "Programma"
                 && One<XamForms.Controls.Calendar>().SelectedDate == day);
             Assert.Equal(1, host.Run(() => host.Find<SegmentedControl.FormsPlugin.Abstractions.SegmentedControl>(c => c.IsVisible).Single().SelectedSegment));
-            Assert.Equal("P2", ((Programma)Shown().Cast<Programma>().Single()).Id);
+            Assert.Equal("P2", Shown().Cast<Programma>().Single().Id);
         }
 
         [Fact]
-        public void Job57_ReloadAndTheNoConnectionFeedback()
+        public void ReloadAndTheNoConnectionFeedback()
         {
             var day = DateTime.Today.AddDays(20);
             Seed(data => data["Programma"] = new JArray(Prog("P2", day, "CON002", "CON001", "ORA0001", 1)));
@@ -447,7 +447,7 @@ namespace Talk.Tests
         }
 
         [Fact]
-        public void Job57_AReloadKeepsAPlainSpeakersTabs()
+        public void AReloadKeepsAPlainSpeakersTabs()
         {
             Start(false);
             host.Tab("Schemi");
