@@ -6,7 +6,6 @@ using Xamarin.Forms;
 
 namespace Talk.Views
 {
-    [Xamarin.Forms.Xaml.XamlFilePath("Views/ProgrammaView.xaml")]
     public partial class ProgrammaView : ContentPage
     {
         protected override void OnAppearing()
