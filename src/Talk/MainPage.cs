@@ -666,7 +666,7 @@ namespace TALK
 			}
 			catch (Exception)
 			{
-				await this.DisplayAlert(TALK.Resx.AppResources.z1Label, TALK.Resx.AppResources.sendError, "OK");
+				await this.DisplayAlert(TALK.Resx.AppResources.attentionLabel, TALK.Resx.AppResources.sendError, "OK");
 			}
 
 		}
@@ -942,7 +942,7 @@ namespace TALK
 							if (answer == "KO")
 							{
 								this.MainGrid.IsVisible = false;
-								await this.DisplayAlert(TALK.Resx.AppResources.z1Label, TALK.Resx.AppResources.secureInfo, "OK");
+								await this.DisplayAlert(TALK.Resx.AppResources.attentionLabel, TALK.Resx.AppResources.secureInfo, "OK");
 							}
 						}
 						catch (Exception)
@@ -962,7 +962,7 @@ namespace TALK
 		{
 			try
 			{
-				bool answer = await DisplayAlert(TALK.Resx.AppResources.z1Label, TALK.Resx.AppResources.z2Label, TALK.Resx.AppResources.z3Label, TALK.Resx.AppResources.Z4Label);
+				bool answer = await DisplayAlert(TALK.Resx.AppResources.attentionLabel, TALK.Resx.AppResources.deleteConvLabel, TALK.Resx.AppResources.yesLabel, TALK.Resx.AppResources.noLabel);
 				if (answer)
 				{
 					StackLayout row = (StackLayout)((XLabs.Forms.Controls.ImageButton)sender).Parent;

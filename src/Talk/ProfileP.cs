@@ -228,7 +228,7 @@ namespace TALK
 							{
 								try
 								{
-									await DisplayAlert(AppResources.z1Label, AppResources.nickLabel6, "OK");
+									await DisplayAlert(AppResources.attentionLabel, AppResources.nickLabel6, "OK");
 								}
 								catch (Exception)
 								{
@@ -240,7 +240,7 @@ namespace TALK
 						{
 							try
 							{
-								await DisplayAlert(AppResources.z1Label, AppResources.nickLabel5, "OK");
+								await DisplayAlert(AppResources.attentionLabel, AppResources.nickLabel5, "OK");
 							}
 							catch (Exception)
 							{
@@ -253,7 +253,7 @@ namespace TALK
 					{
 						try
 						{
-							await DisplayAlert(AppResources.z1Label, AppResources.nickLabel2, "OK");
+							await DisplayAlert(AppResources.attentionLabel, AppResources.nickLabel2, "OK");
 						}
 						catch (Exception)
 						{
@@ -265,7 +265,7 @@ namespace TALK
 				{
 					try
 					{
-						await DisplayAlert(AppResources.z1Label, AppResources.nickLabel4, "OK");
+						await DisplayAlert(AppResources.attentionLabel, AppResources.nickLabel4, "OK");
 					}
 					catch (Exception)
 					{
@@ -496,7 +496,7 @@ namespace TALK
 					{
 						try
 						{
-							await DisplayAlert(AppResources.z1Label, AppResources.ppris, "OK");
+							await DisplayAlert(AppResources.attentionLabel, AppResources.ppris, "OK");
 							await Navigation.PopModalAsync();
 						}
 						catch (Exception)
@@ -595,7 +595,7 @@ namespace TALK
 					{
 						try
 						{
-							await DisplayAlert(AppResources.z1Label, AppResources.ppris, "OK");
+							await DisplayAlert(AppResources.attentionLabel, AppResources.ppris, "OK");
 							await Navigation.PopModalAsync();
 						}
 						catch (Exception)

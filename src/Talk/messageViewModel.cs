@@ -100,7 +100,7 @@ namespace TALK
             set { _messagesp = value; RaisePropertyChanged("messagesp"); }
         }
 
-        public async void markReadf(string ids)
+        public async void markRead(string ids)
         {
             try
             {

@@ -380,7 +380,7 @@ new KeyValuePair<string,string>("m",WebUtility.UrlEncode(msg)),
             }
             catch
             {
-                await DisplayAlert(TALK.Resx.AppResources.z1Label, TALK.Resx.AppResources.sendError, "OK");
+                await DisplayAlert(TALK.Resx.AppResources.attentionLabel, TALK.Resx.AppResources.sendError, "OK");
             }
             finally
             {

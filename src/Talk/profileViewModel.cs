@@ -21,7 +21,7 @@ namespace TALK
 
         #region methods
 
-        public void fillCoutryList()
+        public void fillCountryList()
         {
             this.countryList = new ObservableCollection<country>();
             this.countryList.Add(new country("fr-fr", "fr_fr.png"));

@@ -473,9 +473,9 @@ namespace Talk.Tests
             host.WaitFor(() => names() == "bob1");
             host.Run(() => Main.FindByName<CheckBox>("readCheck").Checked = false);
 
-            host.Answer(texts.GetString("z3Label"));
+            host.Answer(texts.GetString("yesLabel"));
             host.Run(() => Find<ImageButton>(CellView(list, Items<profile>(list).First(p => p.pseudo == "bob"))).SendClicked());
-            WaitForAlert("z2Label");
+            WaitForAlert("deleteConvLabel");
             host.WaitFor(() => names() == "cat0");
         }
 
