@@ -113,7 +113,8 @@ namespace Talk.Views
             // Tells "Query" subscribers to reload the schedule.
             MessagingCenter.Send("Nuovo", "Query");
             try
-            {   // Two pops leave both this page and the page beneath it.
+            {   // In questo caso SEMPRE Modifica e faccio pop dalla pagina
+                // di provenienza
                 Navigation.PopAsync();
                 Navigation.PopAsync();
             }
